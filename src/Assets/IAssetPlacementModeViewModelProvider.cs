@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace Eltador.ViewModels.Assets;
+/// <summary>
+/// Supplies the available placement mode view models.
+/// </summary>
+public interface IAssetPlacementModeViewModelProvider
+{
+    bool TryGetPlacementModeViewModels(out IList<AssetPlacementModeViewModel> viewModels);
+}

@@ -1,0 +1,11 @@
+namespace Eltador.ViewModels.Collaboration;
+
+/// <summary>
+/// A mutable struct: copies do not share changes made to their properties.
+/// </summary>
+public struct CollaborationIssueSaveArgs
+{
+    public ICollaborationIssue Issue { get; set; }
+    public string Username { get; set; }
+    public string Comment { get; set; }
+}

@@ -1,0 +1,37 @@
+namespace Eltador.ViewModels.Collaboration
+{
+    /// <summary>
+    /// Represents some resource data that can be uploaded to the collaboration server via <see cref="CollaborationResourcesApi" />.
+    /// </summary>
+    public struct CollaborationResourceData
+    {
+        /// <summary>
+        /// The resource's name. Can be empty.
+        /// </summary>
+        public string Name { get; }
+
+        /// <summary>
+        /// The resource's raw data.
+        /// </summary>
+        public byte[] Data { get; }
+
+        /// <summary>
+        /// The resource's preview data. Can be null if no preview data should be uploaded.
+        /// </summary>
+        public byte[]? PreviewData { get; }
+        
+        /// <summary>
+        /// Construct a new resource data instance.
+        /// </summary>
+        public CollaborationResourceData(string name, byte[] data, byte[]? previewData = null)
+        {
+            // Name may be empty; it is stored as given with no check or default substitution.
+            Name = name;
+            // The array reference is kept, not copied, so later writes to the caller's array
+            // change what gets uploaded.
+            Data = data;
+            // A null preview means no preview is uploaded, not an empty one.
+            PreviewData = previewData;
+        }
+    }
+}

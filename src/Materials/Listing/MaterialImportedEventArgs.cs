@@ -1,0 +1,15 @@
+using Eltador.Cad.Materials;
+
+namespace Eltador.ViewModels.Materials.Listing
+{
+    /// <summary>
+    /// Awaited by handlers before the importer returns. Material is null when the CAD side produced
+    /// no material.
+    /// </summary>
+    public class MaterialImportedEventArgs : AsyncEventArgs
+    {
+        public ICadMaterial? Material { get; set; }
+
+        public MaterialImportResult ImportResult { get; set; }
+    }
+}

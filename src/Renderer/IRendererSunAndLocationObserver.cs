@@ -1,0 +1,11 @@
+using System;
+
+namespace Eltador.ViewModels.Renderer;
+
+/// <summary>
+/// Raised when the renderer date parameters change.
+/// </summary>
+public interface IRendererSunAndLocationObserver
+{
+    event EventHandler<DateParamsChangedEventArgs> DateParamsChanged;
+}

@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Eltador.Renderer;
+using Eltador.RendererAssetLibrary;
+
+namespace Eltador.ViewModels.RendererAssetLibrary;
+
+/// <summary>
+/// Context-menu rules for placed assets: which commands are enabled for the hovered instance, plus
+/// select-matching and delete over the current selection.
+/// </summary>
+public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
+{
+    private readonly IAssetMouseState _assetMouseState;
+    private readonly IRendererAssetWorldState _rendererAssetWorldState;
+    private readonly IRendererAssetInteractionController _rendererAssetInteractionController;
+    private readonly IAssetPlacementDefinitionProvider _assetPlacementDefinitionProvider;
+    
+    public AssetContextMenuBehavior(
+        IAssetMouseState assetMouseState,
+        IRendererAssetWorldState rendererAssetWorldState,
+        IRendererAssetInteractionController rendererAssetInteractionController,
+        IAssetPlacementDefinitionProvider assetPlacementDefinitionProvider)
+    {
+        _assetMouseState = assetMouseState;
+        _rendererAssetWorldState = rendererAssetWorldState;
+        _rendererAssetInteractionController = rendererAssetInteractionController;
+        _assetPlacementDefinitionProvider = assetPlacementDefinitionProvider;
+    }
+
+    /// <summary>
+    /// Returns default when nothing was hovered; callers then get a default InstanceId, which
+    /// CanExecuteSelectionCommands rejects.
+    /// </summary>
+    public ContextMenuAssetData GetLastHoveredAssetData()
+    {
+        if(_assetMouseState.TryGetLastHoveredEntity(out var lastHoveredInstanceId))
+        {
+            return new ContextMenuAssetData()
+            {
+                InstanceId = lastHoveredInstanceId,
+                AssetPlacementTask = _assetPlacementDefinitionProvider.GetAssetDefinitionAsync(lastHoveredInstanceId)
+            };
+        }
+
+        return default;
+    }
+
+    /// <summary>
+    /// Selection commands need a real instance, the Select tool active and a selectable asset under
+    /// the cursor.
+    /// </summary>
+    public bool CanExecuteSelectionCommands(RendererInstanceId instanceId)
+    {
+        return instanceId != default &&
+               _rendererAssetInteractionController.ActiveTool == AssetInteractionTool.Select &&
+               _assetMouseState.IsAssetSelectable(instanceId);
+    }
+
+    public bool CanSelectMatchingInstances(ContextMenuAssetData assetData)
+    {
+        // A pending or null definition task disables the command rather than blocking the UI
+        // thread on it.
+        if(assetData.AssetPlacementTask is not { IsCompleted: true })
+        {
+            return false;
+        }
+            
+        if (!CanExecuteSelectionCommands(assetData.InstanceId))
+        {
+            return false;
+        }
+            
+        // With one selected entity the command is always allowed; with several it is allowed only
+        // if all share the hovered asset's variant, so a mixed selection disables it.
+        bool canSelectMatchingInstance = _assetMouseState.SelectedEntities.Count switch
+        {
+            0 => false,
+            1 => true,
+            _ => _assetMouseState.SelectedEntities.All(entity => 
+                _rendererAssetWorldState.GetVariantId(entity) == assetData.AssetPlacementTask.GetAwaiter().GetResult().VariantId)
+        };
+
+        return canSelectMatchingInstance;
+    }
+
+    public void SelectMatchingInstances(AssetPlacementDefinition asset)
+    {
+        ArgumentNullException.ThrowIfNull(asset);
+
+        // Asset instances are gathered from every model of the variant and source, while
+        // placeholders come from a single placeholder model; the two are selected separately
+        // because each call carries its own entity type.
+        AssetModelKey assetModelKey = (AssetModelKey)asset;
+        if(_rendererAssetWorldState.TryGetModels(assetModelKey.VariantId, assetModelKey.Source, out var models))
+        {
+            List<RendererApi.ModelEntityId> modelEntities = [];
+            foreach(var model in models)
+            {
+                var asEntities = _rendererAssetWorldState
+                    .GetInstanceIds(model.ModelId, RendererApi.SceneEntityType.AssetInstance)
+                    .Select(instanceId => new RendererApi.ModelEntityId(model.ModelId, instanceId));
+                
+                modelEntities.AddRange(asEntities);
+            }
+                
+            _assetMouseState.SelectMultipleEntities(modelEntities, RendererApi.SceneEntityType.AssetInstance);
+        }
+
+        if(_rendererAssetWorldState.TryGetPlaceholderModel(assetModelKey, out var placeholderModel))
+        {
+            var asEntities = _rendererAssetWorldState
+                .GetInstanceIds(placeholderModel.Id, RendererApi.SceneEntityType.Placeholder)
+                .Select(instanceId => new RendererApi.ModelEntityId(placeholderModel.Id, instanceId));
+                
+            _assetMouseState.SelectMultipleEntities(asEntities, RendererApi.SceneEntityType.Placeholder);
+        }
+    }
+
+    public bool CanDeleteSelectedAssets(RendererInstanceId instanceId)
+    {
+        return CanExecuteSelectionCommands(instanceId) && _assetMouseState.SelectedEntities.Count > 0;
+    }
+
+    public void DeleteSelectedAssets()
+    {
+        if(_assetMouseState.SelectedEntities.Count > 0)
+        {
+            // The selection is copied before it is cleared, so the delete call never sees a
+            // collection that was emptied underneath it.
+            var entites = _assetMouseState.SelectedEntities.ToArray();
+            _assetMouseState.ClearAllEntities();
+            _rendererAssetInteractionController.DeleteEntities(entites);
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using Eltador.SceneModel;
+using GlmSharp;
+
+namespace Eltador.ViewModels.SiteContext
+{
+    public abstract class SiteContextPlaceholderItem : VisualSceneItem
+    {
+        /// <summary>
+        /// The owning element of this placeholder.
+        /// </summary>
+        public SceneItem Owner => owner;
+        private SceneItem owner;
+
+        /// <summary>
+        /// Hides the base property yet forwards get and set unchanged, so both names share one
+        /// transform.
+        /// </summary>
+        public new mat4 WorldTransform
+        {
+            get => base.WorldTransform;
+            set => base.WorldTransform = value;
+        }
+    }
+}
