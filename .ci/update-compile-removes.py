@@ -1,12 +1,12 @@
 #!/usr/bin/env python3
 """Rewrites the <Compile Remove> block of src/Eltador.ViewModels.csproj: builds the library, removes every file of src/
 that has errors (with the first error as what it waits for), and repeats until the library builds.
-Files already in the block stay there unless --retry is given (then every file is tried again).
+Files already in the block stay there (with their reasons) unless --retry is given (then every file is tried again).
 Run from the repository root: python3 .ci/update-compile-removes.py [--retry]"""
 import re, subprocess, sys, os
 
 PROJ = "src/Eltador.ViewModels.csproj"
-BEGIN = "  <!-- Files of the first commit that do not compile yet, each with what it waits for. This list only shrinks. -->\n  <ItemGroup>\n"
+BEGIN = "  <!-- Files of the first commit left out of the build, each with why (a file that does not compile yet names what it waits for). This list only shrinks. -->\n  <ItemGroup>\n"
 END = "  </ItemGroup>\n"
 
 def read():

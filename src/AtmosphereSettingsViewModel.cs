@@ -3,7 +3,6 @@ using Eltador.BasicTypes;
 using Eltador.EltadorSettings;
 using Eltador.Hmd;
 using Eltador.Renderer;
-using Setting = Eltador.EltadorSettings.Setting;
 
 namespace Eltador.ViewModels;
 

@@ -1,22 +1,8 @@
 using System.Reflection;
 using Autofac;
-using Eltador.Assets;
-using Eltador.Assets.Modification;
-using Eltador.Assets.Placement;
-using Eltador.AssetsModernApi;
-using Eltador.Assets.Settings;
-using Eltador.Collaboration;
-using Eltador.Collaboration.Feedback.Bugreporting;
-using Eltador.Collaboration.Feedback.Bugreporting.Adapter;
-using Eltador.Collaboration.Feedback.Suggestions;
-using Eltador.Collaboration.Settings;
-using Eltador.Collaboration.User;
-using Eltador.Collaboration.WebStandalone;
-using Eltador.Core;
-using Eltador.Licensing;
+using Eltador.ViewModels.Assets.Placement;
+using Eltador.ViewModels.AssetsModernApi;
 using Eltador.ViewModels.MaterialLibrary;
-using Eltador.RendererAssetLibrary;
-using Eltador.RendererMessaging;
 using Eltador.VideoRecording;
 using Eltador.ViewModels.Assets;
 using Eltador.ViewModels.Bim;
@@ -25,15 +11,12 @@ using Eltador.ViewModels.Materials;
 using Eltador.ViewModels.Materials.ExchangeableImport;
 using Eltador.ViewModels.Materials.Listing;
 using Eltador.ViewModels.Materials.Textures;
-using Eltador.ViewModels.MaterialsDeployment;
 using Eltador.ViewModels.RendererAssetLibrary;
 using Eltador.ViewModels.Renderer;
 using Eltador.ViewModels.SiteContext;
-using Eltador.ViewModels.RendererAssetLibrary.MultiAssetPlacement;
 using Eltador.ViewModels.VideoRecording;
 using Eltador.ViewModels.ViewManagement;
 using Eltador.WorldTransfer;
-using Eltador.WorldTransfer.Base;
 using Eltador.SiteContext;
 using Eltador.ViewModels.BimTrack;
 
@@ -77,7 +60,6 @@ public static class Bootstrapper
         builder.RegisterType<RendererExportMaterialCreator>().As<IRendererMaterialCreator>();
         builder.RegisterType<AssetLibraryModeController>().AsSelf().SingleInstance();
         builder.RegisterType<MaterialFavoritesManager>().AsSelf().SingleInstance();
-        builder.RegisterType<RendererAssetInteractionController>().AsSelf().As<IRendererAssetInteractionController>().SingleInstance();
         builder.RegisterType<AssetPlacementController>().AsSelf().As<IAssetPlacementController>().SingleInstance();
         builder.RegisterType<EltadorAssetManager>().AsSelf().SingleInstance();
         builder.RegisterType<OfflineAssetDownloader>().AsSelf().SingleInstance();
@@ -87,6 +69,7 @@ public static class Bootstrapper
         // One singleton instance serves both interfaces, so updater and state readers see the same
         // world.
         builder.RegisterType<RendererWorldUpdater>().As<IRendererWorldUpdater>().As<IRendererWorldState>().SingleInstance();
+        builder.RegisterType<RendererAssetWorldState>().As<IRendererAssetWorldState>().SingleInstance();
 
         builder.RegisterType<SiteContextController>().As<ISiteContextController>().SingleInstance();
         builder.RegisterType<SiteContextStorage>().As<ISiteContextStorage>().SingleInstance();

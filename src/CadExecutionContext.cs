@@ -17,9 +17,9 @@ namespace Eltador.ViewModels
             _waitForWorldUpdate = true;
         }
 
-        public static CadExecutionContext Current => CurrentWriteable.Value;
+        public static CadExecutionContext Current => CurrentWriteable.Value ?? new CadExecutionContext();
 
-        private static readonly AsyncLocal<CadExecutionContext> CurrentWriteable = new();
+        private static readonly AsyncLocal<CadExecutionContext?> CurrentWriteable = new();
 
         public static System.IDisposable SetContext(CadExecutionContext value)
         {
@@ -30,9 +30,9 @@ namespace Eltador.ViewModels
 
         private class ValueReverter : System.IDisposable
         {
-            private CadExecutionContext _valueToRevertTo;
+            private CadExecutionContext? _valueToRevertTo;
 
-            public ValueReverter(CadExecutionContext value)
+            public ValueReverter(CadExecutionContext? value)
             {
                 _valueToRevertTo = value;
             }

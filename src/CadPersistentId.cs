@@ -13,10 +13,12 @@ namespace Eltador.ViewModels;
 public readonly struct CadPersistentId : IEquatable<CadPersistentId>
 {
 	/// <summary>
-	/// Defaults to an empty array so a default-constructed struct does not hold null.
+	/// Null in a default-constructed struct; read through UniqueKeys, which gives an empty array then.
 	/// </summary>
 	[JsonProperty]
 	private readonly string[] _uniqueKeys = System.Array.Empty<string>();
+
+	private string[] UniqueKeys => _uniqueKeys ?? System.Array.Empty<string>();
 
 	public CadPersistentId(IEnumerable<string> uniqueKeys)
 		: this(uniqueKeys.ToArray()) { }
@@ -31,7 +33,7 @@ public readonly struct CadPersistentId : IEquatable<CadPersistentId>
 		_uniqueKeys = uniqueKeys;
 	}
 
-	public bool IsEmpty => _uniqueKeys.Length == 0;
+	public bool IsEmpty => UniqueKeys.Length == 0;
 
 	/// <summary>
 	/// Keys are compared ordinally and in order, so a reordered set of the same keys is a different
@@ -39,14 +41,14 @@ public readonly struct CadPersistentId : IEquatable<CadPersistentId>
 	/// </summary>
 	public bool Equals(CadPersistentId persistentId)
 	{
-		if (_uniqueKeys.Length != persistentId._uniqueKeys.Length)
+		if (UniqueKeys.Length != persistentId.UniqueKeys.Length)
 		{
 			return false;
 		}
 
-		for (int i = 0; i < _uniqueKeys.Length; i++)
+		for (int i = 0; i < UniqueKeys.Length; i++)
 		{
-			if (_uniqueKeys[i] != persistentId._uniqueKeys[i])
+			if (UniqueKeys[i] != persistentId.UniqueKeys[i])
 			{
 				return false;
 			}
@@ -72,7 +74,7 @@ public readonly struct CadPersistentId : IEquatable<CadPersistentId>
 	{
 		var hash = default(HashCode);
 
-		foreach (var key in _uniqueKeys)
+		foreach (var key in UniqueKeys)
 		{
 			hash.Add(key);
 		}
@@ -82,7 +84,7 @@ public readonly struct CadPersistentId : IEquatable<CadPersistentId>
 
 	public string[] ToArray()
 	{
-		return _uniqueKeys;
+		return UniqueKeys;
 	}
 
 	/// <summary>
@@ -91,7 +93,7 @@ public readonly struct CadPersistentId : IEquatable<CadPersistentId>
 	/// </summary>
 	public override string ToString()
 	{
-		return string.Join(",", _uniqueKeys);
+		return string.Join(",", UniqueKeys);
 	}
 
 	public static bool operator ==(CadPersistentId left, CadPersistentId right)

@@ -9,7 +9,7 @@ using Eltador.Materials;
 using Eltador.RendererApi;
 using Eltador.ViewModels.Assets;
 using Eltador.ViewModels.Renderer;
-using Eltador.WebServices.Adapter.Hub.Model;
+using Eltador.Renderer.RendererUtils;
 
 namespace Eltador.ViewModels;
 
@@ -21,7 +21,6 @@ using System.Collections.Generic;
 using Cad.FlatWorld;
 using Eltador.Cad.Materials;
 using Eltador.BasicTypes;
-using Eltador.Common;
 using System;
 using System.Linq;
 using PaperModel;

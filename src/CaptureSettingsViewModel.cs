@@ -3,7 +3,6 @@ using System.Linq;
 using Eltador.BasicTypes;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Converter;
-using Setting = Eltador.EltadorSettings.Setting;
 using Eltador.Renderer;
 
 namespace Eltador.ViewModels;

@@ -7,4 +7,4 @@ namespace Eltador.ViewModels;
 /// <summary>
 ///     A factory for creating scenes for dshe with a specified eltador instance
 /// </summary>
-public delegate EltadorScene EltadorSceneFactory(IEltadorInstance eltador, Task sceneLoadTask, ICadDocument cadDocument);
+public delegate EltadorScene EltadorSceneFactory(IEltadorInstance eltador, Task eltadorLoadTask, ICadDocument document);

@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using Eltador.Cad.ExportedWorld;
+using Eltador.RendererApi;
 
 namespace Eltador.ViewModels;
 

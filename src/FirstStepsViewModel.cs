@@ -50,7 +50,7 @@ public class FirstStepsViewModel : ObservableObject
                 : OperatingSystem.IsWindows() ? SketchUp.ResourceManager
                 : throw new NotImplementedException(),
             HostCad.Rhino => Localization.Rhino.ResourceManager,
-            HostCad.Revit => Revit.ResourceManager,
+            HostCad.Revit => Localization.Revit.ResourceManager,
             _ => throw new NotImplementedException()
         };
 

@@ -39,7 +39,7 @@ namespace Eltador.ViewModels
 
 			// An empty selection shows the key prompt instead of a blank field.
 			if (string.IsNullOrEmpty(displayText))
-				DisplayText = GeneralSettings.Hotkey_KeyPrompt_Name;
+				DisplayText = Eltador.Localization.GeneralSettings.Hotkey_KeyPrompt_Name;
 
 			else DisplayText = displayText;
 		}
@@ -51,10 +51,10 @@ namespace Eltador.ViewModels
 			// Empty formatting means no key is bound; a bound but inactive key is wrapped in the
 			// inactive format.
 			if (string.IsNullOrEmpty(displayText))
-				DisplayText = GeneralSettings.Hotkey_Unbound_Name;
+				DisplayText = Eltador.Localization.GeneralSettings.Hotkey_Unbound_Name;
 
 			else if (!_hotKey.IsActive)
-				DisplayText = string.Format(GeneralSettings.Hotkey_Inactive_Name, displayText);
+				DisplayText = string.Format(Eltador.Localization.GeneralSettings.Hotkey_Inactive_Name, displayText);
 
 			else DisplayText = displayText;
 		}

@@ -8,7 +8,7 @@ public static class ICadExtensions
     /// <summary>
     /// Rhino is the only listed host that has no native site support.
     /// </summary>
-    public static bool IsNativeSiteSupported(this ICadEnvironment cadEnvironment) => cadEnvironment.HostCad is (Archicad or Vectorworks or Revit or SketchUp);
+    public static bool IsNativeSiteSupported(this ICadEnvironment cadEnvironment) => cadEnvironment.HostCad is (Archicad or Vectorworks or HostCad.Revit or SketchUp);
 
     /// <summary>
     /// Every host except Rhino supports per-view geometry.

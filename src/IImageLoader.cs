@@ -11,7 +11,7 @@ namespace Eltador.ViewModels
         /// Takes encoded image bytes and returns PNG-encoded bytes.
         /// </summary>
         byte[] ConvertToPng(byte[] imageData);
-        (string, byte[]) ConvertToPng(string filePath);
+        (string File, byte[] Data) ConvertToPng(string filePath);
 
         /// <summary>
         /// Check this before loading to avoid a failure on formats that cannot be read.

@@ -68,7 +68,7 @@ public class LiveViewportCaptureProtection : ILiveViewport
         var arguments = _pendingContextArguments = new Tuple<ViewportContext, ViewContent, bool>(context, content, forceUpdate);
         await _apiAvailableTcs.Task;
 
-        if (Interlocked.CompareExchange(ref _pendingContextArguments, arguments, null) == arguments)
+        if (Interlocked.CompareExchange(ref _pendingContextArguments, null, arguments) == arguments)
         {
             await _viewport.InitializeContextAsync(arguments.Item1, arguments.Item2, arguments.Item3);
         }

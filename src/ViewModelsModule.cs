@@ -1,6 +1,7 @@
 using System;
 using Autofac;
 using Chaos.Cosmos.Client;
+using Eltador.Cad.Documents;
 using Eltador.Content;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Localization;
@@ -163,6 +164,9 @@ namespace Eltador.ViewModels
           e.Context.Resolve<ImpactRoomDataSerializer>();
       });
       builder.RegisterType<ThermalComfortLayer>();
+      builder.RegisterType<RoomDetectionHandler>().AsSelf().InstancePerLifetimeScope();
+      builder.RegisterType<SectionToolWindowViewModel>().AsSelf().InstancePerLifetimeScope();
+      builder.RegisterType<BuildingPerformanceSettingsViewModel>().AsSelf().As<IBuildingPerformanceSettingsViewModel>().InstancePerLifetimeScope();
 
       //Models
       builder.RegisterType<CustomObjectsViewModel>();
@@ -308,7 +312,7 @@ namespace Eltador.ViewModels
 
       builder.RegisterType<CadViewsProvider>().SingleInstance();
       builder.RegisterType<EltadorViewDataManager>().As<IEltadorViewDataManager>().SingleInstance();
-      builder.RegisterType<ViewportContextProvider>().As<IViewportContextProvider>().SingleInstance();
+      builder.RegisterType<ViewportContextProvider>().As<IViewportContextProvider>().AsSelf().SingleInstance();
       builder.RegisterType<FavoriteViewNavigationHandler>();
       builder.RegisterType<FavoriteViewProvider>().As<IFavoriteViewProvider>().SingleInstance();
       builder.RegisterType<ViewItemEditViewModel>();

@@ -1,5 +1,5 @@
 using System;
-using Content.V1Beta2.Representation.Types;
+using static Content.V1Beta2.Representation.Types;
 using Eltador.Cad.Assets;
 using Eltador.SceneModel;
 

@@ -8,7 +8,7 @@ using Eltador.Cad.Assets;
 using Eltador.Content;
 using Eltador.EltadorSettings;
 using Eltador.ViewModels.Assets.Local;
-using ChangeType = Eltador.ViewModels.Assets.Local.ChangeType;
+using Eltador.ViewModels.Assets.Placement;
 
 namespace Eltador.ViewModels.Assets;
 
@@ -188,12 +188,12 @@ public class AssetLibraryBrowserViewModel : ObservableObject, IDisposable
 
     public AssetSourceType SelectedAssetSource
     {
-        get => _settingsDataProvider.CurrentSettingsData.GetValue<EltadorSettings.Setting.LastUsedAssetSource, Settings.AssetSourceType>();
+        get => _settingsDataProvider.CurrentSettingsData.GetValue<EltadorSettings.Setting.LastUsedAssetSource, AssetSourceType>();
         set
         {
             // Returns early when the value is unchanged, so no timer stop, refresh or notification
             // happens.
-            if (!UpdateSetting<EltadorSettings.Setting.LastUsedAssetSource, Settings.AssetSourceType>(value))
+            if (!UpdateSetting<EltadorSettings.Setting.LastUsedAssetSource, AssetSourceType>(value))
             {
                 return;
             }

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 
 using Eltador.Cad.Assets;
-using Eltador.Cad.Assets.Base;
 using Eltador.Content;
 using Eltador.EltadorSettings;
 using Eltador.Localization;

@@ -86,6 +86,8 @@ public class AssetLibrarySourceState : ObservableObject, IAssetLibrarySourceStat
         }
     }
 
+    public bool UseLegacyOfflineAssets => _settingsDataProvider.CurrentSettingsData.GetValue<UseOfflineAssets, bool>();
+
     public AssetLibrarySourceState(ISettingsDataProvider settingsDataProvider)
     {
         _settingsDataProvider = settingsDataProvider;

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Diagnostics.CodeAnalysis;
 
 using Eltador.Cad.Assets;
-using Eltador.Framework;
 
 namespace Eltador.ViewModels.Assets;
 
@@ -25,6 +24,7 @@ public class AssetLibraryViewModel : ObservableObject
     private AssetSnapshotView _viewMode = AssetSnapshotView.SelectedCategory;
     private int _newVariantsCount;
     private IReadOnlyList<AssetViewModelLazyLoader>? _newAssets;
+    private FavoritesStorage _favoritesStorage = new();
 
     /// <summary>
     /// The current snapshot of the UI state.
@@ -121,8 +121,26 @@ public class AssetLibraryViewModel : ObservableObject
     {
         AssetSnapshotView.SelectedCategory => Snapshot?.Assets,
         AssetSnapshotView.NewAssets => NewAssets,
+        AssetSnapshotView.Favorites => Snapshot?.Assets.Where(a => a.IsAssetIdKnown && _favoritesStorage.Favorites.Contains(a.GetKnownAssetId())).ToArray(),
         _ => throw new NotImplementedException()
     };
+
+    /// <summary>
+    /// Ids of the favorite assets, shown in the <see cref="AssetSnapshotView.Favorites"/> view.
+    /// </summary>
+    public IReadOnlyCollection<Guid> Favorites
+    {
+        get => _favoritesStorage.Favorites;
+        set
+        {
+            _favoritesStorage = new FavoritesStorage(value.ToArray());
+            RaisePropertyChanged();
+            if (ViewMode is AssetSnapshotView.Favorites)
+            {
+                RaisePropertyChanged(nameof(AssetSource));
+            }
+        }
+    }
 
     public IReadOnlyList<TagState>? TagSource => FilterState?.Tags;
 

@@ -61,7 +61,7 @@ public class AssetModificator : IAssetModificator
                         });
                     }
 
-                    var staticData = await createOperation.Item.AssetsLayer.GetStaticDataAsync(createOperation.Item.VariantId, createOperation.Item.Source, allowFromCache: true);
+                    var staticData = await createOperation.Item.AssetsLayer.GetStaticDataAsync(createOperation.Item.VariantId, createOperation.Item.Source);
 
                     assetOperations.Add(ConvertCreateOperation(createOperation, staticData));
                     break;
@@ -122,15 +122,15 @@ public class AssetModificator : IAssetModificator
                         : mesh.Vertices)],
                 TriangleIndices =
                     [..createOperation.Placeholder.Meshes.Aggregate(
-                        new List<int>(),
-                        static (list, mesh) =>
+                        (Indices: new List<int>(), VertexCount: 0),
+                        static (acc, mesh) =>
                         {
-                            // Indices are offset by the count of indices added so far, not by the
-                            // count of vertices. For example, with a first mesh of 3 indices, a
-                            // second mesh's index 0 becomes 3.
-                            list.AddRange(mesh.Indices.Select(i => i + list.Count).ToArray());
-                            return list;
-                        }).ToArray()],
+                            // Indices are offset by the count of vertices added so far. For
+                            // example, with a first mesh of 4 vertices, a second mesh's index 0
+                            // becomes 4.
+                            acc.Indices.AddRange(mesh.Indices.Select(i => i + acc.VertexCount).ToArray());
+                            return (acc.Indices, acc.VertexCount + mesh.Vertices.Count());
+                        }).Indices.ToArray()],
                 },
             Transformation = createOperation.Item.WorldTransform.ToDoubleMat4(),
             ParametricOptionsData = createOperation.Item.Customizations.Serialized,

@@ -1,7 +1,6 @@
 namespace Eltador.ViewModels.Assets;
 
 using Eltador.Cad.Assets;
-using Eltador.Core;
 using Eltador.ViewModels.Assets.Cosmos;
 using System;
 using System.Collections.Generic;

@@ -198,9 +198,9 @@ public class AssetSceneItem : VisualSceneItem, IPaperModelItem, ICadPersistentIt
     public PlaceholderKey PlaceholderModelKey => (PlaceholderKey)_bothModelKeys[1];
 
     /// <summary>
-    /// Every display mode except Final shows the placeholder model.
+    /// Every display mode except Full shows the placeholder model.
     /// </summary>
-    protected override object ModelKey => DisplayMode != AssetDisplayMode.Final
+    protected override object ModelKey => DisplayMode != AssetDisplayMode.Full
             ? PlaceholderModelKey
             : CurrentRenderModelKey;
 
@@ -223,7 +223,7 @@ public class AssetSceneItem : VisualSceneItem, IPaperModelItem, ICadPersistentIt
     #region Paper Model
 
     /// <summary>Gets a value indicating whether the item is rendered in the 3D view when in paper model mode. If this value is <see langword="false"/>, the asset will be hidden in paper model mode (but not in normal mode).</summary>
-    public bool IsPaperModelEnabled => AssetsLayer.Scene.PaperModelMode != PaperModelMode.Off && PassesPaperModelFilter();
+    public bool IsPaperModelEnabled => AssetsLayer.Scene.PaperModelMode != PaperModelMode.Disabled && PassesPaperModelFilter();
 
     #endregion
     

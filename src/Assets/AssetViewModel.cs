@@ -4,26 +4,14 @@ using System.ComponentModel;
 using Eltador.Cad.Assets;
 using Eltador.Localization;
 using Eltador.Localization.Dto;
-using Eltador.Localization.ViewModels;
 using JetBrains.Annotations;
 using Autofac;
 using Eltador.FileFormats;
 using Eltador.RendererApi;
-using Eltador.Render;
-using Eltador.RendererApi.Assets;
 using Eltador.SceneModel;
-using Eltador.Settings;
-using Eltador.Settings.Shared;
-using Eltador.Settings.Shared.SettingOperations;
-using Eltador.Threading;
-using Eltador.TypeContainers;
 using Eltador.ViewModels.Assets.Placement;
 using Eltador.ViewModels.AssetsModernApi;
 using GlmSharp;
-using Eltador.Enrichment;
-using Chaos.Cosmos.Api;
-using Eltador.Utility;
-using Content.V1Beta2.Placement;
 
 namespace Eltador.ViewModels.Assets
 {

@@ -10,16 +10,12 @@ using DynamicData;
 using Eltador.Cad.Assets;
 using Eltador.Cad.ExportedWorld;
 using Eltador.Cad.FlatWorld;
-using Eltador.Common.ApplicationInformation;
-using Eltador.Common.Modern;
-using Eltador.Core;
 using Eltador.ExtensionMethods;
 using Eltador.FileFormats;
 using Eltador.FileFormats.AssetFormat.Serialization;
 using Eltador.Materials;
 using Eltador.RendererApi;
 using Eltador.RendererApi.DataModel;
-using Eltador.RenderingHost.Adapters.Renderer.Api;
 using Eltador.SceneModel;
 using Eltador.ViewModels.Assets.Cosmos;
 using Eltador.ViewModels.Assets.Customization;
@@ -27,7 +23,6 @@ using Eltador.ViewModels.Assets.Local;
 using Eltador.ViewModels.AssetsModernApi;
 using Eltador.ViewModels.ClickTracking;
 using Eltador.ViewModels.PaperModel;
-using Eltador.ViewModels.Rendering;
 using Eltador.ViewModels.Renderer;
 using Eltador.ViewModels.RendererAssetLibrary;
 using GlmSharp;
@@ -140,9 +135,9 @@ public class AssetsLayer : SceneItem
         scene.PlaceholderTransformStarted += OnPlaceholderTransformStarted;
         scene.ModelsForceRefreshed += OnModelsForceRefreshed;
         localAssetIndex.AssetsChanged += WeakEventHandler.Build(LocalAssetIndex_OnLocalAssetsChanged, this, h => localAssetIndex.AssetsChanged -= h);
-        localAssetIndex.AssetChanged += WeakEventHandler.Build(LocalAssetIndex_OnSingleLocalAssetChanged, this,
+        localAssetIndex.AssetChanged += WeakEventHandler.Build<AssetChangedEventArgs>(LocalAssetIndex_OnSingleLocalAssetChanged, this,
             h => localAssetIndex.AssetChanged -= h);
-        assetLibrarySourceState.LibrarySourceConfigurationChanged += WeakEventHandler.Build(OnAssetLibrarySourceConfigurationChanged, this,
+        assetLibrarySourceState.LibrarySourceConfigurationChanged += WeakEventHandler.Build<AssetSourceEventArgs>(OnAssetLibrarySourceConfigurationChanged, this,
             h => assetLibrarySourceState.LibrarySourceConfigurationChanged -= h);
         RefreshFailedAssets();
     }
@@ -750,6 +745,17 @@ public class AssetsLayer : SceneItem
         VariantIdAssetMetadata[(variantId, AssetSourceType.Local)] = metadata;
     }
 
+    /// <summary>
+    /// True for remote variants tagged as high-complexity vegetation in the current environment; their
+    /// models are rendered as vegetation. Variants whose tags were not loaded count as not tagged.
+    /// </summary>
+    public bool NeedsAggressiveLod(Guid variantId, AssetSourceType assetSourceType)
+    {
+        return assetSourceType is not AssetSourceType.Local
+            && VariantIdAssetTags.TryGetValue(variantId, out var tagIds)
+            && tagIds.Contains(HighComplexityVegitationTagId.Get(_chaosEnvironments.Current));
+    }
+
     public ImmutableArray<uint> GetTagIds(Guid variantId, AssetSourceType assetSourceType)
     {
         if (assetSourceType is AssetSourceType.Local)
@@ -867,10 +873,11 @@ public class AssetsLayer : SceneItem
         var materialName = assetPackage.AssetDefinition.Materials[materialIndex];
 
         var materialKey = new AssetMaterialKey(assetPackage.Id, sourceType, materialName, materialCustomization);
+        Task<Material> loadMaterialTask;
         await _assetMaterialSemaphore.WaitAsync(cancellationToken);
         try
         {
-            if (!AssetMaterialLoadTasks.TryGetValue(materialKey, out var loadMaterialTask))
+            if (!AssetMaterialLoadTasks.TryGetValue(materialKey, out loadMaterialTask))
             {
                 // The task is stored while the semaphore is held, so concurrent requests for the
                 // same key reuse one load instead of unpacking twice.
@@ -1736,7 +1743,7 @@ public class AssetsLayer : SceneItem
             {
                 var item = op.Item;
                 var checkpoint = op.Checkpoint;
-                checkpoint.DisplayMode = AssetDisplayMode.Full;
+                checkpoint = checkpoint with { DisplayMode = AssetDisplayMode.Full };
                 item.RestoreCheckpoint(checkpoint);
             }
 

@@ -1,16 +1,6 @@
 using Autofac;
-using Eltador.Accounts;
-using Eltador.AssetEditing.AssetConversion;
-using Eltador.Cad.Assets;
-using Eltador.Cad.SpatialData;
-using Eltador.Common.Converters;
-using Eltador.Common.Geodata;
-using Eltador.MaterialDeployment.Adapter;
-using Eltador.RendererApi;
-using Eltador.SceneModel;
 using Eltador.ViewModels.Assets.Placement;
 using Eltador.ViewModels.AssetsModernApi;
-using Eltador.Enrichment;
 using FileSystemAssetDefinitionQueryProvider = Eltador.ViewModels.Assets.Local.FileSystemAssetDefinitionQueryProvider;
 using LocalAssetDefinitionQueryProvider = Eltador.ViewModels.Assets.Local.LocalAssetDefinitionQueryProvider;
 using LocalAssetFileProvider = Eltador.ViewModels.Assets.Local.LocalAssetFileProvider;
@@ -19,9 +9,6 @@ using FileSystemAssetPackageLoader = Eltador.ViewModels.Assets.Local.FileSystemA
 using LocalAssetDefinitionCache = Eltador.ViewModels.Assets.Local.LocalAssetDefinitionCache;
 using LocalAssetIndex = Eltador.ViewModels.Assets.Local.LocalAssetIndex;
 using LocalCategoryProvider = Eltador.ViewModels.Assets.Local.LocalCategoryProvider;
-using Eltador.ViewModels.Render;
-using Eltador.WebStandalone.Adapter.Asset;
-using Eltador.VRay.Material;
 
 namespace Eltador.ViewModels.Assets
 {

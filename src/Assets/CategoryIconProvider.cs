@@ -14,7 +14,7 @@ namespace Eltador.ViewModels.Assets
     /// Registers icons for offline categories and reads category data from an assetCategories.json
     /// file.
     /// </summary>
-    public class CategoryIconProvider : IFileSystemCategoryProvider
+    public class CategoryIconProvider : IOfflineCategoryProvider
     {
         private readonly IFileSystemProvider _fileSystemProvider;
         private readonly ICategoryIconResources _categoryIconResources;

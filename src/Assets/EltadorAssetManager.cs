@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Eltador.Cad.Assets;
-using Eltador.Cad.Document;
 using Eltador.ViewModels.Assets.Placement;
 
 #nullable enable
@@ -62,7 +61,7 @@ namespace Eltador.ViewModels.Assets
             var placeableAsset = CreatePlaceableAsset(e.Definition, e.AssetSource);
             var placementStrategy = _placementModeAdapter.GetProxyPlacementStrategy(e.PlacementMode);
 
-            await PlaceAssetAsync(placeableAsset, null, placementStrategy);
+            await PlaceAssetAsync(placeableAsset, e.ParametricOptionsData, placementStrategy);
         }
 
         private void OnAssetPlaced(object? sender, AssetPlacedEventArgs e)

@@ -24,6 +24,8 @@ public interface IAssetLibrarySourceState : INotifyPropertyChanged
     /// </summary>
     bool CanChangeAssetLibrarySourceConfiguration { get; }
 
+    bool UseLegacyOfflineAssets { get; }
+
     /// <summary>
     ///     Event to notify when changes to loaded asset libraries have occurred.
     /// </summary>

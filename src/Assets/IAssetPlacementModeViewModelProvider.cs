@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Eltador.ViewModels.Assets.Placement;
 
 namespace Eltador.ViewModels.Assets;
 /// <summary>

@@ -2,9 +2,8 @@ using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading;
-using Eltador.Assets;
-using Eltador.Assets.Local;
-using Eltador.AssetsModernApi;
+using Eltador.ViewModels.Assets.Local;
+using Eltador.ViewModels.AssetsModernApi;
 using Eltador.Localization;
 using Eltador.Progress;
 

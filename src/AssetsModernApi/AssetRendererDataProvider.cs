@@ -13,7 +13,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Eltador.ViewModels.Helper;
 
 namespace Eltador.ViewModels.AssetsModernApi;
 
@@ -169,7 +168,7 @@ public sealed class AssetRendererDataProvider : IAssetRendererDefinitionProvider
                 }
             }
 
-            var notFound = distinctVariantIds.Except(succeeded.Keys).Select(id => new KeyValuePair<Guid, Exception>(id, new KeyNotFoundException("Variant not found.")));
+            var notFound = distinctVariantIds.Except(succeeded.Keys).Except(failed.Keys).Select(id => new KeyValuePair<Guid, Exception>(id, new KeyNotFoundException("Variant not found.")));
             return new IAssetRendererDataProvider.AssetDownloadResult
             {
                 Succeeded = succeeded.ToImmutableDictionary(),

@@ -84,6 +84,12 @@ public class BimTrackApiClient : IBimTrackApiClient
             return GetIssuesInternalAsync(project, "issues", sortOption, cancellationToken);
         }
 
+        public Task<BimTrackIssue> GetIssueAsync(BimTrackProjectId project, int issueId, CancellationToken cancellationToken = default)
+        {
+            string requestUrl = $"{ProjectUri(project)}/issues/{issueId}?additionalIncludes=Viewpoints";
+            return RequestObjectAsync<BimTrackIssue>(requestUrl, cancellationToken);
+        }
+
         private async Task<DataPage<BimTrackIssue>> GetIssuesInternalAsync(BimTrackProjectId project, string path, string sortOption, CancellationToken cancellationToken = default)
         {
             // The service counts records from 1, so the first page starts at record 1, not 0.
@@ -372,6 +378,28 @@ public class BimTrackApiClient : IBimTrackApiClient
             using HttpRequestMessage request = new(HttpMethod.Delete, requestUrl);
             using HttpResponseMessage response = await SendAndVerifyResponseAsync(request, cancellationToken).ConfigureAwait(false);
         }        
+
+        public async Task<Eltador.ViewModels.Collaboration.CollaborationResourceData> UploadThumbnailAsync(BimTrackProjectId project, int issueId, byte[] image, CancellationToken cancellationToken = default)
+        {
+            var issue = await GetIssueAsync(project, issueId, cancellationToken).ConfigureAwait(false);
+            var viewpoint = issue.Viewpoints?.FirstOrDefault(vp => vp.Id == issue.DefaultViewpointId) ?? issue.Viewpoints?.FirstOrDefault();
+            if (viewpoint == null)
+            {
+                viewpoint = await CreateViewpointAsync(project, issueId, new ViewpointInput { ViewType = ViewType.Perspectiveviewport }, image, cancellationToken).ConfigureAwait(false);
+            }
+            else
+            {
+                var input = new ViewpointInput
+                {
+                    ViewType = viewpoint.PerspectiveCamera != null ? ViewType.Perspectiveviewport : ViewType.Orthographicviewport,
+                    PerspectiveCamera = viewpoint.PerspectiveCamera,
+                    ViewName = viewpoint.ViewName,
+                };
+                await UpdateViewpointAsync(project, issueId, viewpoint.Id, input, image, cancellationToken).ConfigureAwait(false);
+            }
+
+            return new Eltador.ViewModels.Collaboration.CollaborationResourceData(viewpoint.Image?.Name ?? viewpoint.Id.ToString(), image);
+        }
 
         private static HttpContent ToJsonContent(object input)
         {

@@ -33,7 +33,7 @@ namespace Eltador.ViewModels.BimTrack
         public BimTrackOAuthProvider(
             Eltador.Network.IHttpProvider httpProvider, 
             Eltador.UserAccounts.OAuthTokenCache oAuthTokenCache, 
-            Eltador.ILogger logger) 
+            ILogger logger) 
             : base(
                 httpProvider, 
                 oAuthTokenCache,

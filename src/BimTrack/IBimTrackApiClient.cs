@@ -35,6 +35,10 @@ namespace Eltador.ViewModels.BimTrack
         Task<DataPage<BimTrackIssue>> GetArchivedIssuesAsync(BimTrackProjectId project, string sortOption, CancellationToken cancellationToken = default);
         Task<DataPage<BimTrackIssue>> GetIssuesAsync(BimTrackProjectId project, string sortOption, CancellationToken cancellationToken = default);
         /// <summary>
+        /// Returns one issue with its viewpoints.
+        /// </summary>
+        Task<BimTrackIssue> GetIssueAsync(BimTrackProjectId project, int issueId, CancellationToken cancellationToken = default);
+        /// <summary>
         /// Issue ids are integers scoped to the project.
         /// </summary>
         Task<BimTrackComment[]> GetIssueCommentsAsync(BimTrackProjectId project, int issueId, CancellationToken cancellationToken = default);
@@ -84,6 +88,11 @@ namespace Eltador.ViewModels.BimTrack
         /// Removes the viewpoint from the issue.
         /// </summary>
         Task DeleteViewpointAsync(BimTrackProjectId project, int issueId, int viewpointId, CancellationToken cancellationToken = default);
+        /// <summary>
+        /// Uploads the issue's preview image as the image of its default viewpoint (a new
+        /// viewpoint when it has none) and returns the uploaded image.
+        /// </summary>
+        Task<Eltador.ViewModels.Collaboration.CollaborationResourceData> UploadThumbnailAsync(BimTrackProjectId project, int issueId, byte[] image, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Takes the previous page and returns the one that follows it.

@@ -1,7 +1,6 @@
 using Autofac;
 using Eltador.BuildingPerformance;
 using Eltador.Getters;
-using Eltador.Integration.Extensions;
 using Eltador.Renderer;
 using Eltador.RendererApi;
 using System.Collections.Immutable;

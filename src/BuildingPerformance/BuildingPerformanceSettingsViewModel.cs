@@ -5,7 +5,6 @@ using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DynamicData.Binding;
-using Eltador.Accounts;
 using Eltador.BuildingPerformance;
 using Eltador.EltadorSettings.Localization;
 using Eltador.Localization;
@@ -199,7 +198,7 @@ public partial class BuildingPerformanceSettingsViewModel : ReactiveObject, IBui
                         h => _buildingPerformanceStorage.BuildingPerformanceDataChanged += h,
                         h => _buildingPerformanceStorage.BuildingPerformanceDataChanged -= h)
                     .Where(_ => !_isSavingData)
-                    .Subscribe(_ => LoadData());
+                    .Subscribe(_ => LoadDataAsync());
 
                 var applicationStateLifetime = applicationState.CurrentModeSubscriptionLifetime;
                 Observable.FromEventPattern(handler => applicationStateLifetime.Terminated += handler,
@@ -213,7 +212,7 @@ public partial class BuildingPerformanceSettingsViewModel : ReactiveObject, IBui
                     nameof(RenovationYear));
                 dataPropertyChangedObservable
                     .Where(_ => !_isLoadingData)
-                    .Subscribe(_ => SaveData());
+                    .Subscribe(_ => SaveDataAsync());
 
                 dataPropertyChangedObservable
                     .Where(x => x is not null)

@@ -2,12 +2,9 @@ using System.Collections.Concurrent;
 using System.Reactive.Linq;
 using Eltador.BuildingPerformance;
 using Eltador.Cad.Documents;
-using Eltador.Core.Core;
-using Eltador.Core.Constants;
 using Eltador.RendererApi;
 using Eltador.SceneModel;
 using Eltador.ViewModels.PaperModel;
-using GeoAPI.Geometries;
 
 namespace Eltador.ViewModels.BuildingPerformance;
 

@@ -1,6 +1,5 @@
 using Eltador.BuildingPerformance;
 using Eltador.Cad.EmbeddedData;
-using Eltador.Core.Constants;
 using Eltador.ViewModels.SiteContext;
 
 namespace Eltador.ViewModels.BuildingPerformance;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Eltador.BuildingPerformance;
 using Eltador.BuildingPerformance.RoomDetection;
-using Eltador.Common;
 using Eltador.Localization;
 
 namespace Eltador.ViewModels.BuildingPerformance;

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Reactive.Disposables;
 using Eltador.BuildingPerformance;
-using Eltador.Common;
 using Eltador.Localization;
 using Eltador.ViewModels.BuildingPerformance;
 

@@ -112,7 +112,7 @@ public class ThermalComfortLayer : SceneItem
         {
             // Removing from the selections first clears hover and select flags and renderer
             // highlights before the item leaves the scene.
-            if (_rooms.TryRemove(room.Id, out _) && _items.TryRemove(room.Id, out var item))
+            if (_rooms.TryRemove(room.Id, out var _) && _items.TryRemove(room.Id, out var item))
             {
                 SelectedItems.Remove(item);
                 HoveredItems.Remove(item);

@@ -39,7 +39,7 @@ namespace Eltador.ViewModels.BuildingPerformance
         /// </summary>
         private string _mainFilter = string.Empty;
 
-        private readonly ReadOnlyObservableCollection<RoomViewModel> _unfilteredRoomsData;
+        private readonly IReadOnlyObservableCollection<RoomViewModel> _unfilteredRoomsData;
 
         /// <summary>
         /// Indicates whether the collection is currently being filtered.

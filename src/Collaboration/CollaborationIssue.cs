@@ -32,7 +32,7 @@ public class CollaborationIssue : ObservableObject, IEmbeddedCollaborationIssue
 	public int Id { get; }
 
 	/// <summary>Gets the date when this collaboration issue was created.</summary>
-	public DateTimeOffset CreationDate { get; }
+	public DateTimeOffset CreationDate { get; protected internal set; }
 
 	/// <summary>Gets the name of the person who created this collaboration issue.</summary>
 	public string Author { get; }
@@ -122,7 +122,7 @@ public class CollaborationIssue : ObservableObject, IEmbeddedCollaborationIssue
 	public DateTimeOffset LastModified
 	{
 		get => _lastModified;
-		protected set => SetProperty(ref _lastModified, value);
+		protected internal set => SetProperty(ref _lastModified, value);
 	}
 
 	/// <inheritdoc/>

@@ -226,7 +226,8 @@ public class CollaborationIssueConverter
                 externalGuid: new Guid(bcfMarkup.Topic.Guid),
                 author: bcfMarkup.Topic.CreationAuthor,
                 creationDate: bcfMarkup.Topic.CreationDate,
-                lastModified: modified)
+                lastModified: modified,
+                comments: Array.Empty<CollaborationIssueComment>())
             {
                 State = BcfStatusToCollaborationStateConverter.ConvertBcfToCollaborationIssueState(
                     bcfMarkup.Topic.TopicStatus),

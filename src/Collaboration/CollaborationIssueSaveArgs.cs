@@ -8,4 +8,8 @@ public struct CollaborationIssueSaveArgs
     public ICollaborationIssue Issue { get; set; }
     public string Username { get; set; }
     public string Comment { get; set; }
+    /// <summary>
+    /// The stored issue that <see cref="Issue"/> is an edited copy of; null for a new issue.
+    /// </summary>
+    public ICollaborationIssue PreviousIssue { get; set; }
 }

@@ -1,10 +1,11 @@
 using System;
 using System.Collections.Generic;
 using SkiaSharp;
-using Localization = Eltador.Localization.Collaboration;
 
 namespace Eltador.ViewModels.Collaboration
 {
+    using Localization = Eltador.Localization.Collaboration;
+
     [System.Diagnostics.DebuggerDisplay("Issue state: {Name}")]
     public class CollaborationIssueState : IEquatable<CollaborationIssueState>, IComparable<CollaborationIssueState>, IComparable
     {

@@ -561,7 +561,7 @@ namespace Eltador.ViewModels.Collaboration
         private void SelectionState_OnAnnotationSelectionChanged(object sender, AnnotationSelectionEventArgs e)
         {
             // not awaiting here because this has to be synchronous
-            var issue = Issues.GetAwaiter().GetResult().SingleOrDefault(i => i.Id == (IssueId)e.AnnotationId);
+            var issue = Issues.GetAwaiter().GetResult().SingleOrDefault(i => i.Id == e.AnnotationId);
             switch (e.StatusChange)
             {
                 case SelectionStatusChange.Change:
@@ -622,6 +622,7 @@ namespace Eltador.ViewModels.Collaboration
             if (!isNewIssue && issues.Contains(issue))
                 throw new ArgumentException("Cannot commit an issue object that is already in the viewmodel!",
                     nameof(issue));
+            args.PreviousIssue ??= isNewIssue ? null : issues.FirstOrDefault(other => other.Id == issue.Id);
 
             try
             {
@@ -676,6 +677,12 @@ namespace Eltador.ViewModels.Collaboration
             try
             {
                 await IssuesProviderOrThrow().DeleteIssueAsync(issue, cancellationToken);
+                // The provider writes inside a modify scope, which suggests no reload, so the
+                // deleted entry is removed from the list here.
+                var writeableIssues = await WriteableIssues;
+                var index = writeableIssues.ToList().FindIndex(other => other.Id == issue.Id);
+                if (index >= 0)
+                    writeableIssues.RemoveAt(index);
                 return true;
             }
             catch (Exception ex)

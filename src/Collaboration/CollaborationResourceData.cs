@@ -33,5 +33,18 @@ namespace Eltador.ViewModels.Collaboration
             // A null preview means no preview is uploaded, not an empty one.
             PreviewData = previewData;
         }
+
+        /// <summary>
+        /// Two resources are the same when they have the same name and the same data (compared by
+        /// reference, so changed content counts as a different resource).
+        /// </summary>
+        public static bool operator ==(CollaborationResourceData left, CollaborationResourceData right) =>
+            left.Name == right.Name && ReferenceEquals(left.Data, right.Data) && ReferenceEquals(left.PreviewData, right.PreviewData);
+
+        public static bool operator !=(CollaborationResourceData left, CollaborationResourceData right) => !(left == right);
+
+        public override bool Equals(object? obj) => obj is CollaborationResourceData other && this == other;
+
+        public override int GetHashCode() => HashCode.Combine(Name, Data, PreviewData);
     }
 }

@@ -25,6 +25,11 @@ namespace Eltador.ViewModels.Collaboration
                 VerifyDocumentSource();
                 return _documentIssuesSource;
             }
+            set
+            {
+                if (SetProperty(ref _documentIssuesSource, value) && _fullyConstructed)
+                    SaveDocumentSetting(new EltadorSettings.Setting.CollaborationIssuesSource {Value = value});
+            }
         }
 
         /// <inheritdoc />
@@ -41,7 +46,7 @@ namespace Eltador.ViewModels.Collaboration
         }
 
         /// <inheritdoc />
-        public BimTrack.BimTrackProjectId BimTrackProject
+        public Eltador.ViewModels.BimTrack.BimTrackProjectId BimTrackProject
         {
             get => _bimTrackProject;
             set
@@ -140,10 +145,10 @@ namespace Eltador.ViewModels.Collaboration
                 if (_documentSettings.TryGetValue<CollaborationLocalSettingsGuid>(out var guid))
                     return guid.Value;
 
-                // The fresh GUID is only set in the in-memory settings here; nothing shown writes
-                // it back to the document.
+                // The fresh GUID is written back to the document, so the next session finds the
+                // same local entry.
                 var freshGuid = Guid.NewGuid();
-                _documentSettings.Set(new CollaborationLocalSettingsGuid {Value = freshGuid});
+                SaveDocumentSetting(new CollaborationLocalSettingsGuid {Value = freshGuid});
                 return freshGuid;
             }
         }
@@ -159,7 +164,7 @@ namespace Eltador.ViewModels.Collaboration
 
         private CollaborationIssuesSource _documentIssuesSource;
         private string? _username;
-        private BimTrack.BimTrackProjectId _bimTrackProject;
+        private Eltador.ViewModels.BimTrack.BimTrackProjectId _bimTrackProject;
 
         /// <summary>
         /// Fixed identifier of this provider's block inside a document's embedded settings;

@@ -132,7 +132,7 @@ namespace Eltador.ViewModels.Collaboration
                 case CollaborationIssuesSource.BimTrack:
                     // Safe to dereference only because IsValid requires a selected project for
                     // this source; callers must check IsValid first.
-                    _collaborationSettingsProvider.BimTrackProject = ProjectSelectViewModel.SelectedProject!.Value;
+                    _collaborationSettingsProvider.BimTrackProject = (ViewModels.BimTrack.BimTrackProjectId)ProjectSelectViewModel.SelectedProject!.Value;
                     break;
 
                 default:

@@ -54,7 +54,7 @@ public interface ICollaborationIssuesProvider
     /// <summary>
     /// The restored issue takes the given state.
     /// </summary>
-    Task<IArchivableCollaborationIssue> RestoreIssueAsync(IArchivableCollaborationIssue issue, CollaborationIssueState restoreState, CancellationToken cancellationToken = default);
+    Task<IArchivableCollaborationIssue> RestoreIssueAsync(IArchivableCollaborationIssue issue, CollaborationIssueState restoreState = null, CancellationToken cancellationToken = default);
 
     Task<CollaborationResourceData> LoadResourceAsync(Guid guid, CancellationToken cancellationToken = default);
     /// <summary>

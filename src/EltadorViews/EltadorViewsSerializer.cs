@@ -2,7 +2,6 @@ using System;
 using System.Runtime.Serialization;
 
 using Eltador.BasicTypes;
-using Eltador.Rpc;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -5,7 +5,6 @@ using Autofac;
 
 using Eltador.Cad.Documents;
 using Eltador.Cad.EmbeddedData;
-using Eltador.Logging.ObjectLogging;
 
 namespace Eltador.ViewModels.EltadorViews;
 
@@ -40,7 +39,7 @@ public class EmbeddedEltadorViewsProvider : EmbeddedDataProviderBase<EltadorView
         return false;
     }
 
-    public (Guid Id, EmbeddedData<EltadorViewData> EmbeddedData) GetOrCreateEmbeddedData(string viewName)
+    public (Guid, EmbeddedData<EltadorViewData>) GetOrCreateEmbeddedData(string viewName)
     {
         if (ContainsName(viewName))
         {
@@ -53,14 +52,16 @@ public class EmbeddedEltadorViewsProvider : EmbeddedDataProviderBase<EltadorView
         }
 
         // New entries get a fresh id and are not stored here; the caller has to save them.
+        var newId = Guid.NewGuid();
         var eltadorViewData = new EltadorViewData
                               {
                                   ViewReference = new ViewReference
                                                   {
+                                                      Id = newId,
                                                       Name = viewName
                                                   }
                               };
         var embeddedData = new EmbeddedData<EltadorViewData>(viewName, eltadorViewData);
-        return (Guid.NewGuid(), embeddedData);
+        return (newId, embeddedData);
     }
 }

@@ -1,7 +1,6 @@
 using Autofac;
 
 using Eltador.Cad.EmbeddedData;
-using Eltador.Logging.ObjectLogging;
 
 namespace Eltador.ViewModels.EltadorViews;
 

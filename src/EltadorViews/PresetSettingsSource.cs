@@ -8,6 +8,16 @@ namespace Eltador.ViewModels.EltadorViews
     /// </summary>
     public class PresetSettingsSource : IVersionableData
     {
+        public PresetSettingsSource()
+        {
+        }
+
+        public PresetSettingsSource(Guid identifier, string? name)
+        {
+            Identifier = identifier;
+            Name = name;
+        }
+
         public Guid Identifier { get; set; }
         public string? Name { get; set; }
 

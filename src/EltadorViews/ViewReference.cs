@@ -2,6 +2,8 @@ namespace Eltador.ViewModels.EltadorViews
 {
     public class ViewReference : IVersionableData
     {
+        public Guid Id { get; set; }
+
         public string? Name { get; set; }
 
         /// <summary>

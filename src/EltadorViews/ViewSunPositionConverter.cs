@@ -29,7 +29,7 @@ namespace Eltador.ViewModels.EltadorViews
         /// <summary>
         /// Exact inverse of FromTimeData, so a round trip keeps all values.
         /// </summary>
-        public static EltadorAPI.TimeData ToTimeData(ViewSunPosition sunPosition)
+        public static EltadorAPI.TimeData ToTimeData(this ViewSunPosition sunPosition)
         {
             return new EltadorAPI.TimeData
             {

@@ -3,8 +3,6 @@ using System.Windows.Input;
 
 using Eltador.Execution;
 using Eltador.ViewModels.GeneralSettings;
-using Eltador.ViewModels.MyAccount;
-using Eltador.ViewModels.Workspace.LightPresets;
 
 namespace Eltador.ViewModels.Feedback;
 

@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Configuration;
-using Demo.ProjectSettings;
 using EltadorSettings;
 using Execution;
 using IO;

@@ -2,7 +2,6 @@ namespace Eltador.ViewModels.GeneralSettings;
 
 using System.Threading;
 using System.Threading.Tasks;
-using Demo.ProjectSettings;
 using Eltador.License;
 
 /// <summary>

@@ -3,7 +3,6 @@ namespace Eltador.ViewModels.GeneralSettings;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Demo.ProjectSettings;
 using EltadorSettings;
 using EltadorSettings.Localization;
 using EltadorSettings.Setting;

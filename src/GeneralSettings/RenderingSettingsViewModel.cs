@@ -8,7 +8,6 @@ using Hmd;
 using Localization;
 using Renderer;
 using RendererApi;
-using RendererIntegration;
 
 /// <summary>
 /// Rendering options. Availability of GPU features arrives asynchronously and is combined with the

@@ -5,6 +5,8 @@ using Eltador.Localization;
 
 namespace Eltador.ViewModels.License;
 
+using Licensing = Eltador.Localization.Licensing;
+
 public class LicenseViewModel : ObservableObject
 {
     private readonly IEltadorLicense _licenseManager;

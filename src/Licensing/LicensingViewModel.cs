@@ -1,5 +1,4 @@
 using Eltador.License.Services;
-using Eltador.Settings;
 using Eltador.Time;
 
 namespace Eltador.ViewModels.Licensing;

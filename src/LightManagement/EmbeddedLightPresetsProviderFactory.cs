@@ -2,6 +2,7 @@ using Autofac;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
 using Eltador.Cad.Documents;
+using Eltador.Cad.EmbeddedData;
 
 namespace Eltador.ViewModels.LightManagement;
 
@@ -11,10 +12,12 @@ namespace Eltador.ViewModels.LightManagement;
 /// </summary>
 public class EmbeddedLightPresetsProviderFactory : EmbeddedDataProviderFactoryBase<LightPreset>, IEmbeddedLightPresetsProviderFactory
 {
-    /// <summary>
-    /// Never assigned in the shown code, so providers receive whatever value this field holds.
-    /// </summary>
-    private IEmbeddedDataSerializer<LightPreset> _serializer;
+    private readonly IEmbeddedDataSerializer<LightPreset> _serializer;
+
+    public EmbeddedLightPresetsProviderFactory(ICadEmbeddedData cadEmbeddedData, IEmbeddedDataSerializer<LightPreset> serializer, ILogger logger) : base(cadEmbeddedData.LightPresets, logger)
+    {
+        _serializer = serializer;
+    }
 
     public IEmbeddedLightPresetsProvider CreateForDocument(ICadDocument document)
     {

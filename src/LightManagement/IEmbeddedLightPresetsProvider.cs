@@ -12,5 +12,5 @@ public interface IEmbeddedLightPresetsProvider : IEmbeddedDataProvider<LightPres
     /// The preset is non-null only when the method returns true.
     /// </summary>
     bool TryGetLightPresetData(string name, [NotNullWhen(true)] out LightPreset? data);
-    (Guid, EmbeddedData<LightPreset>) GetOrCreateEmbeddedData(string name);
+    (Guid Id, EmbeddedData<LightPreset> Data) GetOrCreateEmbeddedData(string name);
 }

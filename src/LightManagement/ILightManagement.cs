@@ -21,14 +21,14 @@ public interface ILightManagement : System.ComponentModel.INotifyPropertyChanged
     event EventHandler<OverrideChangedEventArgs> OverrideChanged;
 
     /// <param name="name">Must be free - i.e. not used by a light preset.</param>
-    Task<LightPresetMetadata> AddPresetAsync(string name, CancellationToken cancellationToken);
+    Task<LightPresetMetadata> AddPresetAsync(string name, CancellationToken cancellationToken = default);
     /// <param name="name">Must be free - i.e. not used by a light preset.</param>
     /// <returns>Whether the preset was successfully renamed.</returns>
-    Task<bool> RenamePresetAsync(Guid id, string name, CancellationToken cancellationToken);
+    Task<bool> RenamePresetAsync(Guid id, string name, CancellationToken cancellationToken = default);
     /// <param name="name">Must be free - i.e. not used by a light preset.</param>
-    Task<Guid?> DuplicatePresetAsync(Guid id, string name, CancellationToken cancellationToken);
-    Task ResetPresetAsync(Guid id, CancellationToken cancellationToken);
-    Task DeletePresetAsync(Guid id, CancellationToken cancellationToken);
+    Task<Guid?> DuplicatePresetAsync(Guid id, string name, CancellationToken cancellationToken = default);
+    Task ResetPresetAsync(Guid id, CancellationToken cancellationToken = default);
+    Task DeletePresetAsync(Guid id, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Returns the lights to their defaults without any preset.

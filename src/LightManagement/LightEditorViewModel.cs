@@ -1,5 +1,4 @@
 using Eltador.Localization;
-using GeoAPI.Geometries;
 using GlmSharp;
 using System;
 using System.Collections.Generic;

@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using DynamicData;
 
 using Eltador.Collections;
-using Eltador.Core;
 using Eltador.Logging;
 
 namespace Eltador.ViewModels.LightManagement;
@@ -25,7 +24,7 @@ namespace Eltador.ViewModels.LightManagement;
 public sealed class LightManagement : ILightManagement, INotifyPropertyChanged
 {
 	private readonly IEmbeddedLightPresetsProviderFactory _presetsProviderFactory;
-	private readonly Renderer.IRendererActiveDocumentObserver _rendererDocumentObserver;
+	private readonly Eltador.Renderer.IRendererActiveDocumentObserver _rendererDocumentObserver;
 	private readonly Func<EltadorScene> _getScene;
 	private readonly ILogger _logger;
 	private readonly ObservableCollection<LightPresetMetadata> _presets = new();
@@ -71,12 +70,12 @@ public sealed class LightManagement : ILightManagement, INotifyPropertyChanged
 
 	/// <summary>Initializes a new instance of the <see cref="LightManagement"/> class.</summary>
 	/// <param name="embeddedLightPresetsProviderFactory">The factory to construct <see cref="IEmbeddedLightPresetsProvider" />s.</param>
-	/// <param name="rendererDocumentObserver">The <see cref="Renderer.IRendererActiveDocumentObserver" />.</param>
+	/// <param name="rendererDocumentObserver">The <see cref="Eltador.Renderer.IRendererActiveDocumentObserver" />.</param>
 	/// <param name="getScene">A function that returns the current <see cref="EltadorScene" />.</param>
 	/// <param name="logger">The <see cref="ILogger" />.</param>
 	public LightManagement(
 		IEmbeddedLightPresetsProviderFactory embeddedLightPresetsProviderFactory,
-		Renderer.IRendererActiveDocumentObserver rendererDocumentObserver,
+		Eltador.Renderer.IRendererActiveDocumentObserver rendererDocumentObserver,
 		Func<EltadorScene> getScene,
 		ILogger logger)
 	{

@@ -48,6 +48,44 @@ namespace Eltador.ViewModels.LightManagement
         private IProgressInfo _importProgress;
         private bool _suppressVmDrivenSelectionSync;
 
+        public LightManagementViewModel(
+            ILightManagement lightManagement,
+            Func<EltadorScene> getScene,
+            Eltador.Cad.ICadEnvironment cadEnvironment,
+            ISettingsDataProvider settingsDataProvider,
+            ILogger logger)
+        {
+            _lightManagement = lightManagement;
+            _scene = getScene();
+            _settingsDataProvider = settingsDataProvider;
+            _logger = logger;
+            _synchronizationContext = SynchronizationContext.Current ?? new SynchronizationContext();
+            _lightsCache = new SourceCache<LightViewModel, CadPersistentId>(vm => vm.PersistentId);
+            _presetsCache = new ConcurrentDictionary<Guid, LightPresetViewModel>();
+            _subscriptions = new List<IDisposable>();
+            _selectedLights = new ObservableCollectionExtended<LightViewModel>();
+            CadName = cadEnvironment.HostBrandName;
+
+            var presets = new ObservableCollectionExtended<LightPresetViewModel>();
+            var lights = new ObservableCollectionExtended<LightViewModel>();
+            Presets = new ReadOnlyObservableCollection<LightPresetViewModel>(presets);
+            Lights = new ReadOnlyObservableCollection<LightViewModel>(lights);
+            AddPresetCommand = new RelayCommand(OnAddPresetExecuted, CanAddPreset);
+
+            // Dispose removes these handlers again.
+            _selectedLights.CollectionChanged += OnSelectedLightsChanged;
+            EltadorScene.MainSceneRendererUpdateStarting += OnMainSceneRendererUpdateStarting;
+            PropertyChangedWeakEventManager.AddHandler(_lightManagement, OnActivePresetChanged, this, nameof(ILightManagement.ActivePreset));
+            if (!_scene.IsDisposed)
+            {
+                _scene.DragSelectionStarted += OnDragSelectionStarted;
+                _scene.CadWorld.LightSelectionChanged += OnLightItemSelectionChanged;
+                _scene.CadWorld.ShowLightIcons = _settingsDataProvider.CurrentSettingsData.GetValue<ShowLightIcons, bool>();
+            }
+
+            Initialize(presets, lights);
+        }
+
         /// <summary>
         /// Gets the active preset GUID.
         /// </summary>
@@ -72,7 +110,7 @@ namespace Eltador.ViewModels.LightManagement
             {
                 if (value)
                 {
-                    _lightManagement.DeactivatePreset();
+                    _lightManagement.ApplyDefaults();
                 }
             }
         }
@@ -183,7 +221,7 @@ namespace Eltador.ViewModels.LightManagement
             {
                 if (value == null)
                 {
-                    _lightManagement.DeactivatePreset();
+                    _lightManagement.ApplyDefaults();
                     return;
                 }
 
@@ -292,6 +330,7 @@ namespace Eltador.ViewModels.LightManagement
 
         protected override void OnPropertyChanged(string propertyName)
         {
+            base.OnPropertyChanged(propertyName);
             // Turning multi-selection off keeps only the first selected light, in both the scene
             // and SelectedLights. Example: lights A, B and C selected leaves only A.
             if (propertyName == nameof(IsMultiSelectionEnabled) && !IsMultiSelectionEnabled &&
@@ -774,12 +813,12 @@ namespace Eltador.ViewModels.LightManagement
 
                     foreach (var item in addedToSelection)
                     {
-                        item.PersistDragSelection(isSelected: true);
+                        item.PersistDragSelection(selected: true);
                     }
 
                     foreach (var item in removedFromSelection)
                     {
-                        item.PersistDragSelection(isSelected: false);
+                        item.PersistDragSelection(selected: false);
                     }
 
                     var changed = addedToSelection.Cast<SingleLightItem>().Concat(removedFromSelection).ToArray();

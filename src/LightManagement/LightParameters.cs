@@ -1,4 +1,3 @@
-using Eltador.Cad.Base;
 using Eltador.SceneModel;
 using GlmSharp;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Eltador.Cad.Base;
 using Eltador.EltadorSettings;
 using Eltador.SceneModel;
 using GlmSharp;

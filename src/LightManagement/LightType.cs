@@ -13,5 +13,6 @@ public enum LightType
 	Rectangular = 5,
 	Disk = 6,
 	Complex = 7,
-	SelfIlluminating = 8
+	SelfIlluminating = 8,
+	Ambient = 9
 }

@@ -193,8 +193,8 @@ public sealed class LightViewModel : ObservableObject
             Light.Complex => LightType.Complex,
             _ => throw new NotSupportedException()
         };
-        Shape = _cadLight.Shape;
-        Distribution = _cadLight.Distribution;
+        Shape = (LightShape)_cadLight.Shape;
+        Distribution = (LightDistribution)_cadLight.Distribution;
 
         // A complex light with a non-blank profile path is shown with a PhotometricWeb
         // distribution, whatever the scene reports.

@@ -130,6 +130,7 @@ public sealed class ScaledLightProperty : LightProperty<float>
 
     protected override void OnPropertyChanged(string? propertyName)
     {
+        base.OnPropertyChanged(propertyName);
         if (propertyName == nameof(ActiveValue))
         {
             RaisePropertyChanged(nameof(DoubleValue));

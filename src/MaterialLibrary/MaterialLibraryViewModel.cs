@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Eltador.Cad.Materials;
 using Eltador.Cad.RenderingSync;
-using Eltador.Common.Logging;
 using Eltador.Content;
 using Eltador.EltadorSettings.Localization;
 using Eltador.FeatureFlags;
@@ -20,7 +19,7 @@ using Eltador.ViewModels.Materials;
 using Eltador.ViewModels.Materials.ExchangeableExport;
 using Eltador.ViewModels.Materials.ExchangeableImport;
 using Eltador.ViewModels.Materials.Listing;
-using Eltador.Versioning.Adapter;
+using MaterialImportResult = Eltador.ViewModels.Materials.MaterialImportResult;
 
 namespace Eltador.ViewModels.MaterialLibrary;
 
@@ -370,6 +369,19 @@ public sealed partial class MaterialLibraryViewModel : ObservableObject, IDispos
         });
         
         await renderingSession.OverwriteMaterialAsync(targetMaterial, material);
+    }
+
+    /// <summary>
+    /// Stops a running preview and restores the target's own material in the renderer (not
+    /// awaited; a failure is only logged).
+    /// </summary>
+    private void RemovePreview()
+    {
+        _previewCancellation?.Cancel();
+        _previewTask = null;
+        _ = RevertInEltadorAsync().ContinueWith(
+            t => _logger.LogException(t.Exception!.GetBaseException()),
+            TaskContinuationOptions.OnlyOnFaulted);
     }
 
     public void CancelPreview()

@@ -7,6 +7,7 @@ public enum ReplacingMaterialStates
 {
     NoSelection,
     NoSelection_CannotPreview,
+    NotRunning = NoSelection_CannotPreview,
     Previewing,
     PreviewFailed,
     ReadyToConfirm,

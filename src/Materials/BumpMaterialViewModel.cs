@@ -74,7 +74,7 @@ namespace Eltador.ViewModels.Materials
 
             {
                 BumpAmount = CreateSetting<double>(nameof(BumpAmount));
-                NormalMapIntensity = CreateSetting<double>(nameof(NormalMapIntensity), DefaultValue: 1.0);
+                NormalMapIntensity = CreateSetting<double>(nameof(NormalMapIntensity), defaultValue: 1.0);
             }
         }
 

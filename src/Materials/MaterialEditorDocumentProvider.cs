@@ -2,6 +2,7 @@
 
 using System.ComponentModel;
 using Eltador.Cad.Documents;
+using Eltador.ViewModels.ViewManagement;
 
 namespace Eltador.ViewModels.Materials;
 

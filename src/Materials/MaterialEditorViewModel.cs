@@ -93,7 +93,7 @@ public sealed partial class MaterialEditorViewModel : MaterialEditorViewModelBas
         _constituentModels = new IMaterialViewModel[]
         {
             albedoProperties,
-            GlassProperties,
+            (IMaterialViewModel)GlassProperties,
             illuminationProperties,
             transparencyProperties,
             bumpProperties,
@@ -204,9 +204,7 @@ public sealed partial class MaterialEditorViewModel : MaterialEditorViewModelBas
             // rather than LoadAsync.
             var materialEntryId = await _materialImporter.ImportMaterialAsync(materialName, exchangeableMaterial);
             await LoadMaterialAsync(materialEntryId);
-            // TexturesOverwritten is always reported true on success, whatever the overwrite
-            // callback answered.
-            return new MaterialImportResult(materialEntryId, TexturesOverwritten: true);
+            return new MaterialImportResult(materialEntryId, succeeded: true);
         }
         finally
         {
@@ -231,7 +229,7 @@ public sealed partial class MaterialEditorViewModel : MaterialEditorViewModelBas
         {
             var materialEntryId = await _materialImporter.ImportMaterialAsync(materialName, exchangeableMaterial);
             await LoadMaterialAsync(materialEntryId);
-            return new MaterialImportResult(materialEntryId, TexturesOverwritten: true);
+            return new MaterialImportResult(materialEntryId, succeeded: true);
         }
         finally
         {
@@ -456,6 +454,28 @@ public sealed partial class MaterialEditorViewModel : MaterialEditorViewModelBas
     {
         ICadMaterial? cadMaterial = MaterialEntryProvider.ExtractMaterialInstance(id);
         return cadMaterial is not null && cadMaterial.Document is null;
+    }
+
+    /// <summary>
+    /// Reloads the selected material when it was changed elsewhere (the editor's own saves are
+    /// suspended and its icon updates are ignored), and clears the editor when it was removed.
+    /// </summary>
+    private void OnMaterialEntriesChanged(object? sender, MaterialEntryChangeEventArgs e)
+    {
+        if (Disposed || e.Id is null || !IsReferencingSelectedMaterial(e.Id))
+        {
+            return;
+        }
+
+        switch (e.Action)
+        {
+            case MaterialEntryChangeAction.Replaced:
+                LoadAsync(e.Id);
+                break;
+            case MaterialEntryChangeAction.Removed:
+                LoadAsync(null);
+                break;
+        }
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using Eltador.Common.RefCounting.Core;
 using Eltador.EltadorSettings;
 using Eltador.RendererApi;
 using Eltador.SceneModel;

@@ -1,7 +1,6 @@
 using Autofac;
 using Eltador.ViewModels.Materials.ExchangeableExport;
 using Eltador.ViewModels.Materials.Listing;
-using Eltador.ViewModels.Materials.Smoothness;
 using Eltador.ViewModels.Materials.Textures;
 using Eltador.ViewModels.Materials.Textures.TextureSourceProvider;
 
@@ -13,6 +12,7 @@ namespace Eltador.ViewModels.Materials {
     public sealed class MaterialsModule : Module {
         protected override void Load(ContainerBuilder builder) {
             builder.RegisterType<ExchangeableMaterialTextureTempFilesHelper>();
+            builder.RegisterType<Eltador.FileFormats.ExchangeableMaterials.ExchangeableMaterialTextureFilesHelper>();
 
             // AsSelfAndImplementedInterfaces lets callers resolve either the concrete view model
             // or any interface it implements.

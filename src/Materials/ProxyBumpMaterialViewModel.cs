@@ -1,9 +1,7 @@
 using System;
-using Chaos.Dynamix.Extensions;
 using Eltador.Cad.Materials;
 using Eltador.ExtensionMethods;
 using Eltador.RendererApi;
-using Eltador.ViewModels.Extensions;
 using Eltador.ViewModels.Materials.Textures;
 using Eltador.ViewModels.Renderer;
 

@@ -1,7 +1,5 @@
-using Chaos.Dynamix.Extensions;
 using Eltador.Cad.Materials;
 using Eltador.RendererApi;
-using Eltador.ViewModels.Extensions;
 
 namespace Eltador.ViewModels.Materials
 {

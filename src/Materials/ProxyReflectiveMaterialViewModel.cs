@@ -1,4 +1,3 @@
-using Chaos.Dynamix.Extensions;
 using Eltador.Cad.Materials;
 using Eltador.Materials;
 using Eltador.ViewModels.Materials.Textures;

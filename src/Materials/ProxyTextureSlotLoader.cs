@@ -90,7 +90,7 @@ namespace Eltador.ViewModels.Materials
 							// TextureConverter are not marked immutable here.
 							loadedBitmap.SetImmutable();
 
-							var textureSource = new TextureSource(fileContentTextureSource.FilenameHint, loadedBitmap);
+							var textureSource = new TextureSource(fileContentTextureSource.FilenameHint, loadedBitmap, isEmbedded: true);
 							targetSlot.SetTexture(textureSource);
 
 							break;
@@ -100,7 +100,7 @@ namespace Eltador.ViewModels.Materials
 							var bitmap = TextureConverter.ToBitmap(bitmapTextureSource);
 							var loadedBitmap = targetSlot.ProcessImageForDisplay(bitmap);
 
-							var textureSource = new TextureSource(bitmapTextureSource.FilenameHint, loadedBitmap);
+							var textureSource = new TextureSource(bitmapTextureSource.FilenameHint, loadedBitmap, isEmbedded: true);
 							targetSlot.SetTexture(textureSource);
 							break;
 						}
@@ -166,7 +166,7 @@ namespace Eltador.ViewModels.Materials
 							targetSlot.SetTexture(new TextureSource(
 								videoTexture.VideoSource.Filepath,
 								bitmap,
-								isVideo: false));
+								isEmbedded: false));
 
 							targetSlot.OriginalTextureSource = videoTexture.ThumbnailSource;
 							targetSlot.OriginalVideoSource = videoTexture.VideoSource;
@@ -179,7 +179,7 @@ namespace Eltador.ViewModels.Materials
 							targetSlot.SetTexture(new TextureSource(
 								videoTexture.VideoSource.Filepath,
 								bitmap,
-								isVideo: false));
+								isEmbedded: false));
 
 							targetSlot.OriginalTextureSource = videoTexture.ThumbnailSource;
 							targetSlot.OriginalVideoSource = videoTexture.VideoSource;
@@ -200,7 +200,7 @@ namespace Eltador.ViewModels.Materials
 								targetSlot.SetTexture(new TextureSource(
 									videoTexture.VideoSource.Filepath,
 									bitmap!,
-									isVideo: false));
+									isEmbedded: false));
 
 								targetSlot.OriginalTextureSource = videoTexture.ThumbnailSource;
 							}

@@ -4,7 +4,6 @@ namespace Eltador.ViewModels.Materials
 	using System.ComponentModel;
 	using Eltador.EltadorSettings;
 	using Eltador.ViewModels.Materials.Textures;
-	using Eltador.ViewModels.ObservableModels;
 
 	public abstract class ReflectiveMaterialViewModel : MaterialViewModelBase
 	{

@@ -58,7 +58,7 @@ public class TextureCoordinateMaterialViewModel : MaterialViewModelBase
         switch (eventArgs.PropertyName)
         {
             case nameof(TextureSlotBase.CoordinateSystem):
-            case nameof(TextureSlotBase.UseAlbedoTransformation):
+            case nameof(AlbedoAwareTextureSlot.UseAlbedoTransformation):
                 UpdateModelCoordinateSystem();
                 break;
         }

@@ -1,10 +1,10 @@
 using System.ComponentModel;
 using Eltador.EltadorSettings;
-using Localization = Eltador.Localization.MaterialEditor;
 using SkiaSharp;
 using Eltador.ViewModels.Materials.Textures;
 
 namespace Eltador.ViewModels.Materials;
+using Localization = Eltador.Localization.MaterialEditor;
 
 /// <summary>
 /// Base class for materials with transparency; the mask slot title and the opacity warning follow

@@ -48,7 +48,7 @@ public static class PanoramaUtils
         // becomes 600×300.
         scaledSize.Width = Math.Min(maxSize, image.Width);
         scaledSize.Height = image.Height * scaledSize.Width / image.Width;
-        using var scaledImage = image.Resize(scaledSize, SKFilterQuality.High);
+        using var scaledImage = image.Resize(scaledSize, new SKSamplingOptions(SKCubicResampler.Mitchell));
         using var stream = new MemoryStream();
         scaledImage.Encode(stream, SKEncodedImageFormat.Png, 100);
 

@@ -57,10 +57,10 @@ namespace Eltador.ViewModels.PaperModel
             _paperModelFilterCategoriesSetting = settingsData.GetSetting<Eltador.EltadorSettings.Setting.PaperModelFilterCategories>();
             _paperModelFilterInstancesSetting = settingsData.GetSetting<PaperModelFilterInstances>();
 
-            PropertyChangedWeakEventManager.AddHandler(_renderingStyleSetting, OnRenderingStyleChanged, this, nameof(ISetting.Value));
-            PropertyChangedWeakEventManager.AddHandler(_paperModelFilterTypeSetting, OnFilterTypeChanged, this, nameof(ISetting.Value));
-            PropertyChangedWeakEventManager.AddHandler(_paperModelFilterCategoriesSetting, OnFilterCategoriesChanged, this, nameof(ISetting.Value));
-            PropertyChangedWeakEventManager.AddHandler(_paperModelFilterInstancesSetting, OnFilterInstancesChanged, this, nameof(ISetting.Value));
+            PropertyChangedWeakEventManager.AddHandler(_renderingStyleSetting, OnRenderingStyleChanged, this, nameof(ISetting<>.Value));
+            PropertyChangedWeakEventManager.AddHandler(_paperModelFilterTypeSetting, OnFilterTypeChanged, this, nameof(ISetting<>.Value));
+            PropertyChangedWeakEventManager.AddHandler(_paperModelFilterCategoriesSetting, OnFilterCategoriesChanged, this, nameof(ISetting<>.Value));
+            PropertyChangedWeakEventManager.AddHandler(_paperModelFilterInstancesSetting, OnFilterInstancesChanged, this, nameof(ISetting<>.Value));
 
             // Fills the cache once at construction, since the change handler only fires on later
             // changes.

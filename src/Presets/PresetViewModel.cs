@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Eltador.Comparers;
 using Eltador.EltadorSettings;
-using Eltador.Localization.Extensions;
 using VisualSettings = Eltador.Localization.VisualSettings;
 using Miscellaneous = Eltador.Localization.Miscellaneous;
 

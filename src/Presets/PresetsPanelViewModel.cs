@@ -5,9 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Eltador.Collections;
-using Eltador.Gui.Dialogs.FrontendEventArgs;
 using Eltador.EltadorSettings;
-using Eltador.Localization.Extensions;
 using VisualSettings = Eltador.Localization.VisualSettings;
 
 namespace Eltador.ViewModels.Presets;

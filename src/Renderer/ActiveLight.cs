@@ -1,5 +1,5 @@
 using Eltador.Cad.ExportedWorld;
-using Eltador.RendererApi.EltadorAPI;
+using static Eltador.RendererApi.EltadorAPI;
 
 namespace Eltador.ViewModels.Renderer
 {

@@ -13,7 +13,6 @@ using Eltador.FileFormats.AssetFormat.Serialization;
 using Eltador.FileFormats.ExchangeableMaterials;
 using Eltador.FileSystem;
 using Eltador.Materials;
-using Eltador.PathExtensions;
 using Eltador.RendererApi;
 using Eltador.ViewModels.Assets.Customization;
 using GlmSharp;
@@ -301,7 +300,7 @@ namespace Eltador.ViewModels.Renderer
 
 		public readonly struct NewMaterial
 		{
-			public uint Id { get; init; }
+			public int Id { get; init; }
 			public string Filename { get; init; }
 			public ExportedMaterial Material { get; init; }
 			public IMaterialCustomizationData CustomizationData { get; init; }
@@ -440,6 +439,6 @@ namespace Eltador.ViewModels.Renderer
 		/// Returns the renderer material id and whether it already existed; false means the caller
 		/// must receive the unpacked material.
 		/// </summary>
-		public delegate (uint, bool) GetMaterialId(Guid assetId, AssetSourceType source, string materialName, IMaterialCustomizationData? customizationData);
+		public delegate (int, bool) GetMaterialId(Guid assetId, AssetSourceType source, string materialName, IMaterialCustomizationData? customizationData);
 	}
 }

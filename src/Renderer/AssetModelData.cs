@@ -39,6 +39,17 @@ namespace Eltador.ViewModels.Renderer
             ParametricOptions = parametricOptions;
         }
 
+        public AssetModelKey(Guid variantId, AssetSourceType source) : this(variantId, source, null)
+        {
+        }
+
+        /// <summary>
+        /// A key of an uncustomized Cosmos (remote) asset.
+        /// </summary>
+        public AssetModelKey(Guid variantId) : this(variantId, AssetSourceType.Cosmos, null)
+        {
+        }
+
         public override bool Equals(object? obj) => obj is AssetModelKey other && this == other;
         public bool Equals(AssetModelKey other) => this == other;
         public override int GetHashCode() => HashCode.Combine(VariantId, Source, ParametricOptions);

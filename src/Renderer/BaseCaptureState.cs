@@ -1,7 +1,5 @@
 using System;
 using Autofac;
-using Eltador.Common.ApplicationFlow;
-using Eltador.Common.Modern;
 // ReSharper disable LocalizableElement
 
 namespace Eltador.ViewModels.Renderer

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using Eltador.Cad.Views;
-using Eltador.Common.Modern.Command;
 using Eltador.RendererApi;
 
 namespace Eltador.ViewModels.Renderer;

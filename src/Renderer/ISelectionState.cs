@@ -1,6 +1,5 @@
 using Eltador.Renderer;
 using Eltador.RendererApi;
-using Eltador.SiteContext.Materials;
 using System.Collections.Immutable;
 using System.ComponentModel;
 

@@ -1,3 +1,4 @@
+using Eltador.RendererApi;
 using CadSunPosition = Eltador.Cad.Views.SunPosition;
 
 namespace Eltador.ViewModels.Renderer

@@ -7,6 +7,7 @@ namespace Eltador.ViewModels.Renderer
     public enum RendererNavigationMethod
     {
         Teleport,
+        Walk = Teleport,
         Lookaround
     }
 }

@@ -16,7 +16,7 @@ using Eltador.ExtensionMethods;
 using Eltador.Integration;
 using Eltador.RendererApi;
 using Eltador.SceneModel;
-using Eltador.SceneModel.Scene;
+using static Eltador.SceneModel.Scene;
 using Eltador.ViewModels.AutoQaPerformance;
 using Eltador.ViewModels.Collaboration.BimTrack;
 using Eltador.ViewModels.EltadorViews;

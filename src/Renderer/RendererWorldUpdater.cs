@@ -1,12 +1,10 @@
 using System.Globalization;
 using System.Numerics;
 using System.Text;
-using Eltador.AssetDeployment2.Adapter.LocalAssets.Properties;
-using Eltador.AssetEditing.Gltf.AssetProperties;
-using Eltador.Assets;
-using Eltador.Assets.Customization;
-using Eltador.AssetsModernApi;
-using Eltador.AssetsModernApi.Data;
+using Eltador.ViewModels.Assets;
+using Eltador.ViewModels.Assets.Customization;
+using Eltador.ViewModels.AssetsModernApi;
+using Eltador.ViewModels.WorldTransfer;
 using Eltador.BasicTypes;
 using Eltador.Cad;
 using Eltador.Cad.Assets;
@@ -23,16 +21,15 @@ using Eltador.Renderer;
 using Eltador.Renderer.RendererUtils;
 using Eltador.RendererApi;
 using Eltador.RendererApi.DataModel;
-using Eltador.RendererApi.EltadorAPI;
-using Eltador.SiteContext.Scoped;
+using static Eltador.RendererApi.EltadorAPI;
 using Eltador.ViewModels.Materials;
-using Eltador.ViewModels.Rendering;
 using Eltador.ViewModels.ViewManagement;
 using Eltador.ViewModels.RendererAssetLibrary;
 using Eltador.WorldExport;
 using Eltador.WorldTransfer;
 using GlmSharp;
 using MaterialParameter = Eltador.RendererApi.MaterialParameter;
+using MaterialAddedEventArgs = Eltador.RendererApi.MaterialAddedEventArgs;
 
 namespace Eltador.ViewModels.Renderer;
 
@@ -86,7 +83,7 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
     private readonly ILogger _logger;
 
     private readonly IesLightCache _iesLightCache;
-    private readonly Eltador.Assets.IAssetComponentResolver _assetComponentResolver;
+    private readonly IAssetComponentResolver _assetComponentResolver;
     private readonly IAssetRendererDataProvider _assetRendererDataProvider;
     private readonly IRendererAssetWorldState _rendererAssetWorldState;
     private readonly AssetLoader _assetLoader;
@@ -998,7 +995,7 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
                     // sent; the massing state can add it later.
                     if (_rendererNativeMassingWorldState.AreMassingsHidden)
                     {
-                        instance = new RendererInstanceId(massingModel.ModelId, massingModel.InstanceIds.GetId(), SceneEntityType.ScnEntTypeModelInstance);
+                        instance = new RendererInstanceId((uint)massingModel.ModelId, (uint)massingModel.InstanceIds.GetId(), SceneEntityType.ScnEntTypeModelInstance);
                     }
                     else
                     {
@@ -1696,7 +1693,7 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
                 IAssetRendererDataProvider.AssetDownloadResult downloadResult =
                     Task.Run(async () => await _assetRendererDataProvider.DownloadAssetsToCacheAsync(group))
                         .GetAwaiter().GetResult();
-                failedAssetDownloads.AddRange(downloadResult.Failed);
+                failedAssetDownloads.AddRange(downloadResult.Failed.Keys);
             }
         }
 

@@ -53,7 +53,7 @@ public class RpcReplacementProvider : IRpcReplacementProvider
     /// already cached count as downloaded. Ids the render-data service does not return are neither
     /// downloaded nor marked failed, so they also end up in Downloaded.
     /// </summary>
-    public async Task<(Guid[] Downloaded, Guid[] Failed)> DownloadRpcReplacementsToCacheAsync(IEnumerable<Guid> assets, CancellationToken cancellationToken = default)
+    public async Task<(Guid[], Guid[])> DownloadRpcReplacementsToCacheAsync(IEnumerable<Guid> assets, CancellationToken cancellationToken = default)
     {
         var downloadFailures = new ConcurrentBag<Guid>();
 

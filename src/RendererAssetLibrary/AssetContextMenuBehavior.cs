@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Eltador.Renderer;
-using Eltador.RendererAssetLibrary;
+using Eltador.ViewModels.Renderer;
 
 namespace Eltador.ViewModels.RendererAssetLibrary;
 
@@ -54,7 +54,7 @@ public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
     public bool CanExecuteSelectionCommands(RendererInstanceId instanceId)
     {
         return instanceId != default &&
-               _rendererAssetInteractionController.ActiveTool == AssetInteractionTool.Select &&
+               _rendererAssetInteractionController.ActiveTool == AssetInteractionTool.Selection &&
                _assetMouseState.IsAssetSelectable(instanceId);
     }
 

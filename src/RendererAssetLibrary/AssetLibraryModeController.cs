@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Eltador.Renderer;
 using Eltador.RendererApi;
-using Eltador.RendererAssetLibrary;
+using Eltador.ViewModels.Renderer;
 
 namespace Eltador.ViewModels.RendererAssetLibrary;
 

@@ -18,7 +18,7 @@ namespace Eltador.ViewModels.RendererAssetLibrary
         int Index { get; init; }
         Eltador.SceneModel.Material Preview { get; }
 
-        ((short, short), IMaterialCustomizationData)? GetData();
+        ((short, short) SubmeshKey, IMaterialCustomizationData)? GetData();
 
         /// <summary>
         /// Discards the customization data held for this slot.

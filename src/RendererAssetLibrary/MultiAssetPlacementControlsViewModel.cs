@@ -16,16 +16,12 @@ using Eltador.Localization;
 using Eltador.Progress;
 using Eltador.RendererApi;
 using Eltador.SceneModel;
-using Eltador.Settings;
 using Eltador.ViewModels.Assets;
-using Eltador.ViewModels.Data;
 using Eltador.ViewModels.Renderer;
 using Eltador.ViewModels.Settings;
-using Eltador.ViewModels.Settings.Settings;
 using Autofac;
 using SkiaSharp;
 using Eltador.FeatureFlags;
-using Eltador.ViewModels.Data.Accounts;
 
 namespace Eltador.ViewModels.RendererAssetLibrary;
 
@@ -288,7 +284,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
         _assetPlacementManager = assetPlacementManager;
         _assetPlacementManager.Clear();
         _assetPlacementManager.VariantsReplaced += AssetPlacementManager_VariantsReplaced;
-        SelectedVariants = new ReadOnlyObservableCollection<MultiAssetPlacementItemViewModel>(_selectedVariants);
+        SelectedVariants = new Eltador.Collections.ReadOnlyObservableCollection<MultiAssetPlacementItemViewModel>(_selectedVariants);
         _selectedVariants.CollectionChanged += OnSelectedAssetsChanged;
         PropertyChangedWeakEventManager.AddHandler(Scene.Assets, OnAssetsLayerPropertyChanged, this);
 
@@ -520,7 +516,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
             await Scene.Assets.PreviewPlacementAssetsAsync(
                 () =>
                 {
-                    assetDownloadProgressInfo.SetIndeterminate(Assets.Placement_MultiAssetPlacement_AssetDownload_Title);
+                    assetDownloadProgressInfo.SetIndeterminate(Eltador.Localization.Assets.Placement_MultiAssetPlacement_AssetDownload_Title);
                     // Hands the overlay the same source used for the preview, so cancelling from
                     // the overlay stops the download.
                     assetDownloadProgressInfo.SetCancellationTokenSource(_cancelAssetPreviewProcess);
@@ -540,7 +536,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
         {
             IsPreviewActive = false;
             // Cancellations are intentional and do not fire notifications.
-            OperationFailed?.Invoke(this, new MultiAssetErrorEventArgs(Assets.Placement_MultiAssetPlacement_PreviewFailed_Title, Assets.Placement_MultiAssetPlacement_PreviewFailed_Body));
+            OperationFailed?.Invoke(this, new MultiAssetErrorEventArgs(Eltador.Localization.Assets.Placement_MultiAssetPlacement_PreviewFailed_Title, Eltador.Localization.Assets.Placement_MultiAssetPlacement_PreviewFailed_Body));
         }
         finally
         {
@@ -559,7 +555,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
         if (IsPreviewActive)
         {
             ProgressInfo progressInfo = new();
-            progressInfo.SetIndeterminate(Assets.Placement_MultiAssetPlacementDeactivatePreviewProgress_Title);
+            progressInfo.SetIndeterminate(Eltador.Localization.Assets.Placement_MultiAssetPlacementDeactivatePreviewProgress_Title);
             _progressOverlay.ShowProgress(progressInfo);
 
             await CancelAssetPreviewTaskAsync();
@@ -670,7 +666,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
     private Dictionary<AssetModelKey, Func<AssetSceneItem>> GetSelectedAssets()
         => SelectedVariants
             .Select(assetViewModel => assetViewModel.VariantViewModel)
-            .ToDictionary(
+            .ToDictionary<VariantViewModel, AssetModelKey, Func<AssetSceneItem>>(
                 variantViewModel => new AssetModelKey(variantViewModel.VariantId, variantViewModel.Source),
                 variantViewModel => () => new AssetSceneItem(this.Scene.Assets, variantViewModel.Source, variantViewModel.VariantId, variantViewModel.Name)
                 {
@@ -709,7 +705,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
                     RandomScaling.ActiveValue / 100 + 1,
                     RandomTiltAngle.ActiveValue,
                     AvoidOverlap ? 0 : 1f,
-                    regenerate: _shouldRegenerateAssetDistribution,
+                    shouldRegenerate: _shouldRegenerateAssetDistribution,
                     cancellationToken: cts.Token);
                 
                 
@@ -725,7 +721,7 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
         catch
         {
             // Cancellations are intentional and do not fire notifications.
-            OperationFailed?.Invoke(this, new MultiAssetErrorEventArgs(Assets.Placement_MultiAssetPlacement_GenerateDistributionFailed_Title, Assets.Placement_MultiAssetPlacement_GenerateDistributionFailed_Body));
+            OperationFailed?.Invoke(this, new MultiAssetErrorEventArgs(Eltador.Localization.Assets.Placement_MultiAssetPlacement_GenerateDistributionFailed_Title, Eltador.Localization.Assets.Placement_MultiAssetPlacement_GenerateDistributionFailed_Body));
         }
         finally
         {

@@ -4,6 +4,7 @@ using Eltador.Materials;
 using Eltador.RendererApi;
 using Eltador.SceneModel;
 using Eltador.ViewModels.Assets;
+using Customization = Eltador.ViewModels.Assets.Customization;
 using Eltador.ViewModels.Materials;
 using GlmSharp;
 using SkiaSharp;

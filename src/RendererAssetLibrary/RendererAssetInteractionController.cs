@@ -1,13 +1,12 @@
-using Eltador.Assets;
-using Eltador.Assets.Customization;
-using Eltador.Assets.Modification;
+using Eltador.ViewModels.Assets;
+using Eltador.ViewModels.Assets.Customization;
 using Eltador.Cad.Assets;
 using Eltador.Cad.Documents;
 using Eltador.Cad.ExportedWorld;
 using Eltador.ExtensionMethods;
 using Eltador.Renderer;
 using Eltador.RendererApi;
-using Eltador.RendererAssetLibrary;
+using Eltador.ViewModels.Renderer;
 using Eltador.ViewModels.ClickTracking;
 using Eltador.WebServices.Extensions;
 using Eltador.WorldExport;

@@ -1,3 +1,4 @@
+using JetBrains.Annotations;
 using System.Threading;
 using Eltador.Cad;
 using Eltador.EltadorSettings;

@@ -52,7 +52,7 @@ public class PerspectiveViewsProvider : ObservableObject
         {
             // Find linked settings preset of camera
             PresetReference? linkedPresetReferenceCandidate;
-            ProjectionMode perspectiveModeSetting = null;
+            Setting.ProjectionMode perspectiveModeSetting = null;
 
             if(_eltadorViewDataManager.TryGetLinkedSettingsPresetSource(viewModel.View, out var linkedPresetSource))
             {

@@ -10,7 +10,6 @@ using Eltador.Comparers;
 using Eltador.Core;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Localization;
-using Eltador.EltadorSettings.VisualPresets;
 using Eltador.ViewModels.ViewManagement;
 
 namespace Eltador.ViewModels.Screenshot

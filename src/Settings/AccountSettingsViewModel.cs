@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using System.Threading;
 using Eltador.License.Services;
 using Eltador.License.Utils;
-using Eltador.Settings.Services;
 using Eltador.EltadorSettings.Setting;
 using Eltador.Integration.Utils;
 using System.Reactive.Disposables;

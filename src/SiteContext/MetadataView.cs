@@ -1,11 +1,7 @@
 using DynamicData.Binding;
-using Eltador.Cad.Abstractions.Extensions;
 using Eltador.Cad.Documents;
-using Eltador.Cad.Selection;
 using Eltador.Collections;
-using Eltador.Metadata;
 using Eltador.SceneModel;
-using Eltador.Settings;
 using Eltador.SiteContext;
 using Eltador.SiteContext.DataTypes;
 using ReactiveUI;
@@ -117,6 +113,18 @@ public class MetadataView<T> : ObservableObject, IMetadataView where T : SceneIt
     /// Gets the parent of this node, or <see langword="null"/> if this is the root node.
     /// </summary>
     public IMetadataView? Parent { get; }
+
+    /// <summary>
+    /// Gets the site context metadata of the item of this node; the terrain has the default elevation metadata.
+    /// </summary>
+    public SiteContextMetaData Data => Item switch
+    {
+        BuildingItem building => building.MetaData,
+        StreetItem street => street.MetaData,
+        LandmarkItem landmark => landmark.MetaData,
+        TerrainItem => SiteContextElevationMetaData.Default,
+        _ => null!,
+    };
 
     /// <summary>
     /// Gets the key for this singleton metadata collection.

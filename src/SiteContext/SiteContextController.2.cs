@@ -9,6 +9,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
+using BoundingBox = Eltador.RendererApi.BoundingBox;
 
 namespace Eltador.ViewModels.SiteContext;
 
@@ -44,7 +45,7 @@ public interface ISiteContextController : INotifyPropertyChanged
     /// Saves the visibility together with whether the terrain is synchronised.
     /// </summary>
     Task SaveVisibilityAsync(SiteContextVisibility visibility, bool terrainSynchronised);
-    Task<ICadModelOutlines> LoadModelOutlinesAsync(CancellationToken cancellationToken);
+    Task<ICadModelOutlines> LoadModelOutlinesAsync(CancellationToken cancellationToken = default);
     Task SaveTerrainAsync(IEnumerable<SiteContextTerrainSegment> terrainSegments);
 
     SiteContextInteractionTool ActiveTool { get; }

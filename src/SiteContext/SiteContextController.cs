@@ -1,11 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Autofac;
-using Eltador.Cad.Abstractions;
-using Eltador.Cad.Abstractions.Imaging;
-using Eltador.Cad.Abstractions.Integration;
 using Eltador.Cad.Documents;
-using Eltador.Common.Settings;
-using Eltador.Common.Telemetry;
 using Eltador.Logging;
 using Eltador.Renderer;
 using Eltador.RendererApi;
@@ -14,7 +9,6 @@ using Eltador.SiteContext;
 using Eltador.SiteContext.DataTypes;
 using Eltador.SiteContext.Elevation;
 using Eltador.SiteContext.OpenStreetMap;
-using Eltador.Workspace;
 using GlmSharp;
 using BoundingBox = Eltador.RendererApi.BoundingBox;
 

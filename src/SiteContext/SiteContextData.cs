@@ -20,7 +20,7 @@ public struct SiteContextData
     /// <summary>
     /// The segments of an impastor (terrain mesh of raw elevation data).
     /// </summary>
-    public SiteContextTerrainSegment[] TerrainSegments { get; init; }
+    public SiteContextTerrainSegment[] TerrainSegments { get; set; }
 
     /// <summary>
     /// The raw geometry data for the streets.

@@ -5,7 +5,6 @@ namespace Eltador.ViewModels.SiteContext
     using System.Linq;
     using System.Threading;
     using System.Threading.Tasks;
-    using Common;
     using Eltador.Localization;
     using EltadorSettings.Localization;
     using GlmSharp;

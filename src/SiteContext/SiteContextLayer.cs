@@ -363,7 +363,7 @@ public class SiteContextLayer : SceneItem
             ItemsWriteable.Clear();
             // With no stored site data the layer is left empty. Data stored without a
             // configuration is treated as a corrupt document.
-            if (!_siteContextStorage.SiteContextData.UnsafeTryGetStoredData(Scene.Document, out SiteContextData? siteContextData))
+            if (!_siteContextStorage.SiteContextData.UnsafeTryGetStoredData(Scene.Document, out SiteContextData siteContextData))
             {
                 return;
             }

@@ -11,15 +11,12 @@ using Eltador.Collections;
 using Eltador.Comparers;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Localization;
-using Eltador.Geometry;
 using Eltador.RendererApi;
-using Eltador.RendererApi.Vulkan;
 using Eltador.SceneModel;
 using Eltador.SiteContext;
 using Eltador.SiteContext.DataTypes;
 using GlmSharp;
 using Localization = Eltador.Localization;
-using Path = Eltador.File.Path;
 using Timer = System.Timers.Timer;
 
 namespace Eltador.ViewModels.SiteContext;

@@ -11,6 +11,12 @@ namespace Eltador.ViewModels.SiteContext
         public SceneItem Owner => owner;
         private SceneItem owner;
 
+        protected SiteContextPlaceholderItem(SceneItem owner)
+            : base(owner.Scene)
+        {
+            this.owner = owner;
+        }
+
         /// <summary>
         /// Hides the base property yet forwards get and set unchanged, so both names share one
         /// transform.

@@ -12,13 +12,13 @@ namespace Eltador.ViewModels.SiteContext
         private static readonly Guid SiteContextConfigurationId = new Guid("A25CE501-1135-44A6-A64D-8F4916B4C9C8");
         private static readonly Guid SiteContextDataId = new Guid("6D0FABE1-3107-40E2-AC89-B7C104700341");
         
-        public SingletonCadEmbeddedData<Eltador.SiteContext.DataTypes.SiteContextConfiguration> SiteContextConfiguration { get; }
-        public SingletonCadEmbeddedData<Eltador.SiteContext.DataTypes.SiteContextData> SiteContextData { get; }
+        public SingletonCadEmbeddedData<SiteContextConfiguration> SiteContextConfiguration { get; }
+        public SingletonCadEmbeddedData<SiteContextData> SiteContextData { get; }
         
         public SiteContextStorage(ICadEmbeddedData cadEmbeddedData, ILogger logger)
         {
-            SiteContextConfiguration = new SingletonCadEmbeddedData<Eltador.SiteContext.DataTypes.SiteContextConfiguration>(cadEmbeddedData.SiteContextConfiguration, SiteContextConfigurationId, logger);
-            SiteContextData = new SingletonCadEmbeddedData<Eltador.SiteContext.DataTypes.SiteContextData>(cadEmbeddedData.SiteContextData, SiteContextDataId, logger);
+            SiteContextConfiguration = new SingletonCadEmbeddedData<SiteContextConfiguration>(cadEmbeddedData.SiteContextConfiguration, SiteContextConfigurationId, logger);
+            SiteContextData = new SingletonCadEmbeddedData<SiteContextData>(cadEmbeddedData.SiteContextData, SiteContextDataId, logger);
         }
     }
 }

@@ -27,6 +27,21 @@ public abstract class SiteContextVisualItem : VisualSceneItem, IPaperModelItem
 
     private SiteContextModelKey _modelKey;
 
+    protected SiteContextVisualItem(SiteContextLayer layer, SiteContextMetaData metaData, MeshData meshData)
+        : base(layer.Scene)
+    {
+        Layer = layer;
+        _metaData = metaData;
+        SiteContextMetaDataType type = metaData switch
+        {
+            SiteContextStreetMetaData => SiteContextMetaDataType.Street,
+            SiteContextLandmarkMetaData => SiteContextMetaDataType.Landmark,
+            _ => SiteContextMetaDataType.Building,
+        };
+        MetadataKey = new SiteContextMetaDataKey(metaData.Id, type);
+        _modelKey = new SiteContextModelKey(type.ToString(), metaData.Id, meshData, IsPaperModelEnabled);
+    }
+
     private bool IsSelected
     {
         get => Layer.SelectedItems?.Contains(this) ?? false;
@@ -161,7 +176,7 @@ public abstract class SiteContextVisualItem : VisualSceneItem, IPaperModelItem
 
     public readonly record struct MeshData(ImmutableArray<SiteContextMesh> Meshes, ImmutableDictionary<SiteContextMaterial, Material> Materials, TerrainItem Terrain);
 
-    private class SinglePlaceholderItem(SiteContextVisualItem owner) : SiteContextPlaceholderItem
+    private class SinglePlaceholderItem(SiteContextVisualItem owner) : SiteContextPlaceholderItem(owner)
     {
         public override string Name => $"{owner.Name} placeholder";
 
@@ -216,7 +231,7 @@ public abstract class SiteContextVisualItem : VisualSceneItem, IPaperModelItem
         .Where(otherMesh => otherMesh.ModelPart == mesh.ModelPart)
         .Select(m => m.Material)
         .OfType<SiteContextWallMaterial>()
-        .Distinct(MaterialColorComparer.Instance)
+        .Distinct<SiteContextWallMaterial>(MaterialColorComparer.Instance)
         .Single();
 
     protected PlaceholderModel GeneratePlaceholderModel(SiteContextModelKey modelKey) => new()

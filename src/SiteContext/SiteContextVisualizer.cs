@@ -5,23 +5,21 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
-using Eltador.Api;
 using Eltador.Renderer;
 using Eltador.RendererApi;
 using Eltador.RendererApi.DataModel;
-using Eltador.RendererApi.EltadorAPI;
+using static Eltador.RendererApi.EltadorAPI;
 using Eltador.SiteContext;
 using Eltador.SiteContext.DataTypes;
 using Eltador.SiteContext.Elevation;
+using BoundingBox = Eltador.RendererApi.BoundingBox;
 using Eltador.ViewModels.Renderer;
 using Eltador.WorldTransfer;
 using ExportId = Eltador.Cad.ExportedWorld.ExportId;
 using Material = Eltador.SiteContext.DataTypes.SiteContextMaterial;
 using ModelData = Eltador.RendererApi.DataModel.ModelData;
 using Vertex = Eltador.RendererApi.DataModel.IndexCollector;
-using Eltador.Api.Product;
 using Eltador.ExtensionMethods;
-using GeoAPI.Geometries;
 using GlmSharp;
 using NetTopologySuite.Geometries;
 
@@ -443,7 +441,7 @@ namespace Eltador.ViewModels.SiteContext
             return sum.ToDictionary(kvp => kvp.Key, kvp => NormalisedAverage(kvp.Value));
         }
 
-        private static Coordinate ToCoordinate(dvec3 vec) => new Coordinate(vec.x, vec.y, vec.z);
+        private static Coordinate ToCoordinate(dvec3 vec) => new CoordinateZ(vec.x, vec.y, vec.z);
 
         /// <summary>
         /// Aggregate throws on an empty sequence, so at least one normal is required.

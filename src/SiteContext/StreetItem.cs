@@ -1,9 +1,7 @@
 using System.Collections.Immutable;
 using System.Globalization;
 using Autofac;
-using Eltador.Common;
 using Eltador.Localization;
-using Eltador.Settings;
 using Eltador.SiteContext;
 using Eltador.SiteContext.DataTypes;
 

@@ -12,7 +12,6 @@ using Eltador.SiteContext.Elevation;
 using Eltador.SiteContext.OpenStreetMap;
 using Eltador.SceneModel;
 using Eltador.ViewModels.PaperModel;
-using GeoAPI.Geometries;
 using GlmSharp;
 using NetTopologySuite.Geometries;
 
@@ -144,7 +143,7 @@ public partial class TerrainItem : SceneItem
         UpdateChildItems();
     }
 
-    public ImmutableArray<vec3> GenerateTerrainNormals(SiteContextMesh mesh, int? elevationTriangleIndex, bool invert = false)
+    public ImmutableArray<vec3> GenerateTerrainNormals(SiteContextMesh mesh, int? elevationTriangleIndex = null, bool invert = false)
     {
         if (elevationTriangleIndex is null)
         {
@@ -189,7 +188,7 @@ public partial class TerrainItem : SceneItem
         return [.. smoothNormals];
     }
 
-    private static Coordinate ToCoordinate(dvec3 vec) => new(vec.x, vec.y, vec.z);
+    private static Coordinate ToCoordinate(dvec3 vec) => new CoordinateZ(vec.x, vec.y, vec.z);
 
     private static dvec3 NormalisedAverage(IEnumerable<dvec3> normals) => normals.Aggregate((a, b) => a + b).Normalized;
 
@@ -464,6 +463,12 @@ public partial class TerrainItem : SceneItem
         protected record PlaceholderTerrainMeshKey(TerrainItem Owner, int Version);
 
         private TerrainItem _owner;
+
+        public TerrainPlaceholderItem(TerrainItem owner)
+            : base(owner)
+        {
+            _owner = owner;
+        }
 
         /// <summary>
         /// This key never changes, so the placeholder model is built once per item. A new

@@ -1,4 +1,3 @@
-using Eltador.Settings;
 using System.Threading.Tasks;
 
 namespace Eltador.ViewModels.Standalone

@@ -1,6 +1,5 @@
 using Eltador.EltadorSettings;
 using Eltador.FileSystem;
-using Eltador.Settings;
 using System.Text.Json;
 
 namespace Eltador.ViewModels.Standalone;

@@ -9,11 +9,8 @@ using Eltador.EltadorSettings;
 using Eltador.Localization;
 using Eltador.RendererApi;
 using Eltador.Renderer;
-using Eltador.Settings;
-using Eltador.SiteContext;
 using Eltador.ViewModels.LightManagement;
 using Eltador.ViewModels.Renderer;
-using Eltador.ViewModels.Validation;
 using Eltador.ViewModels.ViewManagement;
 using GlmSharp;
 using LightType = Eltador.SceneModel.Light.LightType;
@@ -23,7 +20,7 @@ namespace Eltador.ViewModels.Standalone
     public sealed partial class SceneDataProvider : ISceneDataProvider
     {
         public required ILightManagement LightManagement { private get; init; }
-        public required Func<SceneModel.EltadorScene?> GetScene { private get; init; }
+        public required Func<EltadorScene?> GetScene { private get; init; }
 
         private readonly VisualSettingsManager _visualSettingsManager;
         private readonly IEltadorViewDataManager _eltadorViewDataManager;
@@ -147,7 +144,7 @@ namespace Eltador.ViewModels.Standalone
         {
             return sunPosition switch
             {
-                ExplicitSunPosition explicitSunPosition => new ExplicitSunPositionData
+                Cad.Views.ExplicitSunPosition explicitSunPosition => new ExplicitSunPositionData
                 {
                     Altitude = explicitSunPosition.Altitude,
                     Azimuth = explicitSunPosition.Azimuth

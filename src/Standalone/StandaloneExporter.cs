@@ -8,6 +8,8 @@ using System.IO;
 
 namespace Eltador.ViewModels.Standalone
 {
+    using Commands = Eltador.Localization.Commands;
+
     public sealed class StandaloneExporter : IStandaloneExporter
     {
         /// <summary>

@@ -1,4 +1,3 @@
-using Eltador.PanoramaEditor.Panorama;
 using Eltador.Renderer;
 using Eltador.RendererApi;
 using Eltador.ViewModels.Panorama;

@@ -1,4 +1,3 @@
-using Eltador.Common;
 using Eltador.Progress;
 using System.Threading;
 using System.Threading.Tasks;

@@ -10,7 +10,6 @@ using Eltador.EltadorSettings;
 using Eltador.Renderer;
 using Eltador.ViewModels.EltadorViews;
 using Eltador.ViewModels.LightManagement;
-using Eltador.WeakEvents;
 
 namespace Eltador.ViewModels.ViewManagement;
 
@@ -236,13 +235,13 @@ public partial class EltadorViewDataManager : ObservableObject, IEltadorViewData
                                 // preset makes that copy stale. The entry is rewritten with the
                                 // current name and the same identifier; the other fields are
                                 // copied through unchanged.
-                                if (visualSettings.Name != settings.Name)
+                                if (visualSettings.Name != _embeddedSettingsProvider.PresetName(visualSettings.Identifier))
                                 {
                                     updatedViewsData.Add(embeddedMetadata.Id, new EmbeddedData<EltadorViewData>(embeddedMetadata.Name,
                                         new EltadorViewData
                                         {
                                             ViewReference = eltadorViewData.Payload.ViewReference,
-                                            VisualSettings = new PresetSettingsSource(visualSettings.Identifier, settings.Name),
+                                            VisualSettings = new PresetSettingsSource(visualSettings.Identifier, _embeddedSettingsProvider.PresetName(visualSettings.Identifier)),
                                             FavoriteState = eltadorViewData.Payload.FavoriteState,
                                             LightPresetData = eltadorViewData.Payload.LightPresetData,
                                             SunPosition = eltadorViewData.Payload.SunPosition

@@ -13,7 +13,7 @@ using Eltador.Comparers;
 using Eltador.EltadorSettings.Localization;
 using Eltador.Renderer;
 using Eltador.RendererApi;
-using Eltador.SceneModel.Scene;
+using static Eltador.SceneModel.Scene;
 using Eltador.ViewModels.EltadorViews;
 
 namespace Eltador.ViewModels.ViewManagement;

@@ -37,7 +37,7 @@ namespace Eltador.ViewModels.ViewManagement
         /// <summary>
         /// Returns one result for each view property that was set.
         /// </summary>
-        Task<(ViewProperty View, ViewPropertySetResult Result)[]> SetViewPropertiesAsync(ICadView view, ViewProperties viewProperties);
+        Task<(ViewProperty property, ViewPropertySetResult result)[]> SetViewPropertiesAsync(ICadView view, ViewProperties viewProperties);
 
         bool IsFavoriteView(ICadView view);
         bool IsLinkedToSettings(ICadView view);

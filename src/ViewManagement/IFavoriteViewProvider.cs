@@ -1,4 +1,4 @@
-using Eltador.SceneModel.Scene;
+using static Eltador.SceneModel.Scene;
 using System.Collections.Immutable;
 using System.ComponentModel;
 

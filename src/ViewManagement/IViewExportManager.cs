@@ -1,5 +1,4 @@
 using Eltador.Cad.Views;
-using Eltador.Settings;
 using System.ComponentModel;
 using System.Threading.Tasks;
 

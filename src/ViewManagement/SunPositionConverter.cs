@@ -31,7 +31,7 @@ public static class SunPositionConverter
     {
         return sunPosition switch
         {
-            Cad.Views.ExplicitSunPosition es => SunAndLocationSettings.Default with
+            Eltador.Cad.Views.ExplicitSunPosition es => SunAndLocationSettings.Default with
             {
                 ExplicitSun = CreateExplicitSun(es),
             },
@@ -55,7 +55,7 @@ public static class SunPositionConverter
         };
     }
 
-    private static RendererApi.ExplicitSunPosition CreateExplicitSun(Cad.Views.ExplicitSunPosition explicitSun)
+    private static RendererApi.ExplicitSunPosition CreateExplicitSun(Eltador.Cad.Views.ExplicitSunPosition explicitSun)
     {
         return new RendererApi.ExplicitSunPosition
         {
@@ -100,7 +100,7 @@ public static class SunPositionConverter
                 // - Eltador always sends a "North angle" of 0.0 to the renderer, so we normalize to ISO -
                 var settings = SunSettingsConverter.ConvertToAzimuthAndAltitude(isoSun.Normalized, 0);
 
-                return new Cad.Views.ExplicitSunPosition()
+                return new Eltador.Cad.Views.ExplicitSunPosition()
                 {
                     Azimuth = settings.Azimuth,
                     Altitude = settings.Altitude,
@@ -117,7 +117,7 @@ public static class SunPositionConverter
         // - Eltador always sends a "North angle" of 0.0 to the renderer, so we normalize to ISO -
         var settings = SunSettingsConverter.ConvertToAzimuthAndAltitude(isoSun.Normalized, 0);
 
-        return new Cad.Views.ExplicitSunPosition()
+        return new Eltador.Cad.Views.ExplicitSunPosition()
         {
             Azimuth = settings.Azimuth,
             Altitude = settings.Altitude,

@@ -16,7 +16,6 @@ using Eltador.Cad.Views;
 using Eltador.ExtensionMethods;
 using Eltador.Localization;
 using Eltador.RendererApi;
-using Eltador.RendererApi.Exceptions;
 using Eltador.ViewModels.LightManagement;
 using Eltador.ViewModels.Renderer;
 using GlmSharp;
@@ -78,7 +77,7 @@ namespace Eltador.ViewModels.ViewManagement
                                      EltadorSettings.VisualSettingsManager visualSettingsManager, EltadorSettings.ISettingsDataProvider settingsDataProvider,
                                      IEltadorInstance eltadorInstance, IRendererCameraObserver rendererCameraObserver, IRendererSunAndLocationObserver rendererSunAndLocationObserver, 
                                      IEltadorCameraProjectionState cameraProjectionState, ICameraSyncState cameraSyncState,
-                                     Cad.ICadEnvironment cadEnvironment, IEltadorViewDataManager eltadorViewdataManager, IDispatcher dispatcher, ICadViews cadViews, IDataValidator dataValidator, ILogger logger,
+                                     Eltador.Cad.ICadEnvironment cadEnvironment, IEltadorViewDataManager eltadorViewdataManager, IDispatcher dispatcher, ICadViews cadViews, IDataValidator dataValidator, ILogger logger,
                                      ILightManagement lightManagement
             )
             : this(document, name, visualSettingsManager, settingsDataProvider, eltadorInstance, rendererCameraObserver, rendererSunAndLocationObserver, cameraProjectionState, cameraSyncState, cadEnvironment, eltadorViewdataManager, dispatcher, cadViews, dataValidator, logger, lightManagement)
@@ -114,7 +113,7 @@ namespace Eltador.ViewModels.ViewManagement
         public ViewItemEditViewModel(ViewItemViewModel view, IEnumerable<string> allViewNames,
                                      EltadorSettings.VisualSettingsManager visualSettingsManager, EltadorSettings.ISettingsDataProvider settingsDataProvider,
                                      IEltadorInstance eltadorInstance, IRendererCameraObserver rendererCameraObserver, IRendererSunAndLocationObserver rendererSunAndLocationObserver, 
-                                     IEltadorCameraProjectionState cameraProjectionState, ICameraSyncState cameraSyncState, Cad.ICadEnvironment cadEnvironment,
+                                     IEltadorCameraProjectionState cameraProjectionState, ICameraSyncState cameraSyncState, Eltador.Cad.ICadEnvironment cadEnvironment,
                                      IEltadorViewDataManager eltadorViewdataManager, IDispatcher dispatcher, ICadViews cadViews, IDataValidator dataValidator, ILogger logger,
                                      ILightManagement lightManagement
                                     )
@@ -183,7 +182,7 @@ namespace Eltador.ViewModels.ViewManagement
 
         private ViewItemEditViewModel(ICadDocument document, string name, EltadorSettings.VisualSettingsManager visualSettingsManager, EltadorSettings.ISettingsDataProvider settingsDataProvider,
                                       IEltadorInstance eltadorInstance, IRendererCameraObserver rendererCameraObserver, IRendererSunAndLocationObserver rendererSunAndLocationObserver, 
-                                      IEltadorCameraProjectionState cameraProjectionState, ICameraSyncState cameraSyncState, Cad.ICadEnvironment cadEnvironment, IEltadorViewDataManager eltadorViewdataManager, 
+                                      IEltadorCameraProjectionState cameraProjectionState, ICameraSyncState cameraSyncState, Eltador.Cad.ICadEnvironment cadEnvironment, IEltadorViewDataManager eltadorViewdataManager, 
                                       IDispatcher dispatcher, ICadViews cadViews, IDataValidator dataValidator, ILogger logger, ILightManagement lightManagement)
         {
             // When importing a Vectorworks Collection View, we ignore the camera and sun position,
@@ -1092,7 +1091,7 @@ namespace Eltador.ViewModels.ViewManagement
             if (_isUpdatingViewModelSunPosition)
                 return;
 
-            var sunPositionVector = new ExplicitSunPosition
+            var sunPositionVector = new Eltador.Cad.Views.ExplicitSunPosition
             {
                 Altitude = Calculator.DegreeToRadian(SunAltitude),
                 Azimuth = Calculator.DegreeToRadian(SunAzimuth)

@@ -1,7 +1,7 @@
 using Eltador.Cad.Documents;
 using Eltador.Cad.Views;
 using Eltador.EltadorSettings;
-using Eltador.RendererApi.EltadorAPI;
+using static Eltador.RendererApi.EltadorAPI;
 using Eltador.ViewModels.EltadorViews;
 
 namespace Eltador.ViewModels.ViewManagement

@@ -8,7 +8,7 @@ using Eltador.Cad.Views;
 using Eltador.Comparers;
 using Eltador.EltadorSettings.Localization;
 using Eltador.Renderer;
-using Eltador.RendererApi.EltadorAPI;
+using static Eltador.RendererApi.EltadorAPI;
 using Eltador.ViewModels.EltadorViews;
 
 namespace Eltador.ViewModels.ViewManagement

@@ -9,7 +9,6 @@ using Eltador.EltadorSettings.Setting;
 using Eltador.Helper;
 using Eltador.Integration;
 using Eltador.Renderer;
-using Eltador.Settings;
 using Eltador.ViewModels.EltadorViews;
 using Eltador.ViewModels.LightManagement;
 using Eltador.ViewModels.Renderer;
@@ -632,7 +631,7 @@ public class ViewManagementPanelViewModel : ObservableObject, IWeakSubscriptionL
             // A missing camera API or a non-Ok result aborts the whole update before any property
             // is set.
             if (!scope.TryGetCameraApi(out RendererApi.IEltadorCameraApi? cameraApi)
-                || cameraApi.GetCamera(ref p) != RendererApi.EltadorResult.Ok)
+                || cameraApi.GetCamera(out p) != RendererApi.EltadorResult.Ok)
             {
                 throw new InvalidOperationException("Cannot read camera data from Eltador.");
             }

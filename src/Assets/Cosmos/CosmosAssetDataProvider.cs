@@ -1,5 +1,4 @@
 using Autofac;
-using Chaos.Cosmos.Api;
 using Chaos.Cosmos.Client;
 using Eltador.Accounts.Services;
 using Eltador.Cad.Assets;
@@ -9,8 +8,6 @@ using Eltador.FileFormats.AssetFormat.Serialization;
 using Eltador.FileFormats.AssetFormat;
 using Eltador.FileSystem;
 using Eltador.IO;
-using Chaos.Logging;
-using GeoAPI.Geometries;
 using Newtonsoft.Json;
 using SkiaSharp;
 using System;
@@ -45,7 +42,7 @@ namespace Eltador.ViewModels.Assets.Cosmos
         private readonly IFileSystemProvider _fileSystemProvider;
         private readonly IZipArchiveExtractor _archiveExtractor;
         private readonly IChaosAccountManager _accountManager;
-        private readonly Logging.ILogger _logger;
+        private readonly ILogger _logger;
         private readonly ICosmosPackageStatusListener _packageStatusListener;
         private readonly SemaphoreSlim _packageDownloadSemaphore = new(1);
         private readonly ConcurrentDictionary<Guid, TaskCompletionSource<CosmosAssetPackageInfo>> _pendingPackageDownloads = new();
@@ -72,7 +69,7 @@ namespace Eltador.ViewModels.Assets.Cosmos
             IFileSystemProvider fileSystemProvider,
             IZipArchiveExtractor archiveExtractor,
             IApplicationDirectories applicationDirectories,
-            Eltador.Logging.ILogger logger,
+            ILogger logger,
             IChaosAccountManager accountManager,
             Eltador.FileSystem.IDeletionQueue deletionQueue)
         {
@@ -108,7 +105,7 @@ namespace Eltador.ViewModels.Assets.Cosmos
             }
             catch (Exception e)
             {
-                _logger.LogException(e, $"Error creating Cosmos Asset Cache directory '{CacheDirectoryPath}'", Logging.LogLevel.Error);
+                _logger.LogException(e, $"Error creating Cosmos Asset Cache directory '{CacheDirectoryPath}'", LogLevel.Error);
                 // Rethrown after logging: the provider cannot work without its cache directory, so
                 // construction fails instead of producing an instance whose extractions would fail
                 // later.
@@ -345,7 +342,7 @@ namespace Eltador.ViewModels.Assets.Cosmos
                 // value, for example 1000x333 at scale 0.4 gives 400x133.
                 var downSampledSize = new SKSizeI((int)(bitmap.Width * scale), (int)(bitmap.Height * scale));
 
-                var resizedBitmap = bitmap.Resize(downSampledSize, SKFilterQuality.High);
+                var resizedBitmap = bitmap.Resize(downSampledSize, new SKSamplingOptions(SKCubicResampler.Mitchell));
                 // The original is disposed once the resized copy exists, so only one full-size
                 // bitmap per asset stays alive.
                 bitmap.Dispose();
@@ -794,7 +791,7 @@ namespace Eltador.ViewModels.Assets.Cosmos
             }
             catch (Exception e)
             {
-                _logger.LogException(e, $"Failed to load asset package from cache: {packageCachePath}", Logging.LogLevel.Error);
+                _logger.LogException(e, $"Failed to load asset package from cache: {packageCachePath}", LogLevel.Error);
                 return false;
             }
         }

@@ -75,7 +75,7 @@ public class LocalAssetDefinitionQueryProvider : FileSystemAssetDefinitionQueryP
                     Count = definitionHeadsByCategoryId.Count()
                 };
             })
-            .ToList();
+            .ToList<QueryHitGroup>();
 
         // Keeps the selected category visible with a zero count even when no remaining asset
         // belongs to it.

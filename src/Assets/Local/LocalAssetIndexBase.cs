@@ -1,5 +1,4 @@
 using Autofac.Features.Indexed;
-using Eltador.Cad.Abstractions.Assets;
 using Eltador.Cad.Assets;
 using Eltador.FileSystem;
 using System;
@@ -10,7 +9,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using AssetType = Eltador.Cad.Assets.IAssetIndexedType<Eltador.Cad.Assets.AssetSourceType>;
 using System.IO;
 using Timer = System.Timers.Timer;
 
@@ -349,7 +347,7 @@ public abstract class LocalAssetIndexBase : IAssetIndex
                     // Complete directory / index has been rebuilt - all individual pending changes are now redundant
                     var pendingChanges = _pendingAssetChanges.Values;
                     _pendingAssetChanges.Clear();
-                    pendingChanges.ForEach(change => change.Timer.Dispose());
+                    pendingChanges.ToList().ForEach(change => change.Timer.Dispose());
                 }
             }
 

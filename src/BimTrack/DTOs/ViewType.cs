@@ -13,5 +13,7 @@ public enum ViewType
     /// </summary>
     None = 0,
     TwoD = 1,
-    ThreeD = 2
+    ThreeD = 2,
+    Perspectiveviewport = 3,
+    Orthographicviewport = 4
 }

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using Eltador.ViewModels.Collaboration.Abstraction;
 
 namespace Eltador.ViewModels.Collaboration.BimTrack;
 

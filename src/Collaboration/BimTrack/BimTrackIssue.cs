@@ -18,7 +18,7 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
     /// text attributes, a number of additional attributes as dedicated classes, as well as a
     /// collection of Viewport objects.
     /// </summary>
-    public class BimTrackIssue : CollaborationIssue, IBimTrackIssue, IArchivableCollaborationIssue
+    public partial class BimTrackIssue : CollaborationIssue, IBimTrackIssue, IArchivableCollaborationIssue
     {
         private string                   _group;
         private BimTrackIssuePriority    _priority;
@@ -100,7 +100,7 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
             : base(id, Guid.Empty, author.Email, creationDate, template)
         {
             Author = author;
-            Viewports = new ReadOnlyObservableCollection<BimTrackViewport>(ViewportsWriteable);
+            Viewports = new Eltador.Collections.ReadOnlyObservableCollection<BimTrackViewport>(ViewportsWriteable);
             // Subscription happens before the template copy, so filling the lists also raises
             // Touch and error notifications.
             SubscribeToCollectionEvents();
@@ -128,7 +128,7 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
             // Unlike the first constructor, a null author is rejected here with an explicit
             // exception.
             Author = author ?? throw new ArgumentNullException("author");
-            Viewports = new ReadOnlyObservableCollection<BimTrackViewport>(ViewportsWriteable);
+            Viewports = new Eltador.Collections.ReadOnlyObservableCollection<BimTrackViewport>(ViewportsWriteable);
             SubscribeToCollectionEvents();
             CopyFromInternal(template);
         }
@@ -142,11 +142,11 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
         /// <param name="author">The author of the issue</param>
         /// <param name="creationDate">Creation time of the issue</param>
         /// <param name="comments">The Comments of the issue</param>
-        protected BimTrackIssue(int id, Guid externalGuid, CollaborationUser author, DateTimeOffset creationDate, CollaborationIssueCommentCollection comments)
+        protected internal BimTrackIssue(int id, Guid externalGuid, CollaborationUser author, DateTimeOffset creationDate, CollaborationIssueCommentCollection comments)
             : base(id, externalGuid, author?.Email, creationDate, comments)
         {
             Author = author ?? throw new ArgumentNullException("author");
-            Viewports = new ReadOnlyObservableCollection<BimTrackViewport>(ViewportsWriteable);
+            Viewports = new Eltador.Collections.ReadOnlyObservableCollection<BimTrackViewport>(ViewportsWriteable);
             SubscribeToCollectionEvents();
         }
 

@@ -1,9 +1,11 @@
+using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using Eltador.Cad.Documents;
 using Eltador.ViewModels.BimTrack;
 using Eltador.ViewModels.BimTrack.DTOs;
 using SkiaSharp;
+using DTO = Eltador.ViewModels.BimTrack.DTOs;
 
 namespace Eltador.ViewModels.Collaboration.BimTrack;
 
@@ -91,7 +93,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
         _userTask = userTask.ContinueWith(t =>
             t.Status == TaskStatus.RanToCompletion ? _userCache.GetOrAdd(t.Result.User.Id, ConvertAndRecordUser(t.Result.User)) : CollaborationUser.Unkown);
         _userRoleTask = userTask.ContinueWith(t => t.Status == TaskStatus.RanToCompletion ? t.Result.Role : BimTrackUserRole.Reader);
-        _userTeamsTask = userTask.ContinueWith(t =>
+        _userTeamsTask = userTask.ContinueWith<IReadOnlyCollection<ProjectTeam>>(t =>
             t.Status == TaskStatus.RanToCompletion && t.Result.Teams != null ? t.Result.Teams : Array.Empty<ProjectTeam>());
     }
 
@@ -300,7 +302,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
             _issueTypeCache.Values, _issuePhaseCache.Values, _issueZoneCache.Values,
             _teamCache.Values);
 
-        void RecurseIssues(Task<DataPage<BimTrackIssue>> task, bool isArchived, CancellationTokenSource cts) {
+        void RecurseIssues(Task<DataPage<DTO.BimTrackIssue>> task, bool isArchived, CancellationTokenSource cts) {
             // A faulted page is logged and ends the chain for this scope, so issues from the pages
             // already loaded stay in the collection and no further pages are requested.
             if (task.Exception != null) {
@@ -486,7 +488,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
         return converted;
     }
 
-    private void RecordStatus(IEnumerable<BimTrackIssue> bimTrackIssues, DateTimeOffset requestTime) {
+    private void RecordStatus(IEnumerable<DTO.BimTrackIssue> bimTrackIssues, DateTimeOffset requestTime) {
         foreach (var bimTrackIssue in bimTrackIssues) {
             _serverStates[bimTrackIssue.Id] = new ServerState(bimTrackIssue.Id, requestTime);
         }
@@ -536,7 +538,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
     /// phases and zones, and converting and caching those not seen before.
     /// </summary>
     private class DeserializedBimTrackIssue : BimTrackIssue {
-        public DeserializedBimTrackIssue(BimTrackIssue dto, BimTrackIssuesProvider provider)
+        public DeserializedBimTrackIssue(DTO.BimTrackIssue dto, BimTrackIssuesProvider provider)
             : base(dto.Number, BimTrackToEltadorConverter.IdToGuid(dto.Id), provider.ConvertAndRecordUser(dto.Author),
                 dto.CreationDate, new CollaborationIssueCommentCollection(() => LoadCommentsAsync(provider, dto.Id))) {
             OriginalDto = dto;
@@ -759,7 +761,9 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
             throw new InvalidOperationException("Wrong type of issue.");
         }
 
-        issue.EnsureIssueIsValidated(args);
+        if (issue.GetAllErrors().Any()) {
+            throw new ArgumentException("Issue is not valid.", nameof(args));
+        }
 
         if (issue.IsNewIssue()) {
             // Readers cannot create issues; other roles can.
@@ -768,11 +772,11 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
             }
 
             // Create new issue.
-            var createResponse = await _apiClient.CreateIssueAsync(HubAndProjectId, issue.ToBimTrackUploadModel(), cancellationToken);
+            var createResponse = await _apiClient.CreateIssueAsync(HubAndProjectId, issue.ToIssueSummary(), cancellationToken);
 
             // The current user must be in the user cache by this point, or the indexer throws.
             var userId = (await _userTask).Id;
-            var serverIssue = new BimTrackIssue(createResponse.Number, createResponse.Id,
+            var serverIssue = new BimTrackIssue(createResponse.Number, BimTrackToEltadorConverter.IdToGuid(createResponse.Id),
                 _userCache[userId], default, new CollaborationIssueCommentCollection()) {
                 LastModified = createResponse.ModificationDate,
                 IsArchived = false
@@ -802,18 +806,19 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
 
             // The viewports are uploaded before the local edits are merged, so the server copy
             // gets the server-assigned viewport ids.
+            _serverStates[createResponse.Id] = new ServerState(createResponse.Id, createResponse.ModificationDate);
             await UpdateViewportsAsync(serverIssue, cancellationToken);
 
             serverIssue.Merge(issue);
-            serverIssue.Comments.Add(await _apiClient.CreateCommentAsync(HubAndProjectId, serverIssue.BimTrackId, args.Comment.TrimmedComment,
-                cancellationToken));
+            await PostCommentAsync(serverIssue, serverIssue.BimTrackId, args.Comment,
+                cancellationToken);
             return serverIssue;
         }
 
         // Existing issues must have been seen by LoadIssuesAsync; otherwise there is no server
         // state and the indexer throws.
         var serverState = _serverStates[issue.BimTrackId];
-        CollaborationIssueComment comment = default;
+        CollaborationIssueComment? comment = null;
         // A server timestamp different from the issue's means the issue changed elsewhere; the
         // newest copy is fetched and local edits are laid over it.
         if (serverState.LastUpdated != issue.LastModified) {
@@ -826,7 +831,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
 
             var updatedIssue = new DeserializedBimTrackIssue(updatedDto, this);
             updatedIssue.Merge(issue, BimTrackIssue.MergeBehaviour.OverrideWithTargetChanges);
-            updatedIssue.Comments.Add(comment = await _apiClient.CreateCommentAsync(HubAndProjectId, serverState.IssueId, args.Comment.TrimmedComment, cancellationToken));
+            comment = await PostCommentAsync(updatedIssue, serverState.IssueId, args.Comment, cancellationToken);
             issue = updatedIssue;
         }
 
@@ -836,11 +841,11 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
         // so the server never receives a changed creation date while the caller's value is kept.
         var creationDateBuffer = issue.CreationDate;
         issue.CreationDate = previousIssue.CreationDate;
-        await _apiClient.UpdateIssueAsync(HubAndProjectId, issue.ToBimTrackUploadModelWithoutCreationDate(), cancellationToken);
+        await _apiClient.UpdateIssueAsync(HubAndProjectId, issue.BimTrackId, issue.ToIssueSummaryUpdate(), cancellationToken);
         issue.CreationDate = creationDateBuffer;
         // The comment is posted only once: either during the conflict merge above or here.
         if (comment == null) {
-            issue.Comments.Add(comment = await _apiClient.CreateCommentAsync(HubAndProjectId, serverState.IssueId, args.Comment.TrimmedComment, cancellationToken));
+            comment = await PostCommentAsync(issue, serverState.IssueId, args.Comment, cancellationToken);
         }
 
         await UpdateViewportsAsync(issue, cancellationToken);
@@ -854,6 +859,21 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
         // Store new last modified time.
         issue.LastModified = serverState.LastUpdated;
         return issue;
+    }
+
+    /// <summary>
+    /// Posts a non-blank comment to the issue on the server and appends the server's copy to the
+    /// issue's comments; a blank comment is not posted and gives null.
+    /// </summary>
+    private async Task<CollaborationIssueComment?> PostCommentAsync(BimTrackIssue issue, int issueId, string text, CancellationToken cancellationToken) {
+        if (string.IsNullOrWhiteSpace(text)) {
+            return null;
+        }
+
+        var dto = await _apiClient.CreateIssueCommentAsync(HubAndProjectId, issueId, new IssueCommentInput { Comment = text.Trim() }, cancellationToken);
+        var comment = new CollaborationIssueComment(BimTrackToEltadorConverter.IdToGuid(dto.Id), dto.Author?.Email ?? issue.Author.Email, dto.CreationDate, dto.Comment);
+        await issue.Comments.AppendAsync(comment);
+        return comment;
     }
 
     private async Task UpdateViewportsAsync(BimTrackIssue issue, CancellationToken cancellationToken) {

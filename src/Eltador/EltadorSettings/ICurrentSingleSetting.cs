@@ -1,4 +1,3 @@
-using Eltador.Settings;
 using System.ComponentModel;
 
 namespace Eltador.EltadorSettings;

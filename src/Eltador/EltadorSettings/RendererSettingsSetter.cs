@@ -1,5 +1,4 @@
 using Eltador.RendererApi;
-using Eltador.Settings;
 
 namespace Eltador.EltadorSettings
 {

@@ -24,5 +24,13 @@ namespace Eltador.EltadorSettings
                 settings.IsLocked = false;
             }
         }
+
+        /// <summary>
+        /// Locks the setting at the value it shows now, or unlocks it.
+        /// </summary>
+        public static void SetLockedState<T>(this ICurrentSingleSetting<T> settings, bool isLocked)
+        {
+            settings.SetLockedState(isLocked, settings.ActiveValue);
+        }
     }
 }

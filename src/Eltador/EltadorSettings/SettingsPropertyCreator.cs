@@ -8,7 +8,7 @@ namespace Eltador.EltadorSettings
         /// Each call creates a new wrapper around the shared accessor from GetSetting. Several
         /// properties for the same type stay in sync through that accessor.
         /// </summary>
-        public static ICurrentSingleSetting<TValue> CreateProperty<TSetting, TValue>(ObservableSettingsData data)
+        public static ICurrentSingleSetting<TValue> CreateProperty<TSetting, TValue>(this ObservableSettingsData data)
           where TSetting : ISingleValueObject<TValue>, new()
         {
             return new SettingAwareProperty<TSetting, TValue>(data.GetSetting<TSetting>());

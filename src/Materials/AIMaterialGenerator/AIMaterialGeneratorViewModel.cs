@@ -87,6 +87,24 @@ public partial class AIMaterialGeneratorViewModel : ObservableObject
     }
 
     /// <summary>
+    /// A downloaded package is converted and handed on as a material import; a failed download is
+    /// reported through MaterialImportFailed.
+    /// </summary>
+    private void OnPackageStatusChanged(object? sender, CosmosPackageStatusChangeEventArgs eventArgs)
+    {
+        switch (eventArgs.Status)
+        {
+            case global::Content.V1Beta2.Package.Types.PackageAvailabilityStatus.Downloaded:
+                // Not awaited: HandleMaterialImportAsync reports its own failures.
+                _ = HandleMaterialImportAsync(new Guid(eventArgs.PackageId), eventArgs.RevisionNumber);
+                break;
+            case global::Content.V1Beta2.Package.Types.PackageAvailabilityStatus.Failed:
+                RaiseMaterialImportFailed();
+                break;
+        }
+    }
+
+    /// <summary>
     /// Every failure, including AIMaterialGeneratorException, is logged and reported through
     /// MaterialImportFailed, so it is never thrown to the caller.
     /// </summary>

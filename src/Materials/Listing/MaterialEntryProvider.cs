@@ -54,10 +54,10 @@ namespace Eltador.ViewModels.Materials.Listing
             // Import results other than Added and Replaced raise no notice.
             switch (e.ImportResult)
             {
-                case MaterialImportResult.Added:
+                case Eltador.Cad.Materials.MaterialImportResult.Added:
                     RaiseMaterialChangeEvent(e.Material, MaterialEntryChangeAction.Added);
                     break;
-                case MaterialImportResult.Replaced:
+                case Eltador.Cad.Materials.MaterialImportResult.Replaced:
                     RaiseMaterialChangeEvent(e.Material, MaterialEntryChangeAction.Replaced);
                     break;
             }

@@ -20,5 +20,10 @@ namespace Eltador.ViewModels.Materials.Listing
         }
 
         public event EventHandler<EntrySelectedEventArgs>? EntrySelected;
+
+        public void UpdateSelection(MaterialEntryId entryMaterialId)
+        {
+            EntrySelected?.Invoke(this, new EntrySelectedEventArgs(entryMaterialId));
+        }
     }
 }

@@ -10,6 +10,6 @@ namespace Eltador.ViewModels.Materials.Listing
     {
         public ICadMaterial? Material { get; set; }
 
-        public MaterialImportResult ImportResult { get; set; }
+        public Eltador.Cad.Materials.MaterialImportResult ImportResult { get; set; }
     }
 }

@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Eltador.Cad;
 using Eltador.Cad.Documents;
 using Eltador.Collections;
-using Eltador.FillItemSourceWorkaround;
-using Eltador.ViewModels.Materials.Listing.Persistence;
 
 namespace Eltador.ViewModels.Materials.Listing
 {
@@ -30,6 +28,91 @@ namespace Eltador.ViewModels.Materials.Listing
 
         public event EventHandler<MaterialEntry?>? MaterialEntrySelected;
         public Task LoadTask { get; }
+
+        public MaterialListViewModel(
+            IMaterialEntrySelectionHandler materialSelectionHandler,
+            ILogger logger,
+            IDispatcher dispatcher,
+            IMaterialEntryProvider materialEntryProvider,
+            ISelectedMaterialCache selectedMaterialCache,
+            RecentlyImportedMaterialCache recentlyImportedMaterialCache,
+            ICadDocument document)
+        {
+            _materialSelectionHandler = materialSelectionHandler;
+            _logger = logger;
+            _dispatcher = dispatcher;
+            _materialEntryProvider = materialEntryProvider;
+            _selectedMaterialCache = selectedMaterialCache;
+            _recentlyImportedMaterialCache = recentlyImportedMaterialCache;
+            _document = document;
+
+            _recentlyImportedMaterialCache.CacheChanged += RecentlyImportedMaterialCache_OnCacheChanged;
+            _materialEntryProvider.MaterialEntriesChanged += MaterialEntryProvider_OnMaterialEntriesChanged;
+            LoadTask = SetupMaterialEntriesAsync();
+        }
+
+        /// <summary>
+        /// Applies the provider's changes to the list on the dispatcher thread. Changes that arrive
+        /// before the list is loaded are left to the load.
+        /// </summary>
+        private void MaterialEntryProvider_OnMaterialEntriesChanged(object? sender, MaterialEntryChangeEventArgs e)
+        {
+            _dispatcher.Invoke(() =>
+            {
+                if (_internalEntryCollection is null)
+                {
+                    return;
+                }
+
+                var exists = TryGetEntryById(e.Id, out var entry);
+                switch (e.Action)
+                {
+                    case MaterialEntryChangeAction.Added:
+                    case MaterialEntryChangeAction.Replaced:
+                    case MaterialEntryChangeAction.ReplacedIcon:
+                        if (e.Entry is null)
+                        {
+                            return;
+                        }
+
+                        if (!exists)
+                        {
+                            if (e.Action == MaterialEntryChangeAction.ReplacedIcon)
+                            {
+                                return;
+                            }
+
+                            _internalEntryCollection.Add(e.Entry);
+                        }
+                        else if (DisplayValueChanged(entry!, e.Entry))
+                        {
+                            var wasImported = entry!.RecentlyImported;
+                            entry.UpdateWith(e.Entry);
+                            entry.RecentlyImported = wasImported;
+                        }
+
+                        _recentlyImportedMaterialCache.UpdateCache(e.Entry);
+                        UpdateImportedState();
+                        RaisePropertyChanged(nameof(HasMaterials));
+                        break;
+                    case MaterialEntryChangeAction.Removed:
+                        if (exists)
+                        {
+                            _internalEntryCollection.Remove(entry!);
+                            RaisePropertyChanged(nameof(HasMaterials));
+                            if (entry!.IsSelected)
+                            {
+                                SelectEntry(null);
+                            }
+                        }
+
+                        break;
+                    case MaterialEntryChangeAction.Selected:
+                        SelectEntryById(e.Id);
+                        break;
+                }
+            });
+        }
 
         public bool HasMaterials => _internalEntryCollection?.Any() == true;
 
@@ -145,6 +228,8 @@ namespace Eltador.ViewModels.Materials.Listing
 
         public void Dispose()
         {
+            _recentlyImportedMaterialCache.CacheChanged -= RecentlyImportedMaterialCache_OnCacheChanged;
+            _materialEntryProvider.MaterialEntriesChanged -= MaterialEntryProvider_OnMaterialEntriesChanged;
             GC.SuppressFinalize(this);
         }
     }

@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Input;
 using Eltador.Cad;
-using Eltador.Extensions;
-using Localization = Eltador.Localization.MaterialEditor;
 using SkiaSharp;
 
 namespace Eltador.ViewModels.Materials.Textures;
+using Localization = Eltador.Localization.MaterialEditor;
 
 /// <summary>
 /// A texture slot that can reuse the albedo slot's image and its placement (width, height,

@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 using SkiaSharp;
 using Eltador.Cad;
 using Eltador.Materials.Textures;
-using Localization = Eltador.Localization.MaterialEditor;
 
 namespace Eltador.ViewModels.Materials.Textures;
+using Localization = Eltador.Localization.MaterialEditor;
 
 /// <summary>
 /// The base color slot; other slots can be backed by its image.

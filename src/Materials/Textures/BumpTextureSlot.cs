@@ -2,13 +2,13 @@ using System.ComponentModel;
 using System.IO;
 using Eltador.EltadorSettings;
 using Eltador.FileSystem;
-using Localization = Eltador.Localization.MaterialEditor;
 using SkiaSharp;
 using Eltador.Cad;
 using Eltador.RendererApi;
 using Eltador.ViewModels.Renderer;
 
 namespace Eltador.ViewModels.Materials.Textures;
+using Localization = Eltador.Localization.MaterialEditor;
 
 /// <summary>
 /// A bump, normal or displacement slot; the type is detected from the image, and brightness is only

@@ -34,7 +34,7 @@ namespace Eltador.ViewModels.Materials.Textures
 			// Keeps aspect ratio: 670x335 into 335x335 uses scale 0.5 and gives 335x167.
 			double scale = Math.Min(scaleX, scaleY);
 			SKSizeI size = new SKSizeI((int)((double)source.Width * scale), (int)((double)source.Height * scale));
-			return source.Resize(size, SKFilterQuality.High);
+			return source.Resize(size, new SKSamplingOptions(SKCubicResampler.Mitchell));
 		}
 
 		public static SKBitmap ProcessImage(SKBitmap source, double brightness, bool isInverted)

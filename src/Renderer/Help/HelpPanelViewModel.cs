@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using Eltador.Cad;
-using Eltador.Cad.Base;
 using Eltador.Localization;
 using Eltador.ViewModels.RendererAssetLibrary;
 

@@ -5,10 +5,7 @@ using Autofac;
 using Eltador.BasicTypes;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Converter;
-using Setting = Eltador.EltadorSettings.Setting;
-using Eltador.FeatureFlags.Eltador;
 using Eltador.Integration;
-using Eltador.Integration.Cad;
 using Eltador.ViewModels.Renderer;
 
 #nullable enable

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Autofac;
-using Eltador.Common.Math;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Setting;
 using Eltador.Hmd;

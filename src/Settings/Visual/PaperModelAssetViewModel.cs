@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using Eltador.Integration.Cad;
 using SkiaSharp;
 
 #nullable enable

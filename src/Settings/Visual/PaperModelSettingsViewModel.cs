@@ -17,7 +17,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Setting = Eltador.EltadorSettings.Setting;
 
 /// <summary>
 /// Settings view model for paper model.

@@ -1,10 +1,7 @@
 using Autofac;
 using Eltador.BasicTypes;
-using Eltador.ClientServer.TransferModels.SettingsTransfer;
-using Eltador.Common;
 using Eltador.EltadorSettings;
 using Eltador.FeatureFlags;
-using Eltador.ViewModels.Settings.Tabs;
 using Newtonsoft.Json;
 using Eltador.ViewModels.Renderer;
 

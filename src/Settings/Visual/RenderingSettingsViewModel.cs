@@ -4,6 +4,7 @@ using Eltador.EltadorSettings;
 using Eltador.FeatureFlags;
 using Eltador.Hmd;
 using Eltador.RendererApi;
+using static Eltador.RendererApi.EltadorAPI;
 using Eltador.ViewModels.BuildingPerformance;
 using Eltador.ViewModels.Renderer;
 using Newtonsoft.Json;

@@ -1,5 +1,4 @@
 using Autofac;
-using Eltador.ClientServer.TransferModels.SettingsTransfer;
 using Eltador.EltadorSettings;
 using Newtonsoft.Json;
 using ReactiveUI;

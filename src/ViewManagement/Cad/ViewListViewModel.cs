@@ -11,13 +11,12 @@ using Eltador.Cad.Views;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Setting;
 using Eltador.Localization;
-using Eltador.ViewModels.ViewManagement.Cad.Modern;
 
 namespace Eltador.ViewModels.ViewManagement.Cad
 {
     /// <preliminary/>
     [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-    public sealed class ViewListViewModel : ObservableObject, Adapter.IWeakSubscriptionLifetime, IDisposable
+    public sealed class ViewListViewModel : ObservableObject, IWeakSubscriptionLifetime, IDisposable
     {
         private readonly ViewItemViewModelAggregator _viewsAggregator;
         private readonly IViewExportManager _viewExportManager;

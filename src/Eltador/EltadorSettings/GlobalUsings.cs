@@ -1,0 +1,2 @@
+// The settings catalogue is named as Setting.X throughout the project.
+global using Setting = Eltador.EltadorSettings.Setting;

@@ -1,0 +1,18 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using Eltador.Renderer;
+
+namespace Eltador.ViewModels.RendererAssetLibrary;
+
+/// <summary>
+/// Name and outline of the asset shown by a renderer instance.
+/// </summary>
+public interface IAssetPlacementDefinitionProvider
+{
+    event EventHandler<AssetPlacementDefinitionEventArgs>? AssetDefinitionLateLoaded;
+
+    Task<AssetPlacementDefinition> GetAssetDefinitionAsync(RendererInstanceId instanceId, CancellationToken cancellationToken = default);
+
+    bool IsPlaceholderGeometryUnavailable(RendererInstanceId entityId);
+}
