@@ -33,7 +33,7 @@ public static class AutoFacBuilderExtensions
     {
         // PublicOnly drops internal and nested private types; the CompilerGenerated filter drops
         // closure and iterator classes. Calling with no assemblies registers nothing.
-        return builder.RegisterAssemblyTypes(assemblies).PublicOnly().Where(t => t.GetCustomAttribute<CompilerGeneratedAttribute>() == null);
+        return Autofac.RegistrationExtensions.RegisterAssemblyTypes(builder, assemblies).PublicOnly().Where(t => t.GetCustomAttribute<CompilerGeneratedAttribute>() == null);
     }
 
     /// <summary>

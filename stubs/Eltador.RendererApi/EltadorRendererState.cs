@@ -3,7 +3,6 @@
 // annotations) so it can be read back, answers queries from that state, draws blank captures with SkiaSharp, and lets a
 // caller act as the user in the viewport (Simulate* methods).
 using System.Collections.Concurrent;
-using System.Text.Json;
 using Eltador.Renderer;
 using Eltador.RendererApi.DataModel;
 using GlmSharp;
@@ -737,27 +736,74 @@ public sealed class EltadorRendererState :
         return fallback;
     }
 
-    private sealed record VideoPathDocument(VideoPathParams Params, Keyframe[] Keyframes);
+    private const int VideoPathFormatVersion = 1;
 
-    private static readonly JsonSerializerOptions PathJson = new() { IncludeFields = true };
+    /// <summary>The path as bytes: version, path parameters, keyframe count, then each keyframe's fields.</summary>
+    private static byte[] WriteVideoPath(VideoPathParams parameters, IReadOnlyList<Keyframe> keyframes)
+    {
+        using var stream = new MemoryStream();
+        using (var w = new BinaryWriter(stream))
+        {
+            w.Write(VideoPathFormatVersion);
+            w.Write(parameters.totalDurationSeconds); w.Write(parameters.shakyCam); w.Write(parameters.easingInOut);
+            w.Write(keyframes.Count);
+            foreach (var k in keyframes)
+            {
+                w.Write(k.position.x); w.Write(k.position.y); w.Write(k.position.z);
+                w.Write(k.orientation.x); w.Write(k.orientation.y); w.Write(k.orientation.z); w.Write(k.orientation.w);
+                w.Write(k.hasTimestamp); w.Write(k.timestampSeconds);
+                w.Write(k.hasTimeOfDay); w.Write(k.timeOfDayHours);
+                w.Write(k.hasFieldOfView); w.Write(k.fieldOfView);
+                w.Write(k.hasFocalDistance); w.Write(k.focalDistance);
+            }
+        }
+        return stream.ToArray();
+    }
+
+    private static (VideoPathParams, List<Keyframe>) ReadVideoPath(byte[] bytes)
+    {
+        using var r = new BinaryReader(new MemoryStream(bytes));
+        if (r.ReadInt32() != VideoPathFormatVersion) throw new InvalidDataException("Unknown video path format.");
+        var parameters = new VideoPathParams { totalDurationSeconds = r.ReadSingle(), shakyCam = r.ReadBoolean(), easingInOut = r.ReadBoolean() };
+        int count = r.ReadInt32();
+        if (count < 0) throw new InvalidDataException("Invalid keyframe count.");
+        var keyframes = new List<Keyframe>(count);
+        for (int i = 0; i < count; i++)
+        {
+            var k = new Keyframe
+            {
+                position = new vec3(r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
+                orientation = new quat(r.ReadSingle(), r.ReadSingle(), r.ReadSingle(), r.ReadSingle()),
+            };
+            k.hasTimestamp = r.ReadBoolean(); k.timestampSeconds = r.ReadSingle();
+            k.hasTimeOfDay = r.ReadBoolean(); k.timeOfDayHours = r.ReadSingle();
+            k.hasFieldOfView = r.ReadBoolean(); k.fieldOfView = r.ReadSingle();
+            k.hasFocalDistance = r.ReadBoolean(); k.focalDistance = r.ReadSingle();
+            keyframes.Add(k);
+        }
+        return (parameters, keyframes);
+    }
 
     public EltadorResult SetVideopath(byte[] pathBytes)
     {
         lock (_gate)
         {
-            Keyframes.Clear();
-            EnteredKeyframeIndex = -1;
             if (pathBytes == null || pathBytes.Length == 0)
-                return EltadorResult.OK;
-            try
             {
-                var document = JsonSerializer.Deserialize<VideoPathDocument>(pathBytes, PathJson);
-                if (document == null) return EltadorResult.Error;
-                VideoPathParams = document.Params;
-                Keyframes.AddRange(document.Keyframes ?? []);
+                Keyframes.Clear();
+                EnteredKeyframeIndex = -1;
                 return EltadorResult.OK;
             }
-            catch (JsonException)
+            try
+            {
+                var (parameters, keyframes) = ReadVideoPath(pathBytes);
+                Keyframes.Clear();
+                EnteredKeyframeIndex = -1;
+                VideoPathParams = parameters;
+                Keyframes.AddRange(keyframes);
+                return EltadorResult.OK;
+            }
+            catch (Exception ex) when (ex is InvalidDataException or EndOfStreamException)
             {
                 return EltadorResult.Error;
             }
@@ -767,7 +813,7 @@ public sealed class EltadorRendererState :
     public EltadorResult GetVideopath(out byte[] pathBytes)
     {
         lock (_gate)
-            pathBytes = Keyframes.Count == 0 ? [] : JsonSerializer.SerializeToUtf8Bytes(new VideoPathDocument(VideoPathParams, [.. Keyframes]), PathJson);
+            pathBytes = Keyframes.Count == 0 ? [] : WriteVideoPath(VideoPathParams, Keyframes);
         return EltadorResult.OK;
     }
 
