@@ -31,10 +31,13 @@ public static class Bootstrapper
     public static void RegisterViewModelTypes(this ContainerBuilder builder)
     {
         // Scans this assembly and registers every concrete type under its interfaces and itself
-        // with the default instance-per-dependency lifetime. MaterialEntry is left out, and
+        // with the default instance-per-dependency lifetime. MaterialEntry is left out, the two
+        // types that only their own factory methods create are left out, and
         // RendererExportMaterialCreator is registered explicitly further down.
         builder.RegisterAssemblyTypes(typeof(Bootstrapper).Assembly)
             .Except<MaterialEntry>()
+            .Except<Uploads.FailedUploadMigrationViewModel>()
+            .Except<MaterialPreviewScene>()
             .Except<RendererExportMaterialCreator>()
             .AsImplementedInterfaces()
             .AsSelf();

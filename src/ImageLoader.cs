@@ -43,8 +43,9 @@ public class ImageLoader : IImageLoader
                 return false;
             }
 
+            // Skia gives null instead of throwing for data it can't decode.
             image = LoadImage(filepath);
-            return true;
+            return image != null;
         }
         catch (Exception ex)
         {

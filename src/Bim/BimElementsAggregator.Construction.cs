@@ -10,6 +10,8 @@ public sealed partial class BimElementsAggregator
         _logger = logger;
         BimElementsByCategory = new ReadOnlyObservableCollection<HierarchicalBimItemViewModel>(_bimElementsByCategory);
         _bimDataProvider.Cleared += OnBimDataCleared;
+        // The list is filled from the current data at once; later it follows each clear of the cache.
+        OnBimDataCleared(this, EventArgs.Empty);
     }
 
     /// <summary>

@@ -21,8 +21,8 @@ namespace Eltador.ViewModels.BimTrack;
 /// </summary>
 public class BimTrackApiClient : IBimTrackApiClient
     {
-        private const string BaseUrl = "https://api.bimtrackapp.co/";
-        private const string BcfBaseUrl = "https://bcfrestapi.bimtrackapp.co/bcf/";
+        private string BaseUrl => _settings.ApiBaseUrl;
+        private string BcfBaseUrl => _settings.BcfBaseUrl;
         private const int IssueRequestPageSize = 20;
         private static readonly HttpMethod PatchMethod = new HttpMethod("PATCH");
         private static readonly MediaTypeHeaderValue JpegMediaType = new MediaTypeHeaderValue("image/jpeg");
@@ -30,9 +30,11 @@ public class BimTrackApiClient : IBimTrackApiClient
         private readonly Eltador.Network.IHttpProvider _rawHttpProvider;
         private readonly ILogger _logger;
         private readonly JsonSerializer _serializer;
+        private readonly Eltador.ViewModels.Collaboration.BimTrackSettings _settings;
 
-        public BimTrackApiClient(BimTrackHttpProvider bimTrackHttpProvider, Eltador.Network.IHttpProvider rawHttpProvider, ILogger logger)
+        public BimTrackApiClient(BimTrackHttpProvider bimTrackHttpProvider, Eltador.Network.IHttpProvider rawHttpProvider, ILogger logger, Eltador.ViewModels.Collaboration.BimTrackSettings settings)
         {
+            _settings = settings;
             _httpProvider = bimTrackHttpProvider;
             _rawHttpProvider = rawHttpProvider;
             _logger = logger;

@@ -1,19 +1,19 @@
 namespace Eltador.ViewModels.BimTrack
 {
     /// <summary>
-    /// OAuth provider for the issue tracker. All endpoints, client credentials and the scope list
-    /// are fixed here and passed to the base class, which runs the login flow.
+    /// OAuth provider for the issue tracker. The endpoint paths (under the settings' sign-in address),
+    /// client credentials and the scope list are fixed here and passed to the base class, which runs the login flow.
     /// </summary>
     public class BimTrackOAuthProvider : Eltador.UserAccounts.OAuthProvider
     {
         private const string AuthorizeUri =
-            "https://auth.bimtrackapp.co/Account/Login";
+            "Account/Login";
 
         private const string AuthorizeQuery =
             "?ReturnUrl=/connect/authorize/callback";
 
         private const string TokenUriBase =
-            "https://auth.bimtrackapp.co/connect/token";
+            "connect/token";
 
         private const string AuthenticationTarget = "BimTrack";
 
@@ -33,13 +33,14 @@ namespace Eltador.ViewModels.BimTrack
         public BimTrackOAuthProvider(
             Eltador.Network.IHttpProvider httpProvider, 
             Eltador.UserAccounts.OAuthTokenCache oAuthTokenCache, 
-            ILogger logger) 
+            ILogger logger,
+            Eltador.ViewModels.Collaboration.BimTrackSettings settings) 
             : base(
                 httpProvider, 
                 oAuthTokenCache,
                 AuthenticationTarget,
-                AuthorizeUri,
-                TokenUriBase,
+                settings.AuthBaseUrl + AuthorizeUri,
+                settings.AuthBaseUrl + TokenUriBase,
                 ClientId,
                 ClientSecret,
                 Eltador.UserAccounts.OAuthProvider.GetLocalRedirectUri(),

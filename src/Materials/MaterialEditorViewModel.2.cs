@@ -530,6 +530,8 @@ public abstract class MaterialEditorViewModelBase : MaterialViewModelBase, IDisp
     public void Dispose()
     {
         Disposed = true;
+        // A send still pending would reach the renderer after Dispose.
+        _sendToEltadorDebouncer.Stop();
     }
 }
 

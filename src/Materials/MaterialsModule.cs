@@ -39,7 +39,12 @@ namespace Eltador.ViewModels.Materials {
 
             builder.RegisterType<ExchangeableMaterialExporter>().AsImplementedInterfaces();
             builder.RegisterType<ExportedMaterialConverter>();
-            builder.RegisterType<MaterialEntryProvider>().AsImplementedInterfaces();
+            // One provider and one importer per lifetime scope: they serve the scope's document,
+            // which a container-wide single instance could not take from a per-document scope, and
+            // the list and the editor of one scope share the provider's suspension and icon updates.
+            builder.RegisterType<MaterialEntryProvider>().AsImplementedInterfaces().InstancePerLifetimeScope();
+            builder.RegisterType<Eltador.ViewModels.Materials.ExchangeableImport.MaterialImporter>()
+                .As<Eltador.ViewModels.Materials.ExchangeableImport.IMaterialImporter>().AsSelf().InstancePerLifetimeScope();
             // Single instance so every list and editor routes selection through the same handler
             // state.
             builder.RegisterType<MaterialEntrySelectionHandler>()

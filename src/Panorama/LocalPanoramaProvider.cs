@@ -34,7 +34,7 @@ public sealed class LocalPanoramaProvider : ILocalPanoramaProvider
         return _fileSystemProvider.EnumerateFiles(Folder, "*" + FileExtension).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    /// <summary>Null when the file is missing or not a panorama.</summary>
+    /// <summary>Null when the file is not a panorama; a missing file throws <see cref="FileNotFoundException"/> (PanoramaProvider.ReplaceAsync relies on it).</summary>
     public Task<PanoramaData?> ReadPanoramaAsync(string panoramaFile) => Task.Run(() => Read(panoramaFile));
 
     public async Task<PanoramaData?> ReadPanoramaMetaDataAsync(string panoramaFile)
@@ -78,10 +78,21 @@ public sealed class LocalPanoramaProvider : ILocalPanoramaProvider
         }
     }
 
-    /// <summary>Stores a new panorama under a free name made of the project name and the time of creation.</summary>
+    /// <summary>
+    /// Stores a new panorama under a free name made of the project name and the time of creation; a captured image
+    /// gets its size and a thumbnail (<see cref="PanoramaUtils.CreateThumbnail"/>) here.
+    /// </summary>
     public string Add(PanoramaData panorama)
     {
         ArgumentNullException.ThrowIfNull(panorama);
+        if (panorama.ImageContent is { Length: > 0 } image)
+        {
+            var size = SkiaSharp.SKBitmap.DecodeBounds(image);
+            if (panorama.Width == 0 && panorama.Height == 0)
+                (panorama.Width, panorama.Height) = (size.Width, size.Height);
+            panorama.ThumbnailContent ??= PanoramaUtils.CreateThumbnail(image);
+        }
+
         string name = string.Concat((panorama.ProjectName ?? "Panorama").Where(c => !Path.GetInvalidFileNameChars().Contains(c)));
         if (string.IsNullOrWhiteSpace(name))
             name = "Panorama";
@@ -103,7 +114,7 @@ public sealed class LocalPanoramaProvider : ILocalPanoramaProvider
         try
         {
             if (!_fileSystemProvider.Exists(panoramaFile))
-                return null;
+                throw new FileNotFoundException("The panorama file does not exist.", panoramaFile);
             using var stream = _fileSystemProvider.OpenRead(panoramaFile);
             return Serializer.Deserialize(stream) as PanoramaData;
         }

@@ -134,7 +134,8 @@ public sealed class PanoramaProvider : IPanoramaProvider
         {
             try
             {
-                PanoramaData panoramaData = await _localPanoramaProvider.ReadPanoramaMetaDataAsync(panoramaFile).ConfigureAwait(false);
+                PanoramaData panoramaData = await _localPanoramaProvider.ReadPanoramaMetaDataAsync(panoramaFile).ConfigureAwait(false)
+                    ?? throw new InvalidDataException($"'{panoramaFile}' is not a panorama file.");
                 panoramas.Add(panoramaFile, panoramaData);
             }
             catch (Exception exc)

@@ -884,7 +884,7 @@ namespace Eltador.ViewModels.SiteContext
                 vec4 clampedColor = vec4.Clamp(color * 2, vec4.Zero, vec4.Ones);
                 placeholderInstance.AmbientR = clampedColor.r;
                 placeholderInstance.AmbientB = clampedColor.b;
-                placeholderInstance.AmbientG = clampedColor.r;
+                placeholderInstance.AmbientG = clampedColor.g;
                 placeholderInstance.AmbientA = 1;
                 
                 _placeholderInstanceParams.Add(new RendererInstanceId(modelId, instanceId, SceneEntityType.PlaceholderModel),

@@ -104,6 +104,9 @@ public sealed partial class FavoriteViewProvider : IFavoriteViewProvider, INotif
         _logger = logger;
 
         BindToEvents();
+        // The document already shown when this provider is created raises no change event, so its
+        // favourites are loaded here.
+        _ = LogFaultsAsync(OnRenderedDocumentChangedAsync(_activeDocumentObserver.Source));
     }
 
     private void BindToEvents()

@@ -37,19 +37,26 @@ namespace Eltador.BasicTypes
         PaperModel = 3,
         LightView = 4,
         ColorCoding = LightView,
+        // The names the legacy settings converter writes (RenderingStyleEnum migration).
+        NONE = Standard,
+        WHITE = WhiteModel,
+        POLYSTYROL = Polystyrol,
+        LIGHT_VIEW = LightView,
     }
 
     /// <summary>Resolution of the screenshot.</summary>
     public enum ScreenshotResolution
     {
         VIEWPORT_AS_BASE = 0,
-        Viewport = VIEWPORT_AS_BASE,
         SVGA = 1,
         HD = 2,
         FULL_HD = 3,
         QUAD_HD = 4,
         CUSTOM = 5,
         Custom = CUSTOM,
+        // The capture panel's name for the free size, which may follow the viewport's aspect ratio
+        // (Settings/Visual/CaptureSettingsViewModel: X editable, Y computed from X and the ratio).
+        Viewport = CUSTOM,
     }
 
     /// <summary>Resolution (edge length in pixels) of a panorama.</summary>

@@ -255,7 +255,8 @@ public class Scene : SceneItem, IAsyncDisposable
 
         RendererUpdateCount++;
         progress?.Report(1);
-        OnLogEvent(LogArea.Updates, $"{(full ? "Full" : "Delta")} renderer update: {items.Count} items", items);
+        if (IsLoggingEnabled)
+            OnLogEvent(LogArea.Updates, $"{(full ? "Full" : "Delta")} renderer update: {items.Count} items", items);
         if (errors.Count > 0)
             throw new AggregateException(errors);
         args.NotifySucceeded(new RendererUpdateResult(changes, changedObjects));

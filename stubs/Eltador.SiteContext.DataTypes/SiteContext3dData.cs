@@ -7,6 +7,7 @@ namespace Eltador.SiteContext.DataTypes;
 /// <summary>One triangle mesh: <see cref="TriangleIndices"/> index <see cref="Points"/> three by three.</summary>
 public sealed record SiteContextMesh
 {
+    [JsonProperty(ItemConverterType = typeof(GlmVectorJsonConverter))]
     public dvec3[] Points { get; init; } = [];
     public int[] TriangleIndices { get; init; } = [];
     public SiteContextMaterial Material { get; init; } = new SiteContextWallMaterial();
@@ -31,6 +32,7 @@ public sealed record SiteContextTerrainSegment : SiteContext3dData
 public sealed class ElevationData
 {
     /// <summary>Vertices in metres relative to the area centre: x east, y north, z up.</summary>
+    [JsonProperty(ItemConverterType = typeof(GlmVectorJsonConverter))]
     public dvec3[] Points { get; init; } = [];
     public int[] TriangleIndices { get; init; } = [];
 

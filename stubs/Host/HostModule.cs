@@ -14,6 +14,7 @@ using Eltador.Cad.Documents;
 using Eltador.Cad.EmbeddedData;
 using Eltador.Cad.Materials;
 using Eltador.Cad.RenderingSync;
+using Eltador.Cad.Sounds;
 using Eltador.Cad.Views;
 using Eltador.Configuration;
 using Eltador.EltadorSettings;
@@ -30,6 +31,7 @@ using Eltador.MaterialDeployment.Adapter;
 using Eltador.MaterialDeployment.Adapter.Clients;
 using Eltador.Materials.Library;
 using Eltador.Network;
+using Eltador.Panorama.Adapter;
 using Eltador.Progress;
 using Eltador.PromoCodes;
 using Eltador.Renderer;
@@ -47,7 +49,7 @@ using Eltador.ViewModels.Endpoints;
 using Eltador.ViewModels.Renderer;
 using Eltador.ViewModels.SiteContext;
 using Eltador.ViewModels.WorldTransfer;
-using Eltador.WebStandalone;
+using Eltador.WebServices;
 using Microsoft.Extensions.Logging;
 
 namespace Eltador.Host;
@@ -82,6 +84,11 @@ public sealed class HostModule : Autofac.Module
     public string DocumentsFolder => Path.Combine(RootFolder, "Documents");
     public string ServersFolder => Path.Combine(RootFolder, "Servers");
 
+    private const string NewSceneKey = "new scene";
+
+    /// <summary>The CAD program the stand-in names itself as (a real host, so host-specific jobs such as the first steps run).</summary>
+    public HostCad CadHost { get; init; } = HostCad.Revit;
+
     /// <summary>The product name the host shows in its window caption.</summary>
     public string ProductName { get; init; } = "Eltador";
 
@@ -105,6 +112,10 @@ public sealed class HostModule : Autofac.Module
         RegisterRenderer(builder);
         RegisterSignInAndLicence(builder);
         RegisterServers(builder);
+
+        // The host starts the asset manager with the container: it is the only subscriber of the placement
+        // controller's and the CAD's placement events, and nothing in the library resolves it.
+        builder.RegisterBuildCallback(scope => scope.Resolve<EltadorAssetManager>());
     }
 
     /// <summary>The host program's own services (UI shell, dispatcher, logging, settings).</summary>
@@ -176,6 +187,7 @@ public sealed class HostModule : Autofac.Module
         builder.Register(c => new HostRendererSunAndLocationObserver(c.Resolve<IEltadorInstance>(), RendererPollInterval))
             .AsSelf().As<IRendererSunAndLocationObserver>().SingleInstance();
         builder.RegisterType<HostRendererSettingsUpdater>().As<IRendererSettingsUpdater>().SingleInstance();
+        builder.RegisterType<HostViewExportManager>().As<Eltador.ViewModels.ViewManagement.IViewExportManager>().SingleInstance();
         builder.Register(c => new HostThumbnailCreator(c.Resolve<IEltadorInstance>(), c.Resolve<Eltador.Integration.IViewportContextProvider>()))
             .As<IThumbnailCreator>().SingleInstance();
         builder.Register(_ => new HostHorizonTexturesProvider(Path.Combine(ApplicationFolder, "Renderer")))
@@ -207,18 +219,14 @@ public sealed class HostModule : Autofac.Module
         builder.Register(c => new MaterialEnvironment(c.Resolve<IApplicationDirectories>())).AsSelf().SingleInstance();
     }
 
-    /// <summary>The CAD program (stubs' stand-ins): documents, views, materials, assets, custom objects, the live link.</summary>
-    private static void RegisterCad(ContainerBuilder builder)
+    /// <summary>The CAD program: the CAD stand-in's module, with its first document under Documents/, and what the host derives from it.</summary>
+    private void RegisterCad(ContainerBuilder builder)
     {
-        builder.RegisterType<CadDocuments>().AsSelf().As<ICadDocuments>().SingleInstance();
-        builder.Register(_ => new CadEnvironment()).As<ICadEnvironment>().SingleInstance();
-        builder.Register(_ => new CadConfiguration()).As<ICadConfiguration>().SingleInstance();
-        builder.RegisterType<CadCustomObjects>().As<ICadCustomObjects>().SingleInstance();
-        builder.RegisterType<CadEmbeddedData>().As<ICadEmbeddedData>().SingleInstance();
-        builder.Register(_ => new InMemoryCadMaterials()).As<ICadMaterials>().SingleInstance();
-        builder.RegisterType<CadViews>().As<ICadViews>().SingleInstance();
-        builder.RegisterType<CadRenderingSync>().AsSelf().As<ICadRenderingSync>().SingleInstance();
-        builder.RegisterType<CadAssets>().AsSelf().As<ICadAssets>().SingleInstance();
+        builder.RegisterModule(new CadStandInModule
+        {
+            HostCad = CadHost,
+            InitialDocumentPath = Path.Combine(DocumentsFolder, "Untitled.cad"),
+        });
         builder.Register<TryGetRenderingSession>(c =>
         {
             var sync = c.Resolve<CadRenderingSync>();
@@ -227,38 +235,38 @@ public sealed class HostModule : Autofac.Module
         builder.Register(c => new HostModelLocationDataProvider(c.Resolve<IGeocodingClient>())).As<IModelLocationDataProvider>().SingleInstance();
     }
 
-    /// <summary>The renderer (stubs' stand-in) and what the host keeps about it.</summary>
+    /// <summary>
+    /// The renderer (the renderer stand-in's module; the host starts it) and the host's one renderer window: its view
+    /// model is a single instance, and the scene it shows is "the current main scene" handed to everything that takes an
+    /// <see cref="EltadorScene"/> or a <c>Func&lt;EltadorScene&gt;</c>. New scenes are made only by <see cref="EltadorSceneFactory"/>.
+    /// </summary>
     private static void RegisterRenderer(ContainerBuilder builder)
     {
-        builder.Register(_ => new EltadorInstance()).AsSelf().As<IEltadorInstance>().SingleInstance();
-        builder.RegisterType<RendererActiveDocumentObserver>().AsSelf().As<IRendererActiveDocumentObserver>().SingleInstance();
-        builder.RegisterType<RendererSettings>().As<IRendererSettings>().SingleInstance();
-        builder.RegisterType<EltadorMaterialCollection>().As<IEltadorMaterialCollection>().SingleInstance();
-        builder.RegisterType<HmdState>().As<IHmdState>().SingleInstance();
+        builder.RegisterModule(new RendererStandInModule());
         builder.RegisterType<HostRendererProgressOverlay>().AsSelf().As<IRendererProgressOverlay>().SingleInstance();
-        builder.RegisterType<SmoothedMeshGenerator>().AsSelf().SingleInstance();
         builder.RegisterType<SiteContextState>().AsSelf().SingleInstance();
         builder.RegisterType<SiteContextModeState>().AsSelf().SingleInstance();
+
+        builder.RegisterType<RendererWindowViewModel>().AsSelf().SingleInstance();
+        builder.RegisterType<EltadorScene>().Keyed<EltadorScene>(NewSceneKey).ExternallyOwned();
+        builder.Register<EltadorSceneFactory>(c =>
+        {
+            var context = c.Resolve<IComponentContext>();
+            return (eltador, eltadorLoadTask, document) => context.ResolveKeyed<EltadorScene>(NewSceneKey,
+                new TypedParameter(typeof(IEltadorInstance), eltador),
+                new TypedParameter(typeof(Task), eltadorLoadTask),
+                new TypedParameter(typeof(ICadDocument), document));
+        }).SingleInstance();
+        builder.Register(c => c.Resolve<RendererWindowViewModel>().Scene
+                              ?? throw new InvalidOperationException("The renderer window shows no scene yet: start a rendering session on a document first."))
+            .As<EltadorScene>().ExternallyOwned();
     }
 
-    /// <summary>Sign-in and licence (stubs' stand-ins). The licence stand-ins always refuse.</summary>
+    /// <summary>Sign-in, licence (always refuses) and the upload, feedback and promo-code replacements: the services module of stubs, with its data under Servers/Services.</summary>
     private void RegisterSignInAndLicence(ContainerBuilder builder)
     {
-        builder.RegisterInstance(new SignInIdentity()).AsSelf();
-        builder.RegisterType<ChaosAccountManager>().As<IChaosAccountManager>().SingleInstance();
-        builder.RegisterType<RefusingChaosSessionManager>().As<IChaosSessionManager>().SingleInstance();
-        builder.RegisterType<AssemblyProductVersionReader>().As<IProductVersionReader>().SingleInstance();
-        builder.Register(_ => new ChaosEnvironments()).As<IChaosEnvironments>().SingleInstance();
-        builder.RegisterType<OAuthTokenCache>().AsSelf().SingleInstance();
-        builder.RegisterType<RefusingEltadorLicense>().As<IEltadorLicense>().SingleInstance();
-        builder.RegisterType<RefusingLicenseLogic>().As<ILicenseLogic>().SingleInstance();
-        builder.RegisterType<RefusingLicenseServerConnectionTester>().As<ILicenseServerConnectionTester>().SingleInstance();
-        builder.RegisterType<RefusingLicenseInformationProvider>().As<ILicenseInformationProvider>().SingleInstance();
-        builder.RegisterType<EmptyLicenseKeyStorageWrapper>().As<ILicenseKeyStorageWrapper>().SingleInstance();
-        builder.RegisterType<MachineFingerprintProvider>().As<IFingerprintProvider>().SingleInstance();
-        builder.Register(_ => new CgAuthInfoProvider()).As<ICgAuthInfoProvider>().SingleInstance();
-        builder.Register(_ => new FilePromoCodeStorage(Path.Combine(ConfigFolder, "PromoCodes.json"))).As<IPromoCodeStorage>().SingleInstance();
-        builder.RegisterType<RefusingAccessCodeClient>().As<IAccessCodeClient>().SingleInstance();
+        builder.RegisterInstance(new ServicesOptions { DataFolder = Path.Combine(ServersFolder, "Services") }).AsSelf();
+        builder.RegisterModule<ServicesModule>();
     }
 
     /// <summary>The local replacements of the remote services, each with its folder under Servers/.</summary>
@@ -283,8 +291,6 @@ public sealed class HostModule : Autofac.Module
         builder.RegisterModule<BuildingPerformanceModule>();
 
         builder.Register(_ => new LocalMaterialDeploymentClient(Server("Materials"))).As<IMaterialDeploymentClient>().SingleInstance();
-        builder.Register(_ => new FolderFeedbackClient(Server("Feedback"))).As<IFeedbackClient>().SingleInstance();
-        builder.Register(_ => new FolderWebStandaloneUploadClient(Server("WebStandalone"))).As<IWebStandaloneUploadClient>().SingleInstance();
 
         builder.Register(_ => new LocalGeocodingClient(DataFile("places.json"))).As<IGeocodingClient>().SingleInstance();
         builder.Register(_ => new LocalElevationProvider(DataFile("heights.json"))).As<IElevationProvider>().SingleInstance();

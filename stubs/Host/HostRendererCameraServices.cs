@@ -341,9 +341,18 @@ public sealed class HostViewportSnapshotProvider : IViewportSnapshotProvider
             throw new InvalidOperationException("The renderer's camera cannot be read (is it running?).");
         }
 
-        var sun = HostRendererAccess.TryGetDate(_eltador, out var date)
-            ? SunPositionConverter.FromTimeData(date)
-            : _sunSettingsUpdater.GetSentCadSunPosition();
+        CadSunPosition sun = _sunSettingsUpdater.GetSentCadSunPosition();
+        if (HostRendererAccess.TryGetDate(_eltador, out var date))
+        {
+            try
+            {
+                sun = SunPositionConverter.FromTimeData(date);
+            }
+            catch (ArgumentOutOfRangeException)
+            {
+                // The renderer has no sun of its own yet (no sun mode set): the sun last sent stands.
+            }
+        }
         return new ViewportSnapshot(document, CameraConverter.FromCameraParams(camera), sun);
     }
 }

@@ -222,7 +222,7 @@ public sealed class HostRayTracedArtificialLightsState : HostObservableState, IR
         }
         catch (Exception e)
         {
-            logger.LogWarning(e, "The graphics card could not be queried; ray-traced artificial lights stay off.");
+            logger.LogInformation("Ray-traced artificial lights stay off: {Reason}", e.Message);
             _isAvailable = false;
         }
 
@@ -251,7 +251,7 @@ public sealed class HostRayTracedSunShadowsState : HostObservableState, IRendere
         }
         catch (Exception e)
         {
-            logger.LogWarning(e, "The graphics card could not be queried; ray-traced sun shadows stay off.");
+            logger.LogInformation("Ray-traced sun shadows stay off: {Reason}", e.Message);
             _isAvailable = false;
         }
 

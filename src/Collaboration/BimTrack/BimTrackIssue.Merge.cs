@@ -32,7 +32,7 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
         public void Merge(BimTrackIssue other, MergeBehaviour behaviour = MergeBehaviour.FillMissingValues)
         {
             var lastModified = LastModified;
-            foreach (var property in WriteableProperties)
+            foreach (var property in MergedProperties)
             {
                 if (behaviour == MergeBehaviour.OverrideWithTargetChanges || property.GetValue(this) == null)
                 {
@@ -46,5 +46,15 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
             CopyConfidentiality(other);
             LastModified = lastModified;
         }
+
+        /// <summary>
+        /// The public settable properties of the base issue (title, description, state, image,
+        /// position, camera) and of this class, without the dates and the default viewport.
+        /// </summary>
+        private static IReadOnlyCollection<System.Reflection.PropertyInfo> MergedProperties { get; } = typeof(CollaborationIssue)
+            .GetProperties()
+            .Where(p => p.SetMethod?.IsPublic == true && p.Name is not (nameof(LastModified) or nameof(CreationDate)))
+            .Concat(WriteableProperties)
+            .ToArray();
     }
 }

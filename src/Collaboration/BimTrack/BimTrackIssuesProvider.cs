@@ -761,7 +761,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
             throw new InvalidOperationException("Wrong type of issue.");
         }
 
-        if (issue.GetAllErrors().Any()) {
+        if (issue.GetAllErrors().Any(r => !r.IsValid)) {
             throw new ArgumentException("Issue is not valid.", nameof(args));
         }
 
@@ -801,7 +801,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
             }
             foreach (var viewport in issue.Viewports)
             {
-                serverIssue.AddViewport(viewport);
+                serverIssue.AddViewport().CopyFrom(viewport);
             }
 
             // The viewports are uploaded before the local edits are merged, so the server copy

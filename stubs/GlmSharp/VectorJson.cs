@@ -1,0 +1,88 @@
+// Replacement for the third-party library GlmSharp (not served): how Newtonsoft.Json reads and writes the float vectors (as {"x":..,"y":..,"z":..} objects; arrays are read too).
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace GlmSharp
+{
+    [JsonConverter(typeof(FloatVectorJsonConverter))]
+    public partial struct vec2
+    {
+    }
+
+    [JsonConverter(typeof(FloatVectorJsonConverter))]
+    public partial struct vec3
+    {
+    }
+
+    [JsonConverter(typeof(FloatVectorJsonConverter))]
+    public partial struct vec4
+    {
+    }
+
+    /// <summary>
+    /// Writes vec2/vec3/vec4 as objects with the lower-case component names; reads such objects
+    /// (names in any case, missing components 0) or arrays of the components.
+    /// </summary>
+    public sealed class FloatVectorJsonConverter : JsonConverter
+    {
+        private static readonly string[] Names = { "x", "y", "z", "w" };
+
+        public override bool CanConvert(Type objectType)
+        {
+            var type = Nullable.GetUnderlyingType(objectType) ?? objectType;
+            return type == typeof(vec2) || type == typeof(vec3) || type == typeof(vec4);
+        }
+
+        private static int Dimension(Type type) => type == typeof(vec2) ? 2 : type == typeof(vec3) ? 3 : 4;
+
+        public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
+        {
+            if (value is null)
+            {
+                writer.WriteNull();
+                return;
+            }
+
+            var components = (IReadOnlyList<float>)value;
+            writer.WriteStartObject();
+            for (var i = 0; i < components.Count; i++)
+            {
+                writer.WritePropertyName(Names[i]);
+                writer.WriteValue(components[i]);
+            }
+            writer.WriteEndObject();
+        }
+
+        public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
+        {
+            var type = Nullable.GetUnderlyingType(objectType) ?? objectType;
+            var token = JToken.Load(reader);
+            if (token.Type == JTokenType.Null)
+            {
+                return type == objectType ? Activator.CreateInstance(type) : null;
+            }
+
+            var values = new float[Dimension(type)];
+            switch (token)
+            {
+                case JObject obj:
+                    for (var i = 0; i < values.Length; i++)
+                    {
+                        var component = obj.GetValue(Names[i], StringComparison.OrdinalIgnoreCase);
+                        values[i] = component is null || component.Type == JTokenType.Null ? 0f : component.Value<float>();
+                    }
+                    break;
+                case JArray array:
+                    for (var i = 0; i < values.Length && i < array.Count; i++)
+                    {
+                        values[i] = array[i].Value<float>();
+                    }
+                    break;
+                default:
+                    throw new JsonSerializationException($"Unexpected token {token.Type} for {type.Name}.");
+            }
+
+            return type == typeof(vec2) ? new vec2(values) : type == typeof(vec3) ? new vec3(values) : new vec4(values);
+        }
+    }
+}
