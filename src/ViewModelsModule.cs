@@ -190,7 +190,7 @@ namespace Eltador.ViewModels
       // are qualified by namespace to keep them apart.
       builder.RegisterType<GeneralSettings.PreferencesSettingsViewModel>();
       builder.RegisterType<GeneralSettings.RenderingSettingsViewModel>();
-      builder.RegisterType<ReplaceRpcSettingObserver>();
+      builder.RegisterType<ReplaceRpcSettingObserver>().SingleInstance();
       builder.RegisterType<RevitSettingsViewModel>();
 
       builder.RegisterType<LicenseAcceptanceViewModel>();

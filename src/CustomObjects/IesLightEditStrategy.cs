@@ -23,12 +23,17 @@ namespace Eltador.ViewModels.CustomObjects
 
         public IesLightEditStrategy(LightEditViewModel lightEditViewModel, Light light) : base(lightEditViewModel)
         {
-            // Only an IesLight fills these values; otherwise the path stays null and the intensity
-            // stays at default.
+            // An IesLight fills both values and a spot its intensity; otherwise the path stays null
+            // and the intensity stays at default.
             if (light is IesLight iesLight)
             {
                 IesProfileFullPath = iesLight.FilenameHint;
                 LuminousIntensity.ActiveValue = iesLight.LuminousIntensity;
+            }
+            else if (light is SpotLight spotLight)
+            {
+                // A spot keeps its intensity when an IES profile is loaded onto it.
+                LuminousIntensity.ActiveValue = spotLight.LuminousIntensity;
             }
         }
 

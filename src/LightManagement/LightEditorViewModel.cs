@@ -149,8 +149,8 @@ public sealed class LightEditorViewModel : ObservableObject, IDisposable
     {
         // Applies all properties inside one batch scope so the lights update together rather than
         // once per property.
-        using var scope = LightViewModel.GetBatchUpdateScope(_lights);
-        _properties.ForEach(p => p.Apply());
+        using (LightViewModel.GetBatchUpdateScope(_lights))
+            _properties.ForEach(p => p.Apply());
         // Clears the preview after saving, since the saved values now show directly.
         ShowPreview(false);
     }

@@ -104,8 +104,9 @@ public sealed class ScaledLightProperty : LightProperty<float>
 
         if (IsMultiEdit)
         {
-            // Each light is scaled from its current value, so applying again scales again.
-            Lights.ForEach(l => SetValue(l, GetScaledValue(l, GetValue(l)!)));
+            // Each light is scaled from its value when the edit began, as the preview is (ApplyTo): while the preview
+            // shows, the light's current value already holds the previewed, scaled value.
+            Lights.ForEach(l => SetValue(l, GetScaledValue(l, GetInitialValue(l))));
             RaisePropertyChanged(nameof(HasChanges));
         }
         else

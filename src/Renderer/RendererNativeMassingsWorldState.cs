@@ -120,6 +120,9 @@ namespace Eltador.ViewModels.Renderer
             // Weak handlers keep the renderer instance from holding this object alive.
             _instance.AddStartedWeakEventHandler(OnEltadorStarted, this);
             _instance.AddStoppedWeakEventHandler(OnEltadorStopped, this);
+            // Resolved while the renderer already runs, the started event has passed: set up as it would.
+            if (_instance.IsRunning)
+                OnEltadorStarted(_instance, EventArgs.Empty);
 
             var host = hostVersionReader.HostCad;
             if (host == HostCad.Revit || host == HostCad.SystemicREVIT || host == HostCad.VRED || host == HostCad.Inventor)

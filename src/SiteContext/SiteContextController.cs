@@ -228,7 +228,7 @@ public sealed class SiteContextController : ObservableObject, ISiteContextContro
             {
                 try
                 {
-                    _getScene().SiteContext.Clear();
+                    _getScene().SiteContext.LoadFromSceneDocument();
                 }
                 catch (Exception ex)
                 {

@@ -60,7 +60,7 @@ public sealed class UploadsMigrationDataProvider : IUploadsMigrationDataProvider
         }).ConfigureAwait(false);
         var standalones = await _webStandaloneProvider.GetAllAsync().ConfigureAwait(false);
 
-        var legacyPanoramas = panoramas.Where(p => p.Value.IsLegacyPanorama).ToList();
+        var legacyPanoramas = panoramas.Where(p => IsLegacy(p.Value)).ToList();
         var migrationData = new MigrationReadyUploadData
         {
             Panoramas = legacyPanoramas
@@ -108,11 +108,17 @@ public sealed class UploadsMigrationDataProvider : IUploadsMigrationDataProvider
     }
 
     /// <summary>
+    /// A panorama is legacy when it is flagged so or was uploaded the legacy way (it has a legacy
+    /// view link, see <see cref="MigrationPanoramaData.IsLegacyOnlinePanorama"/>).
+    /// </summary>
+    private static bool IsLegacy(PanoramaData? panorama) => panorama != null && (panorama.IsLegacyPanorama || panorama.ViewLink != null);
+
+    /// <summary>
     /// A legacy panorama needs migration; if it also has an account copy, the two conflict.
     /// </summary>
     public (bool AreMigrationPreviewsRequired, bool AreMigrationAssetsRequired) CheckMigrationRequired(PanoramaData panorama)
     {
-        var isLegacy = panorama?.IsLegacyPanorama == true;
+        var isLegacy = IsLegacy(panorama);
         return (isLegacy, isLegacy && panorama!.AccountPanoramaGuid != Guid.Empty);
     }
 

@@ -221,6 +221,10 @@ public class ViewManagementPanelViewModel : ObservableObject, IWeakSubscriptionL
     private void UpdateViewsByDocument()
     {
         ViewsByDocument = _viewsAggregator.ViewsByDocument ?? Array.Empty<DocumentViewsGroup>();
+        // The lists are rebuilt when the renderer shows another document, so the values read from it follow here.
+        RaisePropertyChanged(nameof(ActiveDocumentName));
+        RaisePropertyChanged(nameof(CanCreateViewInActiveDocument));
+        RaisePropertyChanged(nameof(CanAccessViewStorage));
 
         if (_viewsAggregator.ViewsByDocument != null)
         {

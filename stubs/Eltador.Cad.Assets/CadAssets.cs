@@ -20,7 +20,11 @@ public class CadAssets : ICadAssets
     {
         _documents = documents;
         _renderingSync = renderingSync;
-        PlacementStrategies = [new PlacementStrategy(this, "Origin", "At the origin", dmat4.Identity)];
+        PlacementStrategies =
+        [
+            new PlacementStrategy(this, "Origin", "At the origin", dmat4.Identity),
+            new PlacementStrategy(this, "FirstFloor", "On the first floor (3 m up)", dmat4.Translate(0, 0, 3)),
+        ];
     }
 
     public event EventHandler<AssetPlacedEventArgs>? AssetPlaced;

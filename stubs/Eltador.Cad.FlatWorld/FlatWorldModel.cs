@@ -104,7 +104,8 @@ public sealed class FlatWorldDelta
         return new FlatWorldDelta(
             new FlatWorldSnapshot(Changed(from.Instances, to.Instances), Changed(from.Contents, to.Contents), Changed(from.Materials, to.Materials)),
             from.Contents.Keys.Where(k => !to.Contents.ContainsKey(k)),
-            from.Instances.Keys.Where(k => !to.Instances.ContainsKey(k)),
+            // A changed instance is removed and added again under the same id (as the host reports it).
+            from.Instances.Where(kv => !to.Instances.TryGetValue(kv.Key, out var now) || !Equals(kv.Value, now)).Select(kv => kv.Key),
             from.Materials.Keys.Where(k => !to.Materials.ContainsKey(k)));
     }
 

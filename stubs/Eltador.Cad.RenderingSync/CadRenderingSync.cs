@@ -256,12 +256,25 @@ public sealed class CadRenderingSession : ICadRenderingSession
         return Task.FromResult(Document is { } document ? _owner.GetBimElements(document) : Array.Empty<IBimElement>());
     }
 
+    /// <summary>
+    /// The materials shown in the renderer in place of the CAD's own (last one per CAD material);
+    /// the CAD materials themselves are left unchanged.
+    /// </summary>
+    public IReadOnlyDictionary<ICadMaterial, Material> OverwrittenMaterials
+    {
+        get { lock (_overwrittenMaterials) return new Dictionary<ICadMaterial, Material>(_overwrittenMaterials, ReferenceEqualityComparer.Instance); }
+    }
+
+    private readonly Dictionary<ICadMaterial, Material> _overwrittenMaterials = new(ReferenceEqualityComparer.Instance);
+
     public Task OverwriteMaterialAsync(ICadMaterial target, Material material)
     {
         ArgumentNullException.ThrowIfNull(target);
         ArgumentNullException.ThrowIfNull(material);
         ThrowIfDisposed();
-        return target.WriteAsync(material);
+        lock (_overwrittenMaterials)
+            _overwrittenMaterials[target] = material;
+        return Task.CompletedTask;
     }
 
     public void Dispose()

@@ -22,13 +22,14 @@ public sealed class SiteContextBuilder
     {
     }
 
-    public SiteContextBuilder(ElevationData elevation, BoundingBox boundingBox, IEnumerable<SiteContextStreetData> streets, IEnumerable<SiteContextMetaDataKey> hiddenStreets)
+    /// <param name="visibleStreets">The streets that were visible when the terrain was last stored (the caller passes every street minus the hidden ones).</param>
+    public SiteContextBuilder(ElevationData elevation, BoundingBox boundingBox, IEnumerable<SiteContextStreetData> streets, IEnumerable<SiteContextMetaDataKey> visibleStreets)
     {
         _elevation = elevation;
         _boundingBox = boundingBox;
         _streets = streets.ToList();
         // The terrain as it was last stored: fitted to the streets that were visible then.
-        var visible = _streets.Select(s => new SiteContextMetaDataKey(s.MetaData.Id, SiteContextMetaDataType.Street)).Except(hiddenStreets).ToArray();
+        SiteContextMetaDataKey[] visible = visibleStreets.ToArray();
         foreach (SiteContextTerrainSegment segment in BuildTerrain(visible))
         {
             _lastTerrain[segment.ElevationTriangleIndex] = segment;

@@ -67,6 +67,13 @@ public sealed class HostDispatcher : IDispatcher, IDisposable
     {
         ArgumentNullException.ThrowIfNull(func);
         var completion = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+        if (Volatile.Read(ref _disposed) != 0)
+        {
+            // The host's UI thread has shut down: work that arrives later is not run.
+            completion.SetCanceled();
+            return completion.Task;
+        }
+
         Enqueue(_ =>
         {
             try
@@ -109,10 +116,18 @@ public sealed class HostDispatcher : IDispatcher, IDisposable
     {
         if (Volatile.Read(ref _disposed) != 0)
         {
-            throw new ObjectDisposedException(nameof(HostDispatcher));
+            // The host's UI thread has shut down: work that arrives later is not run.
+            return;
         }
 
-        _queue.Add((callback, state));
+        try
+        {
+            _queue.Add((callback, state));
+        }
+        catch (InvalidOperationException)
+        {
+            // Shut down between the check and the add.
+        }
     }
 
     private void Run()

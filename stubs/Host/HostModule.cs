@@ -1,4 +1,6 @@
 // Stand-in for the renderer's host program: its Autofac module, which registers the host's stand-ins and every stand-in and replacement of stubs/ (CAD, renderer, sign-in, licence, servers), with their folders under one root folder.
+using Eltador.ViewModels.Collaboration;
+using BimTrackReplacementServer = Eltador.BimTrackServer.BimTrackServer;
 using System.Globalization;
 using Autofac;
 using Chaos.Cosmos.Client;
@@ -233,6 +235,12 @@ public sealed class HostModule : Autofac.Module
             return () => sync.CurrentSession;
         }).SingleInstance();
         builder.Register(c => new HostModelLocationDataProvider(c.Resolve<IGeocodingClient>())).As<IModelLocationDataProvider>().SingleInstance();
+        // The document the material editor and library work on: the one MaterialEditorDocumentProvider chooses (the
+        // viewport's, else the active one). A lifetime scope that registers its own document (one editor window per
+        // document) overrides it.
+        builder.Register(c => c.Resolve<Eltador.ViewModels.Materials.MaterialEditorDocumentProvider>().Document
+                              ?? throw new InvalidOperationException("No document is open for the material editor."))
+            .As<ICadDocument>().ExternallyOwned();
     }
 
     /// <summary>
@@ -267,6 +275,16 @@ public sealed class HostModule : Autofac.Module
     {
         builder.RegisterInstance(new ServicesOptions { DataFolder = Path.Combine(ServersFolder, "Services") }).AsSelf();
         builder.RegisterModule<ServicesModule>();
+
+        // BIM Track: the client's addresses point at the local replacement server (started when first needed).
+        builder.RegisterType<BimTrackReplacementServer>().AsSelf().SingleInstance();
+        builder.RegisterType<BimTrackSettings>().AsSelf().SingleInstance().OnActivated(e =>
+        {
+            Uri server = e.Context.Resolve<BimTrackReplacementServer>().Address;
+            e.Instance.ApiBaseUrl = server.ToString();
+            e.Instance.BcfBaseUrl = new Uri(server, "bcf/").ToString();
+            e.Instance.AuthBaseUrl = server.ToString();
+        });
     }
 
     /// <summary>The local replacements of the remote services, each with its folder under Servers/.</summary>

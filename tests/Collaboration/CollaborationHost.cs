@@ -1,0 +1,120 @@
+using Autofac;
+using Eltador.BimTrackServer;
+using Eltador.Cad.Documents;
+using Eltador.Host;
+using Eltador.ViewModels.BimTrack;
+using Eltador.ViewModels.Collaboration;
+using Xunit;
+
+namespace Eltador.ViewModels.Tests.Collaboration;
+
+/// <summary>
+/// The example host's container over a fresh root folder, with the BIM Track client pointed at a
+/// local BIM Track server that the test starts: Jane Doe (Admin) and Rob Reader are members of
+/// one project "Tower" in the hub "Acme".
+/// </summary>
+public sealed class CollaborationHost : IDisposable
+{
+    public const string JaneEmail = "jane@example.com";
+    public const string RobEmail = "rob@example.com";
+
+    private IContainer? _container;
+
+    public CollaborationHost()
+    {
+        RootFolder = Path.Combine(Path.GetTempPath(), "EltadorCollabTests", Guid.NewGuid().ToString("N"));
+        Server = new BimTrackServer.BimTrackServer();
+        JaneId = Server.AddUser("Jane", "Doe", JaneEmail);
+        RobId = Server.AddUser("Rob", "Reader", RobEmail);
+        HubId = Server.AddHub("Acme");
+        ProjectIdValue = Server.AddProject(HubId, "Tower");
+        Server.AddMember(HubId, ProjectIdValue, JaneId, BimTrackServerRole.Admin);
+        Server.AddMember(HubId, ProjectIdValue, RobId, BimTrackServerRole.Reader);
+        Server.SignInAs(JaneEmail);
+    }
+
+    public string RootFolder { get; }
+    public BimTrackServer.BimTrackServer Server { get; }
+    public int JaneId { get; }
+    public int RobId { get; }
+    public string HubId { get; }
+    public int ProjectIdValue { get; }
+    public BimTrackProjectId Project => new(HubId, ProjectIdValue);
+
+    /// <summary>Built on first use; the BIM Track addresses are set before anything BIM Track is resolved.</summary>
+    public IContainer Container
+    {
+        get
+        {
+            if (_container == null)
+            {
+                _container = ExampleHost.CreateContainer(RootFolder);
+                var settings = _container.Resolve<BimTrackSettings>();
+                settings.ApiBaseUrl = Server.Address.ToString();
+                settings.BcfBaseUrl = new Uri(Server.Address, "bcf/").ToString();
+                settings.AuthBaseUrl = Server.Address.ToString();
+            }
+
+            return _container;
+        }
+    }
+
+    public T Resolve<T>() where T : notnull => Container.Resolve<T>();
+
+    public HostDispatcher Dispatcher => Resolve<HostDispatcher>();
+
+    /// <summary>Opens a document in the CAD stand-in (unless it is open) and makes it the active one, as the CAD user does.</summary>
+    public async Task<ICadDocument> OpenDocumentAsync(string name = "House.dwg")
+    {
+        var documents = Resolve<CadDocuments>();
+        var path = Path.Combine(RootFolder, "Documents", name);
+        var document = documents.GetAllDocuments().OfType<CadDocument>().FirstOrDefault(d => d.Filepath == path)
+                       ?? await documents.OpenAsync(path);
+        await documents.ActivateAsync(document);
+        return document;
+    }
+
+    /// <summary>Starts the renderer stand-in with its camera at <paramref name="position"/> (identity orientation).</summary>
+    public void StartRenderer(GlmSharp.vec3 position)
+    {
+        var instance = Resolve<Eltador.RendererApi.EltadorInstance>();
+        instance.Start();
+        using var scope = instance.BeginApiScope();
+        Assert.True(scope.TryGetCameraApi(out var camera));
+        var parameters = new Eltador.RendererApi.EltadorAPI.CameraParams { Position = position, Orientation = GlmSharp.quat.Identity };
+        Assert.Equal(Eltador.RendererApi.EltadorResult.OK, camera.SetCamera(in parameters));
+    }
+
+    /// <summary>Signs in to BIM Track through the client's own OAuth provider.</summary>
+    public Task SignInAsync() => Resolve<BimTrackOAuthProvider>().LoginAsync();
+
+    public static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end)
+            {
+                throw new TimeoutException("Condition not reached.");
+            }
+
+            await Task.Delay(10);
+        }
+    }
+
+    public void Dispose()
+    {
+        _container?.Dispose();
+        Server.Dispose();
+        try
+        {
+            Directory.Delete(RootFolder, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+        catch (UnauthorizedAccessException)
+        {
+        }
+    }
+}

@@ -1,0 +1,127 @@
+using System.Collections.Immutable;
+using Eltador.Cad.EmbeddedData;
+using Eltador.Cad.ExportedWorld;
+using Eltador.Cad.FlatWorld;
+using Eltador.Cad.RenderingSync;
+using Eltador.Host;
+using Eltador.ViewModels.LightManagement;
+using GlmSharp;
+using Xunit;
+
+namespace Eltador.ViewModels.Tests.Render;
+
+public sealed class LightPanelTests : IDisposable
+{
+    private readonly RenderHost _host = new();
+
+    public void Dispose() => _host.Dispose();
+
+    /// <summary>A document with a spot light and a point light, shown in the renderer.</summary>
+    private async Task<EltadorScene> StartWithTwoLightsAsync()
+    {
+        var document = await _host.OpenAsync();
+        var contents = ImmutableDictionary<FlatWorldContentId, ExportedModelContent>.Empty
+            .Add(new FlatWorldContentId(1), new ExportedSpotLight { Intensity = 100, BeamAngle = Math.PI / 4 })
+            .Add(new FlatWorldContentId(2), new ExportedPointLight { Intensity = 200, LightSourceRadius = 0.1 });
+        var instances = ImmutableDictionary<FlatWorldContentInstanceId, FlatWorldContentInstance>.Empty
+            .Add(new FlatWorldContentInstanceId(11), new FlatWorldContentInstance { Content = new FlatWorldContentId(1), PersistentId = ["spot"] })
+            .Add(new FlatWorldContentInstanceId(12), new FlatWorldContentInstance { Content = new FlatWorldContentId(2), PersistentId = ["point"] });
+        await _host.Resolve<CadRenderingSync>().SetWorldAsync(document,
+            new FlatWorldSnapshot(instances, contents, ImmutableDictionary<FlatWorldMaterialId, WorldGraphMaterial>.Empty));
+        var window = await _host.StartSessionAsync();
+        return window.Scene!;
+    }
+
+    private Task<LightManagementViewModel> OpenPanelAsync() =>
+        _host.Resolve<HostDispatcher>().InvokeAsync(() => _host.Resolve<LightManagementViewModel>());
+
+    [Fact]
+    public async Task ListsTheSceneLightsFiltersThemAndSelectsThemInTheScene()
+    {
+        var scene = await StartWithTwoLightsAsync();
+        var panel = await OpenPanelAsync();
+        await RenderHost.WaitUntilAsync(() => panel.Lights.Count == 2, "two lights listed");
+
+        Assert.Equal(panel.Lights.Select(l => l.Name).OrderBy(n => n), panel.Lights.Select(l => l.Name));
+
+        await _host.Resolve<HostDispatcher>().InvokeAsync(() => panel.SearchText = "spot");
+        await RenderHost.WaitUntilAsync(() => panel.Lights.Count == 1, "one light after the search");
+        Assert.Contains("Spot", panel.Lights[0].Name, StringComparison.OrdinalIgnoreCase);
+
+        await _host.Resolve<HostDispatcher>().InvokeAsync(() => panel.SearchText = "");
+        await RenderHost.WaitUntilAsync(() => panel.Lights.Count == 2, "both lights again");
+        await _host.Resolve<HostDispatcher>().InvokeAsync(() => panel.SelectAll = true);
+
+        Assert.True(panel.SelectAll);
+        Assert.All(scene.CadWorld.LightItems, l => Assert.True(l.IsSelected));
+    }
+
+    [Fact]
+    public async Task DropsTheUnsavedFirstPresetWhenThePanelCloses()
+    {
+        await StartWithTwoLightsAsync();
+        var lights = _host.Resolve<ILightManagement>();
+        var panel = await OpenPanelAsync();
+        await lights.AddPresetAsync("Day");
+        Assert.True(panel.HasTemporaryPreset);
+
+        await _host.Resolve<HostDispatcher>().InvokeAsync(panel.Dispose);
+
+        Assert.Empty(lights.Presets);
+    }
+
+    [Fact]
+    public async Task RefusesToRenameAPresetToAnotherPresetsName()
+    {
+        await StartWithTwoLightsAsync();
+        var lights = _host.Resolve<ILightManagement>();
+        await lights.AddPresetAsync("Day");
+        await lights.AddPresetAsync("Night");
+        var panel = await OpenPanelAsync();
+        await RenderHost.WaitUntilAsync(() => panel.Presets.Count == 2, "two presets listed");
+        var night = panel.Presets.Single(p => p.Name == "Night");
+
+        await _host.Resolve<HostDispatcher>().InvokeAsync(() =>
+        {
+            night.EditCommand.Execute(null);
+            night.Name = " day ";
+        });
+
+        Assert.False(night.IsUniqueName);
+        Assert.False(night.SaveCommand.CanExecute(null));
+    }
+
+    [Fact]
+    public async Task ScalesTheIntensityOfSeveralLightsPreviewsItAndSavesThemInOneOverride()
+    {
+        await StartWithTwoLightsAsync();
+        var lights = _host.Resolve<ILightManagement>();
+        var day = await lights.AddPresetAsync("Day");
+        lights.ApplyPreset(day.Id);
+        var panel = await OpenPanelAsync();
+        await RenderHost.WaitUntilAsync(() => panel.Lights.Count == 2, "two lights listed");
+        var spot = panel.Lights.Single(l => l.PersistentId.Equals(new CadPersistentId(["spot"])));
+        var point = panel.Lights.Single(l => l.PersistentId.Equals(new CadPersistentId(["point"])));
+        var writes = 0;
+        _host.Resolve<ICadEmbeddedData>().LightPresets.DataObjectsModified += (_, _) => Interlocked.Increment(ref writes);
+        var ui = _host.Resolve<HostDispatcher>();
+        var editor = await ui.InvokeAsync(() => new LightEditorViewModel(lights, spot, point));
+
+        await ui.InvokeAsync(() => editor.Intensity.ScalingStep = 5);
+
+        Assert.True(editor.HasChanges);
+        await RenderHost.WaitUntilAsync(() => lights.TryGetOverride(spot.PersistentId, out _), "the preview");
+        Assert.True(lights.TryGetOverride(spot.PersistentId, out var spotPreview));
+        Assert.True(lights.TryGetOverride(point.PersistentId, out var pointPreview));
+        Assert.Equal(100 + (1_000_000 - 100) * 0.2, spotPreview.Properties.Intensity!.Value, 0);
+        Assert.Equal(200 + (1_000_000 - 200) * 0.2, pointPreview.Properties.Intensity!.Value, 0);
+
+        await ui.InvokeAsync(editor.Save);
+        await RenderHost.WaitUntilAsync(() => writes > 0, "the saved override");
+
+        Assert.Equal(1, writes);
+        Assert.True(lights.TryGetFullPreset(day.Id, out var stored));
+        Assert.Equal(100 + (1_000_000 - 100) * 0.2, stored.Lights[spot.PersistentId].Properties.Intensity!.Value, 0);
+        Assert.Equal(200 + (1_000_000 - 200) * 0.2, stored.Lights[point.PersistentId].Properties.Intensity!.Value, 0);
+    }
+}
