@@ -32,9 +32,8 @@ public static class AutoFacBuilderExtensions
     public static IRegistrationBuilder<object, ScanningActivatorData, DynamicRegistrationStyle> RegisterAssemblyTypes(this ContainerBuilder builder, params Assembly[] assemblies)
     {
         // PublicOnly drops internal and nested private types; the CompilerGenerated filter drops
-        // closure and iterator classes; types with no public constructor (built by their own
-        // factory methods) can't be created by the container. Calling with no assemblies registers nothing.
-        return Autofac.RegistrationExtensions.RegisterAssemblyTypes(builder, assemblies).PublicOnly().Where(t => t.GetCustomAttribute<CompilerGeneratedAttribute>() == null && t.GetConstructors().Length > 0);
+        // closure and iterator classes. Calling with no assemblies registers nothing.
+        return Autofac.RegistrationExtensions.RegisterAssemblyTypes(builder, assemblies).PublicOnly().Where(t => t.GetCustomAttribute<CompilerGeneratedAttribute>() == null);
     }
 
     /// <summary>

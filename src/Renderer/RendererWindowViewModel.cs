@@ -381,7 +381,9 @@ public class RendererWindowViewModel : ObservableObject
             if (sceneChanged)
             {
                 // Subscribed only for a new scene, so a reused scene never gets a second handler.
-                _owner.Scene.RendererStateInvalidated += (s, e) => ((EltadorScene)s).RendererDeltaUpdateAsync();
+                // Nothing awaits these updates, so their errors are logged here.
+                _owner.Scene.RendererStateInvalidated += (s, e) => ((EltadorScene)s).RendererDeltaUpdateAsync()
+                    .ContinueWith(t => _owner.LogSceneUpdateErrors(t.Exception!.Flatten().InnerExceptions), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 

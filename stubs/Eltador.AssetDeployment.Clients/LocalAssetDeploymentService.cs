@@ -48,7 +48,10 @@ public sealed class LocalAssetDeploymentService : IAssetRenderDataApiClient, IDi
         _options = options;
     }
 
-    public string BaseAddress => _options.BaseAddress.EndsWith('/') ? _options.BaseAddress : _options.BaseAddress + "/";
+    private string? _servedBaseAddress;
+
+    /// <summary>The address the server serves on: the configured one, or, when another process already serves there, the same host on a free port.</summary>
+    public string BaseAddress => _servedBaseAddress ?? (_options.BaseAddress.EndsWith('/') ? _options.BaseAddress : _options.BaseAddress + "/");
 
     public Task<IReadOnlyList<AssetRenderDataResponse>> FilterAsync(FilterMetadataRequest request, CancellationToken cancellationToken = default)
     {
@@ -94,12 +97,43 @@ public sealed class LocalAssetDeploymentService : IAssetRenderDataApiClient, IDi
                 return;
             }
 
-            var listener = new HttpListener();
-            listener.Prefixes.Add(BaseAddress);
-            listener.Start();
+            HttpListener listener;
+            try
+            {
+                listener = StartListener(BaseAddress);
+            }
+            catch (HttpListenerException)
+            {
+                // The configured port is taken (e.g. by another instance of the host): serve on a free port of the same host.
+                var configured = new Uri(BaseAddress);
+                var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                listener = StartListener(new UriBuilder(configured) { Port = port }.Uri.AbsoluteUri);
+            }
+
+            _servedBaseAddress = listener.Prefixes.Single();
             _listener = listener;
             _ = Task.Run(() => ServeAsync(listener));
         }
+    }
+
+    private static HttpListener StartListener(string prefix)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        try
+        {
+            listener.Start();
+        }
+        catch
+        {
+            listener.Close();
+            throw;
+        }
+
+        return listener;
     }
 
     private async Task ServeAsync(HttpListener listener)

@@ -11,9 +11,6 @@ public sealed record TransformationCapabilities
     public bool UniformScaling { get; init; }
     /// <summary>Any matrix: free rotation about every axis, tilt and non-uniform scale.</summary>
     public bool ArbitraryMatrix { get; init; }
-
-    public static TransformationCapabilities TranslationAndRotationOnly { get; } = new();
-    public static TransformationCapabilities All { get; } = new() { UniformScaling = true, ArbitraryMatrix = true };
 }
 
 /// <summary>An asset as the host places it: a proxy outline mesh plus its id.</summary>

@@ -3,7 +3,7 @@ namespace Eltador.Cad.CustomObjects;
 
 public interface ICadCustomObjects
 {
-    /// <summary>Raised when the selection changes or the selected object is rewritten.</summary>
+    /// <summary>Raised when the selection changes (not when the library writes the selected object).</summary>
     event EventHandler<SelectedObjectChangedEventArgs> SelectedObjectChanged;
 
     /// <summary>The selected custom object, or null.</summary>

@@ -111,13 +111,6 @@ public class CadEmbeddedDataObjects : ICadEmbeddedDataObjects
         return true;
     }
 
-    /// <summary>Forgets everything stored for a document (called when it is closed without saving).</summary>
-    public void Forget(ICadDocument document)
-    {
-        lock (_lock)
-            _documents.Remove(document);
-    }
-
     private static void Remove(Dictionary<DataObjectIdentifier, DataObject> objects, DataObjectIdentifier identifier,
         Dictionary<DataObjectIdentifier, DataObject> added, Dictionary<DataObjectIdentifier, DataObject> modified, HashSet<DataObjectIdentifier> removed)
     {

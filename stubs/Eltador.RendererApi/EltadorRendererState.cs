@@ -42,7 +42,11 @@ public sealed class EltadorRendererState :
     public vec4[] RoomColorTable { get; private set; } = [];
     public EltadorAPI.CameraParams Camera { get; private set; } = EltadorAPI.CameraParams.CreateDefault();
     public CameraTransitionFlags LastCameraTransition { get; private set; }
-    public EltadorAPI.TimeData TimeData { get; private set; }
+    /// <summary>The renderer always has a sun: until one is set, noon of 21 June 2025 at 0° N 0° E (UTC).</summary>
+    public EltadorAPI.TimeData TimeData { get; private set; } = new()
+    {
+        sunMode = EltadorAPI.SunMode.SUN_MODE_DATE, day = 21, month = 6, year = 2025, hour = 12f,
+    };
     public bool IsUpdateIndicatorShown { get; private set; }
     public int WorldUpdateCount { get; private set; }
     public int RenderedFrames { get; private set; }

@@ -143,9 +143,14 @@ public class SceneItemCollection : ObservableCollection<SceneItem>, IReadOnlySce
         _owner.Scene?.Invalidate(_owner);
     }
 
+    /// <summary>Adds the items not in the collection yet (items already present stay where they are).</summary>
     public void AddRange(IEnumerable<SceneItem> items)
     {
-        foreach (var item in items.ToList()) Add(item);
+        foreach (var item in items.ToList())
+        {
+            if (!Contains(item))
+                Add(item);
+        }
     }
 
     public void RemoveRange(IEnumerable<SceneItem> items)

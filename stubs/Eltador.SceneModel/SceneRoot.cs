@@ -458,13 +458,28 @@ public class Scene : SceneItem, IAsyncDisposable
         PlaceholderModel? placeholder = null;
         if (owner != null)
             placeholder = await owner.GenerateModelInternalAsync(content, cancellationToken).ConfigureAwait(false) as PlaceholderModel;
+        PlaceholderCreationEventArgs? args = null;
+        args = new PlaceholderCreationEventArgs(placeholder, () =>
+        {
+            IsPlaceholderCreationInProgress = false;
+            Interlocked.CompareExchange(ref _activePlaceholderCreation, null, args);
+        });
+        Interlocked.Exchange(ref _activePlaceholderCreation, args)?.Complete();
         IsPlaceholderCreationInProgress = true;
-        var args = new PlaceholderCreationEventArgs(placeholder, () => IsPlaceholderCreationInProgress = false);
         cancellationToken.Register(args.Complete);
         return args;
     }
 
-    public void EndPlaceholderCreation() => IsPlaceholderCreationInProgress = false;
+    private PlaceholderCreationEventArgs? _activePlaceholderCreation;
+
+    /// <summary>The placement the renderer's user is doing now (clicks go to its Place, the end to Complete); null when none runs.</summary>
+    public PlaceholderCreationEventArgs? ActivePlaceholderCreation => Volatile.Read(ref _activePlaceholderCreation);
+
+    public void EndPlaceholderCreation()
+    {
+        IsPlaceholderCreationInProgress = false;
+        Interlocked.Exchange(ref _activePlaceholderCreation, null)?.Complete();
+    }
 
     public PlaceholderDistributionEventArgs BeginPlaceholderDistribution() => new(this);
 

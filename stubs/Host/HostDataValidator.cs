@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Eltador.Host;
 
-/// <summary>Keeps every reported validation error in order and logs it; the host reads or clears them.</summary>
+/// <summary>Keeps every reported validation error in order and logs it; the host reads them.</summary>
 public sealed class HostDataValidator : IDataValidator
 {
     private readonly ILogger _logger;
@@ -14,9 +14,6 @@ public sealed class HostDataValidator : IDataValidator
     {
         _logger = logger;
     }
-
-    /// <summary>Raised for every reported error (where a UI would open its dialog).</summary>
-    public event EventHandler<string>? ErrorNotified;
 
     public IReadOnlyList<string> Errors
     {
@@ -32,14 +29,5 @@ public sealed class HostDataValidator : IDataValidator
         }
 
         _logger.LogWarning("Invalid input{Separator}{Message}", message.Length > 0 ? ": " : string.Empty, message);
-        ErrorNotified?.Invoke(this, message);
-    }
-
-    public void ClearErrors()
-    {
-        lock (_errors)
-        {
-            _errors.Clear();
-        }
     }
 }

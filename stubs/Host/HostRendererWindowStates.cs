@@ -141,11 +141,6 @@ public sealed class HostLiveUpdatesState : HostObservableState, ILiveUpdatesStat
         }, nameof(AreLiveUpdatesBlockedByCad));
     }
 
-    public IReadOnlyCollection<LiveUpdateBlockingReason> BlockingReasons
-    {
-        get { lock (_sync) return _reasons.ToArray(); }
-    }
-
     public void AddBlockingReason(LiveUpdateBlockingReason reason) => Change(() => _reasons.Add(reason), null);
 
     public void RemoveBlockingReason(LiveUpdateBlockingReason reason) => Change(() => _reasons.Remove(reason), null);

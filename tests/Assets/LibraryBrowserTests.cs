@@ -164,8 +164,13 @@ public sealed class LibraryBrowserTests : IDisposable
         await tile.WaitForLoadAsync();
 
         var variant = tile.Value!.DefaultVariant!;
+        var dispatcher = _host.Resolve<Eltador.Host.HostDispatcher>();
+        // The view reads the thumbnail on the UI thread; the first read starts loading it.
+        await dispatcher.InvokeAsync(() => variant.Thumbnail);
+        await AssetsHost.WaitUntilAsync(() => variant.IsThumbnailLoaded);
+        var thumbnail = await dispatcher.InvokeAsync(() => variant.Thumbnail);
+
         Assert.Equal((Chair, "Chair", "A chair"), (variant.VariantId, variant.Name, variant.Description));
-        var thumbnail = await variant.StaticData.GetThumbnailAsync(Chair);
         Assert.Equal((8, 4), (thumbnail!.Width, thumbnail.Height));
     }
 }

@@ -172,4 +172,36 @@ public sealed class SceneAssetTests : IDisposable
         var world = await _host.Resolve<CadRenderingSync>().GetWorld(scene.Document).GetWorldSnapshotAsync();
         Assert.Equal(1 + 4, world.Instances.Count);
     }
+
+    [Fact]
+    public async Task PlacesAnAssetInteractivelyInTheRenderer()
+    {
+        var (scene, _) = await OpenSceneWithAChairAsync();
+        var layer = scene.Assets;
+        layer.ActiveTool = AssetInteractionTool.SingleAssetPlacement;
+        var placedActions = new List<Eltador.ViewModels.ClickTracking.AssetPlacementUserAction>();
+        EventHandler<Eltador.ViewModels.ClickTracking.AssetPlacementUserAction> onPlaced = (_, e) => placedActions.Add(e);
+        AssetsLayer.AssetPlaced += onPlaced;
+        try
+        {
+            using (await layer.BeginSingleAssetPlacementAsync(new AssetModelKey(Chair, AssetSourceType.Local),
+                       () => new AssetSceneItem(layer, AssetSourceType.Local, Chair, "Chair")))
+            {
+                scene.ActivePlaceholderCreation!.Place(mat4.Translate(5, 0, 0));
+            }
+
+            Assert.Equal(2, layer.Assets.Count);
+            var (placed, operation) = Assert.Single(layer.PendingChanges);
+            Assert.IsType<Eltador.ViewModels.Assets.CreateOperation>(operation);
+            Assert.Equal(5f, placed.WorldTransform.m30, 5);
+            Assert.Contains(placedActions, a => a.AssetId == Chair);
+            Assert.Empty(await layer.ApplyChangesAsync(new Progress<int>()));
+            var world = await _host.Resolve<CadRenderingSync>().GetWorld(scene.Document).GetWorldSnapshotAsync();
+            Assert.Equal(2, world.Instances.Count);
+        }
+        finally
+        {
+            AssetsLayer.AssetPlaced -= onPlaced;
+        }
+    }
 }

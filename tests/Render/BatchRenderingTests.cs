@@ -35,6 +35,12 @@ public sealed class BatchRenderingTests : IDisposable
         selector.Views.First(v => v.Name == "Door").IsSelected = false;
         Assert.Null(selector.AllSelected);
         Assert.Null(groups.Single(g => g.Document == shed).IsSelected);
+
+        // Views linked to no visual preset render in perspective; only selected views are looked at.
+        var perspective = _host.Resolve<PerspectiveViewsProvider>();
+        perspective.UpdateViewsProjectionState(selector.Views);
+        Assert.Equal(selector.Views.Count(v => v.IsSelected), perspective.GetViewsWithPerspectiveState().Count);
+        Assert.DoesNotContain(selector.Views.First(v => v.Name == "Door").View, perspective.ViewIsPerspectiveLookup.Keys);
     }
 
     [Fact]

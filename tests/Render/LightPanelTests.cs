@@ -124,4 +124,31 @@ public sealed class LightPanelTests : IDisposable
         Assert.Equal(100 + (1_000_000 - 100) * 0.2, stored.Lights[spot.PersistentId].Properties.Intensity!.Value, 0);
         Assert.Equal(200 + (1_000_000 - 200) * 0.2, stored.Lights[point.PersistentId].Properties.Intensity!.Value, 0);
     }
+
+    [Fact]
+    public async Task DuplicatesUnderTheNextFreeNameAndDropsACancelledNewPreset()
+    {
+        await StartWithTwoLightsAsync();
+        var lights = _host.Resolve<ILightManagement>();
+        var ui = _host.Resolve<HostDispatcher>();
+        var day = await lights.AddPresetAsync("Day");
+        lights.ApplyPreset(day.Id);
+        var panel = await OpenPanelAsync();
+        await RenderHost.WaitUntilAsync(() => panel.Presets.Count == 1, "one preset listed");
+        var dayRow = panel.Presets[0];
+        Assert.False(dayRow.DeleteCommand.CanExecute(null));
+
+        await await ui.InvokeAsync(dayRow.DuplicateAsync);
+        await RenderHost.WaitUntilAsync(() => panel.Presets.Count == 2, "the duplicate listed");
+        Assert.Contains(lights.Presets, p => p.Name == "Day 2" && !p.IsTemporary);
+
+        await ui.InvokeAsync(() => panel.AddPresetCommand.Execute(null));
+        await RenderHost.WaitUntilAsync(() => panel.Presets.Any(p => p.IsNew == true && p.IsEditing), "the new preset in edit mode");
+        var added = panel.Presets.Single(p => p.IsNew == true);
+        Assert.True(added.IsEditing);
+
+        await ui.InvokeAsync(() => added.CancelCommand.Execute(null));
+        await RenderHost.WaitUntilAsync(() => lights.Presets.Count == 2, "the cancelled preset deleted");
+        Assert.DoesNotContain(lights.Presets, p => p.Id == added.Id);
+    }
 }

@@ -119,6 +119,26 @@ public sealed class PanoramaTests : IDisposable
         Assert.NotEmpty(local.ImageContent);
     }
 
+    [Fact]
+    public async Task ReplacesAnUploadedPanoramaWithAnotherLocalOne()
+    {
+        var old = Capture("Old");
+        var fresh = Capture("New");
+        await _host.Resolve<IChaosAccountManager>().LoginAsync();
+        await Provider.UploadAsync(old, null!);
+        await Provider.LoadAllAsync(_ => { });
+        var local = _host.Resolve<ILocalPanoramaProvider>();
+        var target = (await local.ReadPanoramaAsync(old))!.AccountPanoramaGuid;
+
+        await Provider.ReplaceAsync(fresh, target, null!);
+
+        Assert.Equal(target, (await local.ReadPanoramaAsync(fresh))!.AccountPanoramaGuid);
+        Assert.Equal(Guid.Empty, (await local.ReadPanoramaAsync(old))!.AccountPanoramaGuid);
+        var stored = Assert.Single(await _host.Resolve<Eltador.Panorama.Adapter.IPanoramaUploadClient>().GetAllAsync());
+        Assert.Equal("New", stored.ProjectName);
+        await Assert.ThrowsAsync<ArgumentException>(() => Provider.ReplaceAsync(old, Guid.Empty, null!));
+    }
+
     private sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) => report(value);

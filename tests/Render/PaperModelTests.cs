@@ -1,5 +1,9 @@
 using System.Collections.Immutable;
+using Eltador.Cad.ExportedWorld;
+using Eltador.Cad.FlatWorld;
+using Eltador.Cad.RenderingSync;
 using Eltador.EltadorSettings;
+using Eltador.RendererApi;
 using Eltador.SceneModel;
 using Eltador.ViewModels.PaperModel;
 using Xunit;
@@ -50,5 +54,33 @@ public sealed class PaperModelTests : IDisposable
         Assert.Equal("Paper model - Brick", first.Name);
         Assert.True(first.MaterialData.isWhiteModeMaterial);
         Assert.Same(PaperModelMaterialProvider.DefaultMaterial, provider.GetPaperModelMaterialFor(null));
+    }
+
+    [Fact]
+    public async Task TogglesThePickedObjectsInThePaperModelSet()
+    {
+        var document = await _host.OpenAsync();
+        var contents = ImmutableDictionary<FlatWorldContentId, ExportedModelContent>.Empty
+            .Add(new FlatWorldContentId(1), new ExportedAsset { Source = Eltador.Cad.Assets.AssetSourceType.Local, Id = Guid.NewGuid() });
+        var instances = ImmutableDictionary<FlatWorldContentInstanceId, FlatWorldContentInstance>.Empty
+            .Add(new FlatWorldContentInstanceId(11), new FlatWorldContentInstance { Content = new FlatWorldContentId(1), PersistentId = ["a"], FamilyClass = FamilyClass.Asset })
+            .Add(new FlatWorldContentInstanceId(12), new FlatWorldContentInstance { Content = new FlatWorldContentId(1), PersistentId = ["b"], FamilyClass = FamilyClass.Asset });
+        var scene = (await _host.StartSessionAsync()).Scene!;
+        // The assets' packages are not in the library: the scene logs that it cannot show them, but lists them.
+        await _host.Resolve<CadRenderingSync>().SetWorldAsync(document,
+            new FlatWorldSnapshot(instances, contents, ImmutableDictionary<FlatWorldMaterialId, WorldGraphMaterial>.Empty));
+        await RenderHost.WaitUntilAsync(() => scene.Assets.Assets.Count == 2, "the two assets in the scene");
+        var settings = _host.Resolve<ISettingsDataProvider>().CurrentSettingsData;
+        settings.SetValue<Setting.PaperModelFilterInstances, string>("[[\"a\"]]");
+        var customization = _host.Resolve<PaperModelCustomizationState>();
+
+        Assert.True(customization.TryEnable());
+        foreach (var asset in scene.Assets.Assets.OfType<Eltador.ViewModels.Assets.AssetSceneItem>())
+            scene.Assets.SelectedAssets.Add(asset);
+        Assert.True(customization.HasChanges);
+        customization.ApplyChanges();
+        Assert.True(customization.TryDisable());
+
+        Assert.Equal("[[\"b\"]]", settings.GetValue<Setting.PaperModelFilterInstances, string>());
     }
 }

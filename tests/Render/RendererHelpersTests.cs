@@ -134,4 +134,33 @@ public sealed class RendererHelpersTests : IDisposable
         settings.GetSettingsValue("sp_disableLookaround", out var lookaround);
         Assert.Equal(("1", "0"), (teleport, lookaround));
     }
+
+    [Theory]
+    [InlineData(true, EltadorAPI.ProjectionType.Fisheye, false, true, ProjectionModes.Panorama)]
+    [InlineData(true, EltadorAPI.ProjectionType.Mono, true, true, ProjectionModes.TwoPoint)]
+    [InlineData(false, EltadorAPI.ProjectionType.Mono, false, true, ProjectionModes.OnePoint)]
+    [InlineData(false, EltadorAPI.ProjectionType.Mono, null, false, ProjectionModes.Perspective)]
+    public void ReadsTheProjectionModeOfARendererCamera(bool setType, EltadorAPI.ProjectionType type, bool? twoPoint, bool known, ProjectionModes expected)
+    {
+        var camera = new EltadorAPI.CameraParams();
+        if (setType)
+            camera.ProjectionType = type;
+        if (twoPoint is { } value)
+            camera.TwoPoint = value;
+
+        Assert.Equal(known, camera.TryGetProjectionMode(out var mode));
+        Assert.Equal(expected, mode);
+        Assert.False(camera.WithoutFields(EltadorAPI.CameraFlags.ProjectionType | EltadorAPI.CameraFlags.TwoPoint).TryGetProjectionMode(out _));
+    }
+
+    [Fact]
+    public void ComparesLocationsByPositionNorthAndTimeZoneOnly()
+    {
+        var comparer = _host.Resolve<LatitudeLongitudeNorthAngleEqualityComparer>();
+        var home = new ProjectLocation { Name = "Home", Latitude = 48.2, Longitude = 16.4, NorthAngle = 10, TimeZone = 1 };
+
+        Assert.True(comparer.Equals(home, new ProjectLocation { Name = "Office", Latitude = 48.2, Longitude = 16.4, NorthAngle = 10, TimeZone = 1 }));
+        Assert.False(comparer.Equals(home, new ProjectLocation { Name = "Home", Latitude = 48.2, Longitude = 16.4, NorthAngle = 11, TimeZone = 1 }));
+        Assert.False(comparer.Equals(home, null!));
+    }
 }

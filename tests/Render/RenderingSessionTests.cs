@@ -158,4 +158,22 @@ public sealed class SceneUpdateErrorTests
         Assert.Equal(suppressed, window.ShouldSupressSceneUpdateError(error));
         window.LogSceneUpdateErrors([error, new InvalidOperationException("other")]);
     }
+
+    [Fact]
+    public async Task LogsTheItemsALiveUpdateCouldNotShow()
+    {
+        using var host = new RenderHost();
+        var document = await host.OpenAsync();
+        await host.StartSessionAsync();
+        var contents = System.Collections.Immutable.ImmutableDictionary<Cad.FlatWorld.FlatWorldContentId, Cad.ExportedWorld.ExportedModelContent>.Empty
+            .Add(new Cad.FlatWorld.FlatWorldContentId(1), new Cad.ExportedWorld.ExportedAsset { Source = Cad.Assets.AssetSourceType.Local, Id = Guid.NewGuid() });
+        var instances = System.Collections.Immutable.ImmutableDictionary<Cad.FlatWorld.FlatWorldContentInstanceId, Cad.FlatWorld.FlatWorldContentInstance>.Empty
+            .Add(new Cad.FlatWorld.FlatWorldContentInstanceId(11), new Cad.FlatWorld.FlatWorldContentInstance { Content = new Cad.FlatWorld.FlatWorldContentId(1), PersistentId = ["chair"], FamilyClass = FamilyClass.Asset });
+
+        await host.Resolve<CadRenderingSync>().SetWorldAsync(document, new Cad.FlatWorld.FlatWorldSnapshot(instances, contents,
+            System.Collections.Immutable.ImmutableDictionary<Cad.FlatWorld.FlatWorldMaterialId, Cad.ExportedWorld.WorldGraphMaterial>.Empty));
+
+        var log = Path.Combine(host.Root, "App", "Logs", "Eltador.log");
+        await RenderHost.WaitUntilAsync(() => File.Exists(log) && File.ReadAllText(log).Contains("Exception thrown during update of"), "the logged update error");
+    }
 }
