@@ -66,6 +66,9 @@ namespace Eltador.ViewModels.VideoRecording
             // renderer session.
             _eltadorInstance.AddStartedWeakEventHandler(EltadorInstance_OnEltadorStarted, this);
             _eltadorInstance.AddStoppedWeakEventHandler(EltadorInstance_OnEltadorStopped, this);
+            // Made while the renderer already runs, the started event has passed: register its callbacks now.
+            if (_eltadorInstance.IsRunning)
+                EltadorInstance_OnEltadorStarted(_eltadorInstance, EventArgs.Empty);
         }
 
         /// <inheritdoc/>

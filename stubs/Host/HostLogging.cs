@@ -53,7 +53,14 @@ public sealed class HostLoggerFactory : ILoggerFactory
 
         lock (_writeLock)
         {
-            File.AppendAllText(FilePath, line + Environment.NewLine);
+            try
+            {
+                File.AppendAllText(FilePath, line + Environment.NewLine);
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+            {
+                // The log folder went away with the host's root folder (a closed session): the line has nowhere to go.
+            }
         }
 
         if (level >= ConsoleLevel && ConsoleLevel != LogLevel.None)

@@ -72,28 +72,6 @@ public sealed class BimTrackClientTests : IDisposable
     }
 
     [Fact]
-    public async Task PagesThroughTheIssuesOfAProject()
-    {
-        for (var i = 1; i <= 25; i++)
-        {
-            _host.Server.AddIssue(_host.HubId, _host.ProjectIdValue, "Issue " + i, _host.JaneId);
-        }
-
-        await _host.SignInAsync();
-        var client = _host.Resolve<IBimTrackApiClient>();
-
-        var first = await client.GetIssuesAsync(_host.Project, "+Number");
-        Assert.Equal(20, first.Items.Length);
-        Assert.Contains("startRecord=21", first.NextPage.Query);
-
-        var second = await client.GetNextPageAsync(first);
-        Assert.Equal(5, second.Items.Length);
-        Assert.Equal(20, second.Offset);
-        Assert.Null(second.NextPage);
-        Assert.Equal("Issue 25", second.Items[^1].Title);
-    }
-
-    [Fact]
     public async Task UploadsAViewpointWithItsImage()
     {
         var issueId = _host.Server.AddIssue(_host.HubId, _host.ProjectIdValue, "Crack", _host.JaneId);

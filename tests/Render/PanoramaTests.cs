@@ -139,6 +139,24 @@ public sealed class PanoramaTests : IDisposable
         await Assert.ThrowsAsync<ArgumentException>(() => Provider.ReplaceAsync(old, Guid.Empty, null!));
     }
 
+    [Fact]
+    public async Task ListsPanoramasThatAreOnlyInTheAccountWithTheirThumbnails()
+    {
+        var file = Capture("Cloud");
+        await _host.Resolve<IChaosAccountManager>().LoginAsync();
+        await Provider.UploadAsync(file, null!);
+        Provider.Delete(file);
+        var loads = new List<PanoramaReadEventArgs>();
+
+        await Provider.LoadAllAsync(loads.Add);
+
+        var (key, panorama) = Assert.Single(loads[0].Panoramas);
+        Assert.StartsWith(AccountPanoramaProvider.AccountOnlyKeyPrefix, key);
+        Assert.Equal("Cloud", panorama.ProjectName);
+        Assert.True(Provider.IsUploaded(panorama));
+        Assert.NotEmpty(loads[1].Panoramas[key].ThumbnailContent);
+    }
+
     private sealed class SyncProgress(Action<double> report) : IProgress<double>
     {
         public void Report(double value) => report(value);

@@ -33,6 +33,25 @@ public sealed class RenderingSessionTests : IDisposable
     }
 
     [Fact]
+    public async Task EndsTheSessionWithItsTokenAndStartsAFreshOneAfterwards()
+    {
+        var document = await _host.OpenAsync("House.dwg");
+        using var firstSession = new CancellationTokenSource();
+        var window = await _host.StartSessionAsync(firstSession.Token);
+        var first = window.Scene!;
+
+        firstSession.Cancel();
+
+        Assert.Null(_host.Resolve<CadRenderingSync>().CurrentSession);
+        await RenderHost.WaitUntilAsync(() => first.IsDisposed, "the first scene disposed");
+
+        await _host.StartSessionAsync();
+        Assert.NotSame(first, window.Scene);
+        Assert.Same(document, window.Scene!.Document);
+        Assert.False(window.Scene.IsDisposed);
+    }
+
+    [Fact]
     public async Task KeepsTheSceneAndMovesTheCameraSoftlyWithinADocumentButSnapsOnANewDocument()
     {
         var house = await _host.OpenAsync("House.dwg");
@@ -54,6 +73,23 @@ public sealed class RenderingSessionTests : IDisposable
         Assert.True(scene!.IsDisposed);
         Assert.Same(shed, window.Scene!.Document);
         Assert.Equal(CameraTransitionFlags.None, state.LastCameraTransition);
+    }
+
+    [Fact]
+    public async Task AppliesTheLightPresetLinkedToTheShownView()
+    {
+        var house = await _host.OpenAsync("House.dwg");
+        await _host.StartSessionAsync();
+        var lights = _host.Resolve<Eltador.ViewModels.LightManagement.ILightManagement>();
+        await lights.AddPresetAsync("Day");
+        var night = await lights.AddPresetAsync("Night");
+        var view = await _host.Resolve<CadViews>().AddViewAsync(house, "Evening", new PerspectiveCamera { Position = new dvec3(1, 2, 3) });
+        await _host.Resolve<Eltador.ViewModels.ViewManagement.IEltadorViewDataManager>()
+            .SaveViewDataAsync(house, "Evening", null!, new Eltador.EltadorSettings.LightPresetReference(night.Id, "Night"), false, null!);
+
+        await _host.Resolve<CadRenderingSync>().CurrentSession!.ExportViewAsync(view);
+
+        await RenderHost.WaitUntilAsync(() => lights.ActivePreset == night.Id, "the linked light preset active");
     }
 
     [Fact]

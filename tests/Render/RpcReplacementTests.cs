@@ -1,5 +1,6 @@
 using System.IO.Compression;
 using Eltador.ViewModels.AssetsModernApi;
+using Eltador.ViewModels.Renderer;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.Render;
@@ -48,5 +49,19 @@ public sealed class RpcReplacementTests : IDisposable
         Assert.Equal([tree], again);
         Assert.Empty(failedAgain);
         Assert.Null(provider.GetPathToCachedAssetModel(Guid.Empty));
+    }
+
+    [Fact]
+    public void ReplacesAnRpcByItsMappingOrAModelOfItsCategory()
+    {
+        var parser = _host.Resolve<RpcParser>();
+
+        RpcReplacement maple = parser.Get("0a6f1d3e-5c61-4b7e-9d3a-1f2b3c4d5e01");
+        RpcReplacement man = parser.Get("0a6f1d3e-5c61-4b7e-9d3a-1f2b3c4d5e05");
+
+        Assert.Equal(("acer_platanoides", RpcAssetReplacementMap.AssetReplacementIdByRpcName["acer_platanoides"]), (maple.Name, maple.Identifier));
+        Assert.Contains(man.Name, new[] { "woman", "childboy", "bbusinessman", "youngman" });
+        Assert.Equal(man.Name, parser.Get("0a6f1d3e-5c61-4b7e-9d3a-1f2b3c4d5e05").Name);
+        Assert.Equal("", parser.Get(Guid.NewGuid().ToString()).Name);
     }
 }

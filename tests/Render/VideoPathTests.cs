@@ -130,4 +130,15 @@ public sealed class VideoPathTests : IDisposable
         Assert.Contains(changes, c => c.Action == null);
         await RenderHost.WaitUntilAsync(() => editor.Keyframes.Count == 2, "the restored keyframes listed");
     }
+
+    [Fact]
+    public async Task ListsKeyframesTheUserAddsInTheRenderer()
+    {
+        var editor = await OpenEditorAsync();
+
+        Renderer.SimulateKeyframeCreatedInteractively();
+        Renderer.SimulateKeyframeCreatedInteractively();
+
+        await RenderHost.WaitUntilAsync(() => editor.Keyframes.Count == 2, "the keyframes added in the renderer");
+    }
 }

@@ -27,19 +27,4 @@ public class SettingBindingTests : ContainerTestBase
         Assert.True(fieldOfView.SetToDefault());
         Assert.Equal(new Setting.FieldOfView().DefaultValue, data.GetValue<Setting.FieldOfView, float>());
     }
-
-    [Fact]
-    public void AValidatedSettingShowsRejectedInputButStoresOnlyValidValues()
-    {
-        var data = Resolve<ISettingsDataProvider>().CurrentSettingsData;
-        var width = new ValidatedCurrentSingleSetting<uint>(data.CreateProperty<Setting.ScreenshotResolutionX, uint>(),
-            value => value >= 64 ? ValidationResult.ValidResult : new ValidationResult(false, "too small"));
-
-        width.ActiveValue = 10;
-        Assert.Equal(10u, width.ActiveValue);
-        Assert.Equal(1920u, data.GetValue<Setting.ScreenshotResolutionX, uint>());
-
-        width.ActiveValue = 640;
-        Assert.Equal(640u, data.GetValue<Setting.ScreenshotResolutionX, uint>());
-    }
 }

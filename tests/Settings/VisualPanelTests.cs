@@ -84,6 +84,18 @@ public class VisualPanelTests : ContainerTestBase
     }
 
     [Fact]
+    public void TheLightViewStyleLocksTheExposureAt50()
+    {
+        var rendering = Resolve<VisualSettingsViewModel>().RenderingSettingsViewModel;
+
+        rendering.RenderMode = RenderModes.LIGHT_VIEW;
+
+        Assert.True(rendering.ExposureBrightness.IsLocked);
+        Assert.Equal(50f, rendering.ExposureBrightness.ActiveValue);
+        Assert.True(rendering.AutoExposure.IsLocked);
+    }
+
+    [Fact]
     public void LocksImageAtmosphereAndSkySettingsThatDoNotApply()
     {
         var panel = Resolve<VisualSettingsViewModel>();
@@ -104,6 +116,11 @@ public class VisualPanelTests : ContainerTestBase
 
         Assert.False(panel.SkySettingsViewModel.HorizonRotation.IsLocked);
         Assert.False(panel.SkySettingsViewModel.SkyboxNormalize.IsLocked);
+
+        panel.SkySettingsViewModel.HorizonSource.ActiveValue = "[Clear]";
+
+        Assert.True(panel.SkySettingsViewModel.HorizonRotation.IsLocked);
+        Assert.False(panel.SkySettingsViewModel.CloudDensity.IsLocked);
     }
 
     [Fact]

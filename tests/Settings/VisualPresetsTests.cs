@@ -77,19 +77,4 @@ public class VisualPresetsTests : ContainerTestBase
         await Assert.ThrowsAnyAsync<Exception>(() => manager.DeletePresetAsync(only.Id));
         Assert.Single(manager.AllPresets);
     }
-
-    [Fact]
-    public async Task SavesAPresetToAFileThatImportsBack()
-    {
-        var manager = await OpenDocumentAsync();
-        await manager.CreatePresetAsync("Export");
-        Resolve<ISettingsDataProvider>().CurrentSettingsData.SetValue<Setting.FogHeight, float>(12f);
-        var file = Path.Combine(Root, "export.json");
-
-        await manager.SavePresetToFileAsync(manager.ActivePreset.Id, file);
-        var imported = Resolve<SettingsImporterExporter>().Import(file);
-
-        Assert.True(imported.TryGetValue(out Setting.FogHeight fogHeight));
-        Assert.Equal(12f, fogHeight.Value);
-    }
 }

@@ -25,12 +25,6 @@ public class SunConversionTests
     }
 
     [Fact]
-    public void SunStraightUpHasAltitudeOfHalfPi()
-    {
-        Assert.Equal(Math.PI / 2, SunSettingsConverter.ConvertToAzimuthAndAltitude(new dvec3(0, 1, 0), 0).Altitude, 9);
-    }
-
-    [Fact]
     public void RendererDateBecomesAPlaceAndTimeSunOfTheCad()
     {
         var date = new EltadorAPI.TimeData

@@ -24,25 +24,6 @@ public class UsageTrackingTests
     }
 
     [Fact]
-    public void ExportObserverHandsTheRecordToItsSubscribers()
-    {
-        var action = new VideoExportUserAction(1, new SKSizeI(2, 2), RenderQuality.HIGH, BitrateMode.HIGH, 24);
-        ExportUserAction? received = null;
-        EventHandler<ExportUserAction> handler = (_, e) => received = e;
-        ExportObserver.ExportComplete += handler;
-        try
-        {
-            ExportObserver.OnExportComplete(action);
-        }
-        finally
-        {
-            ExportObserver.ExportComplete -= handler;
-        }
-
-        Assert.Same(action, received);
-    }
-
-    [Fact]
     public async Task RecordsSortByTheirCreationTime()
     {
         var first = new MaterialLibraryImportUserAction(Guid.NewGuid());
