@@ -2,29 +2,22 @@ using Autofac;
 using Eltador.EltadorSettings;
 using Eltador.EltadorSettings.Setting;
 using Eltador.Host;
+using Eltador.ViewModels.Tests.Shared;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
 /// <summary>The host's container over a fresh root folder, with a local asset library folder under it.</summary>
-public sealed class AssetsHost : IDisposable
+public sealed class AssetsHost : TestHost
 {
     public AssetsHost()
     {
-        RootFolder = Path.Combine(Path.GetTempPath(), "EltadorAssetsTests", Guid.NewGuid().ToString("N"));
         LibraryFolder = Path.Combine(RootFolder, "CustomAssets");
         Directory.CreateDirectory(LibraryFolder);
-        Container = ExampleHost.CreateContainer(RootFolder);
     }
-
-    public string RootFolder { get; }
 
     public string LibraryFolder { get; }
 
-    public IContainer Container { get; }
-
     public string CosmosLibraryFolder => Path.Combine(RootFolder, "Servers", "Cosmos", "Library");
-
-    public T Resolve<T>() where T : notnull => Container.Resolve<T>();
 
     /// <summary>Opens a document in the CAD stand-in; the first one becomes the active document.</summary>
     public async Task<Eltador.Cad.Documents.ICadDocument> OpenDocumentAsync(string name = "House.dwg") =>
@@ -35,20 +28,6 @@ public sealed class AssetsHost : IDisposable
     {
         var document = await OpenDocumentAsync(name);
         return Resolve<EltadorSceneFactory>()(Resolve<Eltador.RendererApi.IEltadorInstance>(), Task.CompletedTask, document);
-    }
-
-    public static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end)
-            {
-                throw new TimeoutException("Condition not reached.");
-            }
-
-            await Task.Delay(10);
-        }
     }
 
     /// <summary>Points the setting LocalAssetsDirectory at the library folder, as the user does in the settings.</summary>
@@ -141,20 +120,5 @@ public sealed class AssetsHost : IDisposable
         bitmap.Erase(SkiaSharp.SKColors.CornflowerBlue);
         using var data = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
         return data.ToArray();
-    }
-
-    public void Dispose()
-    {
-        Container.Dispose();
-        try
-        {
-            Directory.Delete(RootFolder, recursive: true);
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
     }
 }

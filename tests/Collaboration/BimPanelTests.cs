@@ -6,11 +6,13 @@ using Eltador.Cad.FlatWorld;
 using Eltador.Cad.RenderingSync;
 using Eltador.ViewModels.Bim;
 using Eltador.ViewModels.Renderer;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
 /// <summary>J14 (browse and search the BIM elements) and J15 (select one and show its properties).</summary>
+[Collection(RendererUpdatesCollection.Name)]
 public sealed class BimPanelTests : IDisposable
 {
     private readonly CollaborationHost _host = new();

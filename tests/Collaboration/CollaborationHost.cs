@@ -4,6 +4,7 @@ using Eltador.Cad.Documents;
 using Eltador.Host;
 using Eltador.ViewModels.BimTrack;
 using Eltador.ViewModels.Collaboration;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
@@ -13,16 +14,13 @@ namespace Eltador.ViewModels.Tests.Collaboration;
 /// local BIM Track server that the test starts: Jane Doe (Admin) and Rob Reader are members of
 /// one project "Tower" in the hub "Acme".
 /// </summary>
-public sealed class CollaborationHost : IDisposable
+public sealed class CollaborationHost : TestHost
 {
     public const string JaneEmail = "jane@example.com";
     public const string RobEmail = "rob@example.com";
 
-    private IContainer? _container;
-
     public CollaborationHost()
     {
-        RootFolder = Path.Combine(Path.GetTempPath(), "EltadorCollabTests", Guid.NewGuid().ToString("N"));
         Server = new BimTrackServer.BimTrackServer();
         JaneId = Server.AddUser("Jane", "Doe", JaneEmail);
         RobId = Server.AddUser("Rob", "Reader", RobEmail);
@@ -33,7 +31,6 @@ public sealed class CollaborationHost : IDisposable
         Server.SignInAs(JaneEmail);
     }
 
-    public string RootFolder { get; }
     public BimTrackServer.BimTrackServer Server { get; }
     public int JaneId { get; }
     public int RobId { get; }
@@ -41,25 +38,16 @@ public sealed class CollaborationHost : IDisposable
     public int ProjectIdValue { get; }
     public BimTrackProjectId Project => new(HubId, ProjectIdValue);
 
-    /// <summary>Built on first use; the BIM Track addresses are set before anything BIM Track is resolved.</summary>
-    public IContainer Container
+    /// <summary>The BIM Track addresses are set before anything BIM Track is resolved.</summary>
+    protected override IContainer CreateContainer()
     {
-        get
-        {
-            if (_container == null)
-            {
-                _container = ExampleHost.CreateContainer(RootFolder);
-                var settings = _container.Resolve<BimTrackSettings>();
-                settings.ApiBaseUrl = Server.Address.ToString();
-                settings.BcfBaseUrl = new Uri(Server.Address, "bcf/").ToString();
-                settings.AuthBaseUrl = Server.Address.ToString();
-            }
-
-            return _container;
-        }
+        var container = base.CreateContainer();
+        var settings = container.Resolve<BimTrackSettings>();
+        settings.ApiBaseUrl = Server.Address.ToString();
+        settings.BcfBaseUrl = new Uri(Server.Address, "bcf/").ToString();
+        settings.AuthBaseUrl = Server.Address.ToString();
+        return container;
     }
-
-    public T Resolve<T>() where T : notnull => Container.Resolve<T>();
 
     public HostDispatcher Dispatcher => Resolve<HostDispatcher>();
 
@@ -88,33 +76,9 @@ public sealed class CollaborationHost : IDisposable
     /// <summary>Signs in to BIM Track through the client's own OAuth provider.</summary>
     public Task SignInAsync() => Resolve<BimTrackOAuthProvider>().LoginAsync();
 
-    public static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
+    public override void Dispose()
     {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end)
-            {
-                throw new TimeoutException("Condition not reached.");
-            }
-
-            await Task.Delay(10);
-        }
-    }
-
-    public void Dispose()
-    {
-        _container?.Dispose();
+        base.Dispose();
         Server.Dispose();
-        try
-        {
-            Directory.Delete(RootFolder, recursive: true);
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
     }
 }

@@ -31,7 +31,7 @@ public sealed class MaterialEditorTests : IDisposable
     {
         var entry = window.MaterialListModel.MaterialEntries.Single(e => e.Name == name);
         window.MaterialListModel.SelectEntry(entry);
-        await Wait.UntilAsync(() => window.MaterialEditorModel.MaterialEditingEnabled && window.MaterialEditorModel.MaterialName == name
+        await MaterialsHost.WaitUntilAsync(() => window.MaterialEditorModel.MaterialEditingEnabled && window.MaterialEditorModel.MaterialName == name
                                     && !window.MaterialEditorModel.UpdatingMaterial, "the editor loads " + name);
     }
 
@@ -79,7 +79,7 @@ public sealed class MaterialEditorTests : IDisposable
         Assert.Equal(a.Id, _host.Resolve<ISelectedMaterialCache>().GetSelectedMaterial(_host.Document));
 
         _host.CadMaterials.RemoveMaterial(MaterialEntryProvider.ExtractMaterialInstance(a.Id)!);
-        await Wait.UntilAsync(() => list.MaterialEntries.Count() == 2, "A is removed from the list");
+        await MaterialsHost.WaitUntilAsync(() => list.MaterialEntries.Count() == 2, "A is removed from the list");
         Assert.Equal(new[] { "b", "c" }, list.MaterialEntries.Select(e => e.Name));
     }
 
@@ -114,7 +114,7 @@ public sealed class MaterialEditorTests : IDisposable
         }
 
         Assert.True(editor.HasUnsavedChanges);
-        await Wait.UntilAsync(() => entry.Color == SKColors.Blue, "the list icon turns blue");
+        await MaterialsHost.WaitUntilAsync(() => entry.Color == SKColors.Blue, "the list icon turns blue");
         Assert.Equal(new SKColor(255, 0, 0), ((ExplicitColor)((DefaultMaterial)await brick.ReadAsync()).GetAlbedoColor()!).Color.ToSkColor());
 
         int echoes = 0, writes = 0;
@@ -142,7 +142,7 @@ public sealed class MaterialEditorTests : IDisposable
 
         window.MaterialEditorModel.AlbedoProperties.DiffuseColor.ActiveValue = SKColors.Blue;
 
-        await Wait.UntilAsync(() => session.OverwrittenMaterials.ContainsKey(brick), "the renderer gets the edit");
+        await MaterialsHost.WaitUntilAsync(() => session.OverwrittenMaterials.ContainsKey(brick), "the renderer gets the edit");
         var shown = Assert.IsType<DefaultMaterial>(session.OverwrittenMaterials[brick]);
         Assert.Equal(new dvec3(0, 0, 1), ((ExplicitColor)((ColorAlbedoSettings)shown.Albedo!).Color!).Color);
         var stored = (DefaultMaterial)await brick.ReadAsync();

@@ -32,7 +32,7 @@ public sealed class MaterialLibraryTests : IDisposable
     private static async Task SearchAsync(MaterialLibraryViewModel library, Action change)
     {
         change();
-        await Wait.UntilAsync(() => !library.IsLoading && library.Materials is not null, "the query finishes");
+        await MaterialsHost.WaitUntilAsync(() => !library.IsLoading && library.Materials is not null, "the query finishes");
     }
 
     [Fact]
@@ -51,7 +51,7 @@ public sealed class MaterialLibraryTests : IDisposable
         Assert.Equal(1, library.FavoriteMaterialCount);
         await SearchAsync(library, () => library.SearchTerms = null);
         await SearchAsync(library, () => library.SelectedCategory = MaterialLibraryViewModel.FavoriteCategoryId);
-        await Wait.UntilAsync(() => library.Materials!.Count == 1, "only the favourite is listed");
+        await MaterialsHost.WaitUntilAsync(() => library.Materials!.Count == 1, "only the favourite is listed");
         Assert.Equal(Walnut, library.Materials!.Single().Id);
     }
 
@@ -107,7 +107,7 @@ public sealed class MaterialLibraryTests : IDisposable
 
         await OnUiThreadAsync(() => library.SelectedMaterial = new MaterialDefinitionViewModel(Oak, 1, false, _host.Resolve<MaterialFavoritesManager>()));
 
-        await Wait.UntilAsync(() => Volatile.Read(ref error) is not null, "the preview reports its error");
+        await MaterialsHost.WaitUntilAsync(() => Volatile.Read(ref error) is not null, "the preview reports its error");
         Assert.Equal(ReplacingMaterialStates.PreviewFailed, library.ReplacingMaterialState);
         Assert.IsType<ChaosLicenseException>(error!.GetBaseException());
     }
@@ -121,11 +121,11 @@ public sealed class MaterialLibraryTests : IDisposable
         library.TargetMaterialId = new MaterialEntryId(target);
         library.TargetMaterialName = "Brick";
         await OnUiThreadAsync(() => library.SelectedMaterial = new MaterialDefinitionViewModel(Oak, 1, false, _host.Resolve<MaterialFavoritesManager>()));
-        await Wait.UntilAsync(() => library.ReplacingMaterialState == ReplacingMaterialStates.PreviewFailed, "the preview is refused");
+        await MaterialsHost.WaitUntilAsync(() => library.ReplacingMaterialState == ReplacingMaterialStates.PreviewFailed, "the preview is refused");
 
         library.Dispose();
 
-        await Wait.UntilAsync(() => session.OverwrittenMaterials.ContainsKey(target), "the target is pushed back");
+        await MaterialsHost.WaitUntilAsync(() => session.OverwrittenMaterials.ContainsKey(target), "the target is pushed back");
         Assert.Same(await target.ReadAsync(), session.OverwrittenMaterials[target]);
     }
 

@@ -33,7 +33,7 @@ public sealed class MaterialPackageTests : IDisposable
         var window = _host.Resolve<MaterialEditorWindowViewModel>();
         await window.MaterialListModel.LoadTask;
         window.MaterialListModel.SelectEntry(window.MaterialListModel.MaterialEntries.Single(e => e.Name == name));
-        await Wait.UntilAsync(() => window.MaterialEditorModel.MaterialName == name && !window.MaterialEditorModel.UpdatingMaterial, "the editor loads " + name);
+        await MaterialsHost.WaitUntilAsync(() => window.MaterialEditorModel.MaterialName == name && !window.MaterialEditorModel.UpdatingMaterial, "the editor loads " + name);
         return window;
     }
 
@@ -115,6 +115,6 @@ public sealed class MaterialPackageTests : IDisposable
         Assert.Equal(png, window.MaterialEditorModel.AlbedoProperties.DiffuseTexture.FilePath);
         Assert.Equal(2.0, window.MaterialEditorModel.AlbedoProperties.DiffuseTexture.Width, 3);
         Assert.Equal(4.0, window.MaterialEditorModel.AlbedoProperties.DiffuseTexture.Height, 3);
-        await Wait.UntilAsync(() => window.MaterialListModel.MaterialEntries.Any(e => e.Name == "Brick 2"), "the list shows the import");
+        await MaterialsHost.WaitUntilAsync(() => window.MaterialListModel.MaterialEntries.Any(e => e.Name == "Brick 2"), "the list shows the import");
     }
 }

@@ -5,6 +5,7 @@ using Eltador.Cad.RenderingSync;
 using Eltador.Host;
 using Eltador.RendererApi;
 using Eltador.ViewModels.Renderer;
+using Eltador.ViewModels.Tests.Shared;
 
 namespace Eltador.ViewModels.Tests.Materials;
 
@@ -12,21 +13,14 @@ namespace Eltador.ViewModels.Tests.Materials;
 /// The host's container over a fresh root folder with one open CAD document, and a lifetime scope per
 /// document as the host opens a material editor for it (the document registered in the scope).
 /// </summary>
-public sealed class MaterialsHost : IDisposable
+public sealed class MaterialsHost : TestHost
 {
     public MaterialsHost(string documentName = "House.rvt")
     {
-        RootFolder = Path.Combine(Path.GetTempPath(), "EltadorMaterialsTests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(RootFolder);
-        Container = ExampleHost.CreateContainer(RootFolder);
         Documents = Container.Resolve<CadDocuments>();
         Document = Documents.OpenAsync(Path.Combine(RootFolder, "Documents", documentName)).GetAwaiter().GetResult();
         Scope = Container.BeginLifetimeScope(b => b.RegisterInstance<ICadDocument>(Document));
     }
-
-    public string RootFolder { get; }
-
-    public IContainer Container { get; }
 
     public ILifetimeScope Scope { get; }
 
@@ -38,7 +32,7 @@ public sealed class MaterialsHost : IDisposable
 
     public string LibraryFolder => Path.Combine(RootFolder, "Servers", "Materials");
 
-    public T Resolve<T>() where T : notnull => Scope.Resolve<T>();
+    public override T Resolve<T>() => Scope.Resolve<T>();
 
     /// <summary>Starts the renderer and the live rendering session, as the host does when the user starts the renderer.</summary>
     public async Task<CadRenderingSession> StartRenderingSessionAsync()
@@ -55,19 +49,9 @@ public sealed class MaterialsHost : IDisposable
         return Path.Combine(folder, name);
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         Scope.Dispose();
-        Container.Dispose();
-        try
-        {
-            Directory.Delete(RootFolder, recursive: true);
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
+        base.Dispose();
     }
 }

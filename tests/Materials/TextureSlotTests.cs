@@ -28,7 +28,7 @@ public sealed class TextureSlotTests : IDisposable
         var window = _host.Resolve<MaterialEditorWindowViewModel>();
         await window.MaterialListModel.LoadTask;
         window.MaterialListModel.SelectEntry(window.MaterialListModel.MaterialEntries.Single());
-        await Wait.UntilAsync(() => window.MaterialEditorModel.MaterialEditingEnabled && !window.MaterialEditorModel.UpdatingMaterial, "the editor loads");
+        await MaterialsHost.WaitUntilAsync(() => window.MaterialEditorModel.MaterialEditingEnabled && !window.MaterialEditorModel.UpdatingMaterial, "the editor loads");
         return window.MaterialEditorModel;
     }
 

@@ -7,6 +7,7 @@ using Eltador.RendererApi;
 using Eltador.ViewModels.Renderer;
 using Eltador.ViewModels.WorldTransfer;
 using GlmSharp;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.Settings;

@@ -1,50 +1,23 @@
 using Autofac;
 using Eltador.EltadorSettings;
 using Eltador.Host;
+using Eltador.ViewModels.Tests.Shared;
 
 namespace Eltador.ViewModels.Tests.Settings;
 
 /// <summary>
 /// A fresh temp root and the example host's container for each test.
 /// </summary>
-public abstract class ContainerTestBase : IDisposable
+public abstract class ContainerTestBase : TestHost
 {
-    private IContainer? _container;
-
-    protected ContainerTestBase()
-    {
-        Root = Path.Combine(Path.GetTempPath(), "eltador-settings-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
-    }
-
-    protected string Root { get; }
-
-    /// <summary>Built on first use, so a test can place files before the singletons read them.</summary>
-    protected IContainer Container => _container ??= BuildContainer();
-
     /// <summary>What the host program hands over instead of the example's stand-ins (e.g. another host CAD).</summary>
     protected Action<ContainerBuilder>? HostOverrides { get; set; }
 
-    private IContainer BuildContainer()
-    {
-        if (HostOverrides is null)
-        {
-            return ExampleHost.CreateContainer(Root);
-        }
-
-        // As ExampleHost builds it, with the overrides registered last.
-        var builder = new ContainerBuilder();
-        builder.RegisterViewModelTypes();
-        builder.RegisterModule<ViewModelsModule>();
-        builder.RegisterModule(new HostModule(Root));
-        HostOverrides(builder);
-        return builder.Build();
-    }
-
-    protected T Resolve<T>() where T : notnull => Container.Resolve<T>();
+    protected override IContainer CreateContainer() =>
+        HostOverrides is null ? base.CreateContainer() : CreateContainer(null, HostOverrides);
 
     /// <summary>The user's settings.json as the host's directories place it.</summary>
-    protected string UserSettingsFile => Path.Combine(Root, "App", "Documents",
+    protected string UserSettingsFile => Path.Combine(RootFolder, "App", "Documents",
         SettingsDataProvider.SettingsDirectoryName, SettingsDataProvider.DefaultSettingsFileName);
 
     protected void WriteUserSettings(string json)
@@ -59,20 +32,5 @@ public abstract class ContainerTestBase : IDisposable
         Resolve<Eltador.RendererApi.EltadorInstance>().Start();
         var window = Resolve<Eltador.ViewModels.Renderer.RendererWindowViewModel>();
         await Resolve<HostDispatcher>().RunAsync(() => window.StartCadRenderingSessionAsync(Task.CompletedTask));
-    }
-
-    public void Dispose()
-    {
-        _container?.Dispose();
-        try
-        {
-            Directory.Delete(Root, recursive: true);
-        }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
     }
 }

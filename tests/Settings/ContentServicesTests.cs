@@ -1,6 +1,7 @@
 using Eltador.Content;
 using Newtonsoft.Json;
 using SkiaSharp;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.Settings;
@@ -11,7 +12,7 @@ public class ContentServicesTests : ContainerTestBase
 {
     private string WritePng(string name, int width, int height)
     {
-        var path = Path.Combine(Root, name);
+        var path = Path.Combine(RootFolder, name);
         using var bitmap = new SKBitmap(width, height);
         using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
         File.WriteAllBytes(path, data.ToArray());
@@ -23,7 +24,7 @@ public class ContentServicesTests : ContainerTestBase
     {
         var loader = Resolve<IImageLoader>();
         var png = WritePng("wood.png", 12, 7);
-        var tga = Path.Combine(Root, "wood.TGA");
+        var tga = Path.Combine(RootFolder, "wood.TGA");
         File.Copy(png, tga);
 
         Assert.True(loader.TryLoadImage(png, out var image));
@@ -40,7 +41,7 @@ public class ContentServicesTests : ContainerTestBase
     [Fact]
     public void AnUnreadableImageIsNotLoaded()
     {
-        var broken = Path.Combine(Root, "broken.png");
+        var broken = Path.Combine(RootFolder, "broken.png");
         File.WriteAllText(broken, "not an image");
 
         Assert.False(Resolve<IImageLoader>().TryLoadImage(broken, out _));
@@ -52,9 +53,9 @@ public class ContentServicesTests : ContainerTestBase
         var handler = Resolve<IVideoTextureHandler>();
         // The thumbnail goes to the shared temp folder under the video's name, so the name is unique.
         var name = "clip-" + Guid.NewGuid().ToString("N");
-        var video = Path.Combine(Root, name + ".mp4");
+        var video = Path.Combine(RootFolder, name + ".mp4");
         File.WriteAllBytes(video, [0]);
-        var text = Path.Combine(Root, name + ".txt");
+        var text = Path.Combine(RootFolder, name + ".txt");
         File.WriteAllText(text, "");
 
         Assert.True(handler.ValidateVideoTexture(video));
@@ -69,7 +70,7 @@ public class ContentServicesTests : ContainerTestBase
     [Fact]
     public void MarksContentAsNewForSevenDays()
     {
-        var index = Path.Combine(Root, "App", "LocalUserData", "assetVariantDates.json");
+        var index = Path.Combine(RootFolder, "App", "LocalUserData", "assetVariantDates.json");
         Directory.CreateDirectory(Path.GetDirectoryName(index)!);
         var old = Guid.NewGuid();
         var recent = Guid.NewGuid();

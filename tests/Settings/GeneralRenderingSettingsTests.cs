@@ -17,14 +17,6 @@ public class GeneralRenderingSettingsTests : ContainerTestBase
             new HostGpuProfile { Description = "Test GPU", IsPrimaryGpu = true, IsHardwareRaytracingSupported = hardwareRaytracing, IsDlssSupported = dlss },
         })).As<IGpuProfileProvider>();
 
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++)
-        {
-            await Task.Delay(10);
-        }
-        Assert.True(condition());
-    }
 
     [Fact]
     public async Task LocksWhatTheGraphicsCardCannotDoAndReportsARestart()

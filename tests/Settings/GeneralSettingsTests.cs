@@ -45,7 +45,7 @@ public class GeneralSettingsTests : ContainerTestBase
     public void SwitchesTheEndpointAndFindsTheRendererRoot()
     {
         var developer = Resolve<DeveloperSettingsViewModel>();
-        var rendererRoot = Path.Combine(Root, "r");
+        var rendererRoot = Path.Combine(RootFolder, "r");
         Directory.CreateDirectory(Path.Combine(rendererRoot, "SystemData", "Textures"));
         var binaries = Path.Combine(rendererRoot, "build", "bin");
         var other = developer.PluginEndpointTypes.First(t => t != developer.UsedWebservicesEndpoints);
@@ -64,6 +64,6 @@ public class GeneralSettingsTests : ContainerTestBase
     [Fact]
     public void TheVulkanResourcesMustBeFoundAboveTheRendererBinaries()
     {
-        Assert.Throws<ArgumentException>(() => DeveloperSettingsViewModel.GetVulkanEnvironmentVariables(Path.Combine(Root, "x")));
+        Assert.Throws<ArgumentException>(() => DeveloperSettingsViewModel.GetVulkanEnvironmentVariables(Path.Combine(RootFolder, "x")));
     }
 }

@@ -39,9 +39,9 @@ public class HostWindowsTests : ContainerTestBase
     public async Task ExportsOnlyTheLastChosenDocumentOnceCaptureIsAvailable()
     {
         var documents = Resolve<CadDocuments>();
-        var a = await documents.OpenAsync(Path.Combine(Root, "a.cad"));
-        var b = await documents.OpenAsync(Path.Combine(Root, "b.cad"));
-        var c = await documents.OpenAsync(Path.Combine(Root, "c.cad"));
+        var a = await documents.OpenAsync(Path.Combine(RootFolder, "a.cad"));
+        var b = await documents.OpenAsync(Path.Combine(RootFolder, "b.cad"));
+        var c = await documents.OpenAsync(Path.Combine(RootFolder, "c.cad"));
         var viewport = new RecordingViewport();
         await Resolve<CadRenderingSync>().ExportAndStartLiveSyncAsync(viewport);
         var captureState = (HostApiCaptureState)Resolve<IApiCaptureState>();

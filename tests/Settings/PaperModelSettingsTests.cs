@@ -1,6 +1,7 @@
 using Eltador.EltadorSettings;
 using Eltador.ViewModels.PaperModel;
 using Eltador.ViewModels.Settings.Visual;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 using Setting = Eltador.EltadorSettings.Setting;
 

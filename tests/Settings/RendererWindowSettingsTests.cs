@@ -26,12 +26,12 @@ public class RendererWindowSettingsTests : ContainerTestBase
     public void BrandingFilesAreStoredAndAMissingOneIsReported()
     {
         var customization = Resolve<CustomizationSettingsViewModel>();
-        var overlay = Path.Combine(Root, "overlay.png");
+        var overlay = Path.Combine(RootFolder, "overlay.png");
         File.WriteAllBytes(overlay, [1]);
 
         customization.CustomUiOverlayFile.FilePath = overlay;
         // A file chosen elsewhere reaches the panel as a new setting binding.
-        Data.SetValue<Setting.CustomIconFile, string>(Path.Combine(Root, "missing.ico"));
+        Data.SetValue<Setting.CustomIconFile, string>(Path.Combine(RootFolder, "missing.ico"));
         customization.CustomIconFile.FileData = Data.CreateProperty<Setting.CustomIconFile, string>();
         customization.CustomWindowCaptionEnabled.ActiveValue = true;
         customization.CustomWindowCaption.ActiveValue = "Studio Walkthrough";
@@ -101,14 +101,6 @@ public class RendererWindowSettingsTests : ContainerTestBase
         Assert.Null(account.LoggedInUser);
     }
 
-    private static async Task WaitUntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++)
-        {
-            await Task.Delay(10);
-        }
-        Assert.True(condition());
-    }
 
     [Fact]
     public void GeneralPreferencesAreSavedAtOnceAndTheLanguageIsStored()

@@ -3,20 +3,10 @@ using Eltador.EltadorSettings;
 using Eltador.RendererApi;
 using Eltador.ViewModels.GeneralSettings;
 using Eltador.ViewModels.Renderer;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.Settings;
-
-/// <summary>
-/// Renderer updates are announced through static events that every container's observers hear
-/// (the RPC observer, the BIM cache), and the temp folder is process-wide, so the tests that
-/// update scenes or write temp files run apart from all others.
-/// </summary>
-[CollectionDefinition(Name, DisableParallelization = true)]
-public class RendererUpdatesCollection
-{
-    public const string Name = "Settings.RendererUpdates";
-}
 
 [Collection(RendererUpdatesCollection.Name)]
 public class RevitSettingsTests : ContainerTestBase

@@ -100,7 +100,7 @@ public class SettingsDataProviderTests : ContainerTestBase
     public void RemovesInstallerConfigurableSettingsWhenTheInstallerAsks()
     {
         WriteUserSettings("""{"Settings":{"Language":"de","Telemetry":"PERSONAL","FieldOfView":75.0}}""");
-        var flag = Path.Combine(Root, "App", "ChaosUserData", ".DeleteInstallerConfigurableUserSettings");
+        var flag = Path.Combine(RootFolder, "App", "ChaosUserData", ".DeleteInstallerConfigurableUserSettings");
         Directory.CreateDirectory(Path.GetDirectoryName(flag)!);
         File.WriteAllText(flag, "");
 

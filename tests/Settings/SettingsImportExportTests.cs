@@ -9,7 +9,7 @@ public class SettingsImportExportTests : ContainerTestBase
 {
     private string WriteFile(string name, string content)
     {
-        var path = Path.Combine(Root, name);
+        var path = Path.Combine(RootFolder, name);
         File.WriteAllText(path, content);
         return path;
     }
@@ -53,7 +53,7 @@ public class SettingsImportExportTests : ContainerTestBase
         data.Set(new Setting.RenderQuality { Value = RenderQuality.EPIC });
         data.Set(new Setting.HorizonSource { Value = "mountains" });
         data.Set(new Setting.ScreenshotResolutionX { Value = 2048u });
-        var file = Path.Combine(Root, "out.json");
+        var file = Path.Combine(RootFolder, "out.json");
 
         importerExporter.Export(file, data);
         var imported = importerExporter.Import(file);
@@ -71,7 +71,7 @@ public class SettingsImportExportTests : ContainerTestBase
         var provider = Resolve<ISettingsDataProvider>();
         provider.CurrentSettingsData.SetValue<Setting.SunPower, float>(12f);
         provider.CurrentSettingsData.SetValue<Setting.MouseSpeedMultiplier, float>(3f);
-        var file = Path.Combine(Root, "current.json");
+        var file = Path.Combine(RootFolder, "current.json");
 
         Resolve<SettingsImporterExporter>().ExportCurrentSettings(file);
         var imported = Resolve<SettingsImporterExporter>().Import(file);
@@ -103,7 +103,7 @@ public class SettingsImportExportTests : ContainerTestBase
     [Fact]
     public void ImportsLegacyXmlSettingsWithoutBrandingWhenUnlicensed()
     {
-        var horizonFolder = Path.Combine(Root, "App", "Renderer", "Horizon");
+        var horizonFolder = Path.Combine(RootFolder, "App", "Renderer", "Horizon");
         Directory.CreateDirectory(horizonFolder);
         File.WriteAllBytes(Path.Combine(horizonFolder, "grassGround.png"), [1]);
         var icon = WriteFile("icon.png", "icon");

@@ -34,8 +34,8 @@ public class SettingsServicesTests : ContainerTestBase
     public void ValidatesASkyboxFile()
     {
         var validator = Resolve<SkyboxValidator>();
-        var skybox = Path.Combine(Root, "sky.png");
-        var square = Path.Combine(Root, "square.png");
+        var skybox = Path.Combine(RootFolder, "sky.png");
+        var square = Path.Combine(RootFolder, "square.png");
         WritePng(skybox, 64, 32);
         WritePng(square, 32, 32);
 

@@ -112,7 +112,7 @@ public class VisualPanelTests : ContainerTestBase
         Assert.True(panel.SkySettingsViewModel.CloudDensity.IsLocked);
         Assert.True(panel.SkySettingsViewModel.SkyboxNormalize.IsLocked);
 
-        panel.SkySettingsViewModel.SkyboxFile.ActiveValue = Path.Combine(Root, "sky.hdr");
+        panel.SkySettingsViewModel.SkyboxFile.ActiveValue = Path.Combine(RootFolder, "sky.hdr");
 
         Assert.False(panel.SkySettingsViewModel.HorizonRotation.IsLocked);
         Assert.False(panel.SkySettingsViewModel.SkyboxNormalize.IsLocked);

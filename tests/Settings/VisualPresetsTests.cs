@@ -10,7 +10,7 @@ public class VisualPresetsTests : ContainerTestBase
     private async Task<VisualSettingsManager> OpenDocumentAsync()
     {
         var manager = Resolve<VisualSettingsManager>();
-        await Resolve<CadDocuments>().OpenAsync(Path.Combine(Root, "house.cad"));
+        await Resolve<CadDocuments>().OpenAsync(Path.Combine(RootFolder, "house.cad"));
         return manager;
     }
 

@@ -7,10 +7,12 @@ using Eltador.SiteContext;
 using Eltador.SiteContext.Geocoding;
 using Eltador.ViewModels.BuildingPerformance;
 using GlmSharp;
+using Eltador.ViewModels.Tests.Shared;
 using Xunit;
 
 namespace Eltador.ViewModels.Tests.SiteContext;
 
+[Collection(RendererUpdatesCollection.Name)]
 public sealed class BuildingAnalysisTests : IDisposable
 {
     private readonly SiteHost _host = new();

@@ -1,30 +1,29 @@
+using System.Globalization;
 using Autofac;
 using Eltador.Cad.Documents;
 using Eltador.Host;
 using Eltador.RendererApi;
 using Eltador.ViewModels.Renderer;
+using Eltador.ViewModels.Tests.Shared;
 
 namespace Eltador.ViewModels.Tests.SiteContext;
 
 /// <summary>The example host's container over a fresh root folder, with the CAD documents and the renderer window of the host.</summary>
-public sealed class SiteHost : IDisposable
+public sealed class SiteHost : TestHost
 {
     /// <param name="prepareRoot">Places files under the root folder before the host starts (e.g. a server's data file).</param>
     public SiteHost(Action<string>? prepareRoot = null)
     {
-        RootFolder = Path.Combine(Path.GetTempPath(), "EltadorSiteTests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(RootFolder);
         prepareRoot?.Invoke(RootFolder);
-        Container = ExampleHost.CreateContainer(RootFolder);
     }
 
-    public string RootFolder { get; }
-
-    public IContainer Container { get; }
+    /// <summary>
+    /// The host runs in English: site names are shown in the host's UI language, and a host built elsewhere in
+    /// another language leaves the process's UI culture (the default of ExampleHost) in that language.
+    /// </summary>
+    protected override IContainer CreateContainer() => CreateContainer(CultureInfo.GetCultureInfo("en-US"), null);
 
     public HostDispatcher Dispatcher => Resolve<HostDispatcher>();
-
-    public T Resolve<T>() where T : notnull => Container.Resolve<T>();
 
     /// <summary>Opens a document in the CAD stand-in and makes it the active one, as the CAD user does.</summary>
     public async Task<ICadDocument> OpenDocumentAsync(string name = "House.dwg")
@@ -57,34 +56,14 @@ public sealed class SiteHost : IDisposable
     /// <summary>Resolves (and so constructs) on the UI thread, as a view would.</summary>
     public Task<T> OnUiAsync<T>(Func<T> create) => Dispatcher.InvokeAsync(create);
 
-    public static async Task WaitUntilAsync(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > end)
-            {
-                throw new TimeoutException("Condition not reached.");
-            }
-
-            await Task.Delay(10);
-        }
-    }
-
-    public void Dispose()
+    public override void Dispose()
     {
         // The host program exits, which ends the subscriptions of the current mode's view models.
-        Resolve<HostApplicationState>().Exit();
-        Container.Dispose();
-        try
+        if (IsContainerCreated)
         {
-            Directory.Delete(RootFolder, recursive: true);
+            Resolve<HostApplicationState>().Exit();
         }
-        catch (IOException)
-        {
-        }
-        catch (UnauthorizedAccessException)
-        {
-        }
+
+        base.Dispose();
     }
 }

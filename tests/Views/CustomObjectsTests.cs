@@ -68,7 +68,7 @@ public class CustomObjectsTests : IDisposable
     {
         var panel = SelectInCad(new SpotLight { LuminousIntensity = 700, BeamAngle = Math.PI / 3 });
         var spot = Assert.IsType<SpotLightStrategy>(panel.LightEditViewModel.LightEditStrategy);
-        var profile = Path.Combine(_host.Root, "downlight.ies");
+        var profile = Path.Combine(_host.RootFolder, "downlight.ies");
         File.WriteAllText(profile, "IESNA:LM-63-2002");
 
         spot.LoadIesFile(profile);
@@ -86,7 +86,7 @@ public class CustomObjectsTests : IDisposable
         var panel = SelectInCad(new IesLight { LuminousIntensity = 5, FilenameHint = "old.ies" });
         var ies = Assert.IsType<IesLightEditStrategy>(panel.LightEditViewModel.LightEditStrategy);
 
-        Assert.Throws<FileNotFoundException>(() => ies.LoadIesFile(Path.Combine(_host.Root, "missing.ies")));
+        Assert.Throws<FileNotFoundException>(() => ies.LoadIesFile(Path.Combine(_host.RootFolder, "missing.ies")));
         ies.LoadIesFile("");
 
         Assert.Equal("old.ies", ies.IesProfileFullPath);

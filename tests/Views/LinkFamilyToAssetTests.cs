@@ -14,7 +14,7 @@ public class LinkFamilyToAssetTests : IDisposable
     /// <summary>Puts a package into the content service replacement's library (manifest and preview).</summary>
     private void WriteCloudAsset(Guid id, string name)
     {
-        var folder = Path.Combine(_host.Root, "Servers", "Cosmos", "Library", id.ToString());
+        var folder = Path.Combine(_host.RootFolder, "Servers", "Cosmos", "Library", id.ToString());
         Directory.CreateDirectory(folder);
         File.WriteAllText(Path.Combine(folder, Chaos.Cosmos.Client.LocalCosmosClient.ManifestFileName),
             Newtonsoft.Json.JsonConvert.SerializeObject(new Chaos.Cosmos.Client.LocalPackageManifest { Name = name, Revision = 1, Previews = ["preview.png"] }));

@@ -62,7 +62,7 @@ public class PresetsTests : IDisposable
         var panel = _host.Resolve<PresetsPanelViewModel>();
         await panel.CreateNewPresetAsync("Studio");
         var studio = await WaitForPresetAsync(panel, "Studio");
-        var file = Path.Combine(_host.Root, "Sunny.json");
+        var file = Path.Combine(_host.RootFolder, "Sunny.json");
 
         await panel.SavePresetToFileAsync(studio.Id, file);
         await panel.ImportPresetAsync(file);

@@ -2,25 +2,14 @@ using Autofac;
 using Eltador.Cad.Documents;
 using Eltador.Cad.Views;
 using Eltador.Host;
+using Eltador.ViewModels.Tests.Shared;
 using GlmSharp;
 
 namespace Eltador.ViewModels.Tests.Views;
 
 /// <summary>The host's container over a fresh temp folder, with helpers that act as the CAD user does; one per test.</summary>
-public sealed class ViewsHost : IDisposable
+public sealed class ViewsHost : TestHost
 {
-    public ViewsHost()
-    {
-        Root = Path.Combine(Path.GetTempPath(), "eltador-views-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Root);
-        Container = ExampleHost.CreateContainer(Root);
-    }
-
-    public string Root { get; }
-    public IContainer Container { get; }
-
-    public T Resolve<T>() where T : notnull => Container.Resolve<T>();
-
     public CadDocuments Documents => (CadDocuments)Container.Resolve<ICadDocuments>();
     public CadViews Views => (CadViews)Container.Resolve<ICadViews>();
 
@@ -29,7 +18,7 @@ public sealed class ViewsHost : IDisposable
 
     /// <summary>Opens a document under the root's Documents folder (the first one opened becomes active).</summary>
     public Task<CadDocument> OpenAsync(string fileName) =>
-        Documents.OpenAsync(Path.Combine(Root, "Documents", fileName));
+        Documents.OpenAsync(Path.Combine(RootFolder, "Documents", fileName));
 
     /// <summary>Adds a perspective view at the given position, as a CAD user saves one.</summary>
     public Task<ICadView> AddViewAsync(ICadDocument document, string name, double x = 0, SunPosition? sun = null) =>
@@ -52,23 +41,5 @@ public sealed class ViewsHost : IDisposable
         T result = default!;
         Resolve<IDispatcher>().Invoke(() => result = read());
         return result;
-    }
-
-    /// <summary>Waits (at most 5 s) until the condition holds; work of the library runs on other threads.</summary>
-    public static async Task WaitUntilAsync(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
-
-    public void Dispose()
-    {
-        Container.Dispose();
-        try { Directory.Delete(Root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }
