@@ -305,6 +305,7 @@ namespace Eltador.ViewModels
       builder.RegisterType<WebStandaloneManagementViewModel>();
 
       builder.RegisterType<UploadsMigrationState>().SingleInstance();
+      builder.RegisterType<UploadsMigrationDataProvider>().As<IUploadsMigrationDataProvider>().SingleInstance();
 
       builder.RegisterType<VideoEditor>().As<IVideoEditor>().SingleInstance();
       builder.RegisterType<VideoEditorGridlineManager>().SingleInstance();
