@@ -54,16 +54,7 @@ public sealed class RenderHost : IDisposable
     }
 
     /// <summary>Waits (at most 5 s) until the condition holds.</summary>
-    public static async Task WaitUntilAsync(Func<bool> condition, string what)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(5);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline)
-                throw new TimeoutException("Timed out waiting for: " + what);
-            await Task.Delay(10);
-        }
-    }
+    public static Task WaitUntilAsync(Func<bool> condition, string what) => Shared.TestHost.WaitUntilAsync(condition, what);
 
     public void Dispose()
     {
