@@ -52,6 +52,7 @@ public class Scene : SceneItem, IAsyncDisposable
     private bool _isInvalid = true;
     private ImmutableArray<vec4> _sectionPlanes = [];
     private ImmutableArray<View> _views = [];
+    private ImmutableArray<View> _sentViews = [];
     private PlaceholderEditState? _placeholderEditState;
     private GroupTranslationState? _groupTranslationState;
     private bool _isInteractionEnabled = true;
@@ -95,6 +96,9 @@ public class Scene : SceneItem, IAsyncDisposable
 
     public ImmutableArray<vec4> SectionPlanes { get => _sectionPlanes; set => SetProperty(ref _sectionPlanes, value); }
     public ImmutableArray<View> Views { get => _views; set => SetProperty(ref _views, value); }
+
+    protected override bool PropertyInvalidatesScene(string propertyName) =>
+        base.PropertyInvalidatesScene(propertyName) || propertyName is nameof(Views);
     public PlaceholderEditState? PlaceholderEditState { get => _placeholderEditState; set => SetProperty(ref _placeholderEditState, value); }
     public GroupTranslationState? GroupTranslationState { get => _groupTranslationState; set => SetProperty(ref _groupTranslationState, value); }
     public bool IsInteractionEnabled { get => _isInteractionEnabled; set => SetProperty(ref _isInteractionEnabled, value); }
@@ -252,6 +256,16 @@ public class Scene : SceneItem, IAsyncDisposable
             RenderedModels.TryRemove(stale, out _);
         foreach (var stale in RenderedLights.Keys.Where(k => k.Parent == null || !ReferenceEquals(Root(k), this)).ToList())
             RenderedLights.TryRemove(stale, out _);
+
+        // The scene's views (the document's favourite views) become the renderer's view list.
+        if (!_sentViews.SequenceEqual(Views))
+        {
+            using IEltadorApiScope scope = Eltador.BeginApiScope();
+            if (scope.TryGetViewsApi(out IEltadorViewsApi viewsApi) && viewsApi.SetViews(Views) == EltadorResult.OK)
+            {
+                _sentViews = Views;
+            }
+        }
 
         RendererUpdateCount++;
         progress?.Report(1);

@@ -36,9 +36,9 @@ public class FavoriteViewsTests : IDisposable
         Assert.Equal((float)'A', provider.FavoriteViews[0].Params.Camera.Position.x, 3);
         var window = _host.Resolve<Eltador.ViewModels.Renderer.RendererWindowViewModel>();
         await ViewsHost.WaitUntilAsync(() => window.Scene?.Views.Length == 2, "the scene's views");
-        // The world update sends them to the renderer through the syncer.
-        _host.Resolve<IFavoriteViewSyncer>().SendToEltador();
+        // The scene's next renderer update sends them to the renderer.
         var renderer = _host.Resolve<EltadorInstance>().State;
+        await ViewsHost.WaitUntilAsync(() => renderer.Views.Count == 2, "the renderer's views");
         Assert.Equal(["A", "B"], renderer.Views.Select(v => v.Name));
     }
 
