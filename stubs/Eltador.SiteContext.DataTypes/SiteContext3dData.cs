@@ -7,7 +7,6 @@ namespace Eltador.SiteContext.DataTypes;
 /// <summary>One triangle mesh: <see cref="TriangleIndices"/> index <see cref="Points"/> three by three.</summary>
 public sealed record SiteContextMesh
 {
-    [JsonProperty(ItemConverterType = typeof(GlmVectorJsonConverter))]
     public dvec3[] Points { get; init; } = [];
     public int[] TriangleIndices { get; init; } = [];
     public SiteContextMaterial Material { get; init; } = new SiteContextWallMaterial();
@@ -32,7 +31,6 @@ public sealed record SiteContextTerrainSegment : SiteContext3dData
 public sealed class ElevationData
 {
     /// <summary>Vertices in metres relative to the area centre: x east, y north, z up.</summary>
-    [JsonProperty(ItemConverterType = typeof(GlmVectorJsonConverter))]
     public dvec3[] Points { get; init; } = [];
     public int[] TriangleIndices { get; init; } = [];
 

@@ -9,7 +9,6 @@ public abstract record SiteContextPseudo3dData
 {
     public SiteContextMetaData MetaData { get; init; } = SiteContextElevationMetaData.Default;
     /// <summary>Outline (buildings, landmarks) or centre line (streets), in metres relative to the area centre: x east, y north.</summary>
-    [JsonProperty(ItemConverterType = typeof(GlmVectorJsonConverter))]
     public dvec2[] Points { get; init; } = [];
 }
 
