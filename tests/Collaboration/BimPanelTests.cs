@@ -105,12 +105,11 @@ public sealed class BimPanelTests : IDisposable
         CadGeometryItem Item(int id) => scene.CadWorld.Items.OfType<CadGeometryItem>().Single(i => i.CadInstanceId == new FlatWorldContentInstanceId(id));
 
         await panel.SelectAsync(Item(3));
-        await CollaborationHost.WaitUntilAsync(() => panel.BimDetail?.Name == "D1");
-        Assert.Same(_door, panel.BimGeometryList.SelectedBimElement!.BimElement);
+        await CollaborationHost.WaitUntilAsync(() => panel.BimDetail?.Name == "D1" && ReferenceEquals(_door, panel.BimGeometryList.SelectedBimElement?.BimElement));
         Assert.True(panel.BimGeometryList.SelectedBimElement.Parent.IsExpanded);
 
         await panel.SelectAsync(Item(4));
-        Assert.Null(panel.BimGeometryList.SelectedBimElement);
+        await CollaborationHost.WaitUntilAsync(() => panel.BimGeometryList.SelectedBimElement is null);
         Assert.Equal(BimElement.Empty.Name, panel.BimDetail!.Name);
     }
 

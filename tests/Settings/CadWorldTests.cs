@@ -198,19 +198,19 @@ public class CadWorldTests : ContainerTestBase
             await Task.Delay(10);
         }
         var list = Resolve<Eltador.ViewModels.Bim.BimGeometryListViewModel>();
-        var loaded = new TaskCompletionSource();
-        // The list reports its message once the loaded elements are registered for selection.
-        list.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(list.BimListMessage)) loaded.TrySetResult(); };
         list.SearchQuery = "Wall";
-        await loaded.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        var element = Assert.Single(list.GetAllTerminalBimItems());
+        await Shared.TestHost.WaitUntilAsync(() => list.GetAllTerminalBimItems().Count() == 1, "the wall in the BIM list");
+        var element = list.GetAllTerminalBimItems().Single();
         var items = scene.CadWorld.Items.OfType<CadGeometryItem>().ToList();
         var wall = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(1));
         var other = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(2));
 
-        scene.CadWorld.SelectionAdapter!.OnRendererAssetMouseInteraction(wall, EntityInteractionEventKind.Entered, default);
-
-        Assert.Same(element, list.HoveredBimElement);
+        // The loaded elements are registered for selection after they are listed, so the hover is repeated until it lands.
+        await Shared.TestHost.WaitUntilAsync(() =>
+        {
+            scene.CadWorld.SelectionAdapter!.OnRendererAssetMouseInteraction(wall, EntityInteractionEventKind.Entered, default);
+            return ReferenceEquals(element, list.HoveredBimElement);
+        }, "the hovered BIM element");
         Assert.True(wall.IsHovered);
         Assert.False(other.IsHovered);
     }
