@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Eltador.Cad.Assets;
@@ -45,6 +46,7 @@ namespace Eltador.ViewModels.PaperModel
             // Remote definitions are fetched in one batch; the result follows what the provider
             // returns, so ids it does not return give no entry.
             var assetData = await _cosmosAssetDataProvider.GetAssetDefinitionsAsync(variantIds, cancellationToken);
+            var tagIds = await _cosmosAssetDataProvider.GetTagIdsAsync(variantIds, cancellationToken);
 
             var paperModelAssetDataList = new List<PaperModelAssetMetadata>();
             foreach (var asset in assetData)
@@ -55,6 +57,8 @@ namespace Eltador.ViewModels.PaperModel
                 {
                     AssetId = asset.Id,
                     VariantId = asset.Id,
+                    // The category is the asset's tag that is one of the paper-model filter categories.
+                    CategoryId = tagIds.TryGetValue(asset.Id, out var assetTagIds) ? PaperModelConstants.FilterCategoryIds.Values.FirstOrDefault(assetTagIds.Contains) : 0,
                     VariantName = assetStaticData.GetName(asset.Id),
                     PreviewImage = await assetStaticData.GetThumbnailAsync(asset.Id)
                 };

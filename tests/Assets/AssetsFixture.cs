@@ -59,7 +59,7 @@ public sealed class AssetsHost : TestHost
     /// image and, unless <paramref name="withModel"/> is false, the Eltador representation &lt;id&gt;.zip holding &lt;id&gt;.gltf.
     /// </summary>
     public void WriteCosmosPackage(Guid id, string name, uint revision = 1, int previewWidth = 8, int previewHeight = 4,
-        string[]? attributes = null, bool withModel = true, Guid[]? variants = null)
+        string[]? attributes = null, bool withModel = true, Guid[]? variants = null, uint tagId = 7)
     {
         var folder = Path.Combine(CosmosLibraryFolder, id.ToString());
         Directory.CreateDirectory(folder);
@@ -71,7 +71,7 @@ public sealed class AssetsHost : TestHost
                 Previews = ["preview.png"],
                 Attributes = (attributes ?? []).ToList(),
                 Variants = (variants ?? []).Select(v => v.ToString()).ToList(),
-                Tags = [new global::Content.V1Beta2.PackageTag { Id = 7, Name = "Furniture" }],
+                Tags = [new global::Content.V1Beta2.PackageTag { Id = tagId, Name = $"Tag {tagId}" }],
             }));
         File.WriteAllText(Path.Combine(folder, Chaos.Cosmos.Client.LocalCosmosClient.OutlineFileName),
             """{"Points":[{"x":0,"y":0,"z":0},{"x":1,"y":0,"z":0},{"x":0,"y":1,"z":0}],"TriangleIndices":[0,1,2]}""");
