@@ -1,4 +1,4 @@
-using Autofac;
+using System.Reflection;
 using Chaos.Cosmos.Client;
 using Eltador.Cad.Assets;
 using Eltador.Cad.ExportedWorld;
@@ -19,22 +19,6 @@ public sealed class PlacementTests : IDisposable
     private readonly AssetsHost _host = new();
 
     public void Dispose() => _host.Dispose();
-
-    /// <summary>Stands in for the controller past its licence check (the licence stand-in refuses): the rest of the placement runs as written.</summary>
-    private sealed class PastTheLicenceCheck : IAssetPlacementController
-    {
-        private readonly AssetPlacementController _controller;
-
-        public PastTheLicenceCheck(AssetPlacementController controller) => _controller = controller;
-
-        public event EventHandler<AssetPlacementEventArgs>? AssetPlacementStarted;
-        public event EventHandler<AssetPlacementCompletionEventArgs>? AssetPlacementEnded { add => _controller.AssetPlacementEnded += value; remove => _controller.AssetPlacementEnded -= value; }
-        public event EventHandler<AssetPlacementErrorEventArgs>? AssetPlacementError { add => _controller.AssetPlacementError += value; remove => _controller.AssetPlacementError -= value; }
-        public void BeginAssetPlacement(AssetPlacementEventArgs e) => AssetPlacementStarted?.Invoke(this, e);
-        public void OnAssetPlaced(Guid assetId, AssetSourceType assetSource, string placementMode) => _controller.OnAssetPlaced(assetId, assetSource, placementMode);
-        public void OnAssetPlaced(AssetPlacementEventArgs e) => _controller.OnAssetPlaced(e);
-        public void EndAssetPlacement(bool returnToAssetSelection, bool hasLeftPlacementMode) => _controller.EndAssetPlacement(returnToAssetSelection, hasLeftPlacementMode);
-    }
 
     [Fact]
     public async Task PlacingFromTheContentBrowserIsRefusedWithoutALicence()
@@ -60,22 +44,21 @@ public sealed class PlacementTests : IDisposable
     {
         _host.WriteCosmosPackage(Sofa, "Sofa");
         var document = _host.Resolve<Eltador.Cad.Documents.ICadDocuments>().ActiveDocument!;
-        await using var scope = _host.Container.BeginLifetimeScope(b =>
-        {
-            b.RegisterType<PastTheLicenceCheck>().As<IAssetPlacementController>().InstancePerLifetimeScope();
-            b.RegisterType<EltadorAssetManager>().AsSelf().InstancePerLifetimeScope();
-        });
+        var manager = _host.Resolve<EltadorAssetManager>();
         var failures = new List<string?>();
-        scope.Resolve<EltadorAssetManager>().PlacementFailed += (_, e) => failures.Add(e.ErrorMessage);
+        manager.PlacementFailed += (_, e) => failures.Add(e.ErrorMessage);
         var ended = new TaskCompletionSource<AssetPlacementCompletionEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
         var placed = new List<AssetPlacementUserAction>();
         var controller = _host.Resolve<AssetPlacementController>();
         controller.AssetPlacementEnded += (_, e) => ended.TrySetResult(e);
         controller.AssetPlaced += (_, e) => placed.Add(e);
-        var browser = scope.Resolve<CosmosBrowserViewModel>();
-        browser.StartListening();
 
-        _host.Resolve<LocalCosmosClient>().RequestPackageImport(browser.ClientContext.ImporterId, Sofa.ToString(), 0, placementMode: "FirstFloor");
+        // The licence stand-in refuses BeginAssetPlacement, so the placement is begun behind that check: with the
+        // event arguments the content browser builds, handed to the manager's own placement step.
+        var definition = await _host.Resolve<ICosmosAssetDataProvider>().GetAssetDefinitionAsync(Sofa, 0);
+        var mode = _host.Resolve<IAssetPlacementModeProvider>().PlacementModes.First(m => m.PlacementName == "FirstFloor");
+        var placementStep = typeof(EltadorAssetManager).GetMethod("OnAssetPlacementStartedAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        await (Task)placementStep.Invoke(manager, [new AssetPlacementEventArgs(definition, AssetSourceType.Cosmos, mode, null)])!;
 
         var end = await ended.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Empty(failures);
@@ -84,7 +67,7 @@ public sealed class PlacementTests : IDisposable
         var asset = Assert.IsType<ExportedAsset>(Assert.Single(world.Contents.Values));
         Assert.Equal((AssetSourceType.Cosmos, Sofa), (asset.Source, asset.Id));
         Assert.Equal(3.0, Assert.Single(world.Instances.Values).Transformation.m32, 5);
-        // Reported as a user action (the host's own asset manager, started at build, reports it too).
+        // Reported as a user action.
         Assert.NotEmpty(placed);
         Assert.All(placed, p => Assert.Equal(Sofa, p.AssetId));
     }
