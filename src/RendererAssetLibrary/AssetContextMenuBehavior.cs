@@ -13,18 +13,15 @@ namespace Eltador.ViewModels.RendererAssetLibrary;
 public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
 {
     private readonly IAssetMouseState _assetMouseState;
-    private readonly IRendererAssetWorldState _rendererAssetWorldState;
     private readonly IRendererAssetInteractionController _rendererAssetInteractionController;
     private readonly IAssetPlacementDefinitionProvider _assetPlacementDefinitionProvider;
     
     public AssetContextMenuBehavior(
         IAssetMouseState assetMouseState,
-        IRendererAssetWorldState rendererAssetWorldState,
         IRendererAssetInteractionController rendererAssetInteractionController,
         IAssetPlacementDefinitionProvider assetPlacementDefinitionProvider)
     {
         _assetMouseState = assetMouseState;
-        _rendererAssetWorldState = rendererAssetWorldState;
         _rendererAssetInteractionController = rendererAssetInteractionController;
         _assetPlacementDefinitionProvider = assetPlacementDefinitionProvider;
     }
@@ -79,7 +76,7 @@ public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
             0 => false,
             1 => true,
             _ => _assetMouseState.SelectedEntities.All(entity => 
-                _rendererAssetWorldState.GetVariantId(entity) == assetData.AssetPlacementTask.GetAwaiter().GetResult().VariantId)
+                _assetMouseState.GetVariantId(entity) == assetData.AssetPlacementTask.GetAwaiter().GetResult().VariantId)
         };
 
         return canSelectMatchingInstance;
@@ -89,33 +86,10 @@ public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
     {
         ArgumentNullException.ThrowIfNull(asset);
 
-        // Asset instances are gathered from every model of the variant and source, while
-        // placeholders come from a single placeholder model; the two are selected separately
-        // because each call carries its own entity type.
+        // Every placed instance of the variant and source is selected, whether the scene shows it as
+        // the asset or as its placeholder.
         AssetModelKey assetModelKey = (AssetModelKey)asset;
-        if(_rendererAssetWorldState.TryGetModels(assetModelKey.VariantId, assetModelKey.Source, out var models))
-        {
-            List<RendererApi.ModelEntityId> modelEntities = [];
-            foreach(var model in models)
-            {
-                var asEntities = _rendererAssetWorldState
-                    .GetInstanceIds(model.ModelId, RendererApi.SceneEntityType.AssetInstance)
-                    .Select(instanceId => new RendererApi.ModelEntityId(model.ModelId, instanceId));
-                
-                modelEntities.AddRange(asEntities);
-            }
-                
-            _assetMouseState.SelectMultipleEntities(modelEntities, RendererApi.SceneEntityType.AssetInstance);
-        }
-
-        if(_rendererAssetWorldState.TryGetPlaceholderModel(assetModelKey, out var placeholderModel))
-        {
-            var asEntities = _rendererAssetWorldState
-                .GetInstanceIds(placeholderModel.Id, RendererApi.SceneEntityType.Placeholder)
-                .Select(instanceId => new RendererApi.ModelEntityId(placeholderModel.Id, instanceId));
-                
-            _assetMouseState.SelectMultipleEntities(asEntities, RendererApi.SceneEntityType.Placeholder);
-        }
+        _assetMouseState.SelectMultipleEntities(_assetMouseState.GetInstanceIds(assetModelKey.VariantId, assetModelKey.Source));
     }
 
     public bool CanDeleteSelectedAssets(RendererInstanceId instanceId)

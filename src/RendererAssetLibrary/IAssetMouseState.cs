@@ -1,11 +1,11 @@
 using System.Collections.Generic;
+using Eltador.Cad.Assets;
 using Eltador.Renderer;
-using Eltador.RendererApi;
 
 namespace Eltador.ViewModels.RendererAssetLibrary;
 
 /// <summary>
-/// Hovered and selected renderer entities of the asset library mode.
+/// Hovered and selected renderer entities of the asset library mode, and the variant each placed asset shows.
 /// </summary>
 public interface IAssetMouseState
 {
@@ -15,13 +15,11 @@ public interface IAssetMouseState
 
     bool IsAssetSelectable(RendererInstanceId instanceId);
 
-    void SelectEntity(RendererInstanceId instanceId);
+    Guid GetVariantId(RendererInstanceId instanceId);
 
-    void SelectMultipleEntities(IEnumerable<ModelEntityId> entities, SceneEntityType entityType);
+    IEnumerable<RendererInstanceId> GetInstanceIds(Guid variantId, AssetSourceType source);
+
+    void SelectMultipleEntities(IEnumerable<RendererInstanceId> entities);
 
     void ClearAllEntities();
-
-    void ClearHoveredEntities();
-
-    void ReapplyVisualEffects();
 }

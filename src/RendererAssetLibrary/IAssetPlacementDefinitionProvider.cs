@@ -1,4 +1,3 @@
-using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Eltador.Renderer;
@@ -10,9 +9,5 @@ namespace Eltador.ViewModels.RendererAssetLibrary;
 /// </summary>
 public interface IAssetPlacementDefinitionProvider
 {
-    event EventHandler<AssetPlacementDefinitionEventArgs>? AssetDefinitionLateLoaded;
-
     Task<AssetPlacementDefinition> GetAssetDefinitionAsync(RendererInstanceId instanceId, CancellationToken cancellationToken = default);
-
-    bool IsPlaceholderGeometryUnavailable(RendererInstanceId entityId);
 }

@@ -4,11 +4,12 @@ using Eltador.Renderer;
 namespace Eltador.ViewModels.RendererAssetLibrary;
 
 /// <summary>
-/// Places, transforms and deletes assets in the renderer and commits the changes to the CAD.
+/// The active tool of the asset library mode, and deleting placed assets as pending changes for the CAD.
 /// </summary>
 public interface IRendererAssetInteractionController
 {
-    AssetInteractionTool ActiveTool { get; }
+    /// <summary>Null while no tool is active (the asset library panel is closed).</summary>
+    AssetInteractionTool? ActiveTool { get; }
 
     void DeleteEntities(IEnumerable<RendererInstanceId> entities);
 }

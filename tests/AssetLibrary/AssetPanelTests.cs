@@ -97,6 +97,35 @@ public sealed class AssetPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task TheContextMenuOnAHoveredChairSelectsEveryChairAndDeletesThemFromTheCad()
+    {
+        var scene = await OpenSceneAsync(Chair, Chair, Table);
+        using var scope = _host.Container.BeginLifetimeScope();
+        scope.Resolve<AssetLibraryPanelViewModel>();
+        var menu = scope.Resolve<IAssetContextMenuBehavior>();
+        var items = scene.Assets.Assets.OfType<AssetSceneItem>().ToList();
+        await AssetsHost.WaitUntilAsync(() => items.All(i => i.RendererInstanceID != null));
+        var chair = items.First(i => i.VariantId == Chair);
+
+        scene.SimulateMouseInteraction(chair, Eltador.RendererApi.EntityInteractionEventKind.MouseEnter);
+        scene.SimulateMouseInteraction(chair, Eltador.RendererApi.EntityInteractionEventKind.MouseDown,
+            new Eltador.RendererApi.EltadorAPI.EntityMouseInteractionParams { ClickedMouseButtons = Eltador.RendererApi.EltadorAPI.EntityMouseInteractionMouseButton.Right });
+        var hovered = menu.GetLastHoveredAssetData();
+        var definition = await hovered.AssetPlacementTask!;
+
+        Assert.Equal((Chair, "Chair"), (definition.VariantId, definition.Name));
+        Assert.NotEmpty(definition.Outline.Points);
+        Assert.True(menu.CanSelectMatchingInstances(hovered));
+        menu.SelectMatchingInstances(definition);
+        Assert.Equal(2, scene.Assets.SelectedAssets.Count(i => i.VariantId == Chair));
+        Assert.True(menu.CanDeleteSelectedAssets(hovered.InstanceId));
+        menu.DeleteSelectedAssets();
+        Assert.Empty(await scene.Assets.ApplyChangesAsync(new Progress<int>()));
+        var world = await _host.Resolve<CadRenderingSync>().GetWorld(scene.Document).GetWorldSnapshotAsync();
+        Assert.Equal(Table, Assert.IsType<Eltador.Cad.ExportedWorld.ExportedAsset>(world.Contents[Assert.Single(world.Instances.Values).Content]).Id);
+    }
+
+    [Fact]
     public async Task MovesTheSelectedAssetByTheNumbersTypedIntoThePanel()
     {
         var scene = await OpenSceneAsync(Chair);
