@@ -51,14 +51,25 @@ public sealed class ContainerTests : IDisposable
             }
         });
 
+        // Every class that the container gives for an interface of the library, the assembly scan's ones too, finds the
+        // interfaces and abstract classes of the library that it asks for.
+        failures.AddRange(container.ComponentRegistry.Registrations
+            .Where(r => r.Activator is Autofac.Core.Activators.Reflection.ReflectionActivator && !IsMadeWithArguments(container, r, []))
+            .Where(r => r.Services.OfType<TypedService>()
+                .Any(s => s.ServiceType.IsInterface && s.ServiceType.Assembly == typeof(ViewModelsModule).Assembly))
+            .SelectMany(r => r.Activator.LimitType.GetConstructors().SelectMany(c => c.GetParameters()), (r, p) => (r.Activator.LimitType, p))
+            .Where(x => !x.p.HasDefaultValue && IsUnregisteredService(container, x.p.ParameterType))
+            .Select(x => $"{x.LimitType.FullName}: nothing registers {x.p.ParameterType.FullName}")
+            .Distinct());
+
         Assert.True(services.Count > 100);
         Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
     }
 
     // A type whose every constructor takes a value that the program hands in itself is made by its factory with those
-    // arguments, not resolved on its own. Such a value is of a type that nothing registers (an id, a document, a
-    // callback), or of a plain class that only the assembly scan picks up and that is itself made with arguments (an
-    // issue, a view item).
+    // arguments, not resolved on its own. Such a value is of a type that nothing registers and that is not a service of
+    // the library (an id, a CAD document, view or element, a callback), or of a plain class that only the assembly scan
+    // picks up and that is itself made with arguments (an issue, a view item).
     private static bool IsMadeWithArguments(IContainer container, TypedService service)
     {
         container.ComponentRegistry.TryGetRegistration(service, out IComponentRegistration? registration);
@@ -92,8 +103,14 @@ public sealed class ContainerTests : IDisposable
         }
 
         var registrations = container.ComponentRegistry.RegistrationsFor(new TypedService(type)).ToList();
-        return registrations.Count == 0 || registrations.All(r => IsPlainScan(r) && IsMadeWithArguments(container, r, visiting));
+        return registrations.Count == 0
+            ? !IsUnregisteredService(container, type)
+            : registrations.All(r => IsPlainScan(r) && IsMadeWithArguments(container, r, visiting));
     }
+
+    // An interface or abstract class of the library is a service that the program must register, never an argument.
+    private static bool IsUnregisteredService(IContainer container, Type type) =>
+        type.IsAbstract && type.Assembly == typeof(ViewModelsModule).Assembly && !container.ComponentRegistry.IsRegistered(new TypedService(type));
 
     // The assembly scan's kind of registration: a class of the library as itself (and its interfaces), a new one each time.
     private static bool IsPlainScan(IComponentRegistration registration) =>
