@@ -26,6 +26,7 @@ public class DashboardViewModel : ObservableObject
         buildingPerformanceEngine.AnalysisCompleted += WeakEventHandler.Build<BuildingPerformanceAnalysisCompletedEventArgs>(OnAnalysisCompleted, applicationState.CurrentModeSubscriptionLifetime, handler => buildingPerformanceEngine.AnalysisCompleted -= handler);
         buildingPerformanceEngine.AnalysisError += WeakEventHandler.Build<BuildingPerformanceAnalysisErrorEventArgs>(OnAnalysisError, applicationState.CurrentModeSubscriptionLifetime, handler => buildingPerformanceEngine.AnalysisError -= handler);
         buildingPerformanceEngine.AnalysisCanceled += WeakEventHandler.Build(OnAnalysisCanceled, applicationState.CurrentModeSubscriptionLifetime, handler => buildingPerformanceEngine.AnalysisCanceled -= handler);
+        buildingPerformanceEngine.AnalysisProgress += WeakEventHandler.Build<BuildingPerformanceAnalysisProgressEventArgs>(OnAnalysisProgress, applicationState.CurrentModeSubscriptionLifetime, handler => buildingPerformanceEngine.AnalysisProgress -= handler);
         Visualizator = visualizator;
         if (buildingPerformanceEngine.LastResult != null)
         {
@@ -186,12 +187,14 @@ public class DashboardViewModel : ObservableObject
     {
         UpdateDashboard(e.Result);
         IsLoading = false;
+        Progress  = null;
         IsActive  = true;
     }
 
     private void OnAnalysisError( object sender, BuildingPerformanceAnalysisErrorEventArgs e )
     {
         IsLoading = false;
+        Progress  = null;
         HandleException(e.Exception);
     }
 
@@ -221,6 +224,17 @@ public class DashboardViewModel : ObservableObject
     private void OnAnalysisCanceled( object sender, EventArgs e )
     {
         IsLoading = false;
+        Progress  = null;
+    }
+
+    /// <summary>
+    /// Progress comes on the thread that built the engine, the other events on the analysis's own thread, so a
+    /// report that arrives after the run ended is dropped.
+    /// </summary>
+    private void OnAnalysisProgress( object sender, BuildingPerformanceAnalysisProgressEventArgs e )
+    {
+        if (IsLoading)
+            Progress = e.Progress;
     }
 
     private void UpdateDashboard( AnalysisResult buildingPerformanceResult )

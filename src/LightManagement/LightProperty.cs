@@ -56,9 +56,11 @@ public class LightProperty<T> : ObservableObject, ILightProperty, ICurrentSingle
 
     /// <summary>
     /// Floats and doubles compare within 0.0001, so 1.00005 against 1.0 counts as unchanged.
+    /// Each light is compared with its value when the edit began: while the preview shows, the light's current value
+    /// already holds the previewed value (the panel reloads it through the override).
     /// </summary>
     public virtual bool HasChanges => IsSupported && _activeValue != null &&
-        Lights.Any(l => !AreAboutEqual(_activeValue, GetValue(l)));
+        Lights.Any(l => !AreAboutEqual(_activeValue, InitialValues[l.PersistentId]));
 
     public LightProperty(string name, LightViewModel[] lights, Func<LightViewModel, object> getValue, Action<LightViewModel, T> setValue, Func<LightViewModel, object> getCadDefaultValue, Func<LightViewModel, bool>? isSupported = null)
     {

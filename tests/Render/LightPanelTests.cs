@@ -126,6 +126,30 @@ public sealed class LightPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task PreviewsTheEditOfOneLight()
+    {
+        await StartWithTwoLightsAsync();
+        var lights = _host.Resolve<ILightManagement>();
+        lights.ApplyPreset((await lights.AddPresetAsync("Day")).Id);
+        var panel = await OpenPanelAsync();
+        await RenderHost.WaitUntilAsync(() => panel.Lights.Count == 2, "two lights listed");
+        var point = panel.Lights.Single(l => l.PersistentId.Equals(new CadPersistentId(["point"])));
+        var ui = _host.Resolve<HostDispatcher>();
+        var editor = await ui.InvokeAsync(() => new LightEditorViewModel(lights, point));
+
+        await ui.InvokeAsync(() =>
+        {
+            editor.Radius.DoubleValue = 0.7;
+            editor.Intensity.DoubleValue = 500;
+        });
+
+        await RenderHost.WaitUntilAsync(() => point.Intensity == 500 && point.Radius is > 0.69f and < 0.71f, "the preview shown in the panel");
+        Assert.True(lights.TryGetOverride(point.PersistentId, out var config));
+        Assert.Equal(500, config.Properties.Intensity!.Value);
+        Assert.Equal(0.7f, config.Properties.Radius!.Value, 3);
+    }
+
+    [Fact]
     public async Task DuplicatesUnderTheNextFreeNameAndDropsACancelledNewPreset()
     {
         await StartWithTwoLightsAsync();

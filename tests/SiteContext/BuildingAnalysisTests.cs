@@ -171,6 +171,27 @@ public sealed class BuildingAnalysisTests : IDisposable
     }
 
     [Fact]
+    public async Task TheDashboardShowsTheProgressWhileTheAnalysisRunsAndClearsItAtTheEnd()
+    {
+        var panel = await OpenRoomPanelAsync();
+        var dashboard = await _host.OnUiAsync(() => _host.Resolve<DashboardViewModel>());
+        var shown = new List<double?>();
+        dashboard.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(dashboard.Progress)) lock (shown) shown.Add(dashboard.Progress); };
+
+        await _host.Dispatcher.InvokeAsync(() =>
+        {
+            panel.SelectDeselectAllRooms = true;
+            panel.BulkRoomType = RoomType.OpenPlanOffice;
+            panel.AssignRoomTypeCommand.Execute(null);
+            panel.AnalyzeCommand.Execute(null);
+        });
+        await SiteHost.WaitUntilAsync(() => dashboard.IsActive, "the result on the dashboard");
+
+        lock (shown) Assert.Contains(shown, p => p > 0);
+        Assert.Null(dashboard.Progress);
+    }
+
+    [Fact]
     public async Task ExportsTheLastAnalysisToJsonForDevelopers()
     {
         var serializer = _host.Resolve<ImpactRoomDataSerializer>();
