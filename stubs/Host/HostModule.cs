@@ -276,9 +276,10 @@ public sealed class HostModule : Autofac.Module
         builder.RegisterInstance(new ServicesOptions { DataFolder = Path.Combine(ServersFolder, "Services") }).AsSelf();
         builder.RegisterModule<ServicesModule>();
 
-        // BIM Track: the client's addresses point at the local replacement server (started when first needed).
+        // BIM Track: the client's addresses point at the local replacement server (started when first needed), set as the
+        // settings are built (OnActivating), before the classes that depend on them read them.
         builder.RegisterType<BimTrackReplacementServer>().AsSelf().SingleInstance();
-        builder.RegisterType<BimTrackSettings>().AsSelf().SingleInstance().OnActivated(e =>
+        builder.RegisterType<BimTrackSettings>().AsSelf().SingleInstance().OnActivating(e =>
         {
             Uri server = e.Context.Resolve<BimTrackReplacementServer>().Address;
             e.Instance.ApiBaseUrl = server.ToString();

@@ -31,6 +31,16 @@ public sealed class BimTrackClientTests : IDisposable
     }
 
     [Fact]
+    public async Task SignsInAtTheLocalServerWhenTheSettingsDialogIsResolvedFirst()
+    {
+        var settings = _host.Resolve<CollaborationSettingsViewModel>();
+        settings.IssuesSource = CollaborationIssuesSource.BimTrack;
+
+        Assert.True(await settings.AuthenticateAsync(CancellationToken.None));
+        Assert.Contains(_host.Server.Requests, r => r.StartsWith("POST /connect/token ", StringComparison.Ordinal));
+    }
+
+    [Fact]
     public async Task RefusesAnExpiredTokenBeforeAnyRequest()
     {
         _host.Server.TokenLifetime = TimeSpan.FromMinutes(-5);

@@ -1,4 +1,3 @@
-using Autofac;
 using Eltador.BimTrackServer;
 using Eltador.Cad.Documents;
 using Eltador.Host;
@@ -10,9 +9,9 @@ using Xunit;
 namespace Eltador.ViewModels.Tests.Collaboration;
 
 /// <summary>
-/// The example host's container over a fresh root folder, with the BIM Track client pointed at a
-/// local BIM Track server that the test starts: Jane Doe (Admin) and Rob Reader are members of
-/// one project "Tower" in the hub "Acme".
+/// The example host's container over a fresh root folder, with the local BIM Track server that the
+/// host starts for the BIM Track client: Jane Doe (Admin) and Rob Reader are members of one project
+/// "Tower" in the hub "Acme".
 /// </summary>
 public sealed class CollaborationHost : TestHost
 {
@@ -21,7 +20,7 @@ public sealed class CollaborationHost : TestHost
 
     public CollaborationHost()
     {
-        Server = new BimTrackServer.BimTrackServer();
+        Server = Resolve<BimTrackServer.BimTrackServer>();
         JaneId = Server.AddUser("Jane", "Doe", JaneEmail);
         RobId = Server.AddUser("Rob", "Reader", RobEmail);
         HubId = Server.AddHub("Acme");
@@ -37,17 +36,6 @@ public sealed class CollaborationHost : TestHost
     public string HubId { get; }
     public int ProjectIdValue { get; }
     public BimTrackProjectId Project => new(HubId, ProjectIdValue);
-
-    /// <summary>The BIM Track addresses are set before anything BIM Track is resolved.</summary>
-    protected override IContainer CreateContainer()
-    {
-        var container = base.CreateContainer();
-        var settings = container.Resolve<BimTrackSettings>();
-        settings.ApiBaseUrl = Server.Address.ToString();
-        settings.BcfBaseUrl = new Uri(Server.Address, "bcf/").ToString();
-        settings.AuthBaseUrl = Server.Address.ToString();
-        return container;
-    }
 
     public HostDispatcher Dispatcher => Resolve<HostDispatcher>();
 
@@ -75,10 +63,4 @@ public sealed class CollaborationHost : TestHost
 
     /// <summary>Signs in to BIM Track through the client's own OAuth provider.</summary>
     public Task SignInAsync() => Resolve<BimTrackOAuthProvider>().LoginAsync();
-
-    public override void Dispose()
-    {
-        base.Dispose();
-        Server.Dispose();
-    }
 }
