@@ -536,16 +536,18 @@ public sealed class EltadorRendererState :
             return EltadorResult.Error;
         }
         c0 /= scale.x; c1 /= scale.y; c2 /= scale.z;
-        // Euler angles (x, y, z) in radians for R = Rz * Ry * Rx.
+        // Euler angles (x, y, z) in degrees for R = Rz * Ry * Rx.
         float ry = MathF.Asin(Math.Clamp(-c0.z, -1f, 1f));
         float rx = MathF.Atan2(c1.z, c2.z);
         float rz = MathF.Atan2(c0.y, c0.x);
-        rotation = new vec3(rx, ry, rz);
+        rotation = new vec3(rx, ry, rz) * (180f / MathF.PI);
         return EltadorResult.OK;
     }
 
     public EltadorResult ComposeTransformationMatrix(vec3 translation, vec3 rotation, vec3 scale, out mat4 matrix)
     {
+        // The rotation comes in degrees, as the caller's fields hold it.
+        rotation *= MathF.PI / 180f;
         float cx = MathF.Cos(rotation.x), sx = MathF.Sin(rotation.x);
         float cy = MathF.Cos(rotation.y), sy = MathF.Sin(rotation.y);
         float cz = MathF.Cos(rotation.z), sz = MathF.Sin(rotation.z);

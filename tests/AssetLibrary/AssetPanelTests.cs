@@ -144,6 +144,28 @@ public sealed class AssetPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task TurnsTheSelectedAssetByTheDegreesTypedIntoThePanel()
+    {
+        var scene = await OpenSceneAsync(Chair);
+        using var scope = _host.Container.BeginLifetimeScope();
+        var panel = scope.Resolve<AssetLibraryPanelViewModel>();
+        var item = scene.Assets.Assets.OfType<AssetSceneItem>().Single();
+        scene.Assets.SelectedAssets.Add(item);
+        await AssetsHost.WaitUntilAsync(() => panel.IsNumericTransformationInputEnabled);
+
+        panel.AssetTransformationViewModel.ZRotationValue = 90;
+        await AssetsHost.WaitUntilAsync(() => scene.Assets.HasPendingChanges);
+        Assert.Empty(await scene.Assets.ApplyChangesAsync(new Progress<int>()));
+        scene.Assets.SelectedAssets.Clear();
+        scene.Assets.SelectedAssets.Add(scene.Assets.Assets.OfType<AssetSceneItem>().Single());
+
+        var world = await _host.Resolve<CadRenderingSync>().GetWorld(scene.Document).GetWorldSnapshotAsync();
+        var turned = Assert.Single(world.Instances.Values).Transformation;
+        Assert.Equal(90.0, Math.Atan2(turned.m01, turned.m00) * 180 / Math.PI, 3);
+        Assert.Equal(90f, panel.AssetTransformationViewModel.ZRotationValue);
+    }
+
+    [Fact]
     public async Task ScattersTheChosenAssetsOverTheSelectedArea()
     {
         var scene = await OpenSceneAsync();
