@@ -21,9 +21,9 @@ namespace Eltador.BasicTypes
         OnePoint = Perspective,
         TwoPoint = 1,
         TwoPointPerspective = TwoPoint,
-        VerticalParallel = TwoPoint,
         Orthographic = 2,
         ORTHOGRAPHIC = Orthographic,
+        VerticalParallel = Orthographic,
         Panorama = 3,
         Spherical = Panorama,
     }

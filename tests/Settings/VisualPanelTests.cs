@@ -96,6 +96,21 @@ public class VisualPanelTests : ContainerTestBase
     }
 
     [Fact]
+    public void AParallelViewHasNoFieldOfViewOrDepthOfFieldWhileATwoPointViewKeepsThem()
+    {
+        var rendering = Resolve<VisualSettingsViewModel>().RenderingSettingsViewModel;
+
+        rendering.ProjectionMode.ActiveValue = ProjectionModes.TwoPoint;
+        var twoPointLocked = (rendering.FieldOfView.IsLocked, rendering.DofStrength.IsLocked);
+        rendering.ProjectionMode.ActiveValue = ProjectionModes.Orthographic;
+
+        Assert.Equal((false, false), twoPointLocked);
+        Assert.True(rendering.FieldOfView.IsLocked);
+        Assert.Equal(0f, rendering.FieldOfView.ActiveValue);
+        Assert.True(rendering.DofStrength.IsLocked);
+    }
+
+    [Fact]
     public void LocksImageAtmosphereAndSkySettingsThatDoNotApply()
     {
         var panel = Resolve<VisualSettingsViewModel>();
