@@ -28,12 +28,23 @@ public class ApplicationDirectories : IApplicationDirectories
     public string RendererBinaries => Path.Combine(RendererRoot, "Binaries");
     public string RendererTextures => Path.Combine(RendererRoot, "Textures");
 
-    /// <summary>Creates every folder that does not exist yet.</summary>
+    /// <summary>Creates every folder that does not exist yet, and the renderer's placeholder texture.</summary>
     public void EnsureCreated()
     {
         foreach (var directory in new[] { UserDocuments, UserFolder, LocalUserData, ChaosUserData, Cache, Temporary, Logs, RendererBinaries, RendererTextures })
         {
             Directory.CreateDirectory(directory);
+        }
+
+        // The placeholder for pictures that cannot be read, which an installed renderer ships among its textures: a blank one.
+        var invalidTexture = Path.Combine(RendererTextures, "Eltador", "Common", "invalidTexture.png");
+        if (!File.Exists(invalidTexture))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(invalidTexture)!);
+            using var bitmap = new SkiaSharp.SKBitmap(64, 64);
+            bitmap.Erase(SkiaSharp.SKColors.White);
+            using var png = bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100);
+            File.WriteAllBytes(invalidTexture, png.ToArray());
         }
     }
 }

@@ -72,6 +72,20 @@ public sealed class TextureSlotTests : IDisposable
         Assert.Equal(png, ((FilepathTextureSource)height.BumpTexture!.ImageSource!).Filepath);
     }
 
+    [Fact]
+    public async Task AMissingPictureShowsTheRenderersPlaceholderInTheSlot()
+    {
+        var editor = await OpenEditorAsync();
+        var missing = _host.TempFile("gone.png");
+        var albedo = editor.AlbedoProperties.DiffuseTexture;
+
+        await albedo.SetTextureInteractivelyAsync(missing, () => Task.FromResult(false));
+
+        Assert.Equal(missing, albedo.FilePath);
+        Assert.True(albedo.IsEnabled.ActiveValue);
+        Assert.NotNull(albedo.ProcessedImage);
+    }
+
     [Theory]
     [InlineData("a.xyz", false, FileNameErrorStatus.UnsupportedFormat)]
     [InlineData("wood.png", true, FileNameErrorStatus.None)]
