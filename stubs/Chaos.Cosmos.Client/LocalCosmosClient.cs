@@ -280,7 +280,8 @@ public class LocalCosmosClient : ICosmosClient
     {
         cancellationToken.ThrowIfCancellationRequested();
         var packages = new List<Package>();
-        foreach (var packageId in packageIds)
+        // Each package is in the answer once, however often it was asked for.
+        foreach (var packageId in packageIds.Distinct())
         {
             // Unknown packages are left out of the answer.
             if (Guid.TryParse(packageId, out _) && ReadManifest(packageId) is { } manifest)

@@ -46,6 +46,24 @@ public class LinkFamilyToAssetTests : IDisposable
     }
 
     [Fact]
+    public async Task TwoFamiliesLinkedToTheSameAssetBothShowItsName()
+    {
+        var doc = await _host.OpenAsync("Tower.rvt");
+        var cadAssets = _host.Resolve<CadAssets>();
+        cadAssets.AddFamily(doc, "Oak");
+        cadAssets.AddFamily(doc, "Bench");
+        var tree = new AssetReference(AssetSourceType.Cloud, Guid.NewGuid());
+        WriteCloudAsset(tree.Id, "Tree");
+        var panel = _host.Resolve<LinkFamilyToAssetViewModel>();
+        await panel.LoadAsync();
+
+        await panel.LinkAsync(panel.Groups.Single().Items.Single(i => i.Name == "Oak"), tree);
+        await panel.LinkAsync(panel.Groups.Single().Items.Single(i => i.Name == "Bench"), tree);
+
+        Assert.Equal(["Tree", "Tree"], panel.Groups.Single().Items.Select(i => i.LinkedAssetName));
+    }
+
+    [Fact]
     public async Task ShowsNameAndThumbnailOfALinkedAsset()
     {
         var tree = Guid.NewGuid();
