@@ -313,6 +313,6 @@ public sealed class HostModule : Autofac.Module
 
         builder.Register(_ => new LocalGeocodingClient(DataFile("places.json"))).As<IGeocodingClient>().SingleInstance();
         builder.Register(_ => new LocalElevationProvider(DataFile("heights.json"))).As<IElevationProvider>().SingleInstance();
-        builder.Register(_ => new LocalOpenStreetMapProvider(DataFile("map.osm"))).As<ISiteContextProvider>().SingleInstance();
+        builder.Register(_ => new LocalOpenStreetMapProvider(DataFile("area.osm"))).As<ISiteContextProvider>().SingleInstance();
     }
 }
