@@ -43,10 +43,10 @@ public sealed class EltadorRendererState :
     public EltadorAPI.CameraParams Camera { get; private set; } = EltadorAPI.CameraParams.CreateDefault();
     public CameraTransitionFlags LastCameraTransition { get; private set; }
     /// <summary>The renderer always has a sun: until one is set, noon of 21 June 2025 at 0° N 0° E (UTC).</summary>
-    public EltadorAPI.TimeData TimeData { get; private set; } = new()
+    public EltadorAPI.TimeData TimeData { get; private set; } = WithSunOfDate(new()
     {
         sunMode = EltadorAPI.SunMode.SUN_MODE_DATE, day = 21, month = 6, year = 2025, hour = 12f,
-    };
+    });
     public bool IsUpdateIndicatorShown { get; private set; }
     public int WorldUpdateCount { get; private set; }
     public int RenderedFrames { get; private set; }
@@ -922,7 +922,21 @@ public sealed class EltadorRendererState :
     }
 
     public EltadorResult GetDate(out EltadorAPI.TimeData timeData) { timeData = TimeData; return EltadorResult.OK; }
-    public EltadorResult SetFullDate(ref readonly EltadorAPI.TimeData timeData) { TimeData = timeData; return EltadorResult.OK; }
+    public EltadorResult SetFullDate(ref readonly EltadorAPI.TimeData timeData) { TimeData = WithSunOfDate(timeData); return EltadorResult.OK; }
+
+    /// <summary>In date mode the sun's direction (x east, y up, -z north) for the date and place (degrees): the declination
+    /// from the day of the year and the hour angle from the solar time.</summary>
+    private static EltadorAPI.TimeData WithSunOfDate(EltadorAPI.TimeData t)
+    {
+        if (t.sunMode != EltadorAPI.SunMode.SUN_MODE_DATE) return t;
+        double declination = 23.44 * Math.PI / 180 * Math.Sin(2 * Math.PI * (284 + new DateTime(t.year, t.month, t.day).DayOfYear) / 365);
+        double hourAngle = (t.hour - t.diffHoursToGMT + t.longitude / 15 - 12) * 15 * Math.PI / 180;
+        double latitude = t.latitude * Math.PI / 180;
+        t.sunX = (float)(-Math.Cos(declination) * Math.Sin(hourAngle));
+        t.sunY = (float)(Math.Sin(latitude) * Math.Sin(declination) + Math.Cos(latitude) * Math.Cos(declination) * Math.Cos(hourAngle));
+        t.sunZ = (float)(Math.Sin(latitude) * Math.Cos(declination) * Math.Cos(hourAngle) - Math.Cos(latitude) * Math.Sin(declination));
+        return t;
+    }
 
     public EltadorResult SetSettingsValue(string name, string value)
     {

@@ -173,9 +173,6 @@ public class ViewManagementPanelTests : IDisposable
         await _host.AddViewAsync(doc, "Eltador Views 1");
         await _host.StartSessionAsync();
         var panel = await OpenPanelAsync();
-        // The user looks at a view first (its sun goes to the renderer), then saves what the renderer shows as a new view.
-        panel.SelectView(Item(panel, "Eltador Views 1"));
-        await panel.ExportSelectedViewAsync();
 
         await panel.StartEditingNewViewAsync();
         var edit = panel.EditingView!;
@@ -186,6 +183,10 @@ public class ViewManagementPanelTests : IDisposable
 
         var created = Assert.Single(doc.Views, v => v.Name == "Eltador Views 2");
         Assert.True(_host.Resolve<IEltadorViewDataManager>().IsFavoriteView(created));
+        // The renderer's first sun: noon of 21 June on the equator stands 23.4° north of the zenith.
+        var sun = Assert.IsType<ExplicitSunPosition>(await created.GetSunPositionAsync());
+        Assert.Equal(0, sun.Azimuth, 2);
+        Assert.Equal(90 - 23.44, sun.Altitude * 180 / Math.PI, 1);
     }
 
     [Fact]
