@@ -19,7 +19,8 @@ public class SceneItem : INotifyPropertyChanged
 
     public SceneItem(Scene? scene)
     {
-        Scene = scene!;
+        // The root (built with base(null)) is its own scene, so its changes invalidate it too.
+        Scene = scene ?? (this as Scene)!;
     }
 
     public Scene Scene { get; }

@@ -47,13 +47,20 @@ public class FavoriteViewsTests : IDisposable
     {
         await FavouriteAsync("A", "B");
         await _host.StartSessionAsync();
+        var renderer = _host.Resolve<EltadorInstance>().State;
+        await ViewsHost.WaitUntilAsync(() => renderer.Views.Count == 2, "the renderer's two views");
+        var panel = _host.Resolve<ViewManagementPanelViewModel>();
+        await ViewsHost.WaitUntilAsync(() => panel.ViewsByDocument.Count == 1, "the document's views");
+
+        // The user turns the favourite off in the view editor and saves.
+        await panel.StartEditingAsync(panel.ViewsByDocument.Single().Items.Single(i => i.Name == "A"));
+        panel.EditingView!.IsFavorite = false;
+        Assert.Empty(await panel.SaveViewAsync(panel.EditingView));
+
         var provider = _host.Resolve<IFavoriteViewProvider>();
-        await ViewsHost.WaitUntilAsync(() => provider.FavoriteViews.Length == 2, "two favourite views");
-
-        await _host.Resolve<IEltadorViewDataManager>().SaveViewDataAsync(_host.ActiveDocument, "A", null!, null!, false, null!);
-
         await ViewsHost.WaitUntilAsync(() => provider.FavoriteViews.Length == 1, "one favourite view");
-        Assert.Equal("B", provider.FavoriteViews[0].Name);
+        await ViewsHost.WaitUntilAsync(() => renderer.Views.Count == 1, "the renderer's one view");
+        Assert.Equal("B", renderer.Views[0].Name);
     }
 
     [Fact]
