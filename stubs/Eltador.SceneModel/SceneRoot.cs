@@ -56,7 +56,7 @@ public class Scene : SceneItem, IAsyncDisposable
     private PlaceholderEditState? _placeholderEditState;
     private GroupTranslationState? _groupTranslationState;
     private bool _isInteractionEnabled = true;
-    private bool _isDragSelectionEnabled;
+    private bool _isDragSelectionEnabled = true;
     private bool _ignoreHitTestOcclusion;
     private bool _isBrushActive;
     private float _brushRadius = 5f;

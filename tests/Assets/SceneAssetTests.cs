@@ -81,6 +81,22 @@ public sealed class SceneAssetTests : IDisposable
     }
 
     [Fact]
+    public async Task SelectsTheAssetsOfADragSelectionInTheViewport()
+    {
+        var (scene, _) = await OpenSceneWithAChairAsync();
+        await _host.Resolve<CadRenderingSync>().ExecuteAssetOperationsAsync(scene.Document, null,
+            new Eltador.Cad.Assets.CreateOperation { Asset = new PlaceableAsset { AssetSource = AssetSourceType.Local, Id = Chair, Name = "Chair" } });
+        await AssetsHost.WaitUntilAsync(() => scene.Assets.Assets.Count == 2);
+        scene.Assets.ActiveTool = AssetInteractionTool.Selection;
+        var both = scene.Assets.Assets.OfType<AssetSceneItem>().ToArray();
+
+        scene.SimulateDragSelection(both);
+
+        Assert.Equal(both.ToHashSet(), scene.Assets.SelectedAssets.ToHashSet());
+        Assert.All(both, item => Assert.True(item.IsSelected));
+    }
+
+    [Fact]
     public async Task AppliesAnEditedTransformToTheCadDocument()
     {
         var (scene, item) = await OpenSceneWithAChairAsync();
