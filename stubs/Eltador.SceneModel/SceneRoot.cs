@@ -1,6 +1,7 @@
 // Stand-in for the renderer's scene model (Eltador.SceneModel): the scene root. It is bound to a renderer instance, batches
 // item changes, and on a renderer update asks every visible item for its model and every light item for its light, keeping
-// the results (RenderedModels, RenderedLights) so what would be shown can be read back.
+// the results (RenderedModels, RenderedLights) so what would be shown can be read back. The renderer's hovers and clicks on
+// the entities of its items reach those items.
 using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using Eltador.RendererApi;
@@ -63,11 +64,35 @@ public class Scene : SceneItem, IAsyncDisposable
     private float _distributionAreaRectangleWidth = 10f;
     private MultiAssetPlacementAreaSelectionMethod _distributionAreaType;
     private bool _isPlaceholderCreationInProgress;
+    private readonly List<IDisposable> _entityInteractionSubscriptions = [];
 
     public Scene(IEltadorInstance eltador, Task eltadorLoadTask) : base(null)
     {
         Eltador = eltador;
         EltadorLoadTask = eltadorLoadTask;
+        // The renderer reports the user's hovers and clicks on the items' entities to the scene (on each start).
+        eltador.AddStartedWeakEventHandler((_, _) => SubscribeToEntityInteractions(), this);
+        SubscribeToEntityInteractions();
+    }
+
+    private void SubscribeToEntityInteractions()
+    {
+        using IEltadorApiScope scope = Eltador.BeginApiScope();
+        if (!scope.TryGetInteractionApi(out IEltadorInteractionApi interactionApi)) return;
+        foreach (var type in new[] { SceneEntityType.Geometry, SceneEntityType.PlaceholderModel })
+        {
+            interactionApi.SetOnEntityInteractionCallback(type, 0, uint.MaxValue, OnEntityInteraction, out IDisposable subscription);
+            lock (_gate) _entityInteractionSubscriptions.Add(subscription);
+        }
+    }
+
+    /// <summary>An event on an entity goes to the item shown by it, as the user's mouse on that item.</summary>
+    private void OnEntityInteraction(SceneEntityType type, uint modelId, uint instanceId, EntityInteractionEventKind kind,
+        ref EltadorAPI.EntityMouseInteractionParams interactionParams)
+    {
+        var id = new Eltador.Renderer.RendererInstanceId(modelId, instanceId, type);
+        if (GetDescendants(this).OfType<InteractiveSceneItem>().FirstOrDefault(i => i.RendererInstanceID == id) is { } item)
+            SimulateMouseInteraction(item, kind, interactionParams);
     }
 
     public new string Name
@@ -515,6 +540,7 @@ public class Scene : SceneItem, IAsyncDisposable
     {
         if (IsDisposed) return;
         IsDisposed = true;
+        lock (_gate) _entityInteractionSubscriptions.ForEach(s => s.Dispose());
         await DisposeInternalAsync().ConfigureAwait(false);
         GC.SuppressFinalize(this);
     }

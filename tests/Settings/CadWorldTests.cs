@@ -200,16 +200,18 @@ public class CadWorldTests : ContainerTestBase
         var list = Resolve<Eltador.ViewModels.Bim.BimGeometryListViewModel>();
         list.SearchQuery = "Wall";
         await Shared.TestHost.WaitUntilAsync(() => list.GetAllTerminalBimItems().Count() == 1, "the wall in the BIM list");
-        var element = list.GetAllTerminalBimItems().Single();
         var items = scene.CadWorld.Items.OfType<CadGeometryItem>().ToList();
         var wall = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(1));
         var other = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(2));
 
-        // The loaded elements are registered for selection after they are listed, so the hover is repeated until it lands.
+        // The user hovers the wall's entity in the renderer. The loaded elements are registered for selection after they are
+        // listed (and listed anew after renderer updates), so the hover is repeated until it lands.
+        var renderer = Resolve<Eltador.RendererApi.EltadorInstance>().State;
         await Shared.TestHost.WaitUntilAsync(() =>
         {
-            scene.CadWorld.SelectionAdapter!.OnRendererAssetMouseInteraction(wall, EntityInteractionEventKind.Entered, default);
-            return ReferenceEquals(element, list.HoveredBimElement);
+            if (wall.RendererInstanceID is { } id)
+                renderer.SimulateEntityInteraction(id.Type, id.ModelId, id.InstanceId, EntityInteractionEventKind.Entered);
+            return list.HoveredBimElement?.Name == "Wall A";
         }, "the hovered BIM element");
         Assert.True(wall.IsHovered);
         Assert.False(other.IsHovered);
