@@ -77,8 +77,8 @@ public static class SunPositionConverter
                 {
                     GeoLocation = new GeoLocation
                     {
-                        Latitude = date.latitude,
-                        Longitude = date.longitude,
+                        Latitude = Calculator.DegreeToRadian(date.latitude),
+                        Longitude = Calculator.DegreeToRadian(date.longitude),
                         NorthAngle = 0.0
                     },
                     LocalTime =

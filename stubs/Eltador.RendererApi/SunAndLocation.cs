@@ -4,7 +4,7 @@ using Eltador.SceneModel;
 
 namespace Eltador.RendererApi;
 
-/// <summary>A sun given by direction (degrees).</summary>
+/// <summary>A sun given by direction (radians, as the CAD view holds it).</summary>
 public sealed record ExplicitSunPosition
 {
     public double Altitude { get; init; }
@@ -34,13 +34,14 @@ public sealed record SunAndLocationSettings
 
         if (ExplicitSun is { } sun)
         {
-            double alt = sun.Altitude * Math.PI / 180, az = sun.Azimuth * Math.PI / 180;
+            // Y up, -Z north: the direction the library reads back (north angle 0, as it always sends).
+            var direction = Cad.Views.SunPositionExtensions.ToSunVector(new Cad.Views.ExplicitSunPosition { Altitude = sun.Altitude, Azimuth = sun.Azimuth }, 0);
             return new EltadorAPI.TimeData
             {
                 sunMode = EltadorAPI.SunMode.SUN_MODE_DIRECTION,
-                sunX = (float)(Math.Cos(alt) * Math.Sin(az)),
-                sunY = (float)(Math.Cos(alt) * Math.Cos(az)),
-                sunZ = (float)Math.Sin(alt),
+                sunX = (float)direction.x,
+                sunY = (float)direction.y,
+                sunZ = (float)direction.z,
                 latitude = (float)Location.Latitude,
                 longitude = (float)Location.Longitude,
             };

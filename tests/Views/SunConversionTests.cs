@@ -30,13 +30,14 @@ public class SunConversionTests
         var date = new EltadorAPI.TimeData
         {
             sunMode = EltadorAPI.SunMode.DATE, year = 2024, month = 6, day = 21, hour = 12, diffHoursToGMT = 2,
-            latitude = 0.8f, longitude = 0.2f,
+            latitude = 45f, longitude = 10f,
         };
 
         var sun = Assert.IsType<PlaceAndTimeSunPosition>(SunPositionConverter.FromTimeData(date));
 
         Assert.Equal(new DateTimeOffset(2024, 6, 21, 12, 0, 0, TimeSpan.FromHours(2)), sun.LocalTime);
-        Assert.Equal(0.8f, (float)sun.GeoLocation.Latitude);
+        // The renderer's degrees become the CAD's radians.
+        Assert.Equal(Math.PI / 4, sun.GeoLocation.Latitude, 6);
     }
 
     [Fact]

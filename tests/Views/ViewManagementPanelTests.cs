@@ -81,7 +81,8 @@ public class ViewManagementPanelTests : IDisposable
     [Fact]
     public async Task JumpsTheRunningRendererToTheSelectedView()
     {
-        var kitchen = await _host.AddViewAsync(_host.ActiveDocument, "Kitchen", x: 12);
+        var sun = new ExplicitSunPosition { Azimuth = Math.PI / 2, Altitude = Math.PI / 6 };
+        var kitchen = await _host.AddViewAsync(_host.ActiveDocument, "Kitchen", x: 12, sun: sun);
         await _host.StartSessionAsync();
         var panel = await OpenPanelAsync();
 
@@ -95,6 +96,10 @@ public class ViewManagementPanelTests : IDisposable
         Assert.True(scope.TryGetCameraApi(out var camera));
         camera!.GetCamera(out var p);
         Assert.Equal(12f, p.Position.x, 3);
+        // The view's sun (radians, east at 30°) reaches the renderer as its direction: x east, y up.
+        var shown = _host.Resolve<Eltador.RendererApi.EltadorInstance>().State.TimeData;
+        Assert.Equal(Math.Cos(Math.PI / 6), shown.sunX, 3);
+        Assert.Equal(0.5, shown.sunY, 3);
     }
 
     [Fact]
