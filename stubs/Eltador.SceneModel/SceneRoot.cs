@@ -444,6 +444,9 @@ public class Scene : SceneItem, IAsyncDisposable
             args.Publish(itemsInBounds);
         }
         args.Complete();
+        // The drag ends: the renderer clears its drag area, so no item is inside it any longer.
+        foreach (var item in itemsInBounds)
+            item.RaiseRendererDragBoundsUpdate(false);
     }
 
     /// <summary>The user starts moving an item's placeholder with the gizmo; the returned args end or cancel it.</summary>

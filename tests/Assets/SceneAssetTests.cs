@@ -94,6 +94,7 @@ public sealed class SceneAssetTests : IDisposable
 
         Assert.Equal(both.ToHashSet(), scene.Assets.SelectedAssets.ToHashSet());
         Assert.All(both, item => Assert.True(item.IsSelected));
+        Assert.All(both, item => Assert.Same(scene.Assets.Theme.SelectedEffect, item.Effect));
     }
 
     [Fact]
