@@ -126,7 +126,7 @@ public sealed class AssetPanelTests : IDisposable
     }
 
     [Fact]
-    public async Task MovesTheSelectedAssetByTheNumbersTypedIntoThePanel()
+    public async Task MovesAndTurnsTheSelectedAssetByTheNumbersAndDegreesTypedIntoThePanel()
     {
         var scene = await OpenSceneAsync(Chair);
         using var scope = _host.Container.BeginLifetimeScope();
@@ -136,23 +136,6 @@ public sealed class AssetPanelTests : IDisposable
         await AssetsHost.WaitUntilAsync(() => panel.IsNumericTransformationInputEnabled);
 
         panel.AssetTransformationViewModel.XTranslateValue = 2;
-
-        await AssetsHost.WaitUntilAsync(() => scene.Assets.HasPendingChanges);
-        Assert.Empty(await scene.Assets.ApplyChangesAsync(new Progress<int>()));
-        var world = await _host.Resolve<CadRenderingSync>().GetWorld(scene.Document).GetWorldSnapshotAsync();
-        Assert.Equal(2.0, Assert.Single(world.Instances.Values).Transformation.m30, 3);
-    }
-
-    [Fact]
-    public async Task TurnsTheSelectedAssetByTheDegreesTypedIntoThePanel()
-    {
-        var scene = await OpenSceneAsync(Chair);
-        using var scope = _host.Container.BeginLifetimeScope();
-        var panel = scope.Resolve<AssetLibraryPanelViewModel>();
-        var item = scene.Assets.Assets.OfType<AssetSceneItem>().Single();
-        scene.Assets.SelectedAssets.Add(item);
-        await AssetsHost.WaitUntilAsync(() => panel.IsNumericTransformationInputEnabled);
-
         panel.AssetTransformationViewModel.ZRotationValue = 90;
         await AssetsHost.WaitUntilAsync(() => scene.Assets.HasPendingChanges);
         Assert.Empty(await scene.Assets.ApplyChangesAsync(new Progress<int>()));
@@ -160,8 +143,9 @@ public sealed class AssetPanelTests : IDisposable
         scene.Assets.SelectedAssets.Add(scene.Assets.Assets.OfType<AssetSceneItem>().Single());
 
         var world = await _host.Resolve<CadRenderingSync>().GetWorld(scene.Document).GetWorldSnapshotAsync();
-        var turned = Assert.Single(world.Instances.Values).Transformation;
-        Assert.Equal(90.0, Math.Atan2(turned.m01, turned.m00) * 180 / Math.PI, 3);
+        var placed = Assert.Single(world.Instances.Values).Transformation;
+        Assert.Equal(2.0, placed.m30, 3);
+        Assert.Equal(90.0, Math.Atan2(placed.m01, placed.m00) * 180 / Math.PI, 3);
         Assert.Equal(90f, panel.AssetTransformationViewModel.ZRotationValue);
     }
 
