@@ -14,30 +14,22 @@ public sealed class BimTrackClientTests : IDisposable
     public void Dispose() => _host.Dispose();
 
     [Fact]
-    public async Task SignsInToBimTrackAndOut()
+    public async Task SignsInToBimTrackAtTheLocalServerAndOut()
     {
-        await _host.OpenDocumentAsync();
+        // The settings dialog is the first thing the container builds: the sign-in still goes to the local server.
         var settings = _host.Resolve<CollaborationSettingsViewModel>();
+        await _host.OpenDocumentAsync();
         settings.IssuesSource = CollaborationIssuesSource.BimTrack;
 
         Assert.True(await settings.AuthenticateAsync(CancellationToken.None));
         Assert.True(settings.IsAuthenticated);
+        Assert.Contains(_host.Server.Requests, r => r.StartsWith("POST /connect/token ", StringComparison.Ordinal));
         Assert.Equal("Logged in as Jane Doe", await settings.AuthenticatedUserInfo);
         Assert.Contains(_host.Server.Requests, r => r.StartsWith("GET /bcf/2.1/current-user Bearer ", StringComparison.Ordinal));
 
         settings.RetractAuthentication();
         Assert.False(settings.IsAuthenticated);
         await Assert.ThrowsAsync<AuthenticationException>(() => _host.Resolve<IBimTrackApiClient>().GetHubsAsync());
-    }
-
-    [Fact]
-    public async Task SignsInAtTheLocalServerWhenTheSettingsDialogIsResolvedFirst()
-    {
-        var settings = _host.Resolve<CollaborationSettingsViewModel>();
-        settings.IssuesSource = CollaborationIssuesSource.BimTrack;
-
-        Assert.True(await settings.AuthenticateAsync(CancellationToken.None));
-        Assert.Contains(_host.Server.Requests, r => r.StartsWith("POST /connect/token ", StringComparison.Ordinal));
     }
 
     [Fact]
