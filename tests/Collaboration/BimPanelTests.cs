@@ -41,8 +41,9 @@ public sealed class BimPanelTests : IDisposable
             ImmutableDictionary<FlatWorldContentId, ExportedModelContent>.Empty.Add(new FlatWorldContentId(1), triangle),
             ImmutableDictionary<FlatWorldMaterialId, WorldGraphMaterial>.Empty));
         _host.Resolve<Eltador.RendererApi.EltadorInstance>().Start();
-        await _host.Resolve<RendererWindowViewModel>().StartCadRenderingSessionAsync(Task.CompletedTask, CancellationToken.None);
-        var panel = _host.Resolve<BimPanelViewModel>();
+        // As the host does: the session starts and the panel opens on the UI thread, so the list is filled there.
+        await _host.Dispatcher.RunAsync(() => _host.Resolve<RendererWindowViewModel>().StartCadRenderingSessionAsync(Task.CompletedTask, CancellationToken.None));
+        var panel = _host.Dispatcher.Invoke(() => _host.Resolve<BimPanelViewModel>());
         await CollaborationHost.WaitUntilAsync(() => panel.BimGeometryList.BimElementsByCategory.Count == 2);
         return panel;
     }
@@ -104,11 +105,11 @@ public sealed class BimPanelTests : IDisposable
         await CollaborationHost.WaitUntilAsync(() => scene.CadWorld.Items.OfType<CadGeometryItem>().Count() == 4);
         CadGeometryItem Item(int id) => scene.CadWorld.Items.OfType<CadGeometryItem>().Single(i => i.CadInstanceId == new FlatWorldContentInstanceId(id));
 
-        await panel.SelectAsync(Item(3));
+        await _host.Dispatcher.RunAsync(() => panel.SelectAsync(Item(3)));
         await CollaborationHost.WaitUntilAsync(() => panel.BimDetail?.Name == "D1" && ReferenceEquals(_door, panel.BimGeometryList.SelectedBimElement?.BimElement));
         Assert.True(panel.BimGeometryList.SelectedBimElement.Parent.IsExpanded);
 
-        await panel.SelectAsync(Item(4));
+        await _host.Dispatcher.RunAsync(() => panel.SelectAsync(Item(4)));
         await CollaborationHost.WaitUntilAsync(() => panel.BimGeometryList.SelectedBimElement is null);
         Assert.Equal(BimElement.Empty.Name, panel.BimDetail!.Name);
     }

@@ -197,9 +197,11 @@ public class CadWorldTests : ContainerTestBase
         {
             await Task.Delay(10);
         }
-        var list = Resolve<Eltador.ViewModels.Bim.BimGeometryListViewModel>();
-        list.SearchQuery = "Wall";
-        await Shared.TestHost.WaitUntilAsync(() => list.GetAllTerminalBimItems().Count() == 1, "the wall in the BIM list");
+        // The list is opened, searched and read on the host's UI thread, where the library rebuilds it.
+        var ui = Resolve<HostDispatcher>();
+        var list = ui.Invoke(() => Resolve<Eltador.ViewModels.Bim.BimGeometryListViewModel>());
+        ui.Invoke(() => list.SearchQuery = "Wall");
+        await Shared.TestHost.WaitUntilAsync(() => ui.Invoke(() => list.GetAllTerminalBimItems().Count()) == 1, "the wall in the BIM list");
         var items = scene.CadWorld.Items.OfType<CadGeometryItem>().ToList();
         var wall = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(1));
         var other = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(2));
