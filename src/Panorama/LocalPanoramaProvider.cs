@@ -113,10 +113,13 @@ public sealed class LocalPanoramaProvider : ILocalPanoramaProvider
     {
         try
         {
-            if (!_fileSystemProvider.Exists(panoramaFile))
-                throw new FileNotFoundException("The panorama file does not exist.", panoramaFile);
-            using var stream = _fileSystemProvider.OpenRead(panoramaFile);
-            return Serializer.Deserialize(stream) as PanoramaData;
+            lock (_lock)
+            {
+                if (!_fileSystemProvider.Exists(panoramaFile))
+                    throw new FileNotFoundException("The panorama file does not exist.", panoramaFile);
+                using var stream = _fileSystemProvider.OpenRead(panoramaFile);
+                return Serializer.Deserialize(stream) as PanoramaData;
+            }
         }
         catch (InvalidOperationException ex)
         {

@@ -11,8 +11,8 @@ namespace Eltador.ViewModels.UploadsMigration;
 /// <summary>
 /// Finds the uploads made the legacy way that are ready to move into the account: local legacy
 /// panoramas (those that also have an account copy are conflicts) and web standalones that belong to
-/// no account. The data is gathered from the panorama and web-standalone providers and kept until
-/// their content changes or <see cref="Reset"/> is called.
+/// no account. The data is gathered from the panorama and web-standalone providers (raising
+/// <see cref="MigrationDataChanged"/>) and kept until their content changes or <see cref="Reset"/> is called.
 /// </summary>
 public sealed class UploadsMigrationDataProvider : IUploadsMigrationDataProvider, IDisposable
 {
@@ -82,6 +82,7 @@ public sealed class UploadsMigrationDataProvider : IUploadsMigrationDataProvider
             _migrationData = migrationData;
         }
 
+        MigrationDataChanged?.Invoke(this, EventArgs.Empty);
         return migrationData;
     }
 

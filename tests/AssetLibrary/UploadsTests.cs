@@ -56,7 +56,6 @@ public sealed class UploadsTests : IDisposable
     public async Task TheUploadPageKeepsItsProjectsAndSuggestsMigrationOnlyToASignedInUser()
     {
         await UploadLegacyStandaloneAsync("Old house");
-        await _host.Resolve<IUploadsMigrationDataProvider>().GetAllMigrationDataAsync();
         var page = _host.Resolve<UploadManagementViewModel>();
 
         page.OnProjectsChanged(["A", "B", "A"]);
@@ -69,9 +68,10 @@ public sealed class UploadsTests : IDisposable
         Assert.False(page.IsMigrationSuggested);
 
         await _host.SignInAsync();
+        using var standalonePage = _host.Resolve<WebStandaloneManagementViewModel>();
 
+        await AssetLibraryHost.WaitUntilAsync(() => page.Projects[1].ContainsMigrationReadyContent, "the migration marker");
         Assert.True(page.IsMigrationSuggested);
-        Assert.True(page.Projects[1].ContainsMigrationReadyContent);
         Assert.False(page.Projects[0].ContainsMigrationReadyContent);
         page.DismissMigrationSuggestion();
         Assert.False(page.IsMigrationSuggested);
