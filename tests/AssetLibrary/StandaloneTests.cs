@@ -27,6 +27,23 @@ public sealed class StandaloneTests : IDisposable
     }
 
     [Fact]
+    public void BuildsAWalkthroughExecutableHoldingTheUserDataAndTheCaption()
+    {
+        var userData = Path.Combine(_host.Root, "Walk");
+        Directory.CreateDirectory(Path.Combine(userData, "Views"));
+        File.WriteAllText(Path.Combine(userData, "scene.json"), "{}");
+        File.WriteAllText(Path.Combine(userData, "Views", "front.bin"), "front");
+        var output = Path.Combine(_host.Root, "Out", "Walkthrough.exe");
+
+        _host.Resolve<IStandaloneGenerator>().Generate(output, userData, compressed: false);
+
+        var bundle = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(output));
+        Assert.Contains("Renderer/scene.json", bundle);
+        Assert.Contains("Renderer/Views/front.bin", bundle);
+        Assert.Contains(_host.Resolve<Eltador.ViewModels.Renderer.IEltadorWindowCaptionManager>().BrandedCaption, bundle);
+    }
+
+    [Fact]
     public void ExportingAStandaloneFailsWhileTheRendererIsNotRunning()
     {
         var exporter = _host.Resolve<IStandaloneExporter>();
