@@ -32,8 +32,7 @@ public class AssetViewModelLazyLoader : ObservableObject
     }
 
     /// <summary>
-    /// Wraps an already built model; no loader or factory is kept, so after Unload a later access
-    /// to Value would start a load without them.
+    /// Wraps an already built model; no loader or factory is kept, so Unload leaves the model in place.
     /// </summary>
     public AssetViewModelLazyLoader(AssetViewModel asset)
     {
@@ -114,14 +113,14 @@ public class AssetViewModelLazyLoader : ObservableObject
                 // OnlyOnRanToCompletion skips the action on failure or cancellation, so t.Result
                 // never throws here.
                 _loadTask.ContinueWith(
-                    t => action(t.Result), TaskContinuationOptions.OnlyOnRanToCompletion);
+                    t => { if (ReferenceEquals(_loadTask, t)) action(t.Result); }, TaskContinuationOptions.OnlyOnRanToCompletion);
             }
         }
     }
 
     public void Unload()
     {
-        if (_loadTask is null)
+        if (_loadTask is null || _assetLoadingOperationManager is null)
             return;
 
         // Clearing the task lets the next read of Value start a fresh load.
