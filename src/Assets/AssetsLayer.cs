@@ -826,7 +826,7 @@ public class AssetsLayer : SceneItem
 
         foreach (var (variantId, _) in result.Succeeded)
         {
-            VariantIdAssetDataLoadTasks[(variantId, AssetSourceType.Remote)] = _cosmosAssetDataProvider.LoadAssetPackageAsync(variantId, cancellationToken);
+            VariantIdAssetDataLoadTasks[(variantId, AssetSourceType.Remote)] = _cosmosAssetDataProvider.LoadAssetPackageAsync(variantId, CancellationToken.None);
         }
 
         foreach (var (variantId, exception) in result.Failed)
