@@ -129,12 +129,13 @@ namespace Eltador.ViewModels.Assets
 				}
 				_inner.Clear();
 				_set.Clear();
-				// Duplicates in items would enter the list twice but the set only once, breaking
-				// the one-to-one rule.
-				_inner.AddRange(items);
+				// Duplicates in items are added only once, keeping the one-to-one rule.
 				foreach (var item in items)
 				{
-					_set.Add(item);
+					if (_set.Add(item))
+					{
+						_inner.Add(item);
+					}
 				}
 			}
 			CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
@@ -208,7 +209,7 @@ namespace Eltador.ViewModels.Assets
 		/// <param name="items">The items to remove.</param>
 		public void RemoveRange(IEnumerable<AssetSceneItem> items)
 		{
-			var array = items as ICollection<AssetSceneItem> ?? items.ToArray();
+			var array = (ReferenceEquals(items, this) ? null : items as ICollection<AssetSceneItem>) ?? items.ToArray();
 			switch (array.Count)
 			{
 				case 0:
