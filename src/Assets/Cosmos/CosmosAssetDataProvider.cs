@@ -363,12 +363,13 @@ namespace Eltador.ViewModels.Assets.Cosmos
             await _packageDownloadSemaphore.WaitAsync(cancellationToken);
             try
             {
+                // Listening starts before the downloads are requested or awaited, so a completion
+                // event raised right after a request, or for a download still running, is not missed.
+                _packageStatusListener.StartListening();
+
                 // Start downloads for packages not yet pending (downloading or completed)
                 if (packageIds.Except(_pendingPackageDownloads.Keys).ToArray() is { Length: > 0 } missingPackageIds)
                 {
-                    // Listening starts before the downloads are requested, so a completion event
-                    // raised right after a request is not missed.
-                    _packageStatusListener.StartListening();
                     await StartPackageDownloadsAsync(missingPackageIds, cancellationToken);
                 }
 
@@ -388,9 +389,9 @@ namespace Eltador.ViewModels.Assets.Cosmos
         /// <inheritdoc cref="ICosmosAssetDataProvider.LoadAssetPackageAsync"/>
         public async Task<Eltador.FileFormats.AssetFormat.Serialization.AssetPackage> LoadAssetPackageAsync(Guid packageId, CancellationToken cancellationToken = default)
         {
-            // A package seen before reuses its pending entry; otherwise it is downloaded first and
-            // the entry that call created is then read.
-            if (!_pendingPackageDownloads.TryGetValue(packageId, out var packageDownloadTask))
+            // A package seen before reuses its finished entry; otherwise it is downloaded, or its
+            // running download awaited while listening, and the entry is then read.
+            if (!_pendingPackageDownloads.TryGetValue(packageId, out var packageDownloadTask) || !packageDownloadTask.Task.IsCompleted)
             {
                 await DownloadAssetsToCacheAsync(new[] { packageId }, cancellationToken);
 
@@ -465,7 +466,7 @@ namespace Eltador.ViewModels.Assets.Cosmos
                                     // If file doesn't exist this will throw exception for retrying download.
                                     packagePath = await ResolveAssetArchiveAsync(assetPackageId, revisionNumber, cancellationToken);
                                 }
-                                catch (MissingTargetAssetPackageException e)
+                                catch (Exception e) when (e is MissingTargetAssetPackageException or AssetPackageException)
                                 {
                                     _logger.LogInformation("Will delete and re-download because " + e.Message);
                                 }
@@ -709,9 +710,15 @@ namespace Eltador.ViewModels.Assets.Cosmos
         private Task<string> ExtractAssetArchiveAsync(string archivePath, CancellationToken cancellationToken = default)
         {
             // Keyed by archive path so concurrent loads of the same archive share one extraction;
-            // the entry is never removed, so a later load reuses the first result, including a
-            // failed one.
-            return _pendingPackageExtractions.GetOrAdd(archivePath, _ => Task.Run(() => ExtractAssetArchive(archivePath))).WaitAsync(cancellationToken);
+            // a failed result or one whose directory no longer exists is replaced by a new
+            // extraction.
+            var extraction = _pendingPackageExtractions.GetOrAdd(archivePath, _ => Task.Run(() => ExtractAssetArchive(archivePath)));
+            if (extraction.IsFaulted || (extraction.IsCompletedSuccessfully && !_fileSystemProvider.DirectoryExists(extraction.Result)))
+            {
+                _pendingPackageExtractions.TryRemove(new KeyValuePair<string, Task<string>>(archivePath, extraction));
+                extraction = _pendingPackageExtractions.GetOrAdd(archivePath, _ => Task.Run(() => ExtractAssetArchive(archivePath)));
+            }
+            return extraction.WaitAsync(cancellationToken);
         }
 
         /// <summary>
