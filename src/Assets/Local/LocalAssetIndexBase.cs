@@ -87,12 +87,12 @@ public abstract class LocalAssetIndexBase : IAssetIndex
     {
         _fileSystemProvider = fileSystemProvider;
         _parser = parser;
-        // Only directory names and last-write times are watched. File renames therefore show up
-        // only through the Created and Deleted handlers.
+        // Directory names, file names and last-write times are watched. Renamed events are not
+        // handled; only the Created, Changed and Deleted handlers are attached.
         _fileSystemWatcher = new FileSystemWatcher
         {
             IncludeSubdirectories = true,
-            NotifyFilter = NotifyFilters.DirectoryName | NotifyFilters.LastWrite
+            NotifyFilter = NotifyFilters.DirectoryName | NotifyFilters.FileName | NotifyFilters.LastWrite
         };
         _logger = logger;
         _pendingAssetChanges = new();
@@ -317,7 +317,7 @@ public abstract class LocalAssetIndexBase : IAssetIndex
         if (!_fileSystemProvider.DirectoryExists(assetRootDir))
         {
             // Delete events are raised per individual file, so there's no real 'root dir' that's known
-            assetRootDir = Path.GetDirectoryName(assetRootDir);
+            assetRootDir = Path.GetDirectoryName(assetRootDir.TrimEnd(Path.DirectorySeparatorChar));
         }
         _pendingAssetChanges[assetGuid] = (assetRootDir, pendingChangeTimer);
         pendingChangeTimer.Start();
