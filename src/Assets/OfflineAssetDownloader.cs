@@ -122,8 +122,8 @@ public class OfflineAssetDownloader : ObservableObject
         IProgressInfo progressInfo;
         lock (_statusSync)
         {
-            // A fresh source per run; the old one is disposed in finally only if it is still the
-            // current one.
+            // A fresh source per run; each run disposes its own source in finally and clears the
+            // field only if it is still the current one.
             cancel = (_cancel = new CancellationTokenSource());
             progressInfo = (Progress = _progressInfoFactory());
         }
@@ -152,9 +152,10 @@ public class OfflineAssetDownloader : ObservableObject
             lock (_statusSync)
             {
                 Progress = null;
-                // The source is cleared and disposed only if it is still this run's, so a newer
-                // run's source is never disposed.
-                Interlocked.CompareExchange(ref this._cancel, null, cancel)?.Dispose();
+                // The source is cleared only if it is still this run's, so a newer run's source is
+                // never cleared or disposed; this run's own source is always disposed.
+                Interlocked.CompareExchange(ref this._cancel, null, cancel);
+                cancel.Dispose();
             }
             _offlineAssetIndex.StartTrackingChanges();
             RaisePropertyChanged(nameof(IsDownloading));
