@@ -17,6 +17,7 @@ public sealed class BimPanelViewModel : ObservableObject, IDisposable
     private readonly SemaphoreSlim _semaphore = new(1, 1);
 
     private BimElementDetailViewModel? _bimDetail;
+    private int _detailLoadVersion;
 
     public BimPanelViewModel(
         ICachedBimDataProvider bimDataProvider,
@@ -151,7 +152,13 @@ public sealed class BimPanelViewModel : ObservableObject, IDisposable
 
     private async Task SetupBimDetailAsync(IBimElement id, string elementName)
     {
+        var version = ++_detailLoadVersion;
         var bimInfo = await id.GetAllInfoAsync();
+        if (version != _detailLoadVersion)
+        {
+            return;
+        }
+
         BimDetail = new BimElementDetailViewModel(bimInfo, elementName);
     }
 
