@@ -117,7 +117,7 @@ public sealed class CachedBimDataProvider : ICachedBimDataProvider
         Cleared?.Invoke(this, EventArgs.Empty);
     }
 
-    private Task<IBimElement[]> CacheBimElementsAsync()
+    private async Task<IBimElement[]> CacheBimElementsAsync()
     {
         try
         {
@@ -126,12 +126,12 @@ public sealed class CachedBimDataProvider : ICachedBimDataProvider
                 var cadRenderingSession = _renderingSessionProvider();
                 if (cadRenderingSession != null)
                 {
-                    return cadRenderingSession.GetAllBimElementsAsync();
+                    return await cadRenderingSession.GetAllBimElementsAsync();
                 }
             }
 
             // Without BIM support or a rendering session the list is empty and does not fail.
-            return Task.FromResult(Array.Empty<IBimElement>());
+            return Array.Empty<IBimElement>();
         }
         catch
         {
