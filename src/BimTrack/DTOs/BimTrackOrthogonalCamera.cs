@@ -13,6 +13,8 @@ namespace Eltador.ViewModels.BimTrack.DTOs
 
         public Point3D Point3D { get; set; }
 
+        public Point3D CameraDirection { get { return Point3D; } set { Point3D = value; } }
+
         public Point3D CameraUpVector { get; set; }
 
         public double? ViewToWorldScale { get; set; }
