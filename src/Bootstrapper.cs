@@ -82,7 +82,7 @@ public static class Bootstrapper
         // Panel view models are per lifetime scope, so each scope gets its own panel state, while
         // services they depend on stay shared singletons.
         builder.RegisterType<VideoEditorViewModel>().InstancePerLifetimeScope();
-        builder.RegisterType<DocumentSelectViewModel>().SingleInstance();
+        builder.RegisterType<DocumentSelectViewModel>().InstancePerLifetimeScope();
         builder.RegisterType<SiteContextPanelViewModel>().InstancePerLifetimeScope();
         // Transient, so every resolve creates a new modificator.
         builder.RegisterType<AssetModificator>().As<IAssetModificator>();
