@@ -311,9 +311,9 @@ public partial class BuildingPerformanceSettingsViewModel : ReactiveObject, IBui
 
         try
         {
-            // The token is read after the swap, so it belongs to this search; after
-            // ConfigureAwait(false) the code below may continue off the dispatcher.
-            var results = await ExecuteQueryAsync(searchQuery, _searchCancellationTokenSource.Token).ConfigureAwait(false);
+            // The token is read after the swap, so it belongs to this search; the code below
+            // continues on the dispatcher's context.
+            var results = await ExecuteQueryAsync(searchQuery, _searchCancellationTokenSource.Token).ConfigureAwait(true);
             SearchResults = results;
 
             SearchMessage = SearchResults.Count > 0 ? null : Eltador.Localization.SiteContext.Import_Search_NoResult_HintText;
