@@ -267,8 +267,8 @@ public class DashboardViewModel : ObservableObject
         for (var i = 0; i < decileCount; ++i)
         {
             var decileValue = deciles[i];
-            // Values at or below zero, or above the last decile, match no band and leave the
-            // percentage at 0. Equal neighbouring deciles are skipped by the strict lower bound,
+            // Values at or below zero match no band and leave the percentage at 0; values above the
+            // last decile are set to 1 after the loop. Equal neighbouring deciles are skipped by the strict lower bound,
             // so the division below never divides by zero.
             if (value > previousDecilValue && value <= decileValue)
             {
@@ -279,6 +279,9 @@ public class DashboardViewModel : ObservableObject
 
             previousDecilValue = decileValue;
         }
+
+        if (decileCount > 0 && value > deciles[decileCount - 1])
+            percentage = 1d;
 
         EnergyUseIntensity = value;
         EnergyUsePercentage = percentage;
