@@ -179,6 +179,7 @@ public sealed class FloorViewModel : ObservableObject
         }
         RaisePropertyChanged(nameof(IsSelected));
         RaisePropertyChanged(nameof(TotalArea));
+        UpdatePassFailedRoomsState();
     }
     
     private void OnRoomChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
