@@ -80,7 +80,7 @@ public class ImpactRoomDataSerializer
             var analyzedRoom = analyzedRooms.Value[i];
             // Heating peaks scale linearly onto 0..4 and truncate; with min 10, max 30 and a peak
             // of 20, (20 - 10) / 20 * 4 = 2; the maximum peak maps to 4.
-            var colorIndex = (int)((analyzedRoom.HeatingPeak - min2) / (max - min2) * colorScaleRange);
+            var colorIndex = max == min2 ? 0 : (int)((analyzedRoom.HeatingPeak - min2) / (max - min2) * colorScaleRange);
             // Detected room i is taken to be the same room as analysed room i.
             var geom = rooms.Value[i].Geometry;
             var mesh = geom.Mesh;
