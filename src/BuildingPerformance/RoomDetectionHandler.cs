@@ -164,6 +164,8 @@ public class RoomDetectionHandler
 
             room.Type = roomConfig.Type;
         }
+
+        HasValidThermalComfort = Rooms.Count > 0 && !Rooms.Any(r => r.Type == null);
     }
 
     /// <summary>
@@ -286,7 +288,7 @@ public class RoomDetectionHandler
                 Buildings[i].Index = i;
                 continue;
             }
-            var newIndex = existingBuilding.Index + removedBuildings;
+            var newIndex = Buildings.IndexOf(existingBuilding);
 
             if (newIndex != i)
             {
