@@ -134,7 +134,10 @@ public class SectionToolWindowViewModel : ObservableObject
             // Plane with upward normal (0,1,0) at one unit above the floor elevation, e.g.
             // elevation 3.0 gives offset 4.0.
             _activeSectionPlane = new GlmSharp.vec4(0, 1, 0, (float)(SelectedFloor.Floor.Elevation + 1));
-            planes = planes.Add(_activeSectionPlane.Value);
+            if (remove || !planes.Contains(_activeSectionPlane.Value))
+            {
+                planes = planes.Add(_activeSectionPlane.Value);
+            }
         }
         else
         {
