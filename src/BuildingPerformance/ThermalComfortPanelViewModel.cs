@@ -356,6 +356,7 @@ namespace Eltador.ViewModels.BuildingPerformance
 
             // Without a previous result the state stays at its default; with one, it is valid only
             // if the engine still has the latest version.
+            _successfulAnalysis = buildingPerformanceEngine.LastResult.HasValue;
             if (buildingPerformanceEngine.LastResult.HasValue)
                 AnalysisResultState = buildingPerformanceEngine.IsLatestVersion
                     ? AnalysisResultState.Valid
@@ -412,9 +413,10 @@ namespace Eltador.ViewModels.BuildingPerformance
 
         public void Dispose()
         {
-            // Ends the per-room subscriptions; the other handlers are tied to the application's
-            // current mode lifetime instead.
+            // Ends the per-room subscriptions and the room collection handler; the other handlers
+            // are tied to the application's current mode lifetime instead.
             _collectionLifetime.Dispose();
+            ((INotifyCollectionChanged)_unfilteredRoomsData).CollectionChanged -= OnRoomsChanged;
 
             // The scene is cleared of rooms and highlight and occlusion are reset;
             // IsInteractionEnabled is left unchanged.
