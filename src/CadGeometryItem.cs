@@ -31,8 +31,8 @@ public class CadGeometryItem : VisualSceneItem, IPaperModelItem, ICadMaterialIte
         bool IsMirrored);
 
     /// <summary>
-    /// Assigned only through UpdateModelKey, except for the paper-model toggle, which swaps the key
-    /// directly.
+    /// Assigned only through UpdateModelKey, except for the paper-model toggle and a materials change
+    /// that leaves the resolved materials equal, which swap the key directly.
     /// </summary>
     private CadGeometryModelKey _modelKey;
 
@@ -196,6 +196,10 @@ public class CadGeometryItem : VisualSceneItem, IPaperModelItem, ICadMaterialIte
         if (!_currentMaterials.SetEquals(newMaterials))
         {
             UpdateModelKey(newModelKey, newMaterials);
+        }
+        else
+        {
+            _modelKey = newModelKey;
         }
     }
 
