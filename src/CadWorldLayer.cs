@@ -204,11 +204,13 @@ public sealed class CadWorldLayer : SceneItem
          var oldContent = update.PreviousSnapshot.Contents[oldContentId];
          if (oldContent is FlatWorldGeometry or ExportedLight)
          {
-            // The indexer throws if a removed geometry or light instance was never added, for
-            // example after an earlier AddItems failure caught for that instance.
-            var itemToRemove = _itemInstanceIdLookup[removedInstance];
-            ItemsWriteable.Remove(itemToRemove);
-            _itemInstanceIdLookup.Remove(removedInstance);
+            // A removed geometry or light instance may never have been added, for
+            // example after an earlier AddItems failure caught for that instance; it is skipped.
+            if (_itemInstanceIdLookup.TryGetValue(removedInstance, out var itemToRemove))
+            {
+               ItemsWriteable.Remove(itemToRemove);
+               _itemInstanceIdLookup.Remove(removedInstance);
+            }
          }
          else if (oldContent is ExportedSound)
          {
@@ -249,9 +251,10 @@ public sealed class CadWorldLayer : SceneItem
       // out of the list.
       foreach (var sound in instancesToRemoveAfterUpdatingOthers)
       {
-         var soundSceneItem = _itemInstanceIdLookup[sound];
-         _itemInstanceIdLookup.Remove(sound);
-         ItemsWriteable.Remove(soundSceneItem);
+         if (_itemInstanceIdLookup.Remove(sound, out var soundSceneItem))
+         {
+            ItemsWriteable.Remove(soundSceneItem);
+         }
       }
       
       return toReturn;
