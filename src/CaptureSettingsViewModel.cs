@@ -99,6 +99,7 @@ public class CaptureSettingsViewModel : ObservableObject
         ScreenshotResolutionX.PropertyChanged += delegate
         {
             UpdateAspectRatio();
+            OnScreenshotViewportAspectRatioChanged();
         };
         ScreenshotResolutionY.PropertyChanged += delegate
         {
@@ -174,6 +175,7 @@ public class CaptureSettingsViewModel : ObservableObject
         double? aspectRatio = _viewportInformationProvider.AspectRatio;
         bool isLocked = !aspectRatio.HasValue || ScreenshotResolution.ActiveValue != global::Eltador.BasicTypes.ScreenshotResolution.Custom;
         ScreenshotViewportAspectRatio.SetLockedState(isLocked, lockToValue: false);
+        OnScreenshotViewportAspectRatioChanged();
         RaisePropertyChanged("ScreenshotViewportAspectRatioIsVisible");
     }
 
