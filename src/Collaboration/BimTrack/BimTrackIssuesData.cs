@@ -59,7 +59,7 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
             // The issue collection is kept as the given instance rather than copied, so changes
             // made by the caller are seen here.
             Issues = issues;
-            _states = states.ToArray();
+            _states = states?.ToArray();
             AssignableUsers = users.ToArray();
             // The same user list serves both as assignees and as users to notify, each copied to
             // its own array.
