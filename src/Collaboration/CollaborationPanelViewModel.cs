@@ -698,16 +698,18 @@ namespace Eltador.ViewModels.Collaboration
             try
             {
                 var issues = await Issues;
-                // The index is taken before the provider call; if the issue is not in the list it
-                // stays -1 and the assignment below throws.
-                var index = issues.ToList().FindIndex(other => other.Id == issue.Id);
+                // The index is taken after the provider call, in the list current at that time; if
+                // the issue is not in that list (a reload left it out) nothing is replaced.
+                var issueId = issue.Id;
 
                 issue = issue.IsArchived
                     ? await IssuesProviderOrThrow().RestoreIssueAsync(issue, cancellationToken: cancellationToken)
                     : await IssuesProviderOrThrow().ArchiveIssueAsync(issue, cancellationToken);
 
                 var writeableIssues = await WriteableIssues;
-                writeableIssues[index] = issue;
+                var index = writeableIssues.ToList().FindIndex(other => other.Id == issueId);
+                if (index >= 0)
+                    writeableIssues[index] = issue;
                 return issue;
             }
             catch (Exception ex)
