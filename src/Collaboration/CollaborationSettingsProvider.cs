@@ -84,6 +84,7 @@ namespace Eltador.ViewModels.Collaboration
             }
             catch (Exception e)
             {
+                _currentDocument = null;
                 _logger.LogException(e);
             }
 
