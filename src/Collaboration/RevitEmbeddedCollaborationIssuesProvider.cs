@@ -136,7 +136,7 @@ public class RevitEmbeddedCollaborationIssuesProvider : EmbeddedCollaborationIss
             
             // Get the ids of all stored issue data objects
             var issueIds = LoadAllIssueDataObjects().Select(o => o.Identifier.Id);
-            var modified = updates.Modified.Concat(updates.Added).Concat(updates.Removed).Intersect(issueIds);
+            var modified = updates.Modified.Concat(updates.Added).Intersect(issueIds).Concat(updates.Removed.Where(IsIssueId));
             if (modified.Any())
             {
                 // Stored issues changed, prompt the user
@@ -159,6 +159,13 @@ public class RevitEmbeddedCollaborationIssuesProvider : EmbeddedCollaborationIss
         {
             DataObject = new DataObject(new DataObjectIdentifier(CalculateEmbeddedDataId(issue)), serialized),
         };
+    }
+
+    private static bool IsIssueId(Guid id)
+    {
+        Span<byte> bytes = stackalloc byte[16];
+        id.TryWriteBytes(bytes);
+        return bytes[0] == (byte)ResourceTypes.Issue && !bytes[5..].ContainsAnyExcept((byte)0);
     }
 
     private static Guid CalculateEmbeddedDataId(ICollaborationIssue issue)
