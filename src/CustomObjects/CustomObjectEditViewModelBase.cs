@@ -71,6 +71,7 @@ namespace Eltador.ViewModels.CustomObjects
 
         public void BeginChange()
         {
+            _previewValue.SetValue(_editedObjectValue.Value, true, true);
             _changeInProgress = true;
         }
 
