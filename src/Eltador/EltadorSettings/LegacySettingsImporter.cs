@@ -64,10 +64,12 @@ public class LegacySettingsImporter : ILegacySettingsImporter
         settings.Set(new Setting.SkyboxNormalizeBrightness { Value = legacySettingsData.SkyboxNormalizeBrightness });
 
         // Picks the single texture whose file name ends with the legacy plate name.
-        // SingleOrDefault throws if two or more textures match, so file names that share a suffix
-        // break the import instead of falling back to clear.
-        var horizon = _horizonTexturesProvider.GetAvailableTextures()
-            .SingleOrDefault(x => x.FileName.EndsWith(legacySettingsData.HorizonPlate));
+        // An empty plate name, or two or more matching textures, falls back to clear.
+        var horizonMatches = _horizonTexturesProvider.GetAvailableTextures()
+            .Where(x => !string.IsNullOrEmpty(legacySettingsData.HorizonPlate) && x.FileName.EndsWith(legacySettingsData.HorizonPlate))
+            .Take(2)
+            .ToList();
+        var horizon = horizonMatches.Count == 1 ? horizonMatches[0] : null;
         // A missing texture and the literal "Clear" plate both map to "[Clear]", and the plate
         // rotation is then not carried over. Here the check on "Clear" comes after the lookup, so
         // a texture whose file name happens to end in "Clear" is still discarded.
