@@ -160,11 +160,12 @@ namespace Eltador.EltadorSettings
             foreach (var settingType in settingsScope)
             {
                 var isOwnedValue = projection.OwnedValues.Contains(settingType);
-                if (_settingsAccessors.TryGetValue(settingType, out var existingAccessor))
+                if (_settingsAccessors.TryGetValue(settingType, out var existingAccessor)
+                    && projection.SettingsData.AllData.ContainsKey(settingType))
                 {
                     // An existing accessor re-reads its value so bound UI stays current. A type
                     // without an accessor is copied straight into the data. A type absent from the
-                    // new projection and without an accessor keeps its current data.
+                    // new projection keeps its current data.
                     existingAccessor.SetValueFromProjection(projection);
                 }
                 else if (projection.SettingsData.AllData.TryGetValue(settingType, out var setting))
