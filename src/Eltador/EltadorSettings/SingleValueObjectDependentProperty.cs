@@ -46,10 +46,14 @@ namespace Eltador.EltadorSettings
             get { return _isLocked; }
             set
             {
-                // Only unlocking notifies ActiveValue, since the getter then switches from the
-                // locked value to the source value.
-                if (SetProperty(ref _isLocked, value) && !value)
+                // Locking takes the source value into the locked slot. Both transitions notify
+                // ActiveValue, since the getter switches between the locked and the source value.
+                if (SetProperty(ref _isLocked, value))
                 {
+                    if (value)
+                    {
+                        _lockedValue = _valueSource.Value;
+                    }
                     RaisePropertyChanged(nameof(ActiveValue));
                 }
             }
