@@ -123,16 +123,16 @@ public class RenderingSettingsViewModel : ObservableObject
 		UseNvidiaShadowDenoiser = SettingsPropertyCreator.CreateProperty<Setting.UseNvidiaShadowDenoiser, bool>(settingsData);
 		UseRaytracedSunShadows = SettingsPropertyCreator.CreateProperty<Setting.UseRaytracedSunShadows, bool>(settingsData);
 
-		// A faulted or cancelled GPU query counts as unsupported. These two setters raise no
-		// notification and do not re-run the lock logic. That only happens through IsDlssAvailable
-		// or later events.
+		SwrtRayTracedSunShadowsWalkthrough = SettingsPropertyCreator.CreateProperty<Setting.SwrtRayTracedSunShadowsWalkthrough, bool>(settingsData);
+		// A faulted or cancelled GPU query counts as unsupported. Once the result is known the
+		// lock logic is re-run and the restart flag is refreshed.
 		_ = gpuProfileProvider.GetPrimaryGpuProfileAsync().ContinueWith(t =>
 		{
 			IsRtxRaytracingAvailable = t.IsCompletedSuccessfully && t.Result.IsHardwareRaytracingSupported;
 			IsRtArtificialLightsAvailable = t.IsCompletedSuccessfully && t.Result.IsRtArtificialLightsSupported;
+			SetRtxFeaturesLockedState();
+			RaisePropertyChanged(nameof(RtxRaytracingRequiresRestart));
 		}, TaskContinuationOptions.ExecuteSynchronously);
-
-		SwrtRayTracedSunShadowsWalkthrough = SettingsPropertyCreator.CreateProperty<Setting.SwrtRayTracedSunShadowsWalkthrough, bool>(settingsData);
 		// DLSS availability uses a separate query. Its setter reapplies every RTX lock state once
 		// the result is known.
 		_ = gpuProfileProvider.GetPrimaryGpuDlssSupportAsync().ContinueWith(t =>
