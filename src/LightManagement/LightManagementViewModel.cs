@@ -578,9 +578,9 @@ namespace Eltador.ViewModels.LightManagement
         /// <param name="e">Arguments.</param>
         private void OnPresetsChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            // When a preset exists but none is active and the view is not read-only, the first
-            // preset is activated automatically.
-            if (!_lightManagement.ActivePreset.HasValue && !IsReadOnly)
+            // When a preset exists but none is active, the first preset is activated
+            // automatically.
+            if (!_lightManagement.ActivePreset.HasValue)
             {
                 var presetVm = Presets.FirstOrDefault();
                 if (presetVm != null)
