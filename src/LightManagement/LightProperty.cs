@@ -129,7 +129,7 @@ public class LightProperty<T> : ObservableObject, ILightProperty, ICurrentSingle
         {
             if (typeof(T) == typeof(float))
             {
-                return Math.Abs((float)value1 - (float)(object)value2) < 0.0001f;
+                return Math.Abs(Convert.ToSingle(value1) - (float)(object)value2) < 0.0001f;
             }
 
             if (typeof(T) == typeof(double))
