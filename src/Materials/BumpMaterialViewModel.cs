@@ -50,7 +50,7 @@ namespace Eltador.ViewModels.Materials
             }
         }
 
-        public bool BumpAmountSliderEnabled => BumpTexture.BumpMapType.ActiveValue switch
+        public bool BumpAmountSliderEnabled => BumpTexture?.BumpMapType.ActiveValue switch
         {
             BumpMapKind.Slope => false,
             _ => true
