@@ -110,9 +110,9 @@ namespace Eltador.ViewModels.Materials.Listing
         private void OnMaterialRemoved(object? sender, MaterialRemovedEventArgs args)
         {
             var material = args.Material;
-            // Unlike the change path, removals from document-less materials are ignored, because
-            // null is not equal to the document.
-            if (material.Document != _document)
+            // As in the change path, document-less materials exist in all open documents, so their
+            // removals are reported too.
+            if (material.Document is not null && material.Document != _document)
             {
                 return;
             }
