@@ -28,6 +28,10 @@ namespace Eltador.ViewModels.Materials.Textures
 			if (RequiresMaskExtraction(exportedMaterial))
 			{
 				using SKBitmap bitmapSource = SKBitmap.Decode(exportedMaterial.Texture.DiffuseTexture.File);
+				if (bitmapSource == null)
+				{
+					return;
+				}
 				using SKBitmap maskBitmap = _alphaMaskExtractor.ExtractAlphaChannelImage(bitmapSource) ?? bitmapSource.Copy(SKColorType.Gray8);
 				string tempPath = TempPath.GetTempPath();
 				string randomFileName = Path.GetRandomFileName();
