@@ -54,8 +54,8 @@ namespace Eltador.ViewModels.Materials.Textures.TextureSourceProvider
         }
 
         /// <summary>
-        /// Unlike the file path, this method has no gray fallback, so the image passed on may be
-        /// null when no alpha is extracted.
+        /// Like the file path, this method falls back to a gray copy of the image when no alpha
+        /// is extracted.
         /// </summary>
         public TextureSource GetSourceFromTextureSlot(TextureSlotBase sourceSlot)
         {
@@ -64,7 +64,7 @@ namespace Eltador.ViewModels.Materials.Textures.TextureSourceProvider
                 return TextureSource.Empty;
             }
             var alphaChannelImage = _alphaMaskExtractor.ExtractAlphaChannelImage(sourceSlot.OriginalImage);
-            return new TextureSource(sourceSlot.FilePath, alphaChannelImage, sourceSlot.IsEmbedded);
+            return new TextureSource(sourceSlot.FilePath, alphaChannelImage ?? sourceSlot.OriginalImage.Copy(SKColorType.Gray8), sourceSlot.IsEmbedded);
         }
     }
 }
