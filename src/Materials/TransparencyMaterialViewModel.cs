@@ -37,8 +37,7 @@ public abstract class TransparencyMaterialViewModel : MaterialViewModelBase
 
     protected TransparencyMaterialViewModel(MaskTextureSlot maskTextureModel)
     {
-        // The mask slot may be null; other members use ?. for it, but SetTextureSlotTitle does
-        // not.
+        // The mask slot may be null; other members check for it before use.
         if (maskTextureModel is not null)
         {
             MaskTexture = maskTextureModel;
@@ -103,6 +102,9 @@ public abstract class TransparencyMaterialViewModel : MaterialViewModelBase
 
     private void SetTextureSlotTitle()
     {
+        if (MaskTexture is null)
+            return;
+
         MaskTexture.Title = HasTransparency.ActiveValue
             ? Localization.Transparency_Type_Transmittance
             : Localization.Transparency_Type_Cutout;
