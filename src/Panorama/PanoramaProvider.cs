@@ -360,7 +360,7 @@ public sealed class PanoramaProvider : IPanoramaProvider
 
         // The file that previously held the target GUID loses it, so only one local file is linked
         // to each account panorama. If that file is gone, it is removed from the list instead.
-        if (_accountIdToLocalFilename.TryGetValue(targetAccountGuid, out var targetFilename))
+        if (_accountIdToLocalFilename.TryGetValue(targetAccountGuid, out var targetFilename) && targetFilename != sourceFilename)
         {
             try
             {
