@@ -44,9 +44,9 @@ public static class PanoramaUtils
 
         using var image = SKBitmap.Decode(imageData);
         var scaledSize = SKSizeI.Empty;
-        // The scale comes from the width alone, with the aspect ratio kept: a 4000×2000 image
+        // The scale comes from the larger side, with the aspect ratio kept: a 4000×2000 image
         // becomes 600×300.
-        scaledSize.Width = Math.Min(maxSize, image.Width);
+        scaledSize.Width = Math.Min(maxSize, image.Width * maxSize / image.Height);
         scaledSize.Height = image.Height * scaledSize.Width / image.Width;
         using var scaledImage = image.Resize(scaledSize, new SKSamplingOptions(SKCubicResampler.Mitchell));
         using var stream = new MemoryStream();
