@@ -250,14 +250,13 @@ namespace Eltador.ViewModels.Renderer
 			var indexCollector = new Eltador.RendererApi.DataModel.IndexCollector(materialIndex);
 
 			var indicesBufferContentType = assetPackage.AssetDefinition.BufferViews[assetSubMesh.IndicesBufferViewIndex].Type;
-			// Short indices are widened to int; negative shorts stay negative rather than being
-			// read as unsigned.
+			// Short indices are read as unsigned and widened to int.
 			if (indicesBufferContentType == BufferContentType.ShortElementArray)
 			{
 				List<short> indicesShortList = [];
 				CopyBuffer(assetPackage, indicesShortList, assetSubMesh.IndicesBufferViewIndex);
 
-				indexCollector.Indices.AddRange(indicesShortList.Select(s => (int)s));
+				indexCollector.Indices.AddRange(indicesShortList.Select(s => (int)(ushort)s));
 			}
 			else
 				CopyBuffer(assetPackage, indexCollector.Indices, assetSubMesh.IndicesBufferViewIndex);
@@ -427,12 +426,18 @@ namespace Eltador.ViewModels.Renderer
 
 		protected void ClearMaterialCache()
 		{
-			_materialPackageCache.Clear();
+			lock (_materialPackageCache)
+			{
+				_materialPackageCache.Clear();
+			}
 		}
 		
 		public void UncacheMaterial(Guid assetId, AssetSourceType source, string materialName)
 		{
-			_materialPackageCache.Remove((assetId, source, materialName));
+			lock (_materialPackageCache)
+			{
+				_materialPackageCache.Remove((assetId, source, materialName));
+			}
 		}
 
 		/// <summary>
