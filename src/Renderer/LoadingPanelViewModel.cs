@@ -89,8 +89,12 @@ public class LoadingPanelViewModel : ObservableObject
             return false;
         }
 
-        // A relative path throws UriFormatException here, because an absolute Uri is required.
-        loadingScreenPath = new Uri(customLoadingScreenFile, UriKind.Absolute);
+        // A relative path cannot form an absolute Uri, so the default images are used instead.
+        if (!Uri.TryCreate(customLoadingScreenFile, UriKind.Absolute, out loadingScreenPath))
+        {
+            return false;
+        }
+
         return _fileSystemProvider.Exists(customLoadingScreenFile);
     }
 }
