@@ -347,8 +347,8 @@ public class RendererWindowViewModel : ObservableObject
                 }
             }
 
-            // A new document gets a full update, an unchanged one only a delta.
-            await (hasDocumentChanged ? _owner.Scene.RendererFullUpdateAsync(sceneUpdateProgressReporter, _cancellationToken) : _owner.Scene.RendererDeltaUpdateAsync(sceneUpdateProgressReporter, _cancellationToken));
+            // A new document or a new scene gets a full update, otherwise only a delta.
+            await (hasDocumentChanged || sceneChanged ? _owner.Scene.RendererFullUpdateAsync(sceneUpdateProgressReporter, _cancellationToken) : _owner.Scene.RendererDeltaUpdateAsync(sceneUpdateProgressReporter, _cancellationToken));
 
             if (content.Camera != null)
             {
