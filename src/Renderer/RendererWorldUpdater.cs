@@ -655,16 +655,12 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
                 if (updatedModel != null
                     && _rendererAssetWorldState.TryGetAssetInstance(instance, out (SentModelInstance _, dmat4 transformation) assetInstance))
                 {
+                    // The read-only flag is taken from the old instance before it is removed.
+                    bool isReadonly = _rendererAssetWorldState.IsAssetInstanceReadOnly(instance);
                     RemoveInstance(oldModel, worldApi, entityPath, instance);
 
                     SentModelInstance newInstance = 
                         SendModelInstance(updatedModel, ToModelInstanceParams(assetInstance.transformation), worldApi);
-                    // The read-only flag is looked up under the new instance's id, before that
-                    // instance is registered in the asset state.
-                    bool isReadonly = _rendererAssetWorldState.IsAssetInstanceReadOnly(new RendererInstanceId(
-                        (uint)newInstance.Model.ModelId,
-                        (uint)newInstance.InstanceId,
-                        SceneEntityType.ScnEntTypeModelInstance));
                     _rendererAssetWorldState.AddAssetInstance(newInstance, assetInstance.transformation, isReadonly);
                     StoreEntityPathInstance(entityPath, null, newInstance);
                 }
