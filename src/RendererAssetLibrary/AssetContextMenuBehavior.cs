@@ -57,9 +57,9 @@ public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
 
     public bool CanSelectMatchingInstances(ContextMenuAssetData assetData)
     {
-        // A pending or null definition task disables the command rather than blocking the UI
+        // A pending, failed or null definition task disables the command rather than blocking the UI
         // thread on it.
-        if(assetData.AssetPlacementTask is not { IsCompleted: true })
+        if(assetData.AssetPlacementTask is not { IsCompletedSuccessfully: true })
         {
             return false;
         }
