@@ -93,9 +93,9 @@ public sealed class AssetInstanceGroupEditingViewModel : ObservableObject, IEnum
         .Where(inst => inst.VariantId == _group.VariantId) ?? [];
 
     /// <summary>
-    /// Gives -1 when no variant matches, and reading it while ActiveVariant is null throws.
+    /// Gives -1 when no variant matches or ActiveVariant is null.
     /// </summary>
-    private int VariantIndex => Array.FindIndex(Asset.Variants, v => v.VariantId == ActiveVariant.VariantId);
+    private int VariantIndex => Array.FindIndex(Asset.Variants, v => v.VariantId == ActiveVariant?.VariantId);
 
     public AssetInstanceGroupEditingViewModel(
         AssetInstanceGroupViewModel group,
@@ -241,7 +241,7 @@ public sealed class AssetInstanceGroupEditingViewModel : ObservableObject, IEnum
     private void GenerateCustomizationsViewModel()
     {
         // Rebuilt from the current instances on every refresh instead of being updated in place.
-        Customizations = _customizationsViewModelFactory.Generate(
+        Customizations = VariantIndex < 0 ? null : _customizationsViewModelFactory.Generate(
             AssetInstances,
             Asset,
             VariantIndex);
