@@ -127,7 +127,7 @@ public class AssetPlacementDefinitionProvider : IAssetPlacementDefinitionProvide
 			{
 				return task.GetAwaiter().GetResult();
 			}
-			catch (Exception innerException)
+			catch (Exception innerException) when (!(innerException is OperationCanceledException && cancellationToken.IsCancellationRequested))
 			{
 				AggregateException fallbackException = new AggregateException("Could not load asset placement data, nor generate fallback data.", new Exception[2] { ex, innerException });
 				// Keyed by the full key, customizations included, while the late-load removal
