@@ -441,16 +441,16 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
         _pendingConfirmation = true;
         return Task.Run(async () =>
             {
-                // Confirmation waits for any running generation so it commits the latest
-                // placeholders instead of a half-built set.
-                if (_generateAssetDistributionTask is not null)
-                {
-                    await _generateAssetDistributionTask;
-                }
-
-                await DeactivateAssetPreviewAsync();
                 try
                 {
+                    // Confirmation waits for any running generation so it commits the latest
+                    // placeholders instead of a half-built set.
+                    if (_generateAssetDistributionTask is not null)
+                    {
+                        await _generateAssetDistributionTask;
+                    }
+
+                    await DeactivateAssetPreviewAsync();
                     ClearSelectedArea();
                     Scene.Assets.ConfirmPendingAssetDistributionPlacement();
                 }
@@ -679,9 +679,16 @@ public sealed class MultiAssetPlacementControlsViewModel : ObservableObject, IMu
         _cancelOnRegenerate?.Cancel();
         var cts = _cancelOnRegenerate = new CancellationTokenSource();
         // The semaphore allows one generation at a time. A newer request cancels the older token
-        // first, so a waiting caller whose token is cancelled throws here and never reaches the
+        // first, so a waiting caller whose token is cancelled returns here and never reaches the
         // finally, which leaves the semaphore count untouched.
-        await _updateDistributionSemaphore.WaitAsync(cts.Token);
+        try
+        {
+            await _updateDistributionSemaphore.WaitAsync(cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
         var assets = GetSelectedAssets();
 
         try
