@@ -237,7 +237,7 @@ namespace Eltador.ViewModels.RendererAssetLibrary
                     when e.NewItems.Count == _pendingChanges.Count:
                 case NotifyCollectionChangedAction.Reset:
                     RaisePropertyChanged(nameof(HasPendingChanges));
-                    return;
+                    break;
             }
 
             // From here on, only the change to an empty collection matters. Once nothing is
@@ -410,48 +410,54 @@ namespace Eltador.ViewModels.RendererAssetLibrary
         public async Task<ICollection<IAssetOperation>> ApplyChangesAsync(IProgress<int> progress, IEnumerable<IAssetOperation> operations)
         {
             _applyingChanges = true;
-            _pendingDiffUpdate = null;
-            _currentVariantSwitches.Clear();
+            try
+            {
+                _pendingDiffUpdate = null;
+                _currentVariantSwitches.Clear();
 
-            // The CAD model is restored to its state before any transformation, so operations are
-            // applied to the unmodified world.
-            if (_originalWorldState != null)
-            {
-                _world.Set(_originalWorldState);
-                _preTransformationWorldState =  null;
-            }
-
-            var operationArray = operations.ToArray();
-            // Customization previews are turned off before committing. A preview that is itself a
-            // placeholder is removed, so it does not stay in the renderer.
-            foreach (var operation in operationArray.OfType<ISpatialOperation>())
-            {
-                RendererInstanceId? actualInstanceId = _assetPreviewController.DeactivateAssetCustomisationPreview(operation.RendererInstanceId);
-                if (actualInstanceId is { Type: SceneEntityType.Placeholder } previewId)
-                    RemovePlaceholderFromRenderer(previewId);
-            }
-            
-            var commitResults = await _assetModificator.ExecuteAssetOperationsAsync(_rendererActiveDocumentObserver.Source, progress, operationArray);
-            var failed = new List<IAssetOperation>();
-            // commitResults is matched by index to operationArray, so the modificator must return
-            // one result per operation, in order.
-            for (var i = 0; i < commitResults.Length; i++)
-            {
-                AssetOperationResult commitResult = commitResults[i];
-                if (!commitResult.WasSuccessful)
+                // The CAD model is restored to its state before any transformation, so operations are
+                // applied to the unmodified world.
+                if (_originalWorldState != null)
                 {
-                    IAssetOperation operation = operationArray[i];
-                    failed.Add(operation);
-                    _logger.LogError($"Asset operation of type {operation.GetType().Name} failed due to: {commitResult.Error}");
+                    _world.Set(_originalWorldState);
+                    _preTransformationWorldState =  null;
                 }
+
+                var operationArray = operations.ToArray();
+                // Customization previews are turned off before committing. A preview that is itself a
+                // placeholder is removed, so it does not stay in the renderer.
+                foreach (var operation in operationArray.OfType<ISpatialOperation>())
+                {
+                    RendererInstanceId? actualInstanceId = _assetPreviewController.DeactivateAssetCustomisationPreview(operation.RendererInstanceId);
+                    if (actualInstanceId is { Type: SceneEntityType.Placeholder } previewId)
+                        RemovePlaceholderFromRenderer(previewId);
+                }
+                
+                var commitResults = await _assetModificator.ExecuteAssetOperationsAsync(_rendererActiveDocumentObserver.Source, progress, operationArray);
+                var failed = new List<IAssetOperation>();
+                // commitResults is matched by index to operationArray, so the modificator must return
+                // one result per operation, in order.
+                for (var i = 0; i < commitResults.Length; i++)
+                {
+                    AssetOperationResult commitResult = commitResults[i];
+                    if (!commitResult.WasSuccessful)
+                    {
+                        IAssetOperation operation = operationArray[i];
+                        failed.Add(operation);
+                        _logger.LogError($"Asset operation of type {operation.GetType().Name} failed due to: {commitResult.Error}");
+                    }
+                }
+                
+                // Placeholders of successful operations are removed. Failed ones stay pending so they
+                // can be retried or discarded.
+                RemovePlaceholders(placedAsset => !failed.Contains(placedAsset));
+                
+                return failed;
             }
-            
-            // Placeholders of successful operations are removed. Failed ones stay pending so they
-            // can be retried or discarded.
-            RemovePlaceholders(placedAsset => !failed.Contains(placedAsset));
-            
-            _applyingChanges = false;
-            return failed;
+            finally
+            {
+                _applyingChanges = false;
+            }
         }
 
         /// <summary>
@@ -976,120 +982,126 @@ namespace Eltador.ViewModels.RendererAssetLibrary
             IsCustomizing = true;
             using (new PendingChangesScope(this))
             {
-                var parametricCustomiserData = values.SelectMany(value =>
+                try
                 {
-                    // No material overrides means null, not an empty serialization, so an
-                    // uncustomized asset matches a model with no customizations.
-                    string? serializedData = value.customizations is null || !value.customizations.Value.SubmeshMaterials.Any()
-                        ? null
-                        : PlacedAssetCustomizations.Serialize(value.customizations.Value);
-                    return value.instances.Select(id =>
+                    var parametricCustomiserData = values.SelectMany(value =>
                     {
-                        RendererInstanceId? previewId = _assetPreviewController.DeactivateAssetCustomisationPreview(id);
-                        dmat4 currentTransformation = default;
-                        if (previewId is { Type: SceneEntityType.Geometry } previewGeometryId)
+                        // No material overrides means null, not an empty serialization, so an
+                        // uncustomized asset matches a model with no customizations.
+                        string? serializedData = value.customizations is null || !value.customizations.Value.SubmeshMaterials.Any()
+                            ? null
+                            : PlacedAssetCustomizations.Serialize(value.customizations.Value);
+                        return value.instances.Select(id =>
                         {
-                            if (!_rendererAssetWorldState.TryGetAssetInstance(previewGeometryId, out var sentModelInstance))
-                                throw new KeyNotFoundException();
-
-                            bool unchanged = true;
-                            currentTransformation = sentModelInstance.Item2;
-                            // Null and empty customizations are treated as equal when checking
-                            // whether this preview's data really changed.
-                            if ((((SentAssetModel)sentModelInstance.Item1.Model).Customizations ?? string.Empty) != (serializedData ?? string.Empty))
-                                unchanged = false;
-
-                            return (id, previewGeometryId, currentTransformation, unchanged, serializedData);
-                        }
-
-                        return (id, previewId ?? id, currentTransformation, true, serializedData);
-                    }).ToArray();
-                }).ToArray();
-                    
-                RendererAssetInteractionHelper.UpdateWorld(_instance);
-                var renderedParametricModels = _assetPreviewController.ActivateAssetCustomisationPreviews(
-                                                                          parametricCustomiserData.Select(t => t.Item2),
-                                                                          parametricCustomiserData.Select(t => t.Item5));
-
-                foreach (var (c, m) in parametricCustomiserData.Zip(renderedParametricModels))
-                {
-                    var (fromId, geometryId, oldTransformation, needsUpdate, serializedData) = c;
-                    
-                    // If the source is a set of changed variants, or the actual asset, and the data has actually changed
-                    var actualInstanceId = m != null ? (RendererInstanceId)m : geometryId;
-                    bool found = false;
-                    for (int i = 0; i < PendingChanges.Count; i++)
-                    {
-                        IAssetOperation operation = PendingChanges[i];
-                        if (operation is RendererTransformOperation existingTransformation && existingTransformation.RendererInstanceId == fromId)
-                        {
-                            if (needsUpdate && oldTransformation == existingTransformation.Transformation)
+                            RendererInstanceId? previewId = _assetPreviewController.DeactivateAssetCustomisationPreview(id);
+                            dmat4 currentTransformation = default;
+                            if (previewId is { Type: SceneEntityType.Geometry } previewGeometryId)
                             {
-                                _pendingChanges.RemoveAt(i);
+                                if (!_rendererAssetWorldState.TryGetAssetInstance(previewGeometryId, out var sentModelInstance))
+                                    throw new KeyNotFoundException();
+
+                                bool unchanged = true;
+                                currentTransformation = sentModelInstance.Item2;
+                                // Null and empty customizations are treated as equal when checking
+                                // whether this preview's data really changed.
+                                if ((((SentAssetModel)sentModelInstance.Item1.Model).Customizations ?? string.Empty) != (serializedData ?? string.Empty))
+                                    unchanged = false;
+
+                                return (id, previewGeometryId, currentTransformation, unchanged, serializedData);
                             }
-                            else
+
+                            return (id, previewId ?? id, currentTransformation, true, serializedData);
+                        }).ToArray();
+                    }).ToArray();
+                        
+                    RendererAssetInteractionHelper.UpdateWorld(_instance);
+                    var renderedParametricModels = _assetPreviewController.ActivateAssetCustomisationPreviews(
+                                                                              parametricCustomiserData.Select(t => t.Item2),
+                                                                              parametricCustomiserData.Select(t => t.Item5));
+
+                    foreach (var (c, m) in parametricCustomiserData.Zip(renderedParametricModels))
+                    {
+                        var (fromId, geometryId, oldTransformation, needsUpdate, serializedData) = c;
+                        
+                        // If the source is a set of changed variants, or the actual asset, and the data has actually changed
+                        var actualInstanceId = m != null ? (RendererInstanceId)m : geometryId;
+                        bool found = false;
+                        for (int i = 0; i < PendingChanges.Count; i++)
+                        {
+                            IAssetOperation operation = PendingChanges[i];
+                            if (operation is RendererTransformOperation existingTransformation && existingTransformation.RendererInstanceId == fromId)
                             {
-                                _pendingChanges[i] = existingTransformation with
+                                if (needsUpdate && oldTransformation == existingTransformation.Transformation)
+                                {
+                                    _pendingChanges.RemoveAt(i);
+                                }
+                                else
+                                {
+                                    _pendingChanges[i] = existingTransformation with
+                                    {
+                                        ParametricOptionsData = serializedData,
+                                        RendererInstanceId    = actualInstanceId
+                                    };
+                                }
+                                found = true;
+                                break;
+                            }
+                            if (operation is PlacedAsset placement && placement.RendererInstanceId == fromId)
+                            {
+                                _pendingChanges[i] = placement with
                                 {
                                     ParametricOptionsData = serializedData,
-                                    RendererInstanceId    = actualInstanceId
+                                    RendererInstanceId = actualInstanceId,
                                 };
+                                
+                                if (_currentVariantSwitches.TryGetValue(placement.RendererInstanceId, out var variantSwitch))
+                                {
+                                    _currentVariantSwitches[actualInstanceId] = (variantSwitch.Item1, (PlacedAsset)_pendingChanges[i]);
+                                    _currentVariantSwitches.Remove(placement.RendererInstanceId);
+                                }
+                                
+                                found = true;
                             }
-                            found = true;
-                            break;
+
+                            if (found)
+                                break;
                         }
-                        if (operation is PlacedAsset placement && placement.RendererInstanceId == fromId)
-                        {
-                            _pendingChanges[i] = placement with
-                            {
-                                ParametricOptionsData = serializedData,
-                                RendererInstanceId = actualInstanceId,
-                            };
-                            
-                            if (_currentVariantSwitches.TryGetValue(placement.RendererInstanceId, out var variantSwitch))
-                            {
-                                _currentVariantSwitches[actualInstanceId] = (variantSwitch.Item1, (PlacedAsset)_pendingChanges[i]);
-                                _currentVariantSwitches.Remove(placement.RendererInstanceId);
-                            }
-                            
-                            found = true;
-                        }
+
+                        _assetMouseState.SelectEntity(actualInstanceId);
 
                         if (found)
-                            break;
-                    }
-
-                    _assetMouseState.SelectEntity(actualInstanceId);
-
-                    if (found)
-                        continue;
-                    
-                    EntityPath path = _rendererWorldUpdater.RendererIdPathLookup[fromId];
-                    if (!_rendererAssetWorldState.TryGetAssetInstance((RendererInstanceId)_rendererWorldUpdater.Instances[path], out var entity))
-                    {
-                        _logger.LogError($"Failed to get asset transformation");
-                        // This stops the whole batch. Operations already changed stay changed, and
-                        // the scope still raises its reset.
-                        return;
-                    }
-
-                    // A transform operation is only added when the new customization differs from
-                    // what the renderer already shows.
-                    if (((SentAssetModel)entity.Item1.Model).Customizations != serializedData)
-                    {
-                        _pendingChanges.Add(new RendererTransformOperation
+                            continue;
+                        
+                        EntityPath path = _rendererWorldUpdater.RendererIdPathLookup[fromId];
+                        if (!_rendererAssetWorldState.TryGetAssetInstance((RendererInstanceId)_rendererWorldUpdater.Instances[path], out var entity))
                         {
-                            RendererInstanceId    = actualInstanceId,
-                            ParametricOptionsData = serializedData,
-                            Transformation        = entity.Item2,
-                            EntityPath            = path,
-                            GroupId               = _rendererWorldUpdater.EntityPathGroupMembershipIds[path],
-                        });
-                    }
-                }
+                            _logger.LogError($"Failed to get asset transformation");
+                            // This stops the whole batch. Operations already changed stay changed, and
+                            // the scope still raises its reset.
+                            return;
+                        }
 
-                RendererAssetInteractionHelper.UpdateWorld(_instance);
-                IsCustomizing = false;
+                        // A transform operation is only added when the new customization differs from
+                        // what the renderer already shows.
+                        if (((SentAssetModel)entity.Item1.Model).Customizations != serializedData)
+                        {
+                            _pendingChanges.Add(new RendererTransformOperation
+                            {
+                                RendererInstanceId    = actualInstanceId,
+                                ParametricOptionsData = serializedData,
+                                Transformation        = entity.Item2,
+                                EntityPath            = path,
+                                GroupId               = _rendererWorldUpdater.EntityPathGroupMembershipIds[path],
+                            });
+                        }
+                    }
+
+                    RendererAssetInteractionHelper.UpdateWorld(_instance);
+                }
+                finally
+                {
+                    IsCustomizing = false;
+                }
             }
         }
 
@@ -1875,7 +1887,7 @@ namespace Eltador.ViewModels.RendererAssetLibrary
 
             ISpatialOperation[] instances = 
             [               
-                ..PendingChanges.OfType<RendererTransformOperation>().Concat<ISpatialOperation>([_transformationBaseOperation]).Distinct().Where(op => op.RendererInstanceId.ModelId == placeholder.Id)
+                ..PendingChanges.OfType<RendererTransformOperation>().Concat<ISpatialOperation>([_transformationBaseOperation]).Distinct().Where(op => op is not null && op.RendererInstanceId.ModelId == placeholder.Id)
             ];
             
             using IEltadorApiScope apiScope = _instance.BeginApiScope();
@@ -1933,6 +1945,7 @@ namespace Eltador.ViewModels.RendererAssetLibrary
                 _preTransformationWorldState = null;
             }
             
+            ISpatialOperation? baseOperation = _transformationBaseOperation;
             if (_preTransformationWorldState != null)
             {
                 if (_transformationBaseOperation is not null)
@@ -1998,7 +2011,7 @@ namespace Eltador.ViewModels.RendererAssetLibrary
                 using IEltadorApiScope apiScope = _instance.BeginApiScope();
                 if (!apiScope.TryGetPlaceholderApi(out IEltadorPlaceholderApi? placeholderApi))
                     return;
-                placeholderApi.CancelCurrentPlaceholderTransformation(_transformationBaseOperation!.Transformation.ToFloatMat4());
+                placeholderApi.CancelCurrentPlaceholderTransformation(baseOperation!.Transformation.ToFloatMat4());
             }
 
             // A base operation that was never added has its placeholder removed. The original
