@@ -24,11 +24,12 @@ internal static class RendererUtils
         // their rebuilt subtrees need child filtering when copyInstance is null.
         var deletionHierachy = new HashSet<ExportId>(pathsToDelete.Values.SelectMany(ep => ep.path.ToTreePath().PathFromRootToLeaf));
         HashSet<ExportedModelInstance> visited = new();
+        Dictionary<ExportedModelInstance, ExportedModelInstance> filtered = new();
         ExportedModelInstance RemoveChildren(ExportedModelInstance modelInstance)
         {
             // avoid duplication of subtrees e.g. when instancing multi-user models
             if (!visited.Add(modelInstance))
-                return modelInstance;
+                return filtered.TryGetValue(modelInstance, out var done) ? done : modelInstance;
             
             // Off the deletion paths, with no copy source, the subtree comes back unchanged.
             if (!deletionHierachy.Contains(modelInstance.Id))
@@ -60,7 +61,7 @@ internal static class RendererUtils
                         }
                     }
                     
-                    return modelInstance with { Definition = modelInstance.Definition with { SubInstances = filteredChildInstances.Select(RemoveChildren).ToArray() } };
+                    return filtered[modelInstance] = modelInstance with { Definition = modelInstance.Definition with { SubInstances = filteredChildInstances.Select(RemoveChildren).ToArray() } };
                 }
                 
                 return modelInstance;
@@ -94,7 +95,7 @@ internal static class RendererUtils
             }
             
             
-            return modelInstance with { Definition = modelInstance.Definition with { SubInstances = childInstances.Select(RemoveChildren).ToArray() } };
+            return filtered[modelInstance] = modelInstance with { Definition = modelInstance.Definition with { SubInstances = childInstances.Select(RemoveChildren).ToArray() } };
         }
         
         
