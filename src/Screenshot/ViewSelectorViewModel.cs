@@ -81,8 +81,8 @@ namespace Eltador.ViewModels.Screenshot
             {
                 // Null means mixed selection. The check also returns null when there are no
                 // groups, since then the distinct count is 0 rather than 1. With ViewsByDocument
-                // null, as it is during a refresh, this call throws.
-                if (ViewsByDocument.DistinctBy(v => v.IsSelected).Count() != 1)
+                // null, as it is during a refresh, it also returns null.
+                if (ViewsByDocument?.DistinctBy(v => v.IsSelected).Count() != 1)
                     return null;
 
                 return ViewsByDocument.First().IsSelected;
@@ -93,7 +93,7 @@ namespace Eltador.ViewModels.Screenshot
                 // notifies, so the view resyncs to the real state.
                 if (value.HasValue)
                 {
-                    ViewsByDocument.ForEach(v => v.IsSelected = value.Value);
+                    ViewsByDocument?.ForEach(v => v.IsSelected = value.Value);
                 }
 
                 RaisePropertyChanged(nameof(AllSelected));
@@ -170,18 +170,20 @@ namespace Eltador.ViewModels.Screenshot
         public void OnChanged() => RaisePropertyChanged(nameof(AllSelected));
 
         /// <summary>
-        /// Views is null while a refresh runs, so a preset change arriving then reaches ForEach on
-        /// null.
+        /// Views is null while a refresh runs, so a preset change arriving then updates no view
+        /// model.
         /// </summary>
-        private void VisualSettingsManager_OnAllPresetsChanged(object sender, EventArgs e) => Views.ForEach(vm => vm.IsLinkedToPreset = _eltadorViewDataManager.GetLinkedPreset(vm.View).HasValue);
+        private void VisualSettingsManager_OnAllPresetsChanged(object sender, EventArgs e) => Views?.ForEach(vm => vm.IsLinkedToPreset = _eltadorViewDataManager.GetLinkedPreset(vm.View).HasValue);
 
         private void OnRefreshViewListEvent(object sender, AsyncEventArgs e)
         {
-            // Starts a new refresh and overwrites ViewUpdateTask without waiting for the one
-            // before it. The projection update on the next line runs against whatever Views holds
-            // right now, which may be null or old.
-            ViewUpdateTask = Task.Run(() => RefreshViewListAsync());
-            _perspectiveViewsProvider.UpdateViewsProjectionState(Views);
+            // Queues a new refresh after the one before it, so refreshes run one at a time, and
+            // updates the projection state once the refreshed views are assigned.
+            ViewUpdateTask = (ViewUpdateTask ?? Task.CompletedTask).ContinueWith(async _ =>
+            {
+                await RefreshViewListAsync();
+                _perspectiveViewsProvider.UpdateViewsProjectionState(Views);
+            }, TaskScheduler.Default).Unwrap();
             // Registers the refresh with the event args so the code that raised the event can
             // await it.
             e.AddAwaitedTask(ViewUpdateTask);
@@ -214,9 +216,9 @@ namespace Eltador.ViewModels.Screenshot
                     document = viewModelDocument.Document;
                     break;
                 default:
-                    return Views;
+                    return Views ?? Array.Empty<ViewItemRenderingViewModel>();
             }
-            return Views.Where(s => s.Document == document);
+            return (Views ?? Array.Empty<ViewItemRenderingViewModel>()).Where(s => s.Document == document);
         }
 
         private async Task RefreshViewListAsync()
