@@ -279,9 +279,19 @@ namespace Eltador.ViewModels.Settings
                 // The login call and the wait for the authenticated state run together, so the
                 // user details are read only after the manager reports authenticated, not merely
                 // after the login call returns.
-                await Task.WhenAll(
-                    _chaosAccountManager.LoginAsync(cancellationToken),
-                    _chaosAccountManager.WaitForStateAsync(AccountState.Authenticated, cancellationToken));
+                using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                var loginTask = _chaosAccountManager.LoginAsync(cancellationToken);
+                var waitTask = _chaosAccountManager.WaitForStateAsync(AccountState.Authenticated, waitCts.Token);
+                try
+                {
+                    await loginTask;
+                }
+                catch
+                {
+                    waitCts.Cancel();
+                    throw;
+                }
+                await waitTask;
 
                 UpdateUserDetails();
             }
@@ -364,9 +374,19 @@ namespace Eltador.ViewModels.Settings
             }
 
             // As with login, the method returns only once the manager reports the anonymous state.
-            await Task.WhenAll(
-                _chaosAccountManager.LogoutAsync(cancellationToken),
-                _chaosAccountManager.WaitForStateAsync(AccountState.Anonymous, cancellationToken));
+            using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var logoutTask = _chaosAccountManager.LogoutAsync(cancellationToken);
+            var waitTask = _chaosAccountManager.WaitForStateAsync(AccountState.Anonymous, waitCts.Token);
+            try
+            {
+                await logoutTask;
+            }
+            catch
+            {
+                waitCts.Cancel();
+                throw;
+            }
+            await waitTask;
         }
     }
 }
