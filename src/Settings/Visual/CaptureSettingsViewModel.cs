@@ -143,6 +143,8 @@ namespace Eltador.ViewModels.Settings.Visual
             ScreenshotViewportAspectRatio.SetLockedState(
                 (!_viewportContextProvider.AspectRatio.HasValue || ScreenshotResolution.ActiveValue !=
                     BasicTypes.ScreenshotResolution.Viewport), false);
+            OnScreenshotViewportAspectRatioChanged();
+            UpdateAspectRatio();
             RaisePropertyChanged(nameof(ScreenshotViewportAspectRatioIsVisible));
         }
 
