@@ -27,8 +27,8 @@ public class SiteContextImportParameters : ObservableObject
     /// While unset, the area centre follows the current location. A change to the location does not
     /// raise a change event for AreaCenter.
     /// </summary>
+    [DataMember(Name = nameof(AreaCenter), EmitDefaultValue = false)]
     private GeocodingPoint? _areaCenter;
-    [DataMember]
     public GeocodingPoint AreaCenter
     {
         get => _areaCenter ?? _currentGeoLocation;
