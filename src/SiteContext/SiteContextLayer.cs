@@ -278,7 +278,7 @@ public class SiteContextLayer : SceneItem
 
         Visibility = value;
 
-        if (_visibilityUpdate.Status >= TaskStatus.Running)
+        if (_visibilityUpdate != null)
         {
             _visibilityUpdate = _visibilityUpdate.ContinueWith(async (_) =>
             {
@@ -400,6 +400,7 @@ public class SiteContextLayer : SceneItem
         ImmutableDictionary<SiteContextMaterial, Material> materials = siteContextData.Geometry
             .SelectMany(g => g.Meshes.Select(m => m.Material))
             .Where(m => m is not SiteContextRoofMaterial)
+            .Distinct(MaterialColorComparer.Instance)
             .ToImmutableDictionary(m => m, ConvertMaterial, MaterialColorComparer.Instance);
 
         var items = new List<SceneItem>(siteContextData.Geometry.Length);
