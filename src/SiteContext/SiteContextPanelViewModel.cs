@@ -841,9 +841,9 @@ public class SiteContextPanelViewModel : ObservableObject, IDisposable
         List<MetadataView<StreetItem>> buildingGroupMetadataViews = items.OfType<BuildingItem>().Select(b => b.Street).Where(s => s != null).Distinct().Select(street =>
         {
             string name = street!.MetaData.Name;
-            // A street with no matching view in Streets gets a group with a name only and no item.
-            // Such groups are left out of buildingGroupLookup.
-            if (!streetLookup.TryGetValue(street.Name, out var view))
+            // A named street with no matching view in Streets gets a group with a name only and no
+            // item. Such groups are left out of buildingGroupLookup.
+            if (!string.IsNullOrWhiteSpace(street.Name) && !streetLookup.TryGetValue(street.Name, out _))
             {
                 return new MetadataView<StreetItem>(name, this);
             }
@@ -853,9 +853,9 @@ public class SiteContextPanelViewModel : ObservableObject, IDisposable
                 return new MetadataView<StreetItem>(street, name, street.GetDisplayName(_languagesProvider.ActiveLanguage), this);
             }
 
-            // The view for a street with a blank name reuses the item from the lookup but shows
-            // the generic unknown name.
-            return new MetadataView<StreetItem>(view.Item, Localization.Miscellaneous.Generic_UnknownItem_Name, Localization.Miscellaneous.Generic_UnknownItem_Name, this);
+            // The view for a street with a blank name keeps the street item but shows the generic
+            // unknown name.
+            return new MetadataView<StreetItem>(street, Localization.Miscellaneous.Generic_UnknownItem_Name, Localization.Miscellaneous.Generic_UnknownItem_Name, this);
         }).ToList();
 
         Dictionary<StreetItem, MetadataView<StreetItem>> buildingGroupLookup = buildingGroupMetadataViews
@@ -1262,7 +1262,10 @@ public class SiteContextPanelViewModel : ObservableObject, IDisposable
 
     public async Task EnterEditModeAsync(CancellationToken cancellationToken)
     {
+        _selectionSet.Clear();
+        _notPreservedSelectionSet.Clear();
         _writeableSelection.Clear();
+        _highlightSet.Clear();
         _writeableHighlighted.Clear();
         // Blocks the setters from pushing the loaded world transform back as a pending change.
         _updatingTransformationInternally = true;
