@@ -129,11 +129,11 @@ namespace Eltador.ViewModels.SiteContext
                 _inner.Clear();
                 _set.Clear();
 
-                // Duplicates in the argument are copied into the list while the set holds them
+                // Duplicates in the argument are skipped, so the list and the set hold each item
                 // once.
-                _inner.AddRange(items);
                 foreach (var item in items)
-                    _set.Add(item);
+                    if (_set.Add(item))
+                        _inner.Add(item);
             }
             
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Replace, items, old));
@@ -185,7 +185,7 @@ namespace Eltador.ViewModels.SiteContext
 
         public void RemoveRange(IEnumerable<SceneItem> items)
         {
-            var coll = items as ICollection<SceneItem> ?? items.ToArray();
+            var coll = (ReferenceEquals(items, this) ? null : items as ICollection<SceneItem>) ?? items.ToArray();
             switch (coll.Count)
             {
                 case 0:
