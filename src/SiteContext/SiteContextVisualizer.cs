@@ -804,10 +804,16 @@ namespace Eltador.ViewModels.SiteContext
                 lock (RendererLocks.WorldUpdateLock)
                 {
                     worldApi.BeginUpdateWorld();
-                    InternalReplaceSiteContextWithPlaceholder(cancellationToken);
-                    cancellationToken.ThrowIfCancellationRequested();
-                    worldApi.UpdateWorld(null);
-                    worldApi.EndUpdateWorld();
+                    try
+                    {
+                        InternalReplaceSiteContextWithPlaceholder(cancellationToken);
+                        cancellationToken.ThrowIfCancellationRequested();
+                        worldApi.UpdateWorld(null);
+                    }
+                    finally
+                    {
+                        worldApi.EndUpdateWorld();
+                    }
                     worldApi.WaitForNumFramesRendered(1);
                     _isPlaceholderVisible = true;
                 }
