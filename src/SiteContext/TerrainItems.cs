@@ -84,7 +84,10 @@ public partial class TerrainItem : SceneItem
             {
                 // Adding and removing the merged terrain here is done under the lock, so it does
                 // not interleave with UpdateChildItems or segment model-key updates.
-                Children.Add(_mergedTerrain);
+                if (!Children.OfType<MergedTerrainMeshItem>().Any())
+                {
+                    Children.Add(_mergedTerrain);
+                }
             }
             else
             {
