@@ -350,7 +350,9 @@ namespace Eltador.ViewModels.VideoRecording
         {
             // Captured on the calling thread so PreviewStopped is raised on the same scheduler,
             // not on the renderer thread that reports the end of the preview.
-            var mainScheduler = System.Threading.Tasks.TaskScheduler.Current;
+            var mainScheduler = System.Threading.SynchronizationContext.Current != null
+                ? System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext()
+                : System.Threading.Tasks.TaskScheduler.Current;
             using (IEltadorApiScope eltadorApiScope = _eltadorInstance.BeginApiScope())
             {
                 GetCaptureApiOrThrow(eltadorApiScope).StartVideoPreview(
