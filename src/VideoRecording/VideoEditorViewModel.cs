@@ -367,7 +367,7 @@ namespace Eltador.ViewModels.VideoRecording
             RaisePropertyChanged(nameof(PathLength));
             RaisePropertyChanged(nameof(PathHasLength));
             RaisePropertyChanged(nameof(SelectedKeyframe));
-            RaisePropertyChanged(nameof(KeyframeViewModel));
+            UpdateKeyframeViewModel();
 
             // except skips the slot that was just inserted. This assumes _writeableKeyframes
             // already has the same count as newKeyframes.
