@@ -154,8 +154,8 @@ public partial class EltadorViewDataManager : ObservableObject, IEltadorViewData
         RaiseEltadorViewsDataChanged();
 
     /// <summary>
-    /// These are two separate single-entry locks. Cleanup and rename handling do not wait on each
-    /// other, only on another run of the same kind.
+    /// Cleanup and rename handling both take the single-entry _updateViewsDataLock, so they never
+    /// run at the same time.
     /// </summary>
     private readonly SemaphoreSlim _updateViewsDataLock = new(1, 1);
     private readonly SemaphoreSlim _updateViewReferenceNameLock = new(1, 1);
@@ -643,7 +643,7 @@ public partial class EltadorViewDataManager : ObservableObject, IEltadorViewData
 
     private async Task UpdateViewReferenceNameAsync(ViewChangedEventArgs e)
     {
-        await _updateViewReferenceNameLock.WaitAsync();
+        await _updateViewsDataLock.WaitAsync();
 
         try
         {
@@ -697,7 +697,7 @@ public partial class EltadorViewDataManager : ObservableObject, IEltadorViewData
         }
         finally
         {
-            _updateViewReferenceNameLock.Release();
+            _updateViewsDataLock.Release();
         }
     }
 }
