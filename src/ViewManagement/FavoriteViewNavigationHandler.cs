@@ -132,8 +132,11 @@ public sealed class FavoriteViewNavigationHandler
             return;
         }
 
-        // Falls back to the last exported favourite when the viewport has no view of its own.
-        var currentViewOrLast = _viewportContextProvider.Context.View ?? _lastExportedFavoriteView;
+        // Falls back to the last exported favourite when the viewport has no view of its own
+        // or shows a view that is not a favourite.
+        var currentViewOrLast = _viewportContextProvider.Context.View is { } contextView && favoriteViews.Contains(contextView)
+            ? contextView
+            : _lastExportedFavoriteView;
 
         // We haven't exported any favorite view yet. Export the first one
         if (currentViewOrLast is null)
