@@ -134,7 +134,13 @@ namespace Eltador.ViewModels.ViewManagement
             
             // Initial camera params come from the host view, not the renderer. Until this task
             // finishes, _initialCameraDefinition is null for existing views.
-            _extractInitialCameraStateTask = View.GetCameraAsync().ContinueWith(ExtractInitialCameraParams, TaskContinuationOptions.OnlyOnRanToCompletion);
+            _extractInitialCameraStateTask = View.GetCameraAsync().ContinueWith(t =>
+            {
+                if (t.Status == TaskStatus.RanToCompletion)
+                    ExtractInitialCameraParams(t);
+                else if (t.Exception != null)
+                    _logger.LogException(t.Exception);
+            });
             
             if (view.SunPosition is { } sunTimeData)
             {
@@ -401,6 +407,7 @@ namespace Eltador.ViewModels.ViewManagement
                             ProjectionModesExtension.GetModeName(_initialCameraDefinition!.Value.ProjectionMode), 
                             ProjectionModesExtension.GetModeName(PresetProjectionMode));
                         SetErrorState(new ViewError(Localization.ViewManagement.ProjectionModeError_Title, message), ViewErrorType.Hint);
+                        SetBlockedSaveState(false);
                     });
                 }
                 else if (View != null)
@@ -795,11 +802,10 @@ namespace Eltador.ViewModels.ViewManagement
         
         public void ResetCamera()
         {
-            // Runs on a thread-pool thread. ResetCameraAsync is async void, so its exceptions are
-            // not observed through the Task that Task.Run returns.
-            Task.Run(ResetCameraAsync);
+            // Runs on a thread-pool thread. Exceptions from ResetCameraAsync are logged.
+            Task.Run(ResetCameraAsync).ContinueWith(t => _logger.LogException(t.Exception!), TaskContinuationOptions.OnlyOnFaulted);
             
-            async void ResetCameraAsync()
+            async Task ResetCameraAsync()
             {
                 // the projection mode of the view's camera is applied to the active preset
                 if (HasProjectionModeMismatch && _initialCameraDefinition.HasValue)
