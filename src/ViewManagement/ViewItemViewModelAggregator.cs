@@ -199,7 +199,7 @@ namespace Eltador.ViewModels.ViewManagement
 
             // Ensure that the active document is visible
             if (_rendererActiveDocumentObserver.Source is { } doc
-                && (!viewsByDocument.Any() || (groupedViews.Count() > 1 && !viewsByDocument.ContainsKey(doc))))
+                && !viewsByDocument.ContainsKey(doc))
             {
                 var documentViewsGroup = new DocumentViewsGroup(
                     doc,
