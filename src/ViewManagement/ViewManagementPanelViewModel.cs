@@ -660,8 +660,8 @@ public class ViewManagementPanelViewModel : ObservableObject, IWeakSubscriptionL
         var propertyResults = Array.Empty<(ViewProperty, ViewPropertySetResult)>();
         try
         {
-            // Failures here are logged and swallowed, so the caller then sees an empty result
-            // array and treats the save as successful.
+            // Failures here are logged and rethrown, so the caller does not treat the save as
+            // successful.
             propertyResults = await _eltadorViewDataManager.SetViewPropertiesAsync(editView.View, new ViewProperties()
             {
                 Name = newName,
@@ -672,10 +672,11 @@ public class ViewManagementPanelViewModel : ObservableObject, IWeakSubscriptionL
         catch (Exception e)
         {
             _logger.LogException(e);
+            throw;
         }
 
-        // After a rename, data stored under the old name is removed. This runs even when setting
-        // the properties threw, so the old entry is dropped either way.
+        // After a rename, data stored under the old name is removed. This runs only when setting
+        // the properties did not throw.
         if (nameChanged)
         {
             await _eltadorViewDataManager.RemoveViewDataAsync(editView.Document, editView.InitialName);
