@@ -77,6 +77,22 @@ public sealed class CosmosAssetTests : IDisposable
     }
 
     [Fact]
+    public async Task APackageWhoseArchiveIsMissingFromTheStoreIsDownloadedAndLoadedAgain()
+    {
+        _host.WriteCosmosPackage(Sofa, "Sofa");
+        _host.Resolve<LocalCosmosClient>().StorePackage(Sofa.ToString(), 0);
+        var provider = _host.Resolve<ICosmosAssetDataProvider>();
+        await provider.LoadAssetPackageAsync(Sofa);
+        // The content app's store still lists the revision, but its archive is gone.
+        File.Delete(Path.Combine(_host.RootFolder, "Servers", "Cosmos", "Store", Sofa.ToString(), "1", $"{Sofa}.zip"));
+        provider.RefreshCachedAssets([Sofa]);
+
+        var package = await provider.LoadAssetPackageAsync(Sofa);
+
+        Assert.Equal(Sofa, package.Id);
+    }
+
+    [Fact]
     public async Task APackageUnknownToTheServiceOrWithoutAnEltadorModelFails()
     {
         var withoutModel = Guid.NewGuid();
