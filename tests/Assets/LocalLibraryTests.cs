@@ -60,6 +60,22 @@ public sealed class LocalLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task DeletingAnAssetsDefinitionRemovesItFromTheIndex()
+    {
+        var folder = _host.WriteLocalAsset(Chair, "Chair");
+        _host.UseLocalLibrary();
+        var index = _host.Resolve<LocalAssetIndex>();
+        await index.GetQueryableDefinitionHeadsAsync();
+        var changed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        index.AssetsChanged += (_, _) => changed.TrySetResult();
+
+        File.Delete(Path.Combine(folder, $"{Chair}.json"));
+
+        await changed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Empty(await index.GetQueryableDefinitionHeadsAsync());
+    }
+
+    [Fact]
     public async Task QueriesLocalAssetsByTextWithCategoryAndTagCounts()
     {
         _host.WriteLocalAsset(Chair, "Chair", Seating, ["wood"]);
