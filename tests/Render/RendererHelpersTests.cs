@@ -61,6 +61,18 @@ public sealed class RendererHelpersTests : IDisposable
     }
 
     [Fact]
+    public void ShowsTheDefaultLoadingScreenForARelativeCustomPath()
+    {
+        var panel = _host.Resolve<LoadingPanelViewModel>();
+        var settings = _host.Resolve<ISettingsDataProvider>().CurrentSettingsData;
+
+        settings.SetValue<Setting.CustomLoadingScreenFile, string>(Path.Combine("Images", "loading.png"));
+
+        Assert.Equal(LoadingPanelViewModel.DefaultLoadingBackgroundPath, panel.BackgroundPath);
+        Assert.Equal(LoadingPanelViewModel.DefaultLoadingForegroundPath, panel.ForegroundPath);
+    }
+
+    [Fact]
     public async Task HidesTheTopViewHelpInTwoPointPerspectiveAndClosesThePanel()
     {
         _host.Resolve<EltadorInstance>().Start();
