@@ -133,6 +133,25 @@ public sealed class EmbeddedIssuesTests : IDisposable
     }
 
     [Fact]
+    public async Task ReloadsWhenAnotherUserRemovesAnIssueFromTheDocument()
+    {
+        var panel = await OpenPanelAsync();
+        await CreateAsync(panel, "One");
+        await CreateAsync(panel, "Two");
+        var reloaded = false;
+        panel.IssuesLoaded += (_, _) => reloaded = true;
+
+        // As when a colleague's changes reach the document: the stored object of "Two" goes away.
+        var document = await _host.OpenDocumentAsync("House.dwg");
+        var storage = _host.Resolve<Eltador.Cad.EmbeddedData.ICadEmbeddedData>().CollaborationIssues;
+        var two = storage.GetAllStoredData(document).Single(d => d.Data.Contains("\"Two\""));
+        await storage.ExecuteOperationsAsync(document, new Eltador.Cad.EmbeddedData.DeleteEmbeddedDataOperation { Identifier = two.Identifier });
+
+        await CollaborationHost.WaitUntilAsync(() => reloaded, "a reload of the issues");
+        Assert.Equal(["One"], (await panel.Issues).Select(i => i.Title));
+    }
+
+    [Fact]
     public async Task ExportsIssuesToBcfAndImportsThemBack()
     {
         var panel = await OpenPanelAsync();
