@@ -122,4 +122,12 @@ public sealed class BimPanelTests : IDisposable
     {
         Assert.Equal(shown, new BimProperty("x", value, BimInfoUnit.Meters).DisplayValue);
     }
+
+    [Theory]
+    [InlineData(BimInfoUnit.Inches3, "″")]
+    [InlineData(BimInfoUnit.BtuPerHourSquareFoot, "Btu/(h·ft²)")]
+    public void ShowsTheUnitOfAProperty(BimInfoUnit unit, string shown)
+    {
+        Assert.Equal(shown, new BimProperty("x", 2.0, unit).DisplayUnit);
+    }
 }
