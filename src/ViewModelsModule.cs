@@ -104,7 +104,7 @@ namespace Eltador.ViewModels
 
       //Views models
       builder.RegisterType<CadWorldLayer>();
-      builder.RegisterType<DocumentSelectViewModel>().SingleInstance();
+      builder.RegisterType<DocumentSelectViewModel>().InstancePerLifetimeScope();
       builder.RegisterType<FirstStepsViewModel>();
       builder.RegisterType<ImageLoader>().As<IImageLoader>().SingleInstance();
       builder.RegisterType<NewContentItemManager>().As<INewContentItemManager>().SingleInstance();
