@@ -132,6 +132,23 @@ public sealed class BuildingAnalysisTests : IDisposable
         Assert.DoesNotContain(new vec4(0, 1, 0, 4), scene.SectionPlanes);
     }
 
+    [Fact]
+    public async Task TheSectionPlaneGoesAwayWithTheFloorAfterAnotherPlaneWasAdded()
+    {
+        await OpenRoomPanelAsync();
+        var scene = _host.Resolve<EltadorScene>();
+        var sectionTool = await _host.OnUiAsync(() => _host.Resolve<SectionToolWindowViewModel>());
+        await SiteHost.WaitUntilAsync(() => sectionTool.SelectedBuilding != null);
+        var other = new vec4(1, 0, 0, 2);
+
+        await _host.Dispatcher.InvokeAsync(() => sectionTool.SelectedFloor = sectionTool.RoomHandler.Buildings[0].Floors.Last());
+        await _host.Dispatcher.InvokeAsync(() => scene.SectionPlanes = scene.SectionPlanes.Add(other));
+        await _host.Dispatcher.InvokeAsync(() => sectionTool.SelectedFloor = null);
+
+        Assert.DoesNotContain(new vec4(0, 1, 0, 4), scene.SectionPlanes);
+        Assert.Contains(other, scene.SectionPlanes);
+    }
+
     /// <summary>Rooms typed and analysed through the room panel, as the user does.</summary>
     private async Task<AnalysisResult> AnalyseAsync()
     {
