@@ -225,6 +225,18 @@ public sealed class BuildingAnalysisTests : IDisposable
     }
 
     [Fact]
+    public async Task APanelOpenedOnAnEarlierResultShowsItOutdatedAfterARoomTypeChange()
+    {
+        await AnalyseAsync();
+        var panel = await _host.OnUiAsync(() => _host.Resolve<ThermalComfortPanelViewModel>());
+        Assert.Equal(AnalysisResultState.Valid, panel.AnalysisResultState);
+
+        await _host.Dispatcher.InvokeAsync(() => panel.RoomsData.First().Type = RoomType.AtriumOrLobby);
+
+        Assert.Equal(AnalysisResultState.Invalid, await _host.Dispatcher.InvokeAsync(() => panel.AnalysisResultState));
+    }
+
+    [Fact]
     public async Task AnAnalysisRunsAgainOnlyAfterTheSettingsOrTheWorldChanged()
     {
         await AnalyseAsync();
