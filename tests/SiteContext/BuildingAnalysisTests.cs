@@ -56,6 +56,42 @@ public sealed class BuildingAnalysisTests : IDisposable
         Assert.False(handler.HasValidThermalComfort);
     }
 
+    private static FlatWorldFace Plate(float x0, float x1, float z0, float z1) => new()
+    {
+        Points = [new vec3(x0, 0, z0), new vec3(x0, 0, z1), new vec3(x1, 0, z1), new vec3(x1, 0, z0)],
+        TriangleIndices = [0, 1, 2, 0, 2, 3],
+    };
+
+    /// <summary>The CAD hands over a changed model, and the rooms are detected again.</summary>
+    private async Task DetectInAsync(params FlatWorldFace[] faces)
+    {
+        var state = _host.Resolve<BuildingPerformanceState>();
+        int world = state.Versions.World;
+        await _host.Resolve<CadRenderingSync>().SetWorldAsync(_host.Resolve<Eltador.Cad.Documents.ICadDocuments>().ActiveDocument!, new FlatWorldSnapshot(
+            ImmutableDictionary<FlatWorldContentInstanceId, FlatWorldContentInstance>.Empty.Add(new FlatWorldContentInstanceId(faces.Length), new FlatWorldContentInstance { Content = new FlatWorldContentId(faces.Length) }),
+            ImmutableDictionary<FlatWorldContentId, ExportedModelContent>.Empty.Add(new FlatWorldContentId(faces.Length), new FlatWorldGeometry { Faces = [.. faces] }),
+            ImmutableDictionary<FlatWorldMaterialId, WorldGraphMaterial>.Empty));
+        await SiteHost.WaitUntilAsync(() => state.Versions.World > world, "the changed model in the renderer");
+        await _host.Resolve<IBuildingPerformanceEngine>().DetectAsync();
+    }
+
+    [Fact]
+    public async Task ShowsTheBuildingsInTheirNewOrderAfterTheModelChanged()
+    {
+        await OpenBuildingAsync();
+        var handler = await _host.OnUiAsync(() => _host.Resolve<RoomDetectionHandler>());
+        await SiteHost.WaitUntilAsync(() => handler.Buildings.Count == 1);
+        FlatWorldFace[] threeBuildings = [Slab(0, 0, 5), Slab(0, 5.2f, 10), Slab(3, 0, 10), Plate(20, 30, 0, 10), Plate(40, 50, 0, 10)];
+        await DetectInAsync(threeBuildings);
+        var ids = handler.Buildings.Select(b => b.Building.Id).ToList();
+        Assert.Equal(3, ids.Count);
+
+        // The second and third buildings grow westwards past the first one, so the first one is now the last.
+        await DetectInAsync([.. threeBuildings, Plate(20, 30, 10, 20), Plate(-20, 30, 20, 30), Plate(40, 50, -10, 0), Plate(-10, 50, -20, -10)]);
+
+        Assert.Equal([ids[1], ids[2], ids[0]], handler.Buildings.Select(b => b.Building.Id));
+    }
+
     private async Task<ThermalComfortPanelViewModel> OpenRoomPanelAsync()
     {
         await OpenBuildingAsync();
