@@ -160,6 +160,22 @@ public class VisualPanelTests : ContainerTestBase
     }
 
     [Fact]
+    public void AFreeCaptureSizeFollowsTheViewportWhenItIsResized()
+    {
+        var viewport = Resolve<IViewportContextProvider>();
+        viewport.AspectRatio = 2.0;
+        var capture = Resolve<VisualSettingsViewModel>().CaptureSettingsViewModel;
+        capture.ScreenshotResolution.ActiveValue = ScreenshotResolution.Viewport;
+        capture.ScreenshotViewportAspectRatio.ActiveValue = true;
+        capture.ScreenshotResolutionX.ActiveValue = 3000;
+
+        viewport.AspectRatio = 1.5;
+
+        Assert.Equal(2000u, capture.ScreenshotResolutionY.ActiveValue);
+        Assert.Equal(1.5, capture.AspectRatio, 3);
+    }
+
+    [Fact]
     public void CaptureRejectsASizeOutOfRangeAndAlphaForFormatsWithoutIt()
     {
         var capture = Resolve<VisualSettingsViewModel>().CaptureSettingsViewModel;
