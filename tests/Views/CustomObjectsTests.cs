@@ -53,6 +53,26 @@ public class CustomObjectsTests : IDisposable
     }
 
     [Fact]
+    public async Task ClickingASliderOfTheNextLightWithoutMovingItLeavesThatLightAsItIs()
+    {
+        var panel = SelectInCad(new SphericalLight { LuminousIntensity = 500, LightSourceRadius = 0.1 });
+        var light = panel.LightEditViewModel;
+        light.BeginChange();
+        Assert.IsType<SphericalLightStrategy>(light.LightEditStrategy).LuminousIntensity.ActiveValue = 800;
+        await ViewsHost.WaitUntilAsync(() => Cad.PreviewOfSelectedObject is SphericalLight { LuminousIntensity: 800 }, "the preview");
+        light.EndChange();
+        await ViewsHost.WaitUntilAsync(() => Cad.SelectedObject is SphericalLight { LuminousIntensity: 800 }, "the saved light");
+
+        var next = new SphericalLight { LuminousIntensity = 300, LightSourceRadius = 0.5 };
+        Cad.Select(Cad.Add(next));
+        light.BeginChange();
+        light.EndChange();
+        await Task.Delay(500);
+
+        Assert.Equal(next, Cad.SelectedObject);
+    }
+
+    [Fact]
     public void EachLightKindGetsItsOwnEditor()
     {
         var panel = SelectInCad(new SpotLight { LuminousIntensity = 10, BeamAngle = Math.PI / 6 });
