@@ -71,6 +71,22 @@ public sealed class LightPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task ActivatesTheFirstPresetWhenNoneIsActive()
+    {
+        await StartWithTwoLightsAsync();
+        var lights = _host.Resolve<ILightManagement>();
+        await lights.AddPresetAsync("Day");
+        await lights.AddPresetAsync("Night");
+        Assert.Null(lights.ActivePreset);
+
+        var panel = await OpenPanelAsync();
+
+        await RenderHost.WaitUntilAsync(() => lights.ActivePreset != null, "a preset activated");
+        Assert.Equal(panel.Presets[0].Id, lights.ActivePreset);
+        Assert.False(panel.IsReadOnly);
+    }
+
+    [Fact]
     public async Task RefusesToRenameAPresetToAnotherPresetsName()
     {
         await StartWithTwoLightsAsync();
