@@ -84,6 +84,21 @@ public sealed class MaterialEditorTests : IDisposable
     }
 
     [Fact]
+    public async Task RemovesADeletedLibraryMaterialFromTheList()
+    {
+        _host.CadMaterials.AddMaterial(_host.Document, "Brick", RedMetal());
+        var library = _host.CadMaterials.AddMaterial(null, "Steel", RedMetal());
+        using var window = await OpenWindowAsync();
+        var list = window.MaterialListModel;
+        Assert.Equal(new[] { "Brick", "Steel" }, list.MaterialEntries.Select(e => e.Name));
+
+        _host.CadMaterials.RemoveMaterial(library);
+
+        await MaterialsHost.WaitUntilAsync(() => list.MaterialEntries.Count() == 1, "Steel is removed from the list");
+        Assert.Equal(new[] { "Brick" }, list.MaterialEntries.Select(e => e.Name));
+    }
+
+    [Fact]
     public async Task LoadsTheSelectedMaterialIntoTheEditor()
     {
         _host.CadMaterials.AddMaterial(_host.Document, "Brick", RedMetal());
