@@ -140,6 +140,23 @@ public sealed class PanoramaTests : IDisposable
     }
 
     [Fact]
+    public async Task ReplacesAnUploadedPanoramaWithItsOwnLocalFileAndStaysUploaded()
+    {
+        var file = Capture("House");
+        await _host.Resolve<IChaosAccountManager>().LoginAsync();
+        await Provider.UploadAsync(file, null!);
+        await Provider.LoadAllAsync(_ => { });
+        var local = _host.Resolve<ILocalPanoramaProvider>();
+        var target = (await local.ReadPanoramaAsync(file))!.AccountPanoramaGuid;
+
+        await Provider.ReplaceAsync(file, target, null!);
+
+        var stored = (await local.ReadPanoramaAsync(file))!;
+        Assert.Equal(target, stored.AccountPanoramaGuid);
+        Assert.True(Provider.IsUploaded(stored));
+    }
+
+    [Fact]
     public async Task ListsPanoramasThatAreOnlyInTheAccountWithTheirThumbnails()
     {
         var file = Capture("Cloud");
