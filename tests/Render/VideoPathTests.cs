@@ -56,6 +56,24 @@ public sealed class VideoPathTests : IDisposable
     }
 
     [Fact]
+    public async Task DeletingTheSelectedKeyframeClearsItsDetails()
+    {
+        var editor = await OpenEditorAsync();
+        var ui = _host.Resolve<HostDispatcher>();
+        await AppendAtAsync(editor, 0);
+        await AppendAtAsync(editor, 5);
+        await AppendAtAsync(editor, 10);
+        await RenderHost.WaitUntilAsync(() => editor.Keyframes.Count == 3, "three keyframes");
+        await ui.InvokeAsync(() => editor.SelectedKeyframe = editor.Keyframes[1]);
+
+        await ui.InvokeAsync(() => editor.DeleteKeyframe(editor.SelectedKeyframe));
+
+        Assert.Equal(2, editor.Keyframes.Count);
+        Assert.Null(editor.SelectedKeyframe);
+        Assert.Null(editor.KeyframeViewModel);
+    }
+
+    [Fact]
     public async Task SetsThePathLengthAndShowsItInWholeSeconds()
     {
         var editor = await OpenEditorAsync();
