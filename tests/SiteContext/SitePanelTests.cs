@@ -99,6 +99,21 @@ public sealed class SitePanelTests : IDisposable
     }
 
     [Fact]
+    public async Task HidesTheNativeSiteRightAfterHidingAStreet()
+    {
+        var (scene, panel) = await ImportAsync();
+        var parkLane = panel.Streets.Single(s => s.Name == "Park Lane");
+
+        await _host.Dispatcher.InvokeAsync(() =>
+        {
+            panel.Hide(parkLane);
+            panel.IsNativeSiteHidden = true;
+        });
+
+        await SiteHost.WaitUntilAsync(() => !scene.CadWorld.FamilyClassVisibility[Eltador.RendererApi.FamilyClass.FAMILY_CLASS_SITECONTEXT], "the native site to be hidden");
+    }
+
+    [Fact]
     public async Task MovesTheSiteContextAgainstTheModelAndStoresTheTransformation()
     {
         var (scene, panel) = await ImportAsync();
