@@ -135,6 +135,21 @@ public sealed class SitePanelTests : IDisposable
     }
 
     [Fact]
+    public async Task SelectsAnElementAgainAfterTheEditModeCleared()
+    {
+        var (_, panel) = await ImportAsync();
+        var cityHall = panel.Buildings.Single(b => b.DisplayName == "1 - City Hall");
+        await _host.Dispatcher.InvokeAsync(() => cityHall.IsSelected = true);
+
+        await await _host.Dispatcher.InvokeAsync(() => panel.EnterEditModeAsync(CancellationToken.None));
+        Assert.Empty(panel.Selection);
+        await await _host.Dispatcher.InvokeAsync(() => panel.DiscardChangesAsync());
+        await _host.Dispatcher.InvokeAsync(() => cityHall.IsSelected = true);
+
+        Assert.Same(cityHall, Assert.Single(panel.Selection));
+    }
+
+    [Fact]
     public async Task RemovesTheSiteContextFromTheDrawingAndTheScene()
     {
         var (scene, panel) = await ImportAsync();
