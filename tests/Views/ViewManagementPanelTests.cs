@@ -67,6 +67,18 @@ public class ViewManagementPanelTests : IDisposable
     }
 
     [Fact]
+    public async Task ShowsTheRendererDocumentWithoutViewsBesideAnotherDocument()
+    {
+        var annex = await _host.OpenAsync("Annex.cad");
+        await _host.AddViewAsync(annex, "Roof");
+
+        var panel = await OpenPanelAsync(groups: 2);
+
+        Assert.Equal(["Annex", "Untitled"], panel.ViewsByDocument.Select(g => g.ProjectName));
+        Assert.Empty(panel.ViewsByDocument.Last().Items);
+    }
+
+    [Fact]
     public async Task WithoutRendererTheSelectedViewIsShownFirstWhenTheRendererStarts()
     {
         var kitchen = await _host.AddViewAsync(_host.ActiveDocument, "Kitchen");
