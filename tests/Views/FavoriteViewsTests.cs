@@ -83,4 +83,29 @@ public class FavoriteViewsTests : IDisposable
         await navigation.NavigateToNextFavoriteViewAsync();
         Assert.Equal("B", viewport.Context?.View?.Name);
     }
+
+    [Fact]
+    public async Task ResumesFromTheLastFavouriteAfterANonFavouriteViewWasShown()
+    {
+        await FavouriteAsync("A", "B", "C");
+        await _host.AddViewAsync(_host.ActiveDocument, "Other");
+        await _host.StartSessionAsync();
+        var navigation = _host.Resolve<FavoriteViewNavigationHandler>();
+        var viewport = _host.Resolve<IViewportContextProvider>();
+        var aggregator = _host.Resolve<ViewItemViewModelAggregator>();
+        await ViewsHost.WaitUntilAsync(() => aggregator.FavoritedViews?.Count == 3, "three favourites");
+        var panel = _host.Resolve<ViewManagementPanelViewModel>();
+        await ViewsHost.WaitUntilAsync(() => panel.ViewsByDocument.Count == 1, "the document's views");
+
+        await navigation.NavigateToNextFavoriteViewAsync();
+        await navigation.NavigateToNextFavoriteViewAsync();
+        Assert.Equal("B", viewport.Context?.View?.Name);
+        // The user jumps to a view that is not a favourite.
+        panel.SelectView(panel.ViewsByDocument.Single().Items.Single(i => i.Name == "Other"));
+        await panel.ExportSelectedViewAsync();
+        Assert.Equal("Other", viewport.Context?.View?.Name);
+
+        await navigation.NavigateToNextFavoriteViewAsync();
+        Assert.Equal("C", viewport.Context?.View?.Name);
+    }
 }
