@@ -472,10 +472,13 @@ public class AssetsLayer : SceneItem
             var content = update.PreviousSnapshot.Instances[removedInstanceId].Content;
             if (update.PreviousSnapshot.Contents[content] is ExportedAsset or ExportedRpc)
             {
-                // Assumes every removed asset or RPC instance was registered in the lookup; a
-                // missing id throws.
-                var item = _itemCadIdLookup[removedInstanceId];
-                _itemCadIdLookup.Remove(removedInstanceId);
+                // A removed asset or RPC instance may never have been added, for example after an
+                // earlier AddItems failure caught for that instance; it is skipped.
+                if (!_itemCadIdLookup.Remove(removedInstanceId, out var item))
+                {
+                    continue;
+                }
+
                 AssetsWriteable.Remove(item);
                 if (ReferenceEquals(Scene.PlaceholderEditState?.Item, item))
                 {
