@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J19 (per-instance material customizations) and J21 (local asset files and package availability).</summary>
+/// <summary>Per-instance material customizations, local asset files and package availability.</summary>
 public sealed class AssetFormatTests : IDisposable
 {
     private readonly AssetsHost _host = new();

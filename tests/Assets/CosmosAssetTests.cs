@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J9, J10 and J20: assets of the content service (its local replacement under the root's Servers/Cosmos).</summary>
+/// <summary>Assets of the content service (its local replacement under the root's Servers/Cosmos).</summary>
 public sealed class CosmosAssetTests : IDisposable
 {
     private static readonly Guid Sofa = Guid.Parse("50fa0000-0000-0000-0000-000000000001");

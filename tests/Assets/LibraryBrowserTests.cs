@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J3–J8: the local asset library as the CAD-side panel and the renderer window show it.</summary>
+/// <summary>The local asset library as the CAD-side panel and the renderer window show it.</summary>
 public sealed class LibraryBrowserTests : IDisposable
 {
     private static readonly Guid Chair = Guid.Parse("11111111-2222-3333-4444-555555555555");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J1 (index the local asset folder) and J2 (query local assets), through the container's singletons.</summary>
+/// <summary>Indexing the local asset folder and querying local assets, through the container's singletons.</summary>
 public sealed class LocalLibraryTests : IDisposable
 {
     private static readonly Guid Chair = Guid.Parse("11111111-2222-3333-4444-555555555555");

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J22: downloading the offline asset library from the asset deployment service (its local replacement on 127.0.0.1).</summary>
+/// <summary>Downloading the offline asset library from the asset deployment service (its local replacement on 127.0.0.1).</summary>
 public sealed class OfflineLibraryTests : IDisposable
 {
     private const string AddressVariable = "ELTADOR_ASSETDEPLOYMENT_URL";

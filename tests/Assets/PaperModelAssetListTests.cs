@@ -8,7 +8,7 @@ using Setting = Eltador.EltadorSettings.Setting;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>PM4: the paper-model settings list names the scene's content-service assets and files them under their category.</summary>
+/// <summary>The paper-model settings list names the scene's content-service assets and files them under their category.</summary>
 public sealed class PaperModelAssetListTests : IDisposable
 {
     private static readonly Guid Person = Guid.Parse("9e0e0000-0000-0000-0000-000000000183");

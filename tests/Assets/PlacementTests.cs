@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J11–J13: placing a content-service asset into the CAD model, the placement modes, and the library lock.</summary>
+/// <summary>Placing a content-service asset into the CAD model, the placement modes, and the library lock.</summary>
 public sealed class PlacementTests : IDisposable
 {
     private static readonly Guid Sofa = Guid.Parse("50fa0000-0000-0000-0000-000000000001");

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Assets;
 
-/// <summary>J14–J16: the CAD's placed assets in the renderer scene, selecting them, and editing them back into the CAD.</summary>
+/// <summary>The CAD's placed assets in the renderer scene, selecting them, and editing them back into the CAD.</summary>
 public sealed class SceneAssetTests : IDisposable
 {
     private static readonly Guid Chair = Guid.Parse("11111111-2222-3333-4444-555555555555");

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
-/// <summary>J14 (browse and search the BIM elements) and J15 (select one and show its properties).</summary>
+/// <summary>Browsing and searching the BIM elements, and selecting one to show its properties.</summary>
 [Collection(RendererUpdatesCollection.Name)]
 public sealed class BimPanelTests : IDisposable
 {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
-/// <summary>J11-J13: sign-in, project pick and the REST client against the local BIM Track server.</summary>
+/// <summary>Sign-in, project pick and the REST client against the local BIM Track server.</summary>
 public sealed class BimTrackClientTests : IDisposable
 {
     private readonly CollaborationHost _host = new();

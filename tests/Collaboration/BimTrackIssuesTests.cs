@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
-/// <summary>J1-J5 and J10/J12 on the BIM Track source: the panel and its editor against the local BIM Track server.</summary>
+/// <summary>The BIM Track source: the panel and its editor against the local BIM Track server.</summary>
 public sealed class BimTrackIssuesTests : IDisposable
 {
     private readonly CollaborationHost _host = new();

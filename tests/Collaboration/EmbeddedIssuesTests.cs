@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
-/// <summary>J1-J4, J8-J10 on the document's own (embedded) issues, stored in the CAD stand-in's embedded data.</summary>
+/// <summary>The document's own (embedded) issues, stored in the CAD stand-in's embedded data.</summary>
 public sealed class EmbeddedIssuesTests : IDisposable
 {
     private readonly CollaborationHost _host = new();

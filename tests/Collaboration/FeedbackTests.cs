@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
-/// <summary>J16 (send a report with log files), J17 (trial survey prompt) and J18 (usage tracking).</summary>
+/// <summary>Sending a report with log files, the trial survey prompt and usage tracking.</summary>
 public sealed class FeedbackTests : IDisposable
 {
     private readonly CollaborationHost _host = new();

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Collaboration;
 
-/// <summary>J2 (placing), J6 (pins, hover and pick) and J7 (fly to a viewpoint, level the camera) on the renderer stand-in.</summary>
+/// <summary>Placing issues, their pins (hover and pick) and flying to a viewpoint (levelling the camera) on the renderer stand-in.</summary>
 public sealed class IssuesInTheViewTests : IDisposable
 {
     private readonly CollaborationHost _host = new();

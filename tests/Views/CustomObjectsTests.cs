@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J21: editing the selected custom object (light, sound, external document).</summary>
+/// <summary>Editing the selected custom object (light, sound, external document).</summary>
 public class CustomObjectsTests : IDisposable
 {
     private readonly ViewsHost _host = new();

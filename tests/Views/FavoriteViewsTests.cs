@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J7, J8: the favourite views of the shown document, published to the renderer and stepped through.</summary>
+/// <summary>The favourite views of the shown document, published to the renderer and stepped through.</summary>
 public class FavoriteViewsTests : IDisposable
 {
     private readonly ViewsHost _host = new();

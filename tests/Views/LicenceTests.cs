@@ -9,7 +9,7 @@ using Setting = Eltador.EltadorSettings.Setting;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J23-J25: licence seats, EULA/privacy acceptance and the expiry notice; the licence stand-in refuses.</summary>
+/// <summary>Licence seats, EULA/privacy acceptance and the expiry notice; the licence stand-in refuses.</summary>
 public class LicenceTests : IDisposable
 {
     private readonly ViewsHost _host = new();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J26: linking Revit families to assets, with the assets' names and previews.</summary>
+/// <summary>Linking Revit families to assets, with the assets' names and previews.</summary>
 public class LinkFamilyToAssetTests : IDisposable
 {
     private readonly ViewsHost _host = new();

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J22: managing the visual-settings presets stored in the document.</summary>
+/// <summary>Managing the visual-settings presets stored in the document.</summary>
 public class PresetsTests : IDisposable
 {
     private readonly ViewsHost _host = new();

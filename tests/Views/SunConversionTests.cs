@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J6: sun positions between renderer, CAD and stored forms.</summary>
+/// <summary>Sun positions between renderer, CAD and stored forms.</summary>
 public class SunConversionTests
 {
     [Theory]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J27: the usage-tracking records and their observers.</summary>
+/// <summary>The usage-tracking records and their observers.</summary>
 public class UsageTrackingTests
 {
     [Fact]

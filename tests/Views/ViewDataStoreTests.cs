@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J5: per-view data stored inside the design document.</summary>
+/// <summary>Per-view data stored inside the design document.</summary>
 public class ViewDataStoreTests : IDisposable
 {
     private readonly ViewsHost _host = new();

@@ -8,7 +8,7 @@ using ExplicitSunPosition = Eltador.Cad.Views.ExplicitSunPosition;
 
 namespace Eltador.ViewModels.Tests.Views;
 
-/// <summary>J1-J4, J9: the view management panel over the CAD stand-in's views.</summary>
+/// <summary>The view management panel over the CAD stand-in's views.</summary>
 public class ViewManagementPanelTests : IDisposable
 {
     private readonly ViewsHost _host = new();
