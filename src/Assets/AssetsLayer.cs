@@ -378,9 +378,9 @@ public class AssetsLayer : SceneItem
     private void UpdateEffectsFor(IEnumerable<AssetSceneItem> changed)
     {
         using var batchScope = Scene.BeginBatchUpdate();
-        foreach (var itemInVoid in changed)
+        foreach (var asset in changed)
         {
-            itemInVoid.OnEffectChanged();
+            asset.OnEffectChanged();
         }
     }
 
