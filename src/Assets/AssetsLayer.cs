@@ -1544,7 +1544,7 @@ public class AssetsLayer : SceneItem
         // Lazy generator: each MoveNext creates the next placeholder and adds it to the layer. It
         // keeps producing while the placement event is active, or before the event exists (null
         // counts as active).
-        IEnumerator<AssetSceneItem> IEnumerable()
+        IEnumerator<AssetSceneItem> CreatePlacementItems()
         {
             do
             {
@@ -1568,7 +1568,7 @@ public class AssetsLayer : SceneItem
 
         using var updateScope = Scene.BeginBatchUpdate();
 
-        var generator = IEnumerable();
+        var generator = CreatePlacementItems();
         // The first item has to exist before placement begins, because its placeholder model key
         // is passed to BeginPlaceholderCreationAsync.
         generator.MoveNext();
