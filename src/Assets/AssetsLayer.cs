@@ -922,13 +922,13 @@ public class AssetsLayer : SceneItem
             _assetMaterialSemaphore.Release();
         }
 
-        var material1 = await loadMaterialTask;
+        var baseMaterial = await loadMaterialTask;
 
         // The paper model variant is derived after the cache lookup, so both modes share the
         // cached base material.
         return paperModel
-            ? _paperModelMaterialProvider.GetPaperModelMaterialFor(material1)
-            : material1;
+            ? _paperModelMaterialProvider.GetPaperModelMaterialFor(baseMaterial)
+            : baseMaterial;
     }
 
     internal bool PassesPaperModelFilter(AssetModelKey assetModelKey, CadPersistentId? persistentId)
