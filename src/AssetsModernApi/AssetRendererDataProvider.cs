@@ -249,8 +249,8 @@ public sealed class AssetRendererDataProvider : IAssetRendererDefinitionProvider
         {
             try
             {
-                var x = await _cosmosAssetDataProvider.LoadAssetPackageAsync(key.AssetId);
-                return x.AssetDefinition;
+                var assetPackage = await _cosmosAssetDataProvider.LoadAssetPackageAsync(key.AssetId);
+                return assetPackage.AssetDefinition;
             }
             catch
             {
