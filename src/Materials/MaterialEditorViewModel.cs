@@ -523,7 +523,7 @@ public sealed partial class MaterialEditorViewModel : MaterialEditorViewModelBas
                     WaitForWorldUpdate = false
                 };
 
-                using var m_ = CadExecutionContext.SetContext(cadExecutionContext);
+                using var executionContextScope = CadExecutionContext.SetContext(cadExecutionContext);
                 await renderingSession.OverwriteMaterialAsync(cadMaterial, materialUpdate);
             }
         }
