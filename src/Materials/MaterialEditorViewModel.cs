@@ -349,8 +349,7 @@ public sealed partial class MaterialEditorViewModel : MaterialEditorViewModelBas
             return null;
         }
         var cadMaterial = await _cadMaterialInUse.ReadAsync();
-        var exportedMaterial = _cadMaterialConverter.Convert(cadMaterial);
-        return exportedMaterial;
+        return _cadMaterialConverter.Convert(cadMaterial);
     }
 
     private void OnMaterialEntryCollectionChanged(object? sender, EventArgs e)
