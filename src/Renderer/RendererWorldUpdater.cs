@@ -1584,7 +1584,7 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
         }
 
         // The id is reserved before loading, and is not returned if the model creation fails.
-        int icId = _eltadorViewIdManager.ModelIds.GetId();
+        int modelId = _eltadorViewIdManager.ModelIds.GetId();
 
         Guid mergeId = _assetRendererDataProvider.FindAssetId(key) ?? key.VariantId;
         AssetPackage assetPackage = _assetLoader.LoadAssetPackage(assetRendererDataFile, key.VariantId,
@@ -1647,9 +1647,9 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
 
         // Recorded before the model is created, so a failed creation leaves this list entry
         // behind.
-        _assetMaterials[icId] = materials.ToArray();
+        _assetMaterials[modelId] = materials.ToArray();
 
-        EltadorResult result = worldApi.CreateModelFromGeometry2(icId, modelData);
+        EltadorResult result = worldApi.CreateModelFromGeometry2(modelId, modelData);
 
         if (result != EltadorResult.Ok)
         {
@@ -1659,7 +1659,7 @@ public sealed class RendererWorldUpdater : ObservableObject, IRendererWorldUpdat
 
         var sentAssetModel = new SentAssetModel
         {
-            ModelId = icId,
+            ModelId = modelId,
             Customizations = key.ParametricOptions,
             VariantId = key.VariantId,
             Source = key.Source
