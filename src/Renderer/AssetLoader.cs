@@ -147,7 +147,7 @@ namespace Eltador.ViewModels.Renderer
 			builder.PhysModelVertices = builder.PhysModelVertices.Select(v => v.ApplyTransform(matrix)).ToList();
 
 			// materials
-			var newMatLoaders = new List<NewMaterial>();
+			var newMaterials = new List<NewMaterial>();
 			for (var i = 0; i < builder.IndexCollectors.Count; i++)
 			{
 				// Linked collectors get their material in the link pass below, after every source
@@ -187,7 +187,7 @@ namespace Eltador.ViewModels.Renderer
 						};
 					}
 
-					newMatLoaders.Add(new() { Id = id, Filename = materialPackage.Filename, Material = material, CustomizationData = instanceCustomization.Item2 });
+					newMaterials.Add(new() { Id = id, Filename = materialPackage.Filename, Material = material, CustomizationData = instanceCustomization.Item2 });
 				}
 			}
 
@@ -204,7 +204,7 @@ namespace Eltador.ViewModels.Renderer
 				targetInstance.MaterialId = sourceMaterialId;
 			}
 
-			return (builder, [.. newMatLoaders]);
+			return (builder, [.. newMaterials]);
 		}
 
 		AssetModelData GetSubmeshData
