@@ -53,13 +53,13 @@ public sealed class BimProperty : IBimDetail
 
     private static string FormatLongDisplayValue(object value, string displayUnit)
     {
-        var iValues = new string[]
+        var parts = new string[]
         {
             FormatLongDisplayValue(value),
             displayUnit
         };
 
-        var joinedValue = string.Join(" ", iValues.Where(s => !string.IsNullOrWhiteSpace(s)));
+        var joinedValue = string.Join(" ", parts.Where(s => !string.IsNullOrWhiteSpace(s)));
         // Returns null rather than an empty string when both the value and the unit are blank.
         return !string.IsNullOrEmpty(joinedValue) ? joinedValue : null;
     }
@@ -70,8 +70,8 @@ public sealed class BimProperty : IBimDetail
         {
             // 339 optional digits lets the smallest doubles print in full instead of being rounded
             // to zero.
-            var iDecimals = 339;
-            return d.ToString($"0.{new string('#', iDecimals)}");
+            var decimals = 339;
+            return d.ToString($"0.{new string('#', decimals)}");
         }
 
         return value?.ToString();
