@@ -162,23 +162,23 @@ public class AssetPlacementDefinitionProvider : IAssetPlacementDefinitionProvide
 		AssetStaticData assetStaticData = new AssetStaticData(key.VariantId, _fileSystemProvider);
 		// The cache key drops customizations so that all customized instances of a variant share
 		// one name and parent id.
-		AssetModelKey key2 = new AssetModelKey(key.VariantId, key.Source, null);
-		AssetModelInfo assetModelInfoInfo;
+		AssetModelKey cacheKey = new AssetModelKey(key.VariantId, key.Source, null);
+		AssetModelInfo modelInfo;
 		// The cached name and parent id are reused only while the static data still yields an
 		// outline; otherwise the asset is queried again, which replaces the static data.
-		if (!_assetModelInfo.TryGetValue(key2, out assetModelInfoInfo) || await assetStaticData.GetOutlineAsync(key.VariantId).ConfigureAwait(continueOnCapturedContext: false) == null)
+		if (!_assetModelInfo.TryGetValue(cacheKey, out modelInfo) || await assetStaticData.GetOutlineAsync(key.VariantId).ConfigureAwait(continueOnCapturedContext: false) == null)
 		{
 			PagedQueryResult<FilterAssetRequest, QueryAssetResponse, AssetResponse> assetsResult = await _assetQueryExecutor.QueryAsync(null, null, null, new Guid[1] { key.VariantId }, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			AssetResponse assetResponse = await assetsResult.GetDataAsync(0, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
 			// First throws if the response holds no variant with the requested id.
-			assetModelInfoInfo = new AssetModelInfo(_assetQueryExecutor.GetDisplayString(assetResponse.Variants.First((VariantResponse v) => v.Guid == key.VariantId).Name), assetResponse.Guid);
-			_assetModelInfo[key2] = assetModelInfoInfo;
+			modelInfo = new AssetModelInfo(_assetQueryExecutor.GetDisplayString(assetResponse.Variants.First((VariantResponse v) => v.Guid == key.VariantId).Name), assetResponse.Guid);
+			_assetModelInfo[cacheKey] = modelInfo;
 			assetStaticData = new AssetStaticData(assetResponse, _httpProvider, _fileSystemProvider);
 		}
 		AssetSourceType source = key.Source;
-		Guid parentAssetId = assetModelInfoInfo.ParentAssetId;
+		Guid parentAssetId = modelInfo.ParentAssetId;
 		Guid variantId = key.VariantId;
-		string name = assetModelInfoInfo.Name;
+		string name = modelInfo.Name;
 		FileFormats.AssetOutline outline = await assetStaticData.GetOutlineAsync(key.VariantId).ConfigureAwait(continueOnCapturedContext: false);
 		return new AssetPlacementDefinition(source, parentAssetId, variantId, name, outline, key.ParametricOptions);
 	}
@@ -207,8 +207,8 @@ public class AssetPlacementDefinitionProvider : IAssetPlacementDefinitionProvide
 				return new AssetModelKey(sentAssetModel.VariantId, sentAssetModel.Source, sentAssetModel.Customizations);
 			}
 			// The indexer throws when the id is in neither lookup.
-			EntityPath item2 = _rendererWorldState.RendererIdPathLookup[instanceId];
-			ExportedAsset exportedAsset = (ExportedAsset)_world.GetInstance(item2.InstanceId).Definition.Content;
+			EntityPath entityPath = _rendererWorldState.RendererIdPathLookup[instanceId];
+			ExportedAsset exportedAsset = (ExportedAsset)_world.GetInstance(entityPath.InstanceId).Definition.Content;
 			return new AssetModelKey(exportedAsset.Id, exportedAsset.Source, null);
 		}
 		return _rendererAssetWorldState.GetAssetKeyForPlaceholder(instanceId.ModelId);
