@@ -172,7 +172,7 @@ namespace Eltador.ViewModels.Renderer
 				// The material is unpacked only when the id is new, that is when created is false;
 				// with an existing id the caller already holds the material.
 				var (id, created) = getMaterialId(assetPackage.Id, key.Source, materialPackage.Filename, instanceCustomization.Item2);
-				builder.IndexCollectors[i].MaterialId = (int)id;
+				builder.IndexCollectors[i].MaterialId = id;
 
 				if (!created)
 				{
