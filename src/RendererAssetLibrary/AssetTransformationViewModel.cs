@@ -123,7 +123,7 @@ namespace Eltador.ViewModels.RendererAssetLibrary
             [CallerMemberName] string propertyName = "")
         {
             // Accepts -360 to 360 inclusive; the value is not wrapped into a range.
-            if (value is < -360 or > 360)
+            if (value is < -FullCircleDegrees or > FullCircleDegrees)
             {
                 throw new ArgumentOutOfRangeException(propertyName);
             }
