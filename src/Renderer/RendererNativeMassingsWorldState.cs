@@ -15,7 +15,7 @@ namespace Eltador.ViewModels.Renderer
         /// <summary>
         /// All massing instances share this one group for visibility, effects and mouse callbacks.
         /// </summary>
-        private const int EntityGroupId = 4;     // ID for native massing and visual effect visibility
+        private const int EntityGroupId = (int)EntityGroupIds.NativeMassings;     // ID for native massing and visual effect visibility
 
         private readonly IEltadorInstance _instance;
 
