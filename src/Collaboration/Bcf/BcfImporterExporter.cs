@@ -115,8 +115,7 @@ namespace Eltador.ViewModels.Collaboration.Bcf
 
         private BcfProjectValidationResult ValidateProject(string documentName, string filename)
         {
-            var fsr = _fileSystemProvider.OpenRead(filename);
-            using (var archive = new ZipArchive(fsr, ZipArchiveMode.Read))
+            using (var archive = new ZipArchive(_fileSystemProvider.OpenRead(filename), ZipArchiveMode.Read))
             {
                 try
                 {
