@@ -118,19 +118,17 @@ public class CollaborationIssueConverter
         // An issue without comments yields an empty array, not null.
         var comments = issue.Comments.Select(ToBcfComment).ToArray();
 
-        var markup = new Markup
+        return new Markup
         {
             Topic = topic,
             Viewpoints = new[] { viewPoint },
             Comment = comments
         };
-
-        return markup;
     }
 
     private Comment ToBcfComment(CollaborationIssueComment collaborationIssueComment)
     {
-        var comment = new Comment
+        return new Comment
         {
             Author = collaborationIssueComment.Author,
             Comment1 = collaborationIssueComment.Text,
@@ -138,8 +136,6 @@ public class CollaborationIssueConverter
             Guid = collaborationIssueComment.Guid.ToString(),
             ModifiedDateSpecified = false
         };
-
-        return comment;
     }
 
     private VisualizationInfo ConstructVisualizationInfo(IEmbeddedCollaborationIssue issue, string viewPointGuid)
@@ -192,7 +188,7 @@ public class CollaborationIssueConverter
     private VisualizationInfoBitmap ConstructVisualizationInfoBitmap(glm.vec3 issuePosition)
     {
         // This reference name is the key import looks for; both sides must use the same string.
-        var visualizationInfoBitmap = new VisualizationInfoBitmap
+        return new VisualizationInfoBitmap
         {
             Reference = "issuePositionIcon.jpg",
             Location = new Point
@@ -202,7 +198,6 @@ public class CollaborationIssueConverter
                 Z = issuePosition.z
             }
         };
-        return visualizationInfoBitmap;
     }
     
     public ICollection<(IEmbeddedCollaborationIssue Issue, byte[] Snapshot)> ConvertBcfTopicsToIssues(

@@ -71,15 +71,13 @@ public sealed class AssetContextMenuBehavior : IAssetContextMenuBehavior
             
         // With one selected entity the command is always allowed; with several it is allowed only
         // if all share the hovered asset's variant, so a mixed selection disables it.
-        bool canSelectMatchingInstance = _assetMouseState.SelectedEntities.Count switch
+        return _assetMouseState.SelectedEntities.Count switch
         {
             0 => false,
             1 => true,
             _ => _assetMouseState.SelectedEntities.All(entity => 
                 _assetMouseState.GetVariantId(entity) == assetData.AssetPlacementTask.GetAwaiter().GetResult().VariantId)
         };
-
-        return canSelectMatchingInstance;
     }
 
     public void SelectMatchingInstances(AssetPlacementDefinition asset)

@@ -319,7 +319,7 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
         {
             // Without an original DTO, the team notify list is sent empty.
             var origDto = OriginalDto ?? new DTO.BimTrackIssue();
-            T result = new T
+            return new T
             {
                 Title = Title,
                 Description = Description,
@@ -344,7 +344,6 @@ namespace Eltador.ViewModels.Collaboration.BimTrack
                     TeamIds = Confidentiality.Select(t => t.Id).ToArray()
                 }
             };
-            return result;
         }
 
         private ProjectAttributeInput ToProjectAttributeInput(BimTrackCustomAttribute customAttribute)

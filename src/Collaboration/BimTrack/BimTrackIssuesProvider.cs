@@ -162,8 +162,7 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
                 Position = BimTrackToEltadorConverter.Vec3ToPoint3D(issue.Position.Value)
             }
         };
-        var bimTrackViewport = new BimTrackViewport(viewpoint, issue);
-        return bimTrackViewport;
+        return new BimTrackViewport(viewpoint, issue);
     }
 
     /// <inheritdoc />
@@ -633,10 +632,9 @@ public class BimTrackIssuesProvider : IBimTrackIssuesProvider {
         private static async Task<CollaborationIssueComment[]> LoadCommentsAsync(BimTrackIssuesProvider provider, int issueId) {
             try {
                 var btComments = await provider._apiClient.GetIssueCommentsAsync(provider.HubAndProjectId, issueId);
-                var comments = btComments.Select(btc =>
+                return btComments.Select(btc =>
                     new CollaborationIssueComment(BimTrackToEltadorConverter.IdToGuid(btc.Id), btc.Author.Email,
                         btc.CreationDate, btc.Comment)).ToArray();
-                return comments;
             }
             catch {
                 return [];
