@@ -25,8 +25,8 @@ namespace Eltador.ViewModels
         {
             // When the custom caption setting is off, the branded caption is used instead of the
             // stored text.
-            get => ((SingleValueObject<bool>)_settingsDataProvider.CurrentSettingsData.GetSetting<CustomWindowCaptionEnabled>().Value).Value
-                ? ((SingleValueObject<string>)_settingsDataProvider.CurrentSettingsData.GetSetting<CustomWindowCaption>().Value).Value
+            get => _settingsDataProvider.CurrentSettingsData.GetSetting<CustomWindowCaptionEnabled>().Value.Value
+                ? _settingsDataProvider.CurrentSettingsData.GetSetting<CustomWindowCaption>().Value.Value
                 : _windowCaptionManager.BrandedCaption;
         }
 
@@ -34,14 +34,14 @@ namespace Eltador.ViewModels
         {
             // Returns the stored path as it is; the generator skips it when it is null or only
             // whitespace.
-            get => ((SingleValueObject<string>)_settingsDataProvider.CurrentSettingsData.GetSetting<CustomLoadingScreenFile>().Value).Value;
+            get => _settingsDataProvider.CurrentSettingsData.GetSetting<CustomLoadingScreenFile>().Value.Value;
         }
 
         public string? CustomIcon
         {
             // The generator replaces the host icon only when this file exists. A non-blank path to
             // a missing file is still added to the bundle.
-            get => ((SingleValueObject<string>)_settingsDataProvider.CurrentSettingsData.GetSetting<CustomIconFile>().Value).Value;
+            get => _settingsDataProvider.CurrentSettingsData.GetSetting<CustomIconFile>().Value.Value;
         }
     }
 }

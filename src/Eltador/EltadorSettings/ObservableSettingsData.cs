@@ -57,7 +57,7 @@ namespace Eltador.EltadorSettings
             newAccessor.PropertyChanged += (_, _) =>
             {
                 _projection.OwnedValues.Add(settingsType);
-                _projection.SettingsData.Set((TSetting)(newAccessor.Value));
+                _projection.SettingsData.Set(newAccessor.Value);
             };
 
             // Only real value changes are forwarded. Swapping in an equal value object raises no
