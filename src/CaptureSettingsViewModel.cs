@@ -191,12 +191,12 @@ public class CaptureSettingsViewModel : ObservableObject
         // Passing null tells the converter to ignore the viewport ratio.
         double? viewportAspectRatio = (ScreenshotViewportAspectRatio.ActiveValue ? _viewportInformationProvider.AspectRatio : null);
         Tuple<uint, uint> resolution = SettingsResolutionConverter.ConvertResolution(ScreenshotResolution.ActiveValue, ScreenshotResolutionX.SerializedValue, ScreenshotResolutionY.SerializedValue, viewportAspectRatio);
-        bool isLocked2 = ScreenshotResolution.SerializedValue != global::Eltador.BasicTypes.ScreenshotResolution.Custom;
+        bool isResolutionXLocked = ScreenshotResolution.SerializedValue != global::Eltador.BasicTypes.ScreenshotResolution.Custom;
         // When the converter yields no resolution, the lock falls back to the 64 minimum.
-        ScreenshotResolutionX.SetLockedState(isLocked2, resolution?.Item1 ?? ResolutionMinimumSize);
+        ScreenshotResolutionX.SetLockedState(isResolutionXLocked, resolution?.Item1 ?? ResolutionMinimumSize);
         // Y also locks while the viewport ratio is followed, because it is derived from X.
-        bool isLocked3 = ScreenshotResolution.SerializedValue != global::Eltador.BasicTypes.ScreenshotResolution.Custom || ScreenshotViewportAspectRatio.ActiveValue;
-        ScreenshotResolutionY.SetLockedState(isLocked3, resolution?.Item2 ?? ResolutionMinimumSize);
+        bool isResolutionYLocked = ScreenshotResolution.SerializedValue != global::Eltador.BasicTypes.ScreenshotResolution.Custom || ScreenshotViewportAspectRatio.ActiveValue;
+        ScreenshotResolutionY.SetLockedState(isResolutionYLocked, resolution?.Item2 ?? ResolutionMinimumSize);
     }
 
     private void OnExportBackgroundMaskChanged()
@@ -211,8 +211,8 @@ public class CaptureSettingsViewModel : ObservableObject
     {
         // The comparison is exact, so an extension differing only in case or in its leading dot
         // does not match.
-        bool flag = FileFormat.ScreenshotFormatsSupportingAlphaChannel.Select((FileFormat f) => f.Extension).Contains(ScreenshotDefaultExtension.ActiveValue);
+        bool hasValidFormat = FileFormat.ScreenshotFormatsSupportingAlphaChannel.Select((FileFormat f) => f.Extension).Contains(ScreenshotDefaultExtension.ActiveValue);
         // For formats without alpha support, the alpha option is forced off and locked.
-        ApplyAlphaChannelDuringImageExport.SetLockedState(!flag, lockToValue: false);
+        ApplyAlphaChannelDuringImageExport.SetLockedState(!hasValidFormat, lockToValue: false);
     }
 }
