@@ -16,13 +16,11 @@ public class CommandExecutedUserAction : ExecutedUserAction
         Command = command.GetType().Name;
 
         // ICommand is tested first, so an object implementing both reports IsChecked.
-        bool check = command switch
+        IsActive = command switch
         {
             ICommand commandObject => commandObject.IsChecked,
             IEltadorUiCommand uiCommandObject => uiCommandObject.IsActive,
             _ => throw new ArgumentException("Unsupported command type: " + Command, nameof(command))
         };
-
-        IsActive = check;
     }
 }

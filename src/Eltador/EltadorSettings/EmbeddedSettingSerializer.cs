@@ -28,9 +28,7 @@ public class EmbeddedSettingSerializer(SettingsSerializer settingsSerializer) : 
         // The System.Text.Json node is re-parsed into a JObject so both libraries can be combined
         // in one Newtonsoft document.
         var jSettings = new JProperty("Settings", JObject.Parse(settingsJson.ToJsonString()));
-        var jsonObject = new JObject(jName, jSettings);
-
-        return jsonObject;
+        return new JObject(jName, jSettings);
     }
 
     private EmbeddedSetting Deserialize(JObject jEmbeddedSetting)
