@@ -291,7 +291,7 @@ public class CadLightItem : SingleLightItem, ICadMaterialItem, ICadPersistentIte
     {
         if (lightKey is { Light.Color: { } lightColor })
         {
-            return new vec4((vec3)lightColor, 1f);
+            return new vec4(lightColor, 1f);
         }
         else if (lightKey?.MaterialColor is { } materialColor)
         {
