@@ -74,13 +74,12 @@ public class ImpactRoomDataSerializer
         var heatings = analyzedRooms.Value.Select(r => r.HeatingPeak).ToArray();
         var min = heatings.Min();
         var max = heatings.Max();
-        var min2 = min;
         for (int i = 0; i < analyzedRooms.Value.Length; i++)
         {
             var analyzedRoom = analyzedRooms.Value[i];
             // Heating peaks scale linearly onto 0..4 and truncate; with min 10, max 30 and a peak
             // of 20, (20 - 10) / 20 * 4 = 2; the maximum peak maps to 4.
-            var colorIndex = max == min2 ? 0 : (int)((analyzedRoom.HeatingPeak - min2) / (max - min2) * colorScaleRange);
+            var colorIndex = max == min ? 0 : (int)((analyzedRoom.HeatingPeak - min) / (max - min) * colorScaleRange);
             // Detected room i is taken to be the same room as analysed room i.
             var geom = rooms.Value[i].Geometry;
             var mesh = geom.Mesh;

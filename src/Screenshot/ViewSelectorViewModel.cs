@@ -48,8 +48,7 @@ namespace Eltador.ViewModels.Screenshot
                         {
                             var values = new List<ViewItemRenderingViewModel>();
                             values.AddRange(g);
-                            var viewGroup = new DocumentViewsViewModel(new ObservableList<ViewItemRenderingViewModel>(values));
-                            return viewGroup;
+                            return new DocumentViewsViewModel(new ObservableList<ViewItemRenderingViewModel>(values));
                         })
                         .ToArray();
                 }

@@ -322,8 +322,7 @@ public class ViewManagementPanelViewModel : ObservableObject, IWeakSubscriptionL
 
     private ICadView GetActiveCadViewOrThrow()
     {
-        ICadView activeCadView = ActiveView?.View ?? throw new InvalidOperationException("No active cadView");
-        return activeCadView;
+        return ActiveView?.View ?? throw new InvalidOperationException("No active cadView");
     }
 
     public async Task ExportSelectedViewAsync()
