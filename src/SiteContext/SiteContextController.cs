@@ -302,7 +302,7 @@ public sealed class SiteContextController : ObservableObject, ISiteContextContro
     {
         // Longitude is placed in x and latitude in y for the reference point, which is the reverse
         // of the argument order used in the call below.
-        dvec2 reference = new((double)importParameters.AreaCenter.Longitude, (double)importParameters.AreaCenter.Latitude);
+        dvec2 reference = new(importParameters.AreaCenter.Longitude, importParameters.AreaCenter.Latitude);
         double latitude = importParameters.CurrentGeoLocation.Latitude;
         double longitude = importParameters.CurrentGeoLocation.Longitude;
         return CoordinateConverter.GeographicToRelativePosition(reference, latitude, longitude, elevation);

@@ -591,7 +591,7 @@ namespace Eltador.ViewModels.SiteContext
             const int zoom = 10;
             // Positions are measured in zoom-10 tile units. Dividing metres by MetresPerPixel and
             // by 256 pixels per tile turns the area size into tiles.
-            var pixelsPerMetre = 1 / GeographicTileSpaceConverter.MetresPerPixel((double)Parameters.AreaCenter.Latitude, zoom);
+            var pixelsPerMetre = 1 / GeographicTileSpaceConverter.MetresPerPixel(Parameters.AreaCenter.Latitude, zoom);
 
             // area center tile location
             var areaCenter = GeographicTileSpaceConverter.GetTileLocation(Parameters.AreaCenter, 10);
