@@ -168,7 +168,7 @@ public class DashboardViewModel : ObservableObject
     /// Converts the displayed kWh or MWh figures to BTU: 1 kWh is 3412.1416 BTU, so at scale 1000
     /// one displayed MWh is 3,412,141.6 BTU.
     /// </summary>
-    public double EnergyEndUseImperialConversionFactor => EnergyEndUseScaleFactor * 3412.1416;
+    public double EnergyEndUseImperialConversionFactor => EnergyEndUseScaleFactor * UnitConversionConstants.KiloWattHoursToBTUs;
     
     /// <summary>
     /// Clears every error flag before a new run so an earlier failure is not still shown once the

@@ -594,12 +594,12 @@ namespace Eltador.ViewModels.SiteContext
             var pixelsPerMetre = 1 / GeographicTileSpaceConverter.MetresPerPixel(Parameters.AreaCenter.Latitude, zoom);
 
             // area center tile location
-            var areaCenter = GeographicTileSpaceConverter.GetTileLocation(Parameters.AreaCenter, 10);
+            var areaCenter = GeographicTileSpaceConverter.GetTileLocation(Parameters.AreaCenter, zoom);
             // pixel size of area relative to area center
             var halfAreaSizePx = Parameters.AreaSize * pixelsPerMetre / 256;
 
             // location tile location centered around the area center
-            var location = GeographicTileSpaceConverter.GetTileLocation(Parameters.CurrentGeoLocation, 10);
+            var location = GeographicTileSpaceConverter.GetTileLocation(Parameters.CurrentGeoLocation, zoom);
 
             // dvec2 relative to area center
             location = (location - areaCenter).Rotated(-Parameters.AreaRotation * MathD.Pi / 180);
