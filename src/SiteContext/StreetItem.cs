@@ -58,14 +58,14 @@ public class StreetItem : SiteContextVisualItem
       : base(layer, metaData, meshData)
   {
     MetaData = metaData;
-    var scb = new List<BuildingItem>();
+    var streetBuildings = new List<BuildingItem>();
 
     // The invariant culture name serves as the internal name; the localized one is resolved later
     // in GetDisplayName.
     if (SiteContextPanelViewModel.TryGetDisplayName(metaData, CultureInfo.InvariantCulture, out var streetName))
     {
       Name = streetName!;
-      streetBuilder = new StreetBuilder(this, scb, BuildRunner);
+      streetBuilder = new StreetBuilder(this, streetBuildings, BuildRunner);
     }
     else
     {
@@ -84,7 +84,7 @@ public class StreetItem : SiteContextVisualItem
     {
       // The set is copied from the builder's list only when Complete is invoked; until then
       // Buildings throws, and buildings added to the list afterwards are not reflected.
-      _buildings = ImmutableHashSet.Create<BuildingItem>([..scb]);
+      _buildings = ImmutableHashSet.Create<BuildingItem>([..streetBuildings]);
     }
   }
 

@@ -275,7 +275,7 @@ public partial class TerrainItem : SceneItem
 
     internal void UpdateTerrainEffect()
     {
-        using var loScope = _terrainUpdateLock.EnterScope();
+        using var lockScope = _terrainUpdateLock.EnterScope();
         foreach (var terrainSegmentItem in Children.OfType<TerrainSegmentItem>())
         {
             terrainSegmentItem.OnEffectChanged();

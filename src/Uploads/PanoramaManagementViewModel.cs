@@ -135,8 +135,8 @@ namespace Eltador.ViewModels.Uploads
             PanoramaViewModel panoramaViewModel = _panoramaViewModelFactory.GenerateViewModel(panoramaFile);
             // The migration check below gets the original data, while the view model gets a copy
             // whose null ProjectName is filled in.
-            var data2 = SanitizePanoramaData(data);
-            panoramaViewModel.LoadData(data2);
+            var sanitizedData = SanitizePanoramaData(data);
+            panoramaViewModel.LoadData(sanitizedData);
 
             if (IsUserLoggedIn)
             {

@@ -156,24 +156,24 @@ namespace Eltador.ViewModels.Uploads
         {
             get
             {
-                var num = DateTime.Today;
+                var today = DateTime.Today;
                 var date = Data!.TimeOfCreation.ToLocalTime().Date;
                 // Whole-day difference between local dates. For example, created yesterday at
                 // 23:00 and viewed today at 01:00 gives 1, which is Yesterday. A future date gives
                 // zero or less, which falls under Today.
-                var num2 = (num - date).Days;
-                if (num2 <= 0)
+                var ageInDays = (today - date).Days;
+                if (ageInDays <= 0)
                 {
                     return AgeCategory.Today;
                 }
 
-                if (num2 == 1)
+                if (ageInDays == 1)
                 {
                     return AgeCategory.Yesterday;
                 }
 
                 // Days 2 to 7 fall under Last7Days, and anything older falls under its month.
-                if (num2 <= 7)
+                if (ageInDays <= 7)
                 {
                     return AgeCategory.Last7Days;
                 }
