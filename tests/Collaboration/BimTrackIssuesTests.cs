@@ -69,6 +69,7 @@ public sealed class BimTrackIssuesTests : IDisposable
         Assert.Equal(1, (int)stored["Number"]!);
         Assert.Equal("New", (string?)stored["Status"]?["Name"]);
         var viewpoint = Assert.Single(stored["Viewpoints"]!);
+        Assert.Equal("Perspective", (string?)viewpoint["ViewType"]);
         // Renderer (x, y, z) is BIM Track (x, -z, y).
         Assert.Equal(-5f, (float)viewpoint["PerspectiveCamera"]!["CameraPosition"]!["Y"]!, 3);
         Assert.Equal(1f, (float)viewpoint["PerspectiveCamera"]!["CameraPosition"]!["Z"]!, 3);

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 
 namespace Eltador.ViewModels.BimTrack.DTOs;
 
@@ -14,6 +15,8 @@ public enum ViewType
     None = 0,
     TwoD = 1,
     ThreeD = 2,
+    [EnumMember(Value = "Perspective")]
     Perspectiveviewport = 3,
+    [EnumMember(Value = "Orthogonal")]
     Orthographicviewport = 4
 }
