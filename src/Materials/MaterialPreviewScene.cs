@@ -172,8 +172,8 @@ public class MaterialPreviewScene : Scene, IMaterialPreviewScene
     protected override async Task DisposeInternalAsync()
     {
         // Cancel any ongoing render
-        await base.DisposeInternalAsync();
         _disposeCts.Cancel();
+        await base.DisposeInternalAsync();
         await _renderSemaphore.WaitAsync();
         try
         {
