@@ -186,7 +186,7 @@ public static class AutoFacBuilderExtensions
         var supportedOsPlatforms = type.GetCustomAttributes<SupportedOSPlatformAttribute>();
         // A type with no SupportedOSPlatform attribute counts as supported everywhere; with
         // several, one match is enough.
-        return !supportedOsPlatforms.Any() || supportedOsPlatforms.Any(a => OperatingSystem.IsOSPlatform(a.PlatformName));
+        return !supportedOsPlatforms.Any() || supportedOsPlatforms.Any(a => OperatingSystem.IsOSPlatform(a.PlatformName.TrimEnd(PlatformVersionCharacters)));
     }
 
     /// <summary>
@@ -203,9 +203,9 @@ public static class AutoFacBuilderExtensions
     public static bool SupportsOperatingSystem(this Type type, string platformName)
     {
         var supportedOsPlatforms = type.GetCustomAttributes<SupportedOSPlatformAttribute>();
-        // Attribute names may carry a version, such as "windows10.0", which will not equal
-        // "windows" under this exact comparison.
-        return !supportedOsPlatforms.Any() || supportedOsPlatforms.Any(a => a.PlatformName.Equals(platformName, StringComparison.OrdinalIgnoreCase));
+        // Attribute names may carry a version, such as "windows10.0"; it is trimmed off, so that
+        // name matches "windows".
+        return !supportedOsPlatforms.Any() || supportedOsPlatforms.Any(a => a.PlatformName.TrimEnd(PlatformVersionCharacters).Equals(platformName, StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>
@@ -251,6 +251,11 @@ public static class AutoFacBuilderExtensions
     /// List of interfaces to ignore during automatic registration.
     /// </summary>
     private static readonly HashSet<Type> IgnoredInterfaces = [typeof(IDisposable), typeof(INotifyPropertyChanged)];
+
+    /// <summary>
+    /// The version that a platform name may end with, as in "windows10.0.17763".
+    /// </summary>
+    private static readonly char[] PlatformVersionCharacters = "0123456789.".ToCharArray();
 
     private static Type[] GetImplementedInterfaces(Type type)
     {
