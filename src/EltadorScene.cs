@@ -199,9 +199,13 @@ namespace Eltador.ViewModels
             await _updateSemaphore.WaitAsync(cts.Token);
             try
             {
-                // A handle already shown needs no work and must not be stored as pending.
+                // A handle already shown needs no work and must not be stored as pending. The CAD is
+                // back at the shown state, so nothing held back earlier may be applied on resume.
                 if (_currentCadState.WorldHandle == worldHandle)
+                {
+                    _pendingWorldHandle = null;
                     return;
+                }
 
                 if (!_liveUpdatesState.LiveUpdatesEnabled && !overrideLiveUpdatesState)
                 {

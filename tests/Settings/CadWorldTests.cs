@@ -117,6 +117,24 @@ public class CadWorldTests : ContainerTestBase
     }
 
     [Fact]
+    public async Task ShowsTheCurrentWorldAfterResumingWhenTheCadWentBackToTheShownState()
+    {
+        var scene = CreateScene();
+        var liveUpdates = (HostLiveUpdatesState)Resolve<ILiveUpdatesState>();
+        var shown = new FlatWorldHandle(Snapshot(1));
+        await scene.UpdateCadWorldAsync(shown, overrideLiveUpdatesState: true);
+        liveUpdates.AreLiveUpdatesRequested = false;
+
+        await scene.UpdateCadWorldAsync(new FlatWorldHandle(Snapshot(2), shown), overrideLiveUpdatesState: false);
+        // The CAD is back at the shown state (e.g. after an undo).
+        await scene.UpdateCadWorldAsync(shown, overrideLiveUpdatesState: false);
+        liveUpdates.AreLiveUpdatesRequested = true;
+
+        Assert.Same(shown, scene.FlatWorldHandle);
+        Assert.Single(scene.CadWorld.Items);
+    }
+
+    [Fact]
     public async Task ASavedCadWorldStateRestoresIntoAnotherScene()
     {
         var scene = CreateScene();
