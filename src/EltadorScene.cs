@@ -271,13 +271,10 @@ namespace Eltador.ViewModels
                     RemovedMaterials = [..delta.RemovedMaterials],
                 };
 
-                // The CAD layer is updated before asset tags load so geometry is in place even if
-                // loading is cancelled.
-                ReportCadDataErrors(CadWorld.ApplyCadUpdate(update));
-
-                // Asset tags must be loaded before the assets layer applies the update that needs
-                // them.
+                // Asset tags are loaded before either layer applies the update, as for a snapshot,
+                // so a cancelled or failed load leaves both layers at the stored state.
                 await Assets.LoadUncachedAssetTagsAsync(snapshot, cancellation);
+                ReportCadDataErrors(CadWorld.ApplyCadUpdate(update));
                 ReportCadDataErrors(Assets.ApplyCadUpdate(update));
 
                 // Stored last, so a cancelled or failed update leaves the previous handle as the
