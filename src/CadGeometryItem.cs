@@ -108,7 +108,8 @@ public class CadGeometryItem : VisualSceneItem, IPaperModelItem, ICadMaterialIte
         // reflection.
         bool isMirrored = new mat3(localTransform).Determinant < 0;
         // For non-billboards the reflection is cancelled here and put back by the model's own
-        // Transform in GenerateModel. MirrorTransform is its own inverse, so localTransform *
+        // Transform in GenerateModel; billboards keep it here, so their key is not marked
+        // mirrored. MirrorTransform is its own inverse, so localTransform *
         // Mirror * Mirror gives the original transform.
         if (isMirrored && billboardConfiguration == BillboardConfiguration.None)
         {
@@ -129,7 +130,7 @@ public class CadGeometryItem : VisualSceneItem, IPaperModelItem, ICadMaterialIte
                            materials,
                            _hasAlternativeMaterials && useAlternativeMaterials,
                            IsPaperModelEnabled,
-                           isMirrored));
+                           isMirrored && billboardConfiguration == BillboardConfiguration.None));
     }
 
     internal void OnEffectChanged()

@@ -168,6 +168,23 @@ public class CadWorldTests : ContainerTestBase
     }
 
     [Fact]
+    public async Task AMirroredBillboardStaysMirroredInTheRenderer()
+    {
+        var scene = CreateScene();
+        var tree = new FlatWorldContentInstance { Content = new FlatWorldContentId(1), Transformation = dmat4.Scale(-1, 1, 1), PersistentId = ["tree"] };
+        var world = new FlatWorldSnapshot(
+            ImmutableDictionary<FlatWorldContentInstanceId, FlatWorldContentInstance>.Empty.Add(new FlatWorldContentInstanceId(1), tree),
+            ImmutableDictionary<FlatWorldContentId, ExportedModelContent>.Empty.Add(new FlatWorldContentId(1), Triangle with { BillboardConfiguration = BillboardConfiguration.FaceCamera }),
+            ImmutableDictionary<FlatWorldMaterialId, WorldGraphMaterial>.Empty);
+        await scene.UpdateCadWorldAsync(new FlatWorldHandle(world), overrideLiveUpdatesState: true);
+
+        await scene.RendererFullUpdateAsync();
+
+        var item = Assert.Single(scene.CadWorld.Items.OfType<CadGeometryItem>());
+        Assert.True(new mat3(item.WorldTransform * scene.RenderedModels[item].Transform).Determinant < 0);
+    }
+
+    [Fact]
     public async Task ALightOverrideChangesTheRenderedLightUnlessItEqualsTheCadValues()
     {
         await StartRenderingSessionAsync();
