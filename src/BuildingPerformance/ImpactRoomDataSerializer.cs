@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using System.Drawing;
 using System.Runtime.Versioning;
 using System.Text.Json;
@@ -67,6 +68,11 @@ public class ImpactRoomDataSerializer
         if (analyzedRooms == null || rooms == null)
             return;
 
+        // Detected and analysed rooms are paired by id; analysed rooms that the latest detection no
+        // longer holds are left out.
+        var detectedById = rooms.Value.ToDictionary(room => room.Id);
+        analyzedRooms = analyzedRooms.Value.Where(room => detectedById.ContainsKey(room.Id)).ToImmutableArray();
+
         var exportedRooms = new ExportedRoom[analyzedRooms.Value.Length];
 
         // With 20 floats this is 20 / 4 - 1 = 4, the highest colour index.
@@ -80,8 +86,7 @@ public class ImpactRoomDataSerializer
             // Heating peaks scale linearly onto 0..4 and truncate; with min 10, max 30 and a peak
             // of 20, (20 - 10) / 20 * 4 = 2; the maximum peak maps to 4.
             var colorIndex = max == min ? 0 : (int)((analyzedRoom.HeatingPeak - min) / (max - min) * colorScaleRange);
-            // Detected room i is taken to be the same room as analysed room i.
-            var geom = rooms.Value[i].Geometry;
+            var geom = detectedById[analyzedRoom.Id].Geometry;
             var mesh = geom.Mesh;
             var tf = geom.Transform;
             exportedRooms[i] = new ExportedRoom(

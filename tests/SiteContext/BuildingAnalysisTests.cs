@@ -261,6 +261,23 @@ public sealed class BuildingAnalysisTests : IDisposable
     }
 
     [Fact]
+    public async Task ExportsTheRoomsLeftAfterTheModelLostARoomWithTheirOwnGeometry()
+    {
+        var serializer = _host.Resolve<ImpactRoomDataSerializer>();
+        await AnalyseAsync();
+        await DetectInAsync(Slab(0, 5.2f, 10), Slab(3, 0, 10));
+        var detection = _host.Resolve<IBuildingPerformanceEngine>().LastRoomDetection!.Value;
+        var file = Path.Combine(_host.RootFolder, "impact.json");
+
+        await serializer.SaveLatestAnalysisAsync(file);
+
+        using var json = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file));
+        var translations = json.RootElement.GetProperty("Rooms").EnumerateArray()
+            .Select(r => r.GetProperty("Transform").GetProperty("Translation").EnumerateArray().Select(v => v.GetSingle()).ToArray());
+        Assert.Equal(detection.Rooms.Select(r => r.Geometry.Transform.Translation.ToArray()), translations);
+    }
+
+    [Fact]
     public async Task APanelOpenedOnAnEarlierResultShowsItOutdatedAfterARoomTypeChange()
     {
         await AnalyseAsync();
