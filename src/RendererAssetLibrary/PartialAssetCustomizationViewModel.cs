@@ -66,12 +66,12 @@ public sealed class PartialAssetCustomizationViewModel : ObservableObject, IAsse
             // Takes the first colour found, not the most frequent; with no placed assets it falls
             // back to the default.
             SKColor mainColor = _uniqueColors.Keys.FirstOrDefault(DefaultColor);
-            // Runs before AlbedoColor is assigned, so IsMultiValue is still false here and a
-            // preview is always built even for mixed colours.
-            UpdatePreview(mainColor);
             AlbedoColor = new AssetCustomizationSetting<SKColor>(
                 mainColor,
                 DefaultColor, _uniqueColors.Count > 1);
+            // Runs after AlbedoColor is assigned, so IsMultiValue is set here and mixed colours
+            // get no preview.
+            UpdatePreview(mainColor);
             AlbedoColor.SettingChanged += OnSettingChanged;
         }
     }

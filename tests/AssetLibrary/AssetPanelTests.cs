@@ -393,4 +393,34 @@ public sealed class AssetPanelTests : IDisposable
         var stored = scene.Assets.Assets.OfType<AssetSceneItem>().First().Customizations.SubmeshMaterials[(0, 0)];
         Assert.Equal(new Eltador.ViewModels.Assets.Customization.PlacedAssetPartialMaterial { Albedo_R = 0, Albedo_G = 0, Albedo_B = 1 }, stored);
     }
+
+    [Fact]
+    public async Task ShowsNoColourPreviewForSelectedLampsOfDifferentColours()
+    {
+        var lamp = Guid.Parse("41111111-2222-3333-4444-555555555555");
+        WriteRecolourablePackage(lamp);
+        _host.Resolve<Chaos.Cosmos.Client.LocalCosmosClient>().StorePackage(lamp.ToString(), 0);
+        var scene = await OpenSceneAsync(lamp, lamp);
+        using var scope = _host.Container.BeginLifetimeScope();
+        var selection = scope.Resolve<AssetLibraryPanelViewModel>().AssetSelectionViewModel;
+        scene.Assets.SelectedAssets.Add(scene.Assets.Assets.OfType<AssetSceneItem>().First());
+        await AssetsHost.WaitUntilAsync(() => selection.SelectedAssetGroups.Count == 1 && selection.SelectedAssetGroups[0].ParentAsset != null);
+        selection.EditGroup(selection.SelectedAssetGroups[0]);
+        var customizations = selection.ActiveGroup.Customizations;
+        await AssetsHost.WaitUntilAsync(() => customizations.MaterialCustomizations != null || customizations.HasLoadError);
+        Assert.IsType<PartialAssetCustomizationViewModel>(Assert.Single(customizations.MaterialCustomizations!)).AlbedoColor.ActiveValue = new SkiaSharp.SKColor(0, 0, 255);
+        Assert.Empty(await scene.Assets.ApplyChangesAsync(new Progress<int>()));
+        await AssetsHost.WaitUntilAsync(() => scene.Assets.Assets.OfType<AssetSceneItem>().Any(i => i.Customizations != default));
+
+        foreach (var item in scene.Assets.Assets.OfType<AssetSceneItem>().ToList())
+            scene.Assets.SelectedAssets.Add(item);
+        await AssetsHost.WaitUntilAsync(() => selection.SelectedAssetGroups.Count == 1 && selection.SelectedAssetGroups[0].ItemCount == 2);
+        selection.EditGroup(selection.SelectedAssetGroups[0]);
+        customizations = selection.ActiveGroup.Customizations;
+
+        await AssetsHost.WaitUntilAsync(() => customizations.MaterialCustomizations != null || customizations.HasLoadError);
+        var albedo = Assert.IsType<PartialAssetCustomizationViewModel>(Assert.Single(customizations.MaterialCustomizations!));
+        Assert.True(albedo.IsMultiValue);
+        Assert.Null(albedo.Preview);
+    }
 }
