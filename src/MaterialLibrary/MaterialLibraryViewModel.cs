@@ -508,13 +508,13 @@ public sealed partial class MaterialLibraryViewModel : ObservableObject, IDispos
             string? capturedTerms;
             Guid? capturedCategory;
             
-            // Repeats the query until the search terms are unchanged across one round trip. That
-            // way the results never belong to text the user has already replaced. A category
-            // change during the wait is not checked here.
+            // Repeats the query until the search terms and the category are unchanged across one
+            // round trip. That way the results never belong to text or a category the user has
+            // already replaced.
             while (true)
             {
                 // Terms and category are captured before the await. The filters applied below and
-                // the stale-terms check both use these captured values, not the live properties.
+                // the staleness check both use these captured values, not the live properties.
                 capturedTerms = SearchTerms; capturedCategory = SelectedCategory;
                 var selectedCategory = capturedCategory;
                 // Favourites and New are local pseudo-categories that the server does not know.
@@ -528,7 +528,7 @@ public sealed partial class MaterialLibraryViewModel : ObservableObject, IDispos
                     SearchTerms, selectedCategory, clientVersion,
                     cancellationToken: cancellationToken);
 
-                if (capturedTerms == SearchTerms)
+                if (capturedTerms == SearchTerms && capturedCategory == SelectedCategory)
                 {
                     break;
                 }

@@ -58,10 +58,14 @@ namespace Eltador.MaterialDeployment.Adapter
             public string? MinClientVersion { get; set; }
         }
 
+        /// <summary>While set and not finished, a query waits for it before it reads the library, as a slow server answers late.</summary>
+        public Task? QueryHold { get; set; }
+
         public Task<MaterialQueryMetaData> QueryAsync(CultureInfo language, string? searchTerms, Guid? categoryId, Version? clientVersion, CancellationToken cancellationToken = default)
         {
             return Task.Run(() =>
             {
+                QueryHold?.Wait(cancellationToken);
                 var terms = (searchTerms ?? string.Empty).Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
                 var matches = new List<(Guid Id, LibraryMaterial Material, string Name)>();
                 foreach (var (id, material) in ReadMaterials())

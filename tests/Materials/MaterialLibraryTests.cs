@@ -3,6 +3,8 @@ using Microsoft.Extensions.Logging;
 using Eltador.Cad.Materials;
 using Eltador.FileSystem;
 using Eltador.License.Services;
+using Eltador.MaterialDeployment.Adapter;
+using Eltador.MaterialDeployment.Adapter.Clients;
 using Eltador.Materials.Library;
 using Eltador.RendererApi;
 using Eltador.ViewModels.MaterialLibrary;
@@ -53,6 +55,24 @@ public sealed class MaterialLibraryTests : IDisposable
         await SearchAsync(library, () => library.SelectedCategory = MaterialLibraryViewModel.FavoriteCategoryId);
         await MaterialsHost.WaitUntilAsync(() => library.Materials!.Count == 1, "only the favourite is listed");
         Assert.Equal(Walnut, library.Materials!.Single().Id);
+    }
+
+    [Fact]
+    public async Task ListsTheNewCategorysMaterialsWhenTheCategoryChangesDuringAQuery()
+    {
+        using var library = _host.Resolve<MaterialLibraryViewModel>();
+        var server = (LocalMaterialDeploymentClient)_host.Resolve<IMaterialDeploymentClient>();
+        var held = new TaskCompletionSource();
+        server.QueryHold = held.Task;
+
+        library.SelectedCategory = MaterialLibraryContent.Wood;
+        await SearchAsync(library, () =>
+        {
+            library.SelectedCategory = MaterialLibraryContent.Stone;
+            held.SetResult();
+        });
+
+        Assert.Equal(new[] { Granite }, library.Materials!.Select(m => m.Id));
     }
 
     [Fact]
