@@ -254,6 +254,8 @@ public sealed partial class MaterialLibraryViewModel : ObservableObject, IDispos
         }
         else
         {
+            // An earlier preview's task belongs to another selection; replace downloads this one.
+            _previewTask = null;
             ReplacingMaterialState = ReplacingMaterialStates.ReadyToConfirm;
         }
     }

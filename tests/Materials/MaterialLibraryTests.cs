@@ -173,6 +173,27 @@ public sealed class MaterialLibraryTests : IDisposable
     }
 
     [Fact]
+    public async Task ReplacesWithTheCurrentSelectionAfterTheRendererStoppedSinceAnEarlierPreview()
+    {
+        var target = _host.CadMaterials.AddMaterial(_host.Document, "Brick", new DefaultMaterial());
+        await _host.StartRenderingSessionAsync();
+        using var library = _host.Resolve<MaterialLibraryViewModel>();
+        library.TargetMaterialId = new MaterialEntryId(target);
+        library.TargetMaterialName = "Brick";
+        var favourites = _host.Resolve<MaterialFavoritesManager>();
+        await OnUiThreadAsync(() => library.SelectedMaterial = new MaterialDefinitionViewModel(Oak, 1, false, favourites));
+        await MaterialsHost.WaitUntilAsync(() => library.ReplacingMaterialState == ReplacingMaterialStates.PreviewFailed, "the preview ends");
+
+        _host.Container.Resolve<EltadorInstance>().Stop();
+        await OnUiThreadAsync(() => library.SelectedMaterial = new MaterialDefinitionViewModel(Walnut, 1, false, favourites));
+        await library.ReplaceTargetMaterialAsync(_ => Task.FromResult(true));
+
+        var stored = Assert.IsType<DefaultMaterial>(await target.ReadAsync());
+        var texture = (ImageTexture)((TextureAlbedoSettings)stored.Albedo!).Texture!;
+        Assert.Equal("walnut oak.png", Path.GetFileName(((FilepathTextureSource)texture.ImageSource!).Filepath));
+    }
+
+    [Fact]
     public async Task ImportOfALibraryMaterialIsRefusedWithoutALicence()
     {
         using var library = _host.Resolve<MaterialLibraryViewModel>();
