@@ -563,17 +563,18 @@ namespace Eltador.ViewModels.SiteContext
             try
             {
                 var result = await _geocodingClient.GetLocationDataAsync(Parameters.CurrentGeoLocation, _languagesProvider.ActiveLanguage, cts.Token);
-                // A lookup that finishes after a newer one has started is discarded here. That
-                // cancellation falls into the catch and briefly clears Address.
+                // A lookup that finishes after a newer one has started, or after a result was
+                // applied, is discarded here and leaves Address as it is.
                 cts.Token.ThrowIfCancellationRequested();
 
                 Address = result.Address;
             }
             catch
             {
-                // Any failure, including cancellation, clears the address instead of leaving one
-                // that does not match the location.
-                Address = null;
+                // A failure clears the address instead of leaving one that does not match the
+                // location. A superseded lookup leaves the address of whatever replaced it.
+                if (!cts.IsCancellationRequested)
+                    Address = null;
             }
             finally
             {
