@@ -935,9 +935,9 @@ public class SiteContextPanelViewModel : ObservableObject, IDisposable
 
     public async Task SaveVisibilityAsync()
     {
-        // Nothing is saved when visibility is unchanged or no site context is loaded. Terrain
-        // edits alone are not saved.
-        if (_hasUnsavedVisibilityChanges && _metadataLookup?.Any() == true)
+        // Nothing is saved when neither visibility nor terrain is changed, or no site context is
+        // loaded. Terrain edits alone are saved along with the unchanged visibility.
+        if ((_hasUnsavedVisibilityChanges || _unsavedTerrainEdits) && _metadataLookup?.Any() == true)
         {
             try
             {

@@ -184,6 +184,28 @@ public sealed class SitePanelTests : IDisposable
     }
 
     [Fact]
+    public async Task StoresTheRefittedTerrainWhenOnlyTheTerrainChangedSinceTheLastSave()
+    {
+        var (scene, panel) = await ImportAsync();
+        var storage = _host.Resolve<ISiteContextStorage>();
+        storage.SiteContextData.TryGetStoredData(scene.Document, out var before);
+        int edits = 0;
+        scene.SiteContext.TerrainEdited += (_, _) => edits++;
+        var parkLane = panel.Streets.Single(s => s.Name == "Park Lane");
+
+        // The hidden terrain is refitted to the hidden street only when shown, after the save.
+        await _host.Dispatcher.InvokeAsync(() => panel.Hide([panel.Topography!, parkLane]));
+        await await _host.Dispatcher.InvokeAsync(() => panel.SaveVisibilityAsync());
+        await _host.Dispatcher.InvokeAsync(() => panel.Show(panel.Topography!));
+        await SiteHost.WaitUntilAsync(() => edits > 0);
+        await _host.Dispatcher.InvokeAsync(() => panel.RevertVisibility());
+        await await _host.Dispatcher.InvokeAsync(() => panel.SaveVisibilityAsync());
+
+        storage.SiteContextData.TryGetStoredData(scene.Document, out var after);
+        Assert.Contains(after.TerrainSegments.Zip(before.TerrainSegments), p => !p.First.Meshes[0].Points.SequenceEqual(p.Second.Meshes[0].Points));
+    }
+
+    [Fact]
     public async Task SwitchesTheSiteElementsToPaperModelWithTheRenderingStyle()
     {
         var scene = await ImportSceneAsync();
