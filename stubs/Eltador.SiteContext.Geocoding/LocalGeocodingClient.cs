@@ -18,16 +18,24 @@ public sealed class LocalGeocodingClient : IGeocodingClient
         _places = new Lazy<Place[]>(() => JsonConvert.DeserializeObject<Place[]>(placesFile is null ? ReadShippedPlaces() : File.ReadAllText(placesFile)) ?? []);
     }
 
-    public Task<GeocodingResult> GetLocationDataAsync(GeocodingPoint point, CultureInfo language, CancellationToken cancellationToken = default)
+    /// <summary>While set and not finished, a reverse lookup answers only after it, as a slow server answers late.</summary>
+    public Task? ReverseLookupHold { get; set; }
+
+    public async Task<GeocodingResult> GetLocationDataAsync(GeocodingPoint point, CultureInfo language, CancellationToken cancellationToken = default)
     {
         cancellationToken.ThrowIfCancellationRequested();
+        if (ReverseLookupHold is { } hold)
+        {
+            await hold;
+        }
+
         Place? nearest = _places.Value.MinBy(p => DistanceMetres(point, new GeocodingPoint(p.Lat, p.Lon)));
         if (nearest is null || DistanceMetres(point, new GeocodingPoint(nearest.Lat, nearest.Lon)) > MaximumReverseDistanceMetres)
         {
-            return Task.FromResult(new GeocodingResult { Lat = point.Latitude, Lon = point.Longitude, DisplayName = point.ToString() });
+            return new GeocodingResult { Lat = point.Latitude, Lon = point.Longitude, DisplayName = point.ToString() };
         }
 
-        return Task.FromResult(ToResult(nearest));
+        return ToResult(nearest);
     }
 
     public Task<GeocodingResult[]> GetLocationDataAsync(string query, CultureInfo language, CancellationToken cancellationToken = default)
