@@ -40,11 +40,12 @@ public sealed class PaperModelAssetListTests : IDisposable
         await AssetsHost.WaitUntilAsync(() => paperModel.AvailableAssets.Any(a => a.VariantName == "Walking woman"));
         var person = paperModel.AvailableAssets.Single(a => a.VariantId == Person);
 
-        paperModel.AddAssetSelection(Person, person.PersistentIds.ToArray());
+        var ui = _host.Resolve<Eltador.IDispatcher>();
+        ui.Invoke(() => paperModel.AddAssetSelection(Person, person.PersistentIds.ToArray()));
 
         Assert.True(paperModel.IsPeopleCategorySelected);
         // Clearing the category's box takes its assets out of the paper-model set again.
-        paperModel.IsPeopleCategorySelected = false;
+        ui.Invoke(() => paperModel.IsPeopleCategorySelected = false);
         Assert.Empty(PaperModelConvert.Parse(_host.Resolve<ISettingsDataProvider>().CurrentSettingsData.GetValue<Setting.PaperModelFilterInstances, string>()));
     }
 }

@@ -19,13 +19,17 @@ public class PaperModelSettingsTests : ContainerTestBase
         var variant = Guid.NewGuid();
         CadPersistentId[] chosen = [new(["tree-1"]), new(["tree-2"])];
 
-        paperModel.IsFilterInverted = true;
-        paperModel.AddAssetSelection(variant, chosen);
+        var ui = Resolve<IDispatcher>();
+        ui.Invoke(() =>
+        {
+            paperModel.IsFilterInverted = true;
+            paperModel.AddAssetSelection(variant, chosen);
+        });
 
         Assert.Equal(PaperModelFilterType.Exclusion, data.GetValue<Setting.PaperModelFilterType, PaperModelFilterType>());
         Assert.Equal(chosen.ToHashSet(), PaperModelConvert.Parse(data.GetValue<Setting.PaperModelFilterInstances, string>()).ToHashSet());
 
-        paperModel.RemoveAssetSelection(variant, [chosen[0]]);
+        ui.Invoke(() => paperModel.RemoveAssetSelection(variant, [chosen[0]]));
 
         Assert.Equal([chosen[1]], PaperModelConvert.Parse(data.GetValue<Setting.PaperModelFilterInstances, string>()));
     }
