@@ -25,7 +25,8 @@ public class GeneralRenderingSettingsTests : ContainerTestBase
         ((EltadorInstance)Resolve<IEltadorInstance>()).StartHeadless(new StartupParameters { StartWithDlssEnabled = false });
         var rendering = Resolve<GeneralRenderingSettingsViewModel>();
 
-        await WaitUntilAsync(() => rendering.IsDlssAvailable == true);
+        // The two GPU queries answer separately; the locks are set after each answer is stored.
+        await WaitUntilAsync(() => rendering.IsDlssAvailable == true && rendering.RtxRaytracing.IsLocked && !rendering.UseDlss.IsLocked);
 
         Assert.True(rendering.RtxRaytracing.IsLocked);
         Assert.False(rendering.RtxRaytracing.ActiveValue);
@@ -43,8 +44,7 @@ public class GeneralRenderingSettingsTests : ContainerTestBase
     {
         UseGpu(hardwareRaytracing: true, dlss: false);
         var rendering = Resolve<GeneralRenderingSettingsViewModel>();
-        await WaitUntilAsync(() => rendering.IsDlssAvailable == false);
-        Assert.True(rendering.UseDlss.IsLocked);
+        await WaitUntilAsync(() => rendering.IsDlssAvailable == false && rendering.UseDlss.IsLocked);
 
         ((HmdState)Resolve<IHmdState>()).IsEnabled = true;
 
