@@ -1,3 +1,4 @@
+using Eltador.Host;
 using Eltador.ViewModels.Panorama;
 using Eltador.ViewModels.Uploads;
 using Eltador.ViewModels.UploadsMigration;
@@ -102,7 +103,7 @@ public sealed class UploadsTests : IDisposable
         await list.RefreshAsync();
         await AssetLibraryHost.WaitUntilAsync(() => list.Panoramas.Count == 1, "the panorama");
 
-        await list.Panoramas[0].UploadAsync();
+        await _host.Resolve<HostDispatcher>().RunAsync(() => list.Panoramas[0].UploadAsync());
 
         await AssetLibraryHost.WaitUntilAsync(() => list.Panoramas[0].IsInCloud, "the upload");
         var uploaded = list.Panoramas[0];
@@ -194,7 +195,7 @@ public sealed class UploadsTests : IDisposable
         Assert.Equal(DateTimeKind.Local, listed.CreateTime.Kind);
         Assert.True(Directory.Exists(new Uri(listed.ViewLink).LocalPath));
 
-        await page.DeleteStandaloneAsync(listed);
+        await _host.Resolve<HostDispatcher>().RunAsync(() => page.DeleteStandaloneAsync(listed));
 
         Assert.Empty(page.WebStandalones);
         Assert.Empty(await _host.Resolve<IWebStandaloneUploadClient>().GetAllAsync());
@@ -221,7 +222,7 @@ public sealed class UploadsTests : IDisposable
 
         await page.RefreshAsync();
 
-        await AssetLibraryHost.WaitUntilAsync(() => page.MigrationReadyWebStandalones.Count == 1, "the migration data");
+        await AssetLibraryHost.WaitUntilAsync(() => page.MigrationReadyWebStandalones.Count == 1 && page.FilteredWebStandalones.Count == 1, "the migration data");
         Assert.Equal(2, page.WebStandalones.Count);
         Assert.Equal([Eltador.Localization.UploadManagement.UnknownProject_Name], page.FilteredWebStandalones.Select(s => s.ProjectName));
         Assert.Equal([legacy.PackageId], page.MigrationReadyWebStandalones);
@@ -237,8 +238,8 @@ public sealed class UploadsTests : IDisposable
         using var page = _host.Resolve<WebStandaloneManagementViewModel>();
         await page.RefreshAsync();
 
-        var replaced = await page.ReplaceStandaloneAsync(
-            page.WebStandalones.Single(s => s.Id == second.PackageId), page.WebStandalones.Single(s => s.Id == first.PackageId));
+        var replaced = await _host.Resolve<HostDispatcher>().RunAsync(() => page.ReplaceStandaloneAsync(
+            page.WebStandalones.Single(s => s.Id == second.PackageId), page.WebStandalones.Single(s => s.Id == first.PackageId)));
 
         Assert.Equal(first.PackageId, replaced.Id);
         Assert.Equal([replaced], page.WebStandalones);

@@ -31,9 +31,9 @@ public sealed class MaterialLibraryTests : IDisposable
 
     public void Dispose() => _host.Dispose();
 
-    private static async Task SearchAsync(MaterialLibraryViewModel library, Action change)
+    private async Task SearchAsync(MaterialLibraryViewModel library, Action change)
     {
-        change();
+        await OnUiThreadAsync(change);
         await MaterialsHost.WaitUntilAsync(() => !library.IsLoading && library.Materials is not null, "the query finishes");
     }
 
@@ -65,7 +65,7 @@ public sealed class MaterialLibraryTests : IDisposable
         var held = new TaskCompletionSource();
         server.QueryHold = held.Task;
 
-        library.SelectedCategory = MaterialLibraryContent.Wood;
+        await OnUiThreadAsync(() => library.SelectedCategory = MaterialLibraryContent.Wood);
         await SearchAsync(library, () =>
         {
             library.SelectedCategory = MaterialLibraryContent.Stone;

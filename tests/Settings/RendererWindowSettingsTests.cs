@@ -97,8 +97,7 @@ public class RendererWindowSettingsTests : ContainerTestBase
         Assert.False(account.SendPersonalizedUsageData);
 
         await account.LogoutAsync();
-        await WaitUntilAsync(() => !account.IsUserLoggedIn);
-        Assert.Null(account.LoggedInUser);
+        await WaitUntilAsync(() => !account.IsUserLoggedIn && account.LoggedInUser is null);
     }
 
 
