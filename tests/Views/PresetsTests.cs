@@ -1,4 +1,5 @@
 using Eltador.EltadorSettings;
+using Eltador.Host;
 using Eltador.ViewModels.Presets;
 using Xunit;
 
@@ -23,7 +24,7 @@ public class PresetsTests : IDisposable
         var panel = _host.Resolve<PresetsPanelViewModel>();
         var manager = _host.Resolve<VisualSettingsManager>();
 
-        await panel.CreateNewPresetAsync("Sky");
+        await _host.Resolve<HostDispatcher>().RunAsync(() => panel.CreateNewPresetAsync("Sky"));
         var sky = await WaitForPresetAsync(panel, "Sky");
         await ViewsHost.WaitUntilAsync(() => panel.SelectedPreset?.Id == sky.Id, "the new preset selected");
 

@@ -149,9 +149,13 @@ public class ViewManagementPanelTests : IDisposable
         int notified = 0;
         edit.PropertyChanged += (_, e) => notified += e.PropertyName == nameof(edit.HasUnsavedChanges) ? 1 : 0;
 
-        edit.HasSunPosition = true;
-        edit.SunAltitude = 30;
-        edit.SunAzimuth = 90;
+        // Set on the UI thread, where the renderer's sun updates also reach the editor.
+        _host.Resolve<IDispatcher>().Invoke(() =>
+        {
+            edit.HasSunPosition = true;
+            edit.SunAltitude = 30;
+            edit.SunAzimuth = 90;
+        });
 
         Assert.True(notified > 0);
         var eltador = _host.Resolve<Eltador.RendererApi.EltadorInstance>();
