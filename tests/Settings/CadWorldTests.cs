@@ -241,16 +241,16 @@ public class CadWorldTests : ContainerTestBase
         var wall = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(1));
         var other = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(2));
 
-        // The user hovers the wall's entity in the renderer. The loaded elements are registered for selection after they are
+        // The user hovers the wall's entity in the renderer, on the UI thread like the list's rebuilds. The loaded elements are registered for selection after they are
         // listed (and listed anew after renderer updates), so the hover is repeated until it lands.
         var renderer = Resolve<Eltador.RendererApi.EltadorInstance>().State;
-        await Shared.TestHost.WaitUntilAsync(() =>
+        await Shared.TestHost.WaitUntilAsync(() => ui.Invoke(() =>
         {
             if (wall.RendererInstanceID is { } id)
                 renderer.SimulateEntityInteraction(id.Type, id.ModelId, id.InstanceId, EntityInteractionEventKind.Entered);
             return list.HoveredBimElement?.Name == "Wall A";
-        }, "the hovered BIM element");
-        Assert.True(wall.IsHovered);
-        Assert.False(other.IsHovered);
+        }), "the hovered BIM element");
+        Assert.True(ui.Invoke(() => wall.IsHovered));
+        Assert.False(ui.Invoke(() => other.IsHovered));
     }
 }
