@@ -126,7 +126,8 @@ public sealed class LightPanelTests : IDisposable
         await ui.InvokeAsync(() => editor.Intensity.ScalingStep = 5);
 
         Assert.True(editor.HasChanges);
-        await RenderHost.WaitUntilAsync(() => lights.TryGetOverride(spot.PersistentId, out _), "the preview");
+        await RenderHost.WaitUntilAsync(() => lights.TryGetOverride(spot.PersistentId, out _)
+            && spot.Intensity is > 200_079 and < 200_081 && point.Intensity is > 200_159 and < 200_161, "the preview shown in the panel");
         Assert.True(lights.TryGetOverride(spot.PersistentId, out var spotPreview));
         Assert.True(lights.TryGetOverride(point.PersistentId, out var pointPreview));
         Assert.Equal(100 + (1_000_000 - 100) * 0.2, spotPreview.Properties.Intensity!.Value, 0);
@@ -183,8 +184,8 @@ public sealed class LightPanelTests : IDisposable
         Assert.Contains(lights.Presets, p => p.Name == "Day 2" && !p.IsTemporary);
 
         await ui.InvokeAsync(() => panel.AddPresetCommand.Execute(null));
-        await RenderHost.WaitUntilAsync(() => panel.Presets.Any(p => p.IsNew == true && p.IsEditing), "the new preset in edit mode");
-        var added = panel.Presets.Single(p => p.IsNew == true);
+        await RenderHost.WaitUntilAsync(() => ui.Invoke(() => panel.Presets.Any(p => p.IsNew == true && p.IsEditing)), "the new preset in edit mode");
+        var added = await ui.InvokeAsync(() => panel.Presets.Single(p => p.IsNew == true));
         Assert.True(added.IsEditing);
 
         await ui.InvokeAsync(() => added.CancelCommand.Execute(null));
