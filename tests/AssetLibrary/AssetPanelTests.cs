@@ -1,6 +1,7 @@
 using Autofac;
 using Eltador.Cad.Assets;
 using Eltador.Cad.RenderingSync;
+using Eltador.Host;
 using Eltador.ViewModels.Assets;
 using Eltador.ViewModels.RendererAssetLibrary;
 using Eltador.ViewModels.Tests.Assets;
@@ -183,7 +184,8 @@ public sealed class AssetPanelTests : IDisposable
 
         _host.Resolve<Chaos.Cosmos.Client.LocalCosmosClient>().RequestPackageImport(browser.ClientContext.ImporterId, Chair.ToString(), 1);
 
-        await AssetsHost.WaitUntilAsync(() => scene.Assets.ActiveTool == AssetInteractionTool.SingleAssetPlacement || errors.Count > 0);
+        // The placement tool is chosen before the placeholder reaches the renderer; the wait is for the placeholder.
+        await AssetsHost.WaitUntilAsync(() => scene.Assets.ActiveTool == AssetInteractionTool.SingleAssetPlacement && scene.ActivePlaceholderCreation != null || errors.Count > 0);
         Assert.Empty(errors);
     }
 
@@ -254,7 +256,7 @@ public sealed class AssetPanelTests : IDisposable
         var editor = selection.ActiveGroup;
         Assert.Equal([Chair, blue], editor.AvailableVariants.Select(v => v.VariantId));
         editor.ActiveVariant = editor.AvailableVariants[1];
-        await editor.SwitchVariantAsync();
+        await _host.Resolve<HostDispatcher>().RunAsync(editor.SwitchVariantAsync);
 
         Assert.False(editor.IsSwitchingVariants);
         Assert.Empty(await scene.Assets.ApplyChangesAsync(new Progress<int>()));
