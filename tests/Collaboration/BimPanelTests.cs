@@ -61,15 +61,15 @@ public sealed class BimPanelTests : IDisposable
         Assert.Equal(2, sameName.Items.Count);
         Assert.Null(list.BimListMessage);
 
-        list.SearchQuery = "door";
+        _host.Dispatcher.Invoke(() => list.SearchQuery = "door");
         await CollaborationHost.WaitUntilAsync(() => list.BimElementsByCategory.Count == 1);
         Assert.Equal("D1", Assert.Single(list.BimElementsByCategory[0].Items).Name);
 
-        list.SearchQuery = "nothing like it";
+        _host.Dispatcher.Invoke(() => list.SearchQuery = "nothing like it");
         await CollaborationHost.WaitUntilAsync(() => list.BimElementsByCategory.Count == 0);
         Assert.Equal(Eltador.Localization.Bim.Bim_Information_EmptyListPlaceholder, list.BimListMessage);
 
-        list.SearchQuery = "";
+        _host.Dispatcher.Invoke(() => list.SearchQuery = "");
         await CollaborationHost.WaitUntilAsync(() => list.BimElementsByCategory.Count == 2);
     }
 
@@ -80,7 +80,7 @@ public sealed class BimPanelTests : IDisposable
         var selected = 0;
         panel.BimGeometryList.ElementSelected += (_, _) => selected++;
 
-        panel.BimGeometryList.SetSelectedItemById(BimElement.GetId(_door));
+        _host.Dispatcher.Invoke(() => panel.BimGeometryList.SetSelectedItemById(BimElement.GetId(_door)));
         await CollaborationHost.WaitUntilAsync(() => panel.BimDetail != null);
 
         Assert.Equal("D1", panel.BimGeometryList.SelectedBimElement!.Name);
@@ -92,7 +92,7 @@ public sealed class BimPanelTests : IDisposable
         var group = Assert.IsType<BimGroup>(panel.BimDetail.ItemSource[1]);
         Assert.Equal(("Identity", "A"), (group.Header, Assert.Single(group.Items).DisplayValue));
 
-        panel.BimDetail.ExitElementDetail();
+        _host.Dispatcher.Invoke(panel.BimDetail.ExitElementDetail);
         Assert.Null(panel.BimDetail);
         Assert.Null(panel.BimGeometryList.SelectedBimElement);
     }

@@ -121,7 +121,7 @@ public sealed class BuildingAnalysisTests : IDisposable
 
         Assert.True(await _host.Dispatcher.InvokeAsync(() => panel.AnalyzeCommand.CanExecute(null)));
         await _host.Dispatcher.InvokeAsync(() => panel.AnalyzeCommand.Execute(null));
-        await SiteHost.WaitUntilAsync(() => panel.AnalysisResultState == AnalysisResultState.Valid);
+        await SiteHost.WaitUntilAsync(() => panel.AnalysisResultState == AnalysisResultState.Valid && _host.Resolve<IBuildingPerformanceEngine>().LastResult != null);
 
         var engine = _host.Resolve<IBuildingPerformanceEngine>();
         Assert.Equal(3, engine.LastResult!.Value.Rooms.Length);
@@ -196,7 +196,7 @@ public sealed class BuildingAnalysisTests : IDisposable
             panel.AssignRoomTypeCommand.Execute(null);
             panel.AnalyzeCommand.Execute(null);
         });
-        await SiteHost.WaitUntilAsync(() => panel.AnalysisResultState == AnalysisResultState.Valid);
+        await SiteHost.WaitUntilAsync(() => panel.AnalysisResultState == AnalysisResultState.Valid && _host.Resolve<IBuildingPerformanceEngine>().LastResult != null);
         return _host.Resolve<IBuildingPerformanceEngine>().LastResult!.Value;
     }
 
