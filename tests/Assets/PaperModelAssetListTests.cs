@@ -40,7 +40,7 @@ public sealed class PaperModelAssetListTests : IDisposable
         await AssetsHost.WaitUntilAsync(() => paperModel.AvailableAssets.Any(a => a.VariantName == "Walking woman"));
         var person = paperModel.AvailableAssets.Single(a => a.VariantId == Person);
 
-        var ui = _host.Resolve<Eltador.IDispatcher>();
+        var ui = _host.Resolve<IDispatcher>();
         ui.Invoke(() => paperModel.AddAssetSelection(Person, person.PersistentIds.ToArray()));
 
         Assert.True(paperModel.IsPeopleCategorySelected);

@@ -241,8 +241,9 @@ public class CadWorldTests : ContainerTestBase
         var wall = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(1));
         var other = items.Single(g => g.CadInstanceId == new FlatWorldContentInstanceId(2));
 
-        // The user hovers the wall's entity in the renderer, on the UI thread like the list's rebuilds. The loaded elements are registered for selection after they are
-        // listed (and listed anew after renderer updates), so the hover is repeated until it lands.
+        // The user hovers the wall's entity in the renderer, on the UI thread like the list's rebuilds. The loaded elements
+        // are registered for selection after they are listed (and listed anew after renderer updates), so the hover is
+        // repeated until it lands.
         var renderer = Resolve<Eltador.RendererApi.EltadorInstance>().State;
         await Shared.TestHost.WaitUntilAsync(() => ui.Invoke(() =>
         {
